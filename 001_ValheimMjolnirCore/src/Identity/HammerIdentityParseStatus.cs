@@ -1,0 +1,18 @@
+namespace ValheimMjolnir.Core.Identity
+{
+    public enum HammerIdentityParseStatus
+    {
+        /// <summary>
+        /// TryProject uses these names as failure text, so renaming a member changes mismatch keys.
+        /// </summary>
+        CurrentBound,
+        CurrentUnbound,
+        LegacyUnbound,
+        MissingSchema,
+        MalformedSchema,
+        UnsupportedSchema,
+        MissingIdentity,
+        MalformedIdentity,
+        InvalidEpoch
+    }
+}
