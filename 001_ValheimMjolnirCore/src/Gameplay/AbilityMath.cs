@@ -95,10 +95,10 @@ namespace ValheimMjolnir.Core.Gameplay
             // Tiers use the linear charge, not the eased curve. Any overcharge wins, then 0.95 or
             // more is full, 0.2 or more is charged, and anything lower is quick.
             var tier = overcharge > 0f
-                ? ThrowChargeTier.Overcharge
+                ? ThrowChargeTier.OverchargedThrow
                 : normalized >= 0.95f
-                    ? ThrowChargeTier.FullCharge
-                    : normalized >= 0.2f ? ThrowChargeTier.Charged : ThrowChargeTier.Quick;
+                    ? ThrowChargeTier.FullPowerThrow
+                    : normalized >= 0.2f ? ThrowChargeTier.ChargedThrow : ThrowChargeTier.QuickThrow;
 
             return new ThrowProfile(
                 normalized,
@@ -351,7 +351,7 @@ namespace ValheimMjolnir.Core.Gameplay
             // Below Worthy there are no hammers. Level 35 gives 2 and level 100 gives configMax.
             // Level 67.5 with configMax 9 gives 5.5, which Math.Round takes to 6. The result is
             // never below 2, even when configMax is.
-            if (tier < WorthinessTier.Worthy) return 0;
+            if (tier < WorthinessTier.ThunderWielder) return 0;
             var ratio = Clamp01((worthinessLevel - 35f) / 65f);
             var raw = (int)Math.Round(2.0 + ratio * (configMax - 2d));
             return Math.Max(2, Math.Min(configMax, raw));
@@ -361,7 +361,7 @@ namespace ValheimMjolnir.Core.Gameplay
         public static int SentryTapMaxHammers(WorthinessTier tier, float worthinessLevel, int configMax = 5)
         {
             // Same mapping with a default cap of 5. Level 67.5 gives 3.5, which rounds to 4.
-            if (tier < WorthinessTier.Worthy) return 0;
+            if (tier < WorthinessTier.ThunderWielder) return 0;
             var ratio = Clamp01((worthinessLevel - 35f) / 65f);
             var raw = (int)Math.Round(2.0 + ratio * (configMax - 2d));
             return Math.Max(2, Math.Min(configMax, raw));

@@ -15,6 +15,7 @@ namespace ValheimMjolnir.Core.Gameplay
         OverheadFake,
         LowStrike,
         Orbit,
+        GroundCommit,
         Smash
     }
 }

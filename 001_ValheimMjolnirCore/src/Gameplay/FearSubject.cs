@@ -8,6 +8,7 @@ namespace ValheimMjolnir.Core.Gameplay
         Hostile,
         Tamed,
         Boss,
-        Player
+        Player,
+        Nearby
     }
 }

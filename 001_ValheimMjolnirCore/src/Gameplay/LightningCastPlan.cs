@@ -55,41 +55,6 @@ namespace ValheimMjolnir.Core.Gameplay
         public float CooldownSeconds { get; }
     }
 
-    /// <summary>One deterministic relative strike location and timing value.</summary>
-    public readonly struct LightningStrikePlan
-    {
-        /// <summary>Creates an immutable planned strike.</summary>
-        public LightningStrikePlan(int index, float delaySeconds, LightningOffset offset, float powerShare, LightningStrikeId id)
-        { Index = index; DelaySeconds = delaySeconds; Offset = offset; PowerShare = powerShare; Id = id; }
-        /// <summary>Zero-based order of execution.</summary>
-        public int Index { get; }
-        /// <summary>Cast-relative execution delay.</summary>
-        public float DelaySeconds { get; }
-        /// <summary>Deterministic horizontal offset from the cast anchor.</summary>
-        public LightningOffset Offset { get; }
-        /// <summary>Equal nominal power share of this strike.</summary>
-        public float PowerShare { get; }
-        /// <summary>Identity of this planned strike within its cast.</summary>
-        public LightningStrikeId Id { get; }
-    }
-
-    /// <summary>Complete cast plan independent of Unity, ZNetView and execution state.</summary>
-    public sealed class LightningCastPlan
-    {
-        /// <summary>
-        /// The strike array is kept by reference. Build passes a freshly filled array and keeps no
-        /// other reference to it.
-        /// </summary>
-        internal LightningCastPlan(LightningCastRoute route, LightningStrikePlan[] strikes, float cooldownDurationSeconds)
-        { Route = route; Strikes = strikes; CooldownDurationSeconds = cooldownDurationSeconds; }
-        /// <summary>State-owned route selected before planning.</summary>
-        public LightningCastRoute Route { get; }
-        /// <summary>Immutable ordered strike combination.</summary>
-        public IReadOnlyList<LightningStrikePlan> Strikes { get; }
-        /// <summary>Cooldown applied only after the combination is accepted.</summary>
-        public float CooldownDurationSeconds { get; }
-    }
-
     /// <summary>Deterministic random combination and spatial spread planning.</summary>
     public static class LightningCastPlanner
     {

@@ -13,6 +13,7 @@ namespace ValheimMjolnir.Core.Gameplay
         Temporary,
         MetalStructure,
         LightningPillar,
-        Hammer
+        Hammer,
+        Ground
     }
 }

@@ -1,16 +1,5 @@
 namespace ValheimMjolnir.Core.Gameplay
 {
-    public enum OverheadSlamStage
-    {
-        /// <summary>
-        /// None is the default enum value, so a default profile never fires.
-        /// </summary>
-        None,
-        Instant,
-        Awakened,
-        Apex,
-    }
-
     public readonly struct OverheadSlamProfile
     {
         public OverheadSlamProfile(

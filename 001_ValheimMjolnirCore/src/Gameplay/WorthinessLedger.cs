@@ -3,33 +3,6 @@ using System;
 namespace ValheimMjolnir.Core.Gameplay
 {
     /// <summary>
-    /// The moral weight of a single thing the player did.
-    /// </summary>
-    public enum WorthinessDeed
-    {
-        /// <summary>Struck a fleeing foe who never turned to fight.</summary>
-        StruckFleeingFoe = 0,
-        /// <summary>Let a fleeing foe go unscathed.</summary>
-        SparedFleeingFoe = 1,
-        /// <summary>Beat down something physically stronger than the hammer's wielder.</summary>
-        DefeatedStrongerFoe = 2,
-        /// <summary>Struck a creature that could not dodge, riposte, or retreat.</summary>
-        StruckHelplessCreature = 3,
-        /// <summary>An ordinary attack on something weaker or on an even footing.</summary>
-        PunchedDown = 4,
-        /// <summary>Stood in a hold that mattered and did not break.</summary>
-        HeldTheLine = 5,
-        /// <summary>Drew a killing blow off a comrade.</summary>
-        ShieldedAnother = 6,
-        /// <summary>Killed by a direct hit while attacking.</summary>
-        DiedInHubris = 7,
-        /// <summary>Killed by a direct hit while defending something worth defending.</summary>
-        DiedFighting = 8,
-        /// <summary>Felled something that exists to defend rather than to fight.</summary>
-        FelledAGuardian = 9
-    }
-
-    /// <summary>
     /// Deed weights, gain resistance and floor for the persistent worthiness ledger. Non-finite
     /// inputs become zero; resistance is clamped to 0..1 and the floor to 0..100.
     /// </summary>

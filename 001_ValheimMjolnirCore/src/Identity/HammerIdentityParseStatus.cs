@@ -5,9 +5,9 @@ namespace ValheimMjolnir.Core.Identity
         /// <summary>
         /// TryProject uses these names as failure text, so renaming a member changes mismatch keys.
         /// </summary>
-        CurrentBound,
-        CurrentUnbound,
-        LegacyUnbound,
+        Accepted,
+        UnboundCurrent,
+        LegacyMigrationRequired,
         MissingSchema,
         MalformedSchema,
         UnsupportedSchema,

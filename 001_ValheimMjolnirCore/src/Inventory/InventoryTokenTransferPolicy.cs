@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace ValheimMjolnir.Core.Inventory;
+namespace ValheimMjolnir.Core.Identity;
 
 /// <summary>
 /// Decides whether a store-to-inventory request is the identity-preserving

@@ -153,13 +153,13 @@ namespace ValheimMjolnir.Core.Net
         public MjolnirNetMessage WithFlags(MjolnirNetFlags flags)
         {
             return new MjolnirNetMessage(Version, Kind, Hammer, SenderPeerId, OwnerPeerId, Sequence, SentAtSeconds,
-                State, flags, Position, Rotation, Velocity, Target, ActivationId, Ability, Magnitude, Detail);
+                State, flags, Position, Rotation, Velocity, Target, ActivationId, Ability, Magnitude, Detail, Claimant);
         }
 
         public MjolnirNetMessage WithKind(MjolnirNetMessageKind kind, long sequence)
         {
             return new MjolnirNetMessage(Version, kind, Hammer, SenderPeerId, OwnerPeerId, sequence, SentAtSeconds,
-                State, Flags, Position, Rotation, Velocity, Target, ActivationId, Ability, Magnitude, Detail);
+                State, Flags, Position, Rotation, Velocity, Target, ActivationId, Ability, Magnitude, Detail, Claimant);
         }
 
         /// <summary>
