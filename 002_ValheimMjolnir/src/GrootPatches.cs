@@ -15,6 +15,7 @@ using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using ValheimMjolnir.Gameplay.Abilities;
+using ValheimMjolnir.UI;
 
 [HarmonyPatch(typeof(Character), "Awake")]
 internal static class GrootRpcInit

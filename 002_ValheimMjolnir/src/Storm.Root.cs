@@ -16,6 +16,7 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
+using ValheimMjolnir.UI;
 
 internal static class StormGroot
 {

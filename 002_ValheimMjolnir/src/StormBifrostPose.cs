@@ -13,7 +13,6 @@ using HarmonyLib;
 using UnityEngine;
 using ValheimMjolnir.Core;
 using ValheimMjolnir.Presentation;
-using ValheimMjolnir.Weapons;
 
 /// <summary>
 /// A later execution order runs this LateUpdate after default-order scripts, so its edits land on

@@ -10,7 +10,6 @@ using System;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using ValheimMjolnir.Weapons;
 
 internal static class StormBlockRules
 {

@@ -365,11 +365,11 @@ static class StormForgeConversion
         // kept.
         p.UnequipItem(core, false); inventory.RemoveItem(core);
         AccessTools.Method(registry.GetType(), "ClearCurrentReferences").Invoke(registry, null);
-        if (!inventory.AddItem(weapon)) { inventory.AddItem(core); registry.RegisterInventoryToken(core, inventory, p, allowStormbreaker: true); return false; }
+        if (!inventory.AddItem(weapon)) { inventory.AddItem(core); registry.RegisterInventoryToken(core, inventory, p, true); return false; }
         // The staff and head are consumed only after the weapon is safely in the inventory.
         p.UnequipItem(groot, false); inventory.RemoveItem(groot); inventory.RemoveItem(head);
         StormRecallMemory.Promote(p, core, weapon);
-        registry.RegisterInventoryToken(weapon, inventory, p, allowStormbreaker: true);
+        registry.RegisterInventoryToken(weapon, inventory, p, true);
         p.Message(MessageHud.MessageType.Center, "Stormcaller forged");
         return false;
     }

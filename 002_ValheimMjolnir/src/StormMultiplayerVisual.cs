@@ -10,6 +10,11 @@
 using System;using System.Collections.Generic;using System.Linq;using System.Reflection;using System.Text.RegularExpressions;
 using HarmonyLib;using UnityEngine;using ValheimMjolnir.Configuration;using ValheimMjolnir.Items;using ValheimMjolnir.Gameplay;using ValheimMjolnir.Presentation;
 internal static class StormMultiplayerVisual{
+/// <summary>
+/// Named kinds for Send: 64 and 65 carry the spin and wind loop levels that Receive hands to
+/// StormMotionAudio.RemoteLoop.
+/// </summary>
+internal static class Type{internal const int Spin=64,Wind=65;}
 private const string Rpc="FITVisual42M";
 /// <summary>
 /// Set only while Receive runs; while it is true Send drops every call, so effect helpers invoked

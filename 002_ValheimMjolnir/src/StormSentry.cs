@@ -26,6 +26,7 @@ internal static class StormSentry {
     internal static bool IsActive => owner != null && root != null;
     internal static Transform NetworkRoot => root == null ? null : root.transform;
     internal static int NetworkQuality => token == null ? 0 : token.m_quality;
+    internal static bool IsNetworkHand(Player p, Transform hand) => root != null && hand != null && hand.IsChildOf(root.transform);
     /// <summary>
     /// Returns -1 when p isn't the owner or the window has run out, which sets "no timer" apart
     /// from zero.

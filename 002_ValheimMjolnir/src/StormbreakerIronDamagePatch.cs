@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using ValheimMjolnir.Weapons;
 
 // Damage is replaced in ItemData.GetDamage: blunt and lightning by quality.
 [HarmonyPatch]

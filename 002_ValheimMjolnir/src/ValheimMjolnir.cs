@@ -17,7 +17,6 @@ using System.Linq;
 using UnityEngine;
 using ValheimMjolnir.Configuration;
 using ValheimMjolnir.Core;
-using ValheimMjolnir.Extensions;
 
 internal sealed class GrootEntangleVisual : MonoBehaviour
 {

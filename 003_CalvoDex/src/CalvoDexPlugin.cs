@@ -23,7 +23,7 @@ namespace CalvoDex
     [BepInDependency("mushokutensei.magia", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("randyknapp.mods.epicloot", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("com.kewb.valheimmjolnir", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(ObdatorConfigRedirectPlugin.MjolnirGuid, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("shudnal.ExtraSlots", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("shudnal.ExtraSlotsCustomSlots", BepInDependency.DependencyFlags.SoftDependency)]
     public class CalvoDexPlugin : BaseUnityPlugin
@@ -127,7 +127,7 @@ namespace CalvoDex
             // A failure here only logs a warning, so plugin setup continues.
             try
             {
-                if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("com.kewb.valheimmjolnir", out var mj))
+                if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(ObdatorConfigRedirectPlugin.MjolnirGuid, out var mj))
                 {
                     Log.LogInfo("Bundled Mjolnir active: v" + mj.Metadata.Version + " (" + mj.Location + ")");
                     string mjCfg = mj.Instance?.Config?.ConfigFilePath;

@@ -19,9 +19,9 @@ public sealed class ObdatorConfigRedirectPlugin : BaseUnityPlugin
     public const string PluginGuid = "__obdator.raja.mods.config";
     public const string PluginName = "Obdator Config Redirect";
 
-    internal const string MjolnirGuid = "com.kewb.valheimmjolnir";
+    internal const string MjolnirGuid = "com.jalledex.valheimmjolnir";
     internal const string NewFileName = "odin.obdator.raja.mods.mjolnir.cfg";
-    private const string OldFileName = "com.kewb.valheimmjolnir.cfg";
+    private const string OldFileName = MjolnirGuid + ".cfg";
 
     private Harmony? _harmony;
 

@@ -15,7 +15,7 @@ internal static class MjolnirMenuGuard
     private const string InputBindingTypeName = "ValheimMjolnir.Input.InputBindingService";
     private const string SettingsMenuTypeName = "ValheimMjolnir.UI.MjolnirSettingsMenu";
     private const string OpenSettingsButtonName = "OpenSettings";
-    private const string OpenSettingsBindingToken = "$kewb_mjolnir_settings";
+    private const string OpenSettingsBindingToken = "Ability Menu";
 
     private static bool _applied;
     /// <summary>

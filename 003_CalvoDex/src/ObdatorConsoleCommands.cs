@@ -8,7 +8,7 @@ using UnityEngine;
 namespace CalvoDex
 {
     /// <summary>
-    /// Replaces the registered "mjolnir" and "worthiness" commands with vll_-prefixed wrappers, and
+    /// Replaces the registered "fit_mjolnir" and "fit_worthiness" commands with vll_-prefixed wrappers, and
     /// adds vll_ring.
     /// </summary>
     internal static class ObdatorConsoleCommands
@@ -55,8 +55,8 @@ namespace CalvoDex
 
             // Removed from the list so the original names stop answering; the wrappers call them
             // directly.
-            ConsoleCommand mjolnirCommand = Take(commands, "mjolnir");
-            ConsoleCommand worthinessCommand = Take(commands, "worthiness");
+            ConsoleCommand mjolnirCommand = Take(commands, "fit_mjolnir");
+            ConsoleCommand worthinessCommand = Take(commands, "fit_worthiness");
             // Worthiness is still wrapped when Mjolnir is missing.
             if (mjolnirCommand == null)
             {
@@ -216,12 +216,9 @@ namespace CalvoDex
                     }
                 }
 
-                // The wrapped command gets vll_mjolnir in slot 0, then the user's arguments:
-                // "vll_mjolnir spawn" becomes ["vll_mjolnir", "spawn"].
-                string[] forwarded = new string[args.Length + 1];
-                forwarded[0] = this.Name;
-                Array.Copy(args, 0, forwarded, 1, args.Length);
-                _mjolnir.Run(forwarded, context);
+                // The wrapped command gets the user's arguments as they are: "vll_mjolnir spawn"
+                // runs it with ["spawn"].
+                _mjolnir.Run(args, context);
             }
 
             public override List<string> CommandOptionList()

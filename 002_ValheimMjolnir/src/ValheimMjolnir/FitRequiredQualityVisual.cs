@@ -7,7 +7,6 @@
  * and white blink is used.
  */
 using System; using System.Collections; using System.Collections.Generic; using System.Linq; using HarmonyLib; using JetBrains.Annotations; using UnityEngine; using UnityEngine.UI;using TMPro;
-namespace ValheimMjolnir;
 /// <summary>
 /// Only the first exception is logged, because this postfix runs on every panel refresh.
 /// </summary>

@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using HarmonyLib;
 using UnityEngine;
 using ValheimMjolnir.Items;
+using ValheimMjolnir.UI;
 namespace ValheimMjolnir;
 internal static class StormTierDescription
 {

@@ -2,7 +2,7 @@ using System;
 using BepInEx.Configuration;
 using Jotunn.Configs;
 using UnityEngine;
-using ValheimMjolnir.Core.Progression;
+using ValheimMjolnir.Contracts;
 
 namespace ValheimMjolnir.Configuration
 {
@@ -14,8 +14,7 @@ namespace ValheimMjolnir.Configuration
         /// throws in its constructor unless its minimum is strictly below its maximum, and a throw
         /// here leaves no config object at all. So every range built from MaximumWorthiness (for
         /// example 5..MaximumWorthiness and MaximumWorthiness..1000) needs that constant strictly
-        /// between 5 and 1000. ConfigSchema's 1..CurrentSchema range needs CurrentSchema to be at
-        /// least 2.
+        /// between 5 and 1000.
         /// </summary>
         public MjolnirConfig(ConfigFile config)
         {
@@ -24,16 +23,13 @@ namespace ValheimMjolnir.Configuration
             configFile = config;
 
             // A new file starts at CurrentSchema, and an existing file keeps the number it was
-            // saved with. Under BepInEx range clamping, a number above CurrentSchema reads back as
-            // CurrentSchema and one below 1 reads back as 1. The range itself needs CurrentSchema
-            // of at least 2, or the AcceptableValueRange constructor throws.
+            // saved with. No range clamps it, so ConfigMigration sees a newer schema as written.
             ConfigSchema = Bind(
                 config,
                 "General",
                 "ConfigSchema",
                 CurrentSchema,
-                "Configuration schema. Managed by the mod.",
-                new AcceptableValueRange<int>(1, CurrentSchema));
+                "Configuration schema. Managed by the mod.");
 
             Enabled = Bind(config, "General", "Enabled", true, "Enable the mod.");
             ItemEnabled = Bind(config, "Item", "Enabled", true, "Register Mjolnir.");
@@ -882,7 +878,7 @@ namespace ValheimMjolnir.Configuration
                 config,
                 "Recall",
                 "FallbackMode",
-                RecallSteeringFallback.Phase,
+                RecallSteeringFallback.PhaseToPlayer,
                 "Behavior when smart steering cannot find a valid route.");
             // An explicit lightning call from farther than this uses the summon sequence. The
             // range reaches 4000, far past any recall threshold.
@@ -3349,6 +3345,9 @@ namespace ValheimMjolnir.Configuration
                 nameof(SentryKey),
                 new KeyboardShortcut(KeyCode.L),
                 "Toggle Sentry mode: send Mjolnir from your hand to hover around you, or call it back.");
+            BifrostSelectKey = config.Bind("Controls", nameof(BifrostSelectKey), new KeyboardShortcut(KeyCode.F8), "Mark the Bifrost destination on the map.");
+            BifrostActivateKey = config.Bind("Controls", nameof(BifrostActivateKey), new KeyboardShortcut(KeyCode.F8, KeyCode.LeftControl), "Summon the Bifrost ring where you stand.");
+            BifrostDepartKey = config.Bind("Controls", nameof(BifrostDepartKey), new KeyboardShortcut(KeyCode.F8, KeyCode.LeftShift), "Depart through the charged Bifrost ring.");
             EnableGuard = Bind(config, "Guard", "Enabled", true, "Enable the held Mjolnir Guard stance.");
             // A full arc, so the default 110° protects 55° to each side of facing.
             GuardAngle = Bind(

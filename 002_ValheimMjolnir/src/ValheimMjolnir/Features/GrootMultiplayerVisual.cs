@@ -13,8 +13,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
-namespace ValheimMjolnir.Features
-{
     internal static class GrootRemoteVisual
     {
         /// <summary>
@@ -284,7 +282,7 @@ namespace ValheimMjolnir.Features
         {
             // Draws nothing while the player is dead, or while the inventory is open unless the
             // settings menu is showing.
-            Player p = Player.m_localPlayer; if (p == null || p.IsDead() || (InventoryGui.IsVisible() && !UI.MjolnirSettingsMenu.IsVisible)) return;
+            Player p = Player.m_localPlayer; if (p == null || p.IsDead() || (InventoryGui.IsVisible() && !ValheimMjolnir.UI.MjolnirSettingsMenu.IsVisible)) return;
             bool storm = Enabled && p == owner && states != null && tier != 0 && Time.unscaledTime - lastUpdate <= 2f;
             // Scale is clamped to 0.6..1.5; at 1 the panel is 225 px wide with 26 px rows.
             float scale = Mathf.Clamp(Scale, .6f, 1.5f), width = 225f * scale, row = 26f * scale;
@@ -395,4 +393,3 @@ namespace ValheimMjolnir.Features
             finally { GUI.color = old; }
         }
     }
-}

@@ -379,7 +379,7 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
     /// The checks run in priority order. A live actor's logical state wins. An active token in hand
     /// comes next, reported as pending release before charging. Then comes the registry's world
     /// snapshot, and last a token in the inventory, reported as Stored; failing all of these the
-    /// result is None.
+    /// result is Unavailable.
     /// </summary>
     private MjolnirHammerState ObserveHammerState(Player player, ItemDrop.ItemData token)
     {
@@ -387,12 +387,12 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
             return HammerStateProjection.FromLogicalState(actor.LogicalState);
         if (token is not null && MjolnirItemIdentity.IsMjolnir(token) && activeRegistry.IsActive(token))
         {
-            return throwAbility.IsReleasePending ? MjolnirHammerState.PendingRelease :
-                throwAbility.IsCharging ? MjolnirHammerState.Charging : MjolnirHammerState.InHand;
+            return throwAbility.IsReleasePending ? MjolnirHammerState.ReleasePending :
+                throwAbility.IsCharging ? MjolnirHammerState.ThrowCharging : MjolnirHammerState.Held;
         }
         if (activeRegistry.TryGetWorldSnapshot(out var snapshot))
             return HammerStateProjection.FromLogicalState(snapshot.State);
-        return HasStoredToken(player) ? MjolnirHammerState.Stored : MjolnirHammerState.None;
+        return HasStoredToken(player) ? MjolnirHammerState.Stored : MjolnirHammerState.Unavailable;
     }
 
     /// <summary>
@@ -419,7 +419,7 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
     {
         // Does nothing unless some ability occupies the hammer, so the trail and the ground arcs
         // appear only during powers.
-        if (ObserveAbilityState() == MjolnirAbilityState.None) return;
+        if (ObserveAbilityState() == MjolnirAbilityState.Idle) return;
         MjolnirLightningTrailEmitter.DriveAbility(player, config, 2.8f);
         TickFieldGroundArc(player);
     }
@@ -501,28 +501,28 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
     }
 
     /// <summary>
-    /// Each group writes its claim or None, and AbilityOccupancyPolicy.Resolve picks the winner.
-    /// Flight, Flight Charge and Heavenfall share one FlightSequence claim. Thunder Clap claims
+    /// Each group writes its claim or Idle, and AbilityOccupancyPolicy.Resolve picks the winner.
+    /// Flight, Flight Charge and Heavenfall share one Flight claim. Thunder Clap claims
     /// only while charging, and Crosshair Control only while it owns the current actor.
     /// </summary>
     private MjolnirAbilityState ObserveAbilityState()
     {
-        occupancyClaims[0] = groundSlamAbility.IsActive ? MjolnirAbilityState.GroundSlam : MjolnirAbilityState.None;
-        occupancyClaims[1] = lightningStepAbility.IsActive ? MjolnirAbilityState.LightningStep : MjolnirAbilityState.None;
+        occupancyClaims[0] = groundSlamAbility.IsActive ? MjolnirAbilityState.GroundSlam : MjolnirAbilityState.Idle;
+        occupancyClaims[1] = lightningStepAbility.IsActive ? MjolnirAbilityState.LightningStep : MjolnirAbilityState.Idle;
         occupancyClaims[2] = flightAbility.IsActive || flightChargeAbility.IsActive || heavenfallAbility.IsActive ?
-            MjolnirAbilityState.FlightSequence : MjolnirAbilityState.None;
-        occupancyClaims[3] = cycloneAbility.IsActive ? MjolnirAbilityState.Cyclone : MjolnirAbilityState.None;
+            MjolnirAbilityState.Flight : MjolnirAbilityState.Idle;
+        occupancyClaims[3] = cycloneAbility.IsActive ? MjolnirAbilityState.Cyclone : MjolnirAbilityState.Idle;
         occupancyClaims[4] = largeEnemyComboAbility.IsActive || multiAngleBarrageAbility.IsActive ?
-            MjolnirAbilityState.GroundedBarrage : MjolnirAbilityState.None;
-        occupancyClaims[5] = groundedLightningRodAbility.IsActive ? MjolnirAbilityState.GroundedLightningRod : MjolnirAbilityState.None;
-        occupancyClaims[6] = crosshairControlAbility.OwnsHammer(actor) ? MjolnirAbilityState.CrosshairControl : MjolnirAbilityState.None;
-        occupancyClaims[7] = thunderClapAbility.IsCharging ? MjolnirAbilityState.ThunderClap : MjolnirAbilityState.None;
-        occupancyClaims[8] = overheadSlamAbility.IsActive ? MjolnirAbilityState.OverheadSlam : MjolnirAbilityState.None;
-        occupancyClaims[9] = lightningAbility.IsCharging ? MjolnirAbilityState.LightningCharge :
-            (lightningAbility.IsBusy ? MjolnirAbilityState.LightningAction : MjolnirAbilityState.None);
-        occupancyClaims[10] = godBlastAbility.IsCharging ? MjolnirAbilityState.GodBlastCharge :
-            (godBlastAbility.IsDischarging ? MjolnirAbilityState.GodBlastDischarge : MjolnirAbilityState.None);
-        occupancyClaims[11] = guardAbility.IsActive ? MjolnirAbilityState.Guard : MjolnirAbilityState.None;
+            MjolnirAbilityState.MultiAngleBarrage : MjolnirAbilityState.Idle;
+        occupancyClaims[5] = groundedLightningRodAbility.IsActive ? MjolnirAbilityState.GroundedLightningRod : MjolnirAbilityState.Idle;
+        occupancyClaims[6] = crosshairControlAbility.OwnsHammer(actor) ? MjolnirAbilityState.CrosshairControl : MjolnirAbilityState.Idle;
+        occupancyClaims[7] = thunderClapAbility.IsCharging ? MjolnirAbilityState.ThunderClap : MjolnirAbilityState.Idle;
+        occupancyClaims[8] = overheadSlamAbility.IsActive ? MjolnirAbilityState.OverheadSlam : MjolnirAbilityState.Idle;
+        occupancyClaims[9] = lightningAbility.IsCharging ? MjolnirAbilityState.LightningCharging :
+            (lightningAbility.IsBusy ? MjolnirAbilityState.LightningExecuting : MjolnirAbilityState.Idle);
+        occupancyClaims[10] = godBlastAbility.IsCharging ? MjolnirAbilityState.GodBlastCharging :
+            (godBlastAbility.IsDischarging ? MjolnirAbilityState.GodBlastDischarging : MjolnirAbilityState.Idle);
+        occupancyClaims[11] = guardAbility.IsActive ? MjolnirAbilityState.Guard : MjolnirAbilityState.Idle;
         return AbilityOccupancyPolicy.Resolve(occupancyClaims);
     }
 
@@ -579,8 +579,8 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
         currentAbilitySequence = ++summonSequence;
     void IMjolnirAbilityHost.EndAbilitySequence() => currentAbilitySequence = 0;
 
-    private void CancelThrowCharge() => throwAbility.Cancel(Context());
-    private void CancelGroundSlam() => groundSlamAbility.Cancel(Context());
+    private void CancelThrowCharge() => throwAbility.Cancel(Context(), AbilityCancelReason.Manual);
+    private void CancelGroundSlam() => groundSlamAbility.Cancel(Context(), AbilityCancelReason.Manual);
     private void CancelLightningCharge() => lightningAbility.CancelCharge(Context());
     private void CancelPendingLightning() => lightningAbility.CancelPending(Context());
 
@@ -725,12 +725,12 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
         // the ability token from it.
         var hammerState = ObserveHammerState(player, player.RightItem);
         abilityHud.SetHammerState(new MjolnirHammerStateLabel(
-            hammerState != MjolnirHammerState.None,
+            hammerState != MjolnirHammerState.Unavailable,
             MjolnirPowerNames.HammerToken(hammerState),
             MjolnirPowerNames.AbilityToken(ObserveAbilityState())));
         // Worthiness is shown only while the hammer is in hand or in the world, not when it is
         // Stored or absent.
-        abilityHud.SetWorthiness(hammerState != MjolnirHammerState.None &&
+        abilityHud.SetWorthiness(hammerState != MjolnirHammerState.Unavailable &&
             hammerState != MjolnirHammerState.Stored, worthiness.GetWorthinessLevel(player));
         // When absorption is disabled the cap is passed as 0.
         abilityHud.SetStoredLightning(passives.Charge,
@@ -1171,7 +1171,7 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
             $"godOfThunder={DescribeGodOfThunderReadiness(level)}, summonedStorm={DescribeSummonStormState(level)}, " +
             $"empowered={DescribeEmpowerment()}.\n" +
             $"  Arbitration: {new MjolnirAggregateState(ObserveHammerState(player, player.RightItem), ObserveAbilityState())}" +
-            (ObserveAbilityState() == MjolnirAbilityState.None ? string.Empty : " (blocks other powers)") + ".\n" +
+            (ObserveAbilityState() == MjolnirAbilityState.Idle ? string.Empty : " (blocks other powers)") + ".\n" +
             DescribeBindings();
     }
 
@@ -1495,7 +1495,7 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
         }
         if (flightPressStarted < 0f)
             flightPressStarted = Time.time;
-        return InputGesturePolicy.ClassifyHeld(Time.time - flightPressStarted, input.HoldSeconds) == InputGesture.Held;
+        return InputGesturePolicy.ClassifyHeld(Time.time - flightPressStarted, input.HoldSeconds) == InputGesture.Hold;
     }
 
     private static bool CanAcceptGameplayInput(Player player) =>

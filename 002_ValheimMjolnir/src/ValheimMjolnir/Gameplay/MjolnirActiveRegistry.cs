@@ -95,8 +95,8 @@ namespace ValheimMjolnir.Gameplay
             PruneDestroyedReferences();
             // These defaults only matter on a false result, because true is returned only for a
             // live actor or drop, never for an inventory-held hammer.
-            representation = HammerRepresentation.Inventory;
-            state = MjolnirState.HeldAtLongRange;
+            representation = HammerRepresentation.None;
+            state = MjolnirState.Stored;
             if (this.activeToken is null || token is null ||
                 (!ReferenceEquals(this.activeToken, token) &&
                     !string.Equals(this.activeId, MjolnirItemIdentity.GetId(token), StringComparison.Ordinal)))
@@ -108,7 +108,7 @@ namespace ValheimMjolnir.Gameplay
             // rejects destroyed objects; an actor wins over a drop if both are set.
             if (!(this.activeActor is null) && this.activeActor)
             {
-                representation = HammerRepresentation.Actor;
+                representation = HammerRepresentation.InventoryTokenAndLocalActor;
                 state = this.activeActor.LogicalState;
                 return true;
             }
@@ -116,7 +116,7 @@ namespace ValheimMjolnir.Gameplay
             if (!(this.activeDrop is null) && this.activeDrop &&
                 !(this.activeDrop.Drop is null) && this.activeDrop.Drop)
             {
-                representation = HammerRepresentation.WorldDrop;
+                representation = HammerRepresentation.WorldItemDrop;
                 state = this.activeDrop.LogicalState;
                 return true;
             }
@@ -226,13 +226,13 @@ namespace ValheimMjolnir.Gameplay
             // The first argument is always true here because an active token exists at this point;
             // the incoming form is always Inventory.
             HammerAuthorityAdmission admission = HammerAuthorityAdmissionPolicy.Decide(
-                true, IsCurrentLive(), CurrentRepresentation(), HammerRepresentation.Inventory,
+                true, IsCurrentLive(), CurrentRepresentation(), HammerRepresentation.InventoryToken,
                 sameIdentity, exactPlayerDrop);
             switch (admission)
             {
                 // Handoff keeps the identity but moves it to the new object; the old reference is
                 // neither despawned nor quarantined, and the world-drop link is cleared.
-                case HammerAuthorityAdmission.TransferToIncoming:
+                case HammerAuthorityAdmission.Handoff:
                     ItemDrop.ItemData? old = this.activeToken;
                     this.activeToken = token;
                     this.activeId = id;
@@ -246,14 +246,14 @@ namespace ValheimMjolnir.Gameplay
                         $"keys={token.m_customData?.Count ?? 0}");
                     break;
                 // Migration forgets the current references without destroying them.
-                case HammerAuthorityAdmission.MigrateIdentity:
+                case HammerAuthorityAdmission.ReplaceStale:
                     ClearCurrentReferences();
                     Activate(token, id, inventory, owner);
                     this.logger.LogWarning("Replaced a stale Mjolnir registry reference with inventory token " + id + ".");
                     break;
                 // Supersede destroys the current forms and retires their identity before adopting
                 // the incoming token, so the old identity is refused from then on.
-                case HammerAuthorityAdmission.SupersedeWithIncoming:
+                case HammerAuthorityAdmission.SupersedeExisting:
                     DespawnCurrentReferences();
                     ClearCurrentReferences();
                     Activate(token, id, inventory, owner);
@@ -341,13 +341,13 @@ namespace ValheimMjolnir.Gameplay
                 if (bound == 1 || this.activeToken is null)
                 {
                     recovered.m_customData.Remove("com.jalledex.valheimmjolnir.quarantine");
-                    // An invalidated state written by InvalidateToken is reset to HeldAtLongRange
+                    // An invalidated state written by InvalidateToken is reset to Stored
                     // so the recovered hammer no longer reads as invalidated; any other state is
                     // kept.
                     if (recovered.m_customData.TryGetValue("com.jalledex.valheimmjolnir.state", out string? recoveredState) &&
-                        recoveredState == MjolnirState.StormcallerInvalidated.ToString())
+                        recoveredState == MjolnirState.Unavailable.ToString())
                     {
-                        recovered.m_customData["com.jalledex.valheimmjolnir.state"] = MjolnirState.HeldAtLongRange.ToString();
+                        recovered.m_customData["com.jalledex.valheimmjolnir.state"] = MjolnirState.Stored.ToString();
                     }
                     selected = recovered;
                     this.logger.LogInfo("Recovered sole inventory Mjolnir token " + MjolnirItemIdentity.GetId(selected) + " from quarantine.");
@@ -449,7 +449,7 @@ namespace ValheimMjolnir.Gameplay
             // all.
             HammerAuthorityAdmission admission = HammerAuthorityAdmissionPolicy.Decide(
                 this.activeToken is not null, IsCurrentLive(), CurrentRepresentation(),
-                HammerRepresentation.Actor, sameIdentity, inactiveLateReference);
+                HammerRepresentation.InventoryTokenAndLocalActor, sameIdentity, inactiveLateReference);
             // Only rejection returns; every other result, including transfer, falls through and
             // adopts the actor.
             switch (admission)
@@ -459,12 +459,12 @@ namespace ValheimMjolnir.Gameplay
                     actor.InvalidateDuplicate();
                     ReportRefusal(id, "Rejected incoming Mjolnir actor " + id + "; the live authority was preserved.");
                     return;
-                case HammerAuthorityAdmission.SupersedeWithIncoming:
+                case HammerAuthorityAdmission.SupersedeExisting:
                     DespawnCurrentReferences();
                     ClearCurrentReferences();
                     this.logger.LogWarning("Superseded the existing Mjolnir with a new actor " + id + ".");
                     break;
-                case HammerAuthorityAdmission.MigrateIdentity:
+                case HammerAuthorityAdmission.ReplaceStale:
                     ClearCurrentReferences();
                     break;
             }
@@ -506,7 +506,7 @@ namespace ValheimMjolnir.Gameplay
             // rejected whatever the policy decides.
             HammerAuthorityAdmission admission = HammerAuthorityAdmissionPolicy.Decide(
                 this.activeToken is not null, IsCurrentLive(), CurrentRepresentation(),
-                HammerRepresentation.WorldDrop, sameIdentity, false);
+                HammerRepresentation.WorldItemDrop, sameIdentity, false);
             if (token.m_customData.ContainsKey("com.jalledex.valheimmjolnir.quarantine") ||
                 admission == HammerAuthorityAdmission.RejectIncoming)
             {
@@ -518,19 +518,19 @@ namespace ValheimMjolnir.Gameplay
                 ReportRefusal(id, "Quarantined incoming Mjolnir world drop " + id + "; the live authority was preserved.");
                 return;
             }
-            if (admission == HammerAuthorityAdmission.SupersedeWithIncoming)
+            if (admission == HammerAuthorityAdmission.SupersedeExisting)
             {
                 DespawnCurrentReferences();
                 ClearCurrentReferences();
                 this.logger.LogWarning("Superseded the existing Mjolnir with a new world drop " + id + ".");
             }
-            if (admission == HammerAuthorityAdmission.MigrateIdentity)
+            if (admission == HammerAuthorityAdmission.ReplaceStale)
             {
                 ClearCurrentReferences();
             }
 
             // A drop has no inventory or owner, so both are cleared, and the token's state is
-            // written as WorldDropped.
+            // written as Dropped.
             this.activeToken = token;
             this.activeId = id;
             this.activeInventory = null;
@@ -538,7 +538,7 @@ namespace ValheimMjolnir.Gameplay
             token.m_customData.Remove("com.jalledex.valheimmjolnir.quarantine");
             this.activeActor = null;
             this.activeDrop = registration;
-            SetState(token, MjolnirState.WorldDropped);
+            SetState(token, MjolnirState.Dropped);
         }
 
         /// <summary>
@@ -619,7 +619,7 @@ namespace ValheimMjolnir.Gameplay
 
         /// <summary>
         /// Adopts the caught token directly, with no admission or retired-identity check, and marks
-        /// it CaughtReady.
+        /// it Caught.
         /// </summary>
         internal void CompleteCatch(ItemDrop.ItemData token, Inventory inventory, Player owner)
         {
@@ -630,7 +630,7 @@ namespace ValheimMjolnir.Gameplay
             this.activeInventory = inventory;
             this.activeOwner = owner;
             token.m_customData.Remove("com.jalledex.valheimmjolnir.quarantine");
-            SetState(token, MjolnirState.CaughtReady);
+            SetState(token, MjolnirState.Caught);
         }
 
         internal void ResetForWorldRespawn()
@@ -732,17 +732,17 @@ namespace ValheimMjolnir.Gameplay
         }
 
         /// <summary>
-        /// Falls back to Inventory whenever no live actor or drop exists, even if no inventory is
+        /// Falls back to None (carried) whenever no live actor or drop exists, even if no inventory is
         /// recorded.
         /// </summary>
         private HammerRepresentation CurrentRepresentation()
         {
             if (!(this.activeActor is null) && this.activeActor)
             {
-                return HammerRepresentation.Actor;
+                return HammerRepresentation.InventoryTokenAndLocalActor;
             }
             return !(this.activeDrop is null) && this.activeDrop ?
-                HammerRepresentation.WorldDrop : HammerRepresentation.Inventory;
+                HammerRepresentation.WorldItemDrop : HammerRepresentation.None;
         }
 
         /// <summary>
@@ -863,7 +863,7 @@ namespace ValheimMjolnir.Gameplay
             // Make sure the token carries an identity before it is marked.
             MjolnirItemIdentity.Ensure(token);
             token.m_customData["com.jalledex.valheimmjolnir.quarantine"] = reason;
-            token.m_customData["com.jalledex.valheimmjolnir.state"] = MjolnirState.StormcallerInvalidated.ToString();
+            token.m_customData["com.jalledex.valheimmjolnir.state"] = MjolnirState.Unavailable.ToString();
             MjolnirPlugin.DebugLog?.Invoke("[Registry] Invalidated token id=" +
                 MjolnirItemIdentity.GetId(token) + " reason=" + reason);
         }

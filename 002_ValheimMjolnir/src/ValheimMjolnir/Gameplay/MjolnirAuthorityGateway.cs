@@ -38,7 +38,7 @@ namespace ValheimMjolnir.Gameplay
         /// Commit and Abandon ignore it.
         /// </summary>
         internal MjolnirAuthorityPreview Preview(ItemDrop.ItemData token,
-            MjolnirCommand command, string source)
+            MjolnirCommand command, string source = null)
         {
             HammerShadowAuthoritySession current = GetSession();
             if (current == null)
@@ -81,14 +81,14 @@ namespace ValheimMjolnir.Gameplay
         internal void ObserveInventoryToken(ItemDrop.ItemData token, Inventory inventory,
             Player owner)
         {
-            Observe(token, AuthorityCandidateKind.Inventory, "inventory");
+            Observe(token, AuthorityCandidateKind.InventoryToken, "inventory");
             HammerShadowAuthoritySession current = GetSession();
             if (current == null || owner == null || !owner || owner.RightItem != token)
             {
                 return;
             }
             LedgerSnapshot snapshot = current.GetStatus().Snapshot;
-            if (snapshot?.RuntimeState.Hammer == HammerZone.InventoryPreEquip)
+            if (snapshot?.RuntimeState.Hammer == MjolnirHammerState.Stored)
             {
                 var preview = current.Preview(
                     MjolnirItemIdentity.ReadAuthorityIdentity(token),
@@ -100,7 +100,7 @@ namespace ValheimMjolnir.Gameplay
 
         internal void ObserveActor(ItemDrop.ItemData token, MjolnirWorldActor actor)
         {
-            Observe(token, AuthorityCandidateKind.Actor, "actor");
+            Observe(token, AuthorityCandidateKind.LocalActor, "actor");
         }
 
         internal void ObserveWorldDrop(ItemDrop.ItemData token, ItemDrop drop)

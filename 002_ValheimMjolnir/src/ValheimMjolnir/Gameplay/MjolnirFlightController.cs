@@ -88,10 +88,10 @@ namespace ValheimMjolnir.Gameplay
         internal float Climb01 { get { return Mathf.Clamp01(state.Climb01); } }
         internal float Steering01 { get { return state.Steering01; } }
         internal float Speed01 { get { return state.Speed01; } }
-        internal bool LowSpeedLift { get { return state.Phase == FlightPhase.CautiousLift; } }
+        internal bool LowSpeedLift { get { return state.Phase == FlightPhase.Hover; } }
         internal bool UsesLevitationPose
         {
-            get { return state.Phase == FlightPhase.Maintaining || state.Phase == FlightPhase.CautiousLift; }
+            get { return state.Phase == FlightPhase.Braking || state.Phase == FlightPhase.Hover; }
         }
         internal bool SlamWindupComplete { get { return FlightSim.SlamWindupComplete(ref state, ref tuning); } }
 
@@ -99,7 +99,7 @@ namespace ValheimMjolnir.Gameplay
         {
             MjolnirFlightController current = active;
             if (current == null || !current || candidate == null || current.player != candidate
-                || current.state.Phase == FlightPhase.Idle)
+                || current.state.Phase == FlightPhase.Inactive)
             {
                 return null;
             }
@@ -131,7 +131,7 @@ namespace ValheimMjolnir.Gameplay
 
         internal void Begin()
         {
-            if (state.Phase != FlightPhase.Idle)
+            if (state.Phase != FlightPhase.Inactive)
             {
                 return;
             }
@@ -193,7 +193,7 @@ namespace ValheimMjolnir.Gameplay
         {
             switch (state.Phase)
             {
-                case FlightPhase.Idle:
+                case FlightPhase.Inactive:
                 case FlightPhase.Cancelled:
                     return;
             }
@@ -213,7 +213,7 @@ namespace ValheimMjolnir.Gameplay
         {
             switch (state.Phase)
             {
-                case FlightPhase.Idle:
+                case FlightPhase.Inactive:
                 case FlightPhase.Cancelled:
                     return;
                 default:
@@ -227,7 +227,7 @@ namespace ValheimMjolnir.Gameplay
 
         internal void BeginSlamWindup()
         {
-            if (state.Phase != FlightPhase.Idle)
+            if (state.Phase != FlightPhase.Inactive)
             {
                 state = FlightSim.CancelPull(state);
                 state = FlightSim.EnterPhase(state, FlightPhase.SlamWindup);
@@ -251,12 +251,12 @@ namespace ValheimMjolnir.Gameplay
 
         internal void CancelDirectionalPull()
         {
-            if (state.Phase != FlightPhase.Idle) state = FlightSim.CancelPull(state);
+            if (state.Phase != FlightPhase.Inactive) state = FlightSim.CancelPull(state);
         }
 
         internal void Simulate(float fixedDeltaTime)
         {
-            if (state.Phase == FlightPhase.Idle)
+            if (state.Phase == FlightPhase.Inactive)
             {
                 return;
             }
@@ -295,7 +295,7 @@ namespace ValheimMjolnir.Gameplay
             }
 
             ApplyBodyFacing(dt);
-            if (state.Phase == FlightPhase.Landing)
+            if (state.Phase == FlightPhase.LandingAssist)
             {
                 ResolveLanding();
                 if (state.LandingSettled)
@@ -321,7 +321,7 @@ namespace ValheimMjolnir.Gameplay
 
         internal void UpdateVisuals()
         {
-            if (state.Phase == FlightPhase.Idle)
+            if (state.Phase == FlightPhase.Inactive)
             {
                 return;
             }
@@ -373,7 +373,7 @@ namespace ValheimMjolnir.Gameplay
                 }
             }
 
-            state = new FlightState { Phase = FlightPhase.Idle };
+            state = new FlightState { Phase = FlightPhase.Inactive };
             inputs = new FlightInputs();
             environment = new FlightEnvironment();
             motionReleased = true;
@@ -402,12 +402,12 @@ namespace ValheimMjolnir.Gameplay
         {
             switch (state.Phase)
             {
-                case FlightPhase.CautiousLift:
-                case FlightPhase.Maintaining:
-                case FlightPhase.Cruising:
-                case FlightPhase.CometCommitted:
-                case FlightPhase.GroundRun:
-                case FlightPhase.SurfaceLift:
+                case FlightPhase.Hover:
+                case FlightPhase.Braking:
+                case FlightPhase.Cruise:
+                case FlightPhase.HighSpeed:
+                case FlightPhase.Pulling:
+                case FlightPhase.Entering:
                     return true;
                 default:
                     return false;
@@ -634,7 +634,7 @@ namespace ValheimMjolnir.Gameplay
                 return;
             }
 
-            if (state.Contact == FlightContact.BlockedCollision && environment.Blocked)
+            if (state.Contact == FlightContact.Obstruction && environment.Blocked)
             {
                 impactCooldownUntil = Time.time + 0.35f;
                 try
@@ -651,7 +651,7 @@ namespace ValheimMjolnir.Gameplay
 
             if (FlightSim.CancelledDescentLanded(ref state, ref environment, ref tuning))
             {
-                state = FlightSim.EnterPhase(state, FlightPhase.Landing);
+                state = FlightSim.EnterPhase(state, FlightPhase.LandingAssist);
             }
         }
 
@@ -686,7 +686,7 @@ namespace ValheimMjolnir.Gameplay
 
         private void UpdatePose()
         {
-            if (state.Phase == FlightPhase.Landing || state.Phase == FlightPhase.Cancelled || motionReleased)
+            if (state.Phase == FlightPhase.LandingAssist || state.Phase == FlightPhase.Cancelled || motionReleased)
             {
                 return;
             }
@@ -694,15 +694,15 @@ namespace ValheimMjolnir.Gameplay
             float threshold;
             switch (state.Phase)
             {
-                case FlightPhase.SurfaceLift: threshold = 1f; break;
-                case FlightPhase.Gliding: threshold = 0.25f; break;
-                case FlightPhase.Descending: threshold = EntryPoseThreshold; break;
-                case FlightPhase.Climbing: threshold = 1f; break;
+                case FlightPhase.Entering: threshold = 1f; break;
+                case FlightPhase.MomentumGlide: threshold = 0.25f; break;
+                case FlightPhase.ControlledDescent: threshold = EntryPoseThreshold; break;
+                case FlightPhase.Pulling: threshold = 1f; break;
                 default: threshold = 0f; break;
             }
 
             float poseWeight = threshold;
-            bool levitating = state.Phase == FlightPhase.Maintaining || state.Phase == FlightPhase.CautiousLift;
+            bool levitating = state.Phase == FlightPhase.Braking || state.Phase == FlightPhase.Hover;
             MjolnirFlightPose pose = new MjolnirFlightPose(
                 ToUnity(state.Heading), state.Speed01, state.Bank01, state.Climb01, poseWeight,
                 state.PullStrength, levitating ? 1f : 0f, state.Phase == FlightPhase.SlamWindup ? 1f : 0f);
@@ -822,7 +822,7 @@ namespace ValheimMjolnir.Gameplay
 
         private void OnGUI()
         {
-            if (config == null || !config.FlightDebugOverlay.Value || state.Phase == FlightPhase.Idle)
+            if (config == null || !config.FlightDebugOverlay.Value || state.Phase == FlightPhase.Inactive)
             {
                 return;
             }

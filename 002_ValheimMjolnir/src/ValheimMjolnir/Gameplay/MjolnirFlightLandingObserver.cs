@@ -213,7 +213,7 @@ namespace ValheimMjolnir.Gameplay
                 // stay attached.
                 try
                 {
-                    MjolnirEffects.CreateFlightTransition(player.transform.position, emerging: true, config);
+                    MjolnirEffects.CreateFlightTransition(player.transform.position, landing: true, config);
                 }
                 catch (System.Exception error)
                 {
@@ -262,7 +262,7 @@ namespace ValheimMjolnir.Gameplay
             velocity.y = FlightMath.GracefulDescentVelocity(
                 velocity.y,
                 Time.fixedDeltaTime,
-                verticalResponse: 4.5f,
+                terminalDownwardSpeed: 4.5f,
                 maximumDescent);
 
             Vector3 horizontal = Vector3.ProjectOnPlane(velocity, Vector3.up);

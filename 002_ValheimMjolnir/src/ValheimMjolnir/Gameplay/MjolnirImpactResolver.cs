@@ -146,6 +146,8 @@ namespace ValheimMjolnir.Gameplay
                         structural = false;
                         terrain = true;
                         break;
+                    // Ancient and any unlisted material fall back to reinforced stone.
+                    case WearNTear.MaterialType.Ancient:
                     default:
                         material = MjolnirImpactMaterial.ReinforcedStone;
                         multiplier = config.ReinforcedStoneMultiplier.Value;

@@ -144,8 +144,64 @@ internal sealed class MjolnirRestingSite
     {
         point = Vector3.zero;
         placed = false;
-        failure = "Mjolnir's world placement is off (Item.WorldPlacedHammer); there is no resting site.";
-        return false;
+        if (!this.config.WorldPlacedHammer.Value) {
+            failure = "Mjolnir's world placement is off (Item.WorldPlacedHammer); there is no resting site.";
+            return false;
+        }
+
+        ZoneSystem zones = ZoneSystem.instance!;
+        ZNet network = ZNet.instance!;
+        if (zones == null || network == null) {
+            failure = "Mjolnir resting site: no world is loaded.";
+            return false;
+        }
+
+        long worldUid = ValheimWorldIdentityProvider.ReadWorldUid(network);
+        if (worldUid == 0L) {
+            failure = "Mjolnir resting site: the world UID is not resolved yet.";
+            return false;
+        }
+
+        this.EnterWorld(worldUid);
+        // A failure leaves startPointKnown false, so the next call tries again.
+        if (!this.startPointKnown) {
+            if (!MjolnirRestingSite.TryResolveStartPoint(out this.startPoint)) {
+                failure = "Mjolnir resting site: the world's start location has not generated yet; try again shortly.";
+                return false;
+            }
+
+            this.startPointKnown = true;
+        }
+
+        point = this.SiteWorldPoint();
+        Player player = Player.m_localPlayer!;
+        placed = this.placedThisWorld
+            || (player != null && player && zones.GetGlobalKey(MjolnirRestingSite.PlacementKey(network, player)));
+        // In a host-only world the per-player key equals PlacedKey; the legacy key counts there too.
+        if (!placed && !MjolnirRestingSite.IsSharedWorld(network)) {
+            placed = zones.GetGlobalKey(MjolnirRestingSite.PlacedKey) || zones.GetGlobalKey(MjolnirRestingSite.LegacyGrantKey);
+        }
+
+        failure = string.Empty;
+        return true;
+    }
+
+    /// <summary>
+    /// A new world discards everything cached, including any candidate TryNextCandidate advanced
+    /// to, and restarts from the primary site.
+    /// </summary>
+    private void EnterWorld(long worldUid)
+    {
+        if (worldUid == this.knownWorldUid) {
+            return;
+        }
+
+        this.knownWorldUid = worldUid;
+        this.site = HammerSiteLocator.Primary(worldUid);
+        this.siteKnown = true;
+        this.placedThisWorld = false;
+        this.startPointKnown = false;
+        this.startPoint = Vector3.zero;
     }
 
     private static bool IsSharedWorld(ZNet network)
@@ -251,8 +307,75 @@ internal sealed class MjolnirRestingSite
         return names[Mathf.RoundToInt(heading / 45f) % 8];
     }
 
+    /// <summary>
+    /// Called every frame with the local player; checks at 2 Hz, and places the hammer once the
+    /// player comes within PlacementRange of an unplaced site.
+    /// </summary>
     internal void Tick(Player player)
     {
+        if (!this.config.WorldPlacedHammer.Value || player == null || !player) {
+            return;
+        }
+
+        // The next check time is set before the later early returns, so failures retry every 0.5 s.
+        if (Time.time < this.nextCheckTime) {
+            return;
+        }
+
+        this.nextCheckTime = Time.time + 0.5f;
+        ZoneSystem zones = ZoneSystem.instance!;
+        ZNet network = ZNet.instance!;
+        if (zones == null || network == null) {
+            return;
+        }
+
+        long worldUid = ValheimWorldIdentityProvider.ReadWorldUid(network);
+        if (worldUid == 0L) {
+            return;
+        }
+
+        this.EnterWorld(worldUid);
+        if (!this.startPointKnown) {
+            // The world has not generated its locations yet; wait, do not guess.
+            if (!MjolnirRestingSite.TryResolveStartPoint(out this.startPoint)) {
+                return;
+            }
+
+            this.startPointKnown = true;
+            this.logger.LogInfo($"Mjolnir rests in this world at {this.site}; start point " +
+                $"({this.startPoint.x:0.0}, {this.startPoint.z:0.0}), resting site " +
+                $"({this.SiteWorldPoint().x:0.0}, {this.SiteWorldPoint().z:0.0}).");
+        }
+
+        bool shared = MjolnirRestingSite.IsSharedWorld(network);
+        string placementKey = MjolnirRestingSite.PlacementKey(network, player);
+        bool placed = this.placedThisWorld || zones.GetGlobalKey(placementKey);
+        if (!placed && !shared) {
+            placed = zones.GetGlobalKey(MjolnirRestingSite.LegacyGrantKey);
+        }
+
+        // A player already carrying a hammer in a shared world is marked as placed, so no second
+        // copy is added for them.
+        if (!placed && shared && MjolnirRestingSite.AlreadyCarriesHammer(player)) {
+            zones.SetGlobalKey(placementKey);
+            this.placedThisWorld = true;
+            placed = true;
+        }
+
+        float distance = MjolnirRestingSite.PlanarDistance(player.transform.position, this.SiteWorldPoint());
+        if (!placed) {
+            // In a shared world each player gets their own copy, seated apart from the others.
+            if ((shared || network.IsServer()) && distance <= MjolnirRestingSite.PlacementRange) {
+                this.TryPlace(zones, placementKey, shared ? MjolnirRestingSite.SeatOffset(player) : Vector3.zero);
+            }
+
+            return;
+        }
+
+        this.placedThisWorld = true;
+        if (distance <= MjolnirRestingSite.SightingRange) {
+            this.raven.Cue(MjolnirRavenCue.SightedHammer);
+        }
     }
 
     /// <summary>
@@ -260,12 +383,12 @@ internal sealed class MjolnirRestingSite
     /// </summary>
     internal bool NotifyRefused()
     {
-        return this.raven.Cue(MjolnirRavenCue.FirstRefusal);
+        return this.raven.Cue(MjolnirRavenCue.RefusedByHammer);
     }
 
     internal bool NotifyLifted()
     {
-        return this.raven.Cue(MjolnirRavenCue.FirstLifting);
+        return this.raven.Cue(MjolnirRavenCue.LiftedHammer);
     }
 
     /// <summary>
@@ -282,8 +405,78 @@ internal sealed class MjolnirRestingSite
             return false;
         }
 
-        message = "Mjolnir reset requires Item.WorldPlacedHammer to be enabled.";
-        return false;
+        if (!this.config.WorldPlacedHammer.Value) {
+            message = "Mjolnir reset requires Item.WorldPlacedHammer to be enabled.";
+            return false;
+        }
+
+        if (!network.IsServer()) {
+            message = "Mjolnir reset must be run by the world host.";
+            return false;
+        }
+
+        long worldUid = ValheimWorldIdentityProvider.ReadWorldUid(network);
+        if (worldUid == 0L) {
+            message = "Mjolnir reset could not resolve the current world.";
+            return false;
+        }
+
+        this.EnterWorld(worldUid);
+        if (!this.startPointKnown) {
+            if (!MjolnirRestingSite.TryResolveStartPoint(out this.startPoint)) {
+                message = "Mjolnir reset is waiting for the world's start location to load.";
+                return false;
+            }
+
+            this.startPointKnown = true;
+        }
+
+        GameObject? prefab = PrefabManager.Instance.GetPrefab("FIT_Mjolnir");
+        ItemDrop? prefabDrop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (prefabDrop == null) {
+            message = "Mjolnir reset could not resolve the registered hammer prefab.";
+            return false;
+        }
+
+        // Everything that can fail runs before resetHammer, so a failed reset leaves the old
+        // hammer alone. Without usable ground the original site is restored.
+        HammerSite originalSite = this.site;
+        Vector3 ground;
+        while (!this.TryResolveGround(out ground)) {
+            if (!this.TryNextCandidate()) {
+                this.site = originalSite;
+                message = "Mjolnir reset could not find solid ground for the resting site.";
+                return false;
+            }
+        }
+
+        int removed;
+        try {
+            // resetHammer returns how many inventory copies it removed.
+            removed = resetHammer();
+        }
+        catch (Exception ex) {
+            this.logger.LogError($"Mjolnir reset failed before world placement: {ex}");
+            message = "Mjolnir reset failed while clearing the previous hammer; see the log.";
+            return false;
+        }
+
+        try {
+            Vector3 spawnPoint = ground + Vector3.up * MjolnirRestingSite.SeatHeight;
+            SpawnUndiscovered(prefabDrop, spawnPoint);
+            zones.SetGlobalKey(MjolnirRestingSite.PlacementKey(network, player));
+            this.placedThisWorld = true;
+            this.logger.LogWarning($"Reset Mjolnir at ({spawnPoint.x:0.0}, {spawnPoint.y:0.0}, {spawnPoint.z:0.0}); " +
+                $"removed {removed} local inventory token(s).");
+            message = $"Mjolnir reset at ({spawnPoint.x:0.0}, {spawnPoint.z:0.0}); " +
+                $"removed {removed} inventory cop{(removed == 1 ? "y" : "ies")}.";
+            return true;
+        }
+        catch (Exception ex) {
+            this.logger.LogError($"Mjolnir reset could not spawn the replacement hammer: {ex}");
+            message = "The old hammer was cleared, but the replacement could not spawn; see the log.";
+            return false;
+        }
     }
 
     /// <summary>

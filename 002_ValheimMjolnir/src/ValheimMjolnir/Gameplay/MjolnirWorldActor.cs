@@ -16,7 +16,6 @@ using ValheimMjolnir.Core.Gameplay;
 using ValheimMjolnir.Core.State;
 using ValheimMjolnir.Presentation;
 using ValheimMjolnir.Gameplay.Abilities;
-using ValheimMjolnir.Protection;
 using ValheimMjolnir.Gameplay.Hammer;
 using ValheimMjolnir.Networking;
 
@@ -278,6 +277,7 @@ namespace ValheimMjolnir.Gameplay
 
         internal Player Owner { get; private set; }
         internal ItemDrop.ItemData Token { get; private set; }
+        internal bool UsesToken(ItemDrop.ItemData item) => Token != null && ReferenceEquals(Token, item);
         /// <summary>
         /// Returning and CatchBlend both count, so Speed and Velocity report recall values for the
         /// whole inbound flight.
@@ -360,8 +360,8 @@ namespace ValheimMjolnir.Gameplay
             }
         }
         /// <summary>
-        /// Both inbound states report ReturnInbound; Recovered has no case of its own and reports
-        /// Quarantined.
+        /// Both inbound states report Returning; Recovered has no case of its own and reports
+        /// Unavailable.
         /// </summary>
         internal MjolnirState LogicalState
         {
@@ -369,15 +369,15 @@ namespace ValheimMjolnir.Gameplay
             {
                 switch (state)
                 {
-                    case MotionState.Outbound: return MjolnirState.ThrowOutbound;
+                    case MotionState.Outbound: return MjolnirState.ThrownOutbound;
                     case MotionState.Embedded: return MjolnirState.Embedded;
                     case MotionState.Dropped: return MjolnirState.Dropped;
-                    case MotionState.Returning: return MjolnirState.ReturnInbound;
-                    case MotionState.CatchBlend: return MjolnirState.ReturnInbound;
-                    case MotionState.CrosshairControlled: return MjolnirState.AbilityCrosshairControl;
-                    case MotionState.Levitating: return MjolnirState.AbilityLevitation;
-                    case MotionState.Planted: return MjolnirState.AbilityPlanted;
-                    default: return MjolnirState.Quarantined;
+                    case MotionState.Returning: return MjolnirState.Returning;
+                    case MotionState.CatchBlend: return MjolnirState.Returning;
+                    case MotionState.CrosshairControlled: return MjolnirState.CrosshairControlled;
+                    case MotionState.Levitating: return MjolnirState.Levitating;
+                    case MotionState.Planted: return MjolnirState.Planted;
+                    default: return MjolnirState.Unavailable;
                 }
             }
         }
@@ -573,7 +573,7 @@ namespace ValheimMjolnir.Gameplay
                 }
                 if (MjolnirActiveRegistry.Current != null)
                 {
-                    MjolnirActiveRegistry.Current.SetState(token, MjolnirState.ThrowOutbound);
+                    MjolnirActiveRegistry.Current.SetState(token, MjolnirState.ThrownOutbound);
                 }
                 if (MjolnirNetService.Current != null)
                 {
@@ -696,7 +696,7 @@ namespace ValheimMjolnir.Gameplay
                 state = MotionState.Returning;
                 physicsReleasedAfterRecall = false;
                 stopOnNextSurfaceImpact = false;
-                MjolnirActiveRegistry.Current?.SetState(Token, MjolnirState.ReturnInbound);
+                MjolnirActiveRegistry.Current?.SetState(Token, MjolnirState.Returning);
                 MjolnirEffects.CancelHammerLightningLandingFade(gameObject);
                 body.isKinematic = true;
                 body.useGravity = false;
@@ -782,7 +782,7 @@ namespace ValheimMjolnir.Gameplay
                 SetActorCollidersTrigger(true);
                 state = MotionState.Planted;
                 MjolnirEffects.RemoveHammerTrail(gameObject);
-                MjolnirActiveRegistry.Current?.SetState(Token, MjolnirState.AbilityPlanted);
+                MjolnirActiveRegistry.Current?.SetState(Token, MjolnirState.Planted);
                 authority.Commit(preview);
                 committed = true;
                 return true;
@@ -843,7 +843,7 @@ namespace ValheimMjolnir.Gameplay
                 guidance.Reset();
                 MjolnirEffects.CancelHammerLightningLandingFade(gameObject);
                 MjolnirActiveRegistry.Current?.SetState(
-                    Token, MjolnirState.AbilityCrosshairControl);
+                    Token, MjolnirState.CrosshairControlled);
                 authority.Commit(preview);
                 return true;
             }
@@ -950,7 +950,7 @@ namespace ValheimMjolnir.Gameplay
             {
                 state = MotionState.CrosshairControlled;
                 MjolnirActiveRegistry.Current?.SetState(
-                    Token, MjolnirState.AbilityCrosshairControl);
+                    Token, MjolnirState.CrosshairControlled);
                 authority.Commit(preview);
             }
             return true;
@@ -975,8 +975,8 @@ namespace ValheimMjolnir.Gameplay
             }
             MjolnirAuthorityPreview preview = authority.Preview(Token,
                 exhausted
-                    ? MjolnirCommand.StopCrosshairControlAndExhaust
-                    : MjolnirCommand.StopCrosshairControl,
+                    ? MjolnirCommand.ExhaustCrosshairControl
+                    : MjolnirCommand.CompleteCrosshairControl,
                 "StopCrosshairControl");
             if (!preview.ShouldProceed)
             {
@@ -989,7 +989,7 @@ namespace ValheimMjolnir.Gameplay
             lastControlTarget = body.position;
             hoverStarted = Time.time;
             MjolnirEffects.BeginHammerLightningLandingFade(gameObject);
-            MjolnirActiveRegistry.Current?.SetState(Token, MjolnirState.AbilityLevitation);
+            MjolnirActiveRegistry.Current?.SetState(Token, MjolnirState.Levitating);
             authority.Commit(preview);
             return true;
         }
@@ -1038,7 +1038,7 @@ namespace ValheimMjolnir.Gameplay
                 body.WakeUp();
                 previousPosition = transform.position;
                 MjolnirEffects.CancelHammerLightningLandingFade(gameObject);
-                MjolnirActiveRegistry.Current?.SetState(Token, MjolnirState.ThrowOutbound);
+                MjolnirActiveRegistry.Current?.SetState(Token, MjolnirState.ThrownOutbound);
                 authority.Commit(preview);
                 committed = true;
             }
@@ -1114,7 +1114,7 @@ namespace ValheimMjolnir.Gameplay
                 Catch(false);
                 return false;
             }
-            MjolnirAuthorityPreview preview = authority.Preview(Token, MjolnirCommand.CancelRecall, "CancelRecall");
+            MjolnirAuthorityPreview preview = authority.Preview(Token, MjolnirCommand.CancelRecallToOutbound, "CancelRecall");
             if (!preview.ShouldProceed)
             {
                 return false;
@@ -1160,7 +1160,7 @@ namespace ValheimMjolnir.Gameplay
                 ResolveCancellationOverlap();
                 body.WakeUp();
                 previousPosition = transform.position;
-                MjolnirActiveRegistry.Current?.SetState(Token, MjolnirState.ThrowOutbound);
+                MjolnirActiveRegistry.Current?.SetState(Token, MjolnirState.ThrownOutbound);
                 animationDriver.CancelPose();
                 MjolnirEffects.RemoveSummonLightningTrail(gameObject);
                 MjolnirEffects.CancelHammerLightningLandingFade(gameObject);
@@ -1205,7 +1205,7 @@ namespace ValheimMjolnir.Gameplay
                 state = MotionState.Recovered;
                 teardownComplete = true;
                 MjolnirEffects.RemoveSummonLightningTrail(gameObject);
-                MjolnirActiveRegistry.Current?.SetState(Token, MjolnirState.Unknown);
+                MjolnirActiveRegistry.Current?.SetState(Token, MjolnirState.Stored);
                 animationDriver.CancelPose();
                 Destroy(gameObject);
             }
@@ -1231,7 +1231,7 @@ namespace ValheimMjolnir.Gameplay
                 if (Token != null && Token.m_customData != null)
                 {
                     Token.m_customData["com.jalledex.valheimmjolnir.quarantine"] = "superseded-actor";
-                    Token.m_customData["com.jalledex.valheimmjolnir.state"] = MjolnirState.Quarantined.ToString();
+                    Token.m_customData["com.jalledex.valheimmjolnir.state"] = MjolnirState.Unavailable.ToString();
                 }
                 Destroy(gameObject);
             }
@@ -1449,7 +1449,7 @@ namespace ValheimMjolnir.Gameplay
             if (recallSound == null)
             {
                 recallSound = MjolnirLoopingSound.Attach(
-                    MjolnirSoundCue.RecallWhoosh, transform, config);
+                    MjolnirSoundCue.RecallAcceleration, transform, config);
             }
             if (recallSound != null)
             {
@@ -2997,8 +2997,8 @@ namespace ValheimMjolnir.Gameplay
         }
 
         /// <summary>
-        /// Finishes a recall into the hand in two authority steps: CatchStore is committed before
-        /// the caught callback, and CatchTransfer only after the callback returns. The object is
+        /// Finishes a recall into the hand in two authority steps: BeginCatch is committed before
+        /// the caught callback, and CompleteCatch only after the callback returns. The object is
         /// destroyed in every case, and any preview left uncommitted is abandoned. Steering is
         /// reset and the return camera hidden even when the actor is already recovered.
         /// </summary>
@@ -3012,7 +3012,7 @@ namespace ValheimMjolnir.Gameplay
             }
 
             MjolnirAuthorityPreview restoreAuthority = authority.Preview(
-                Token, MjolnirCommand.CatchStore, "Catch");
+                Token, MjolnirCommand.BeginCatch, "Catch");
             bool restoreCommitted = false;
             MjolnirAuthorityPreview transferAuthority = null;
             bool transferCommitted = false;
@@ -3024,7 +3024,7 @@ namespace ValheimMjolnir.Gameplay
                 authority.Commit(restoreAuthority);
                 restoreCommitted = true;
                 transferAuthority = authority.Preview(
-                    Token, MjolnirCommand.CatchTransfer, "Catch");
+                    Token, MjolnirCommand.CompleteCatch, "Catch");
                 caught(this);
                 authority.Commit(transferAuthority);
                 transferCommitted = true;
@@ -3084,11 +3084,11 @@ namespace ValheimMjolnir.Gameplay
             {
                 teardownComplete = true;
                 TryCleanup(() => { if (animationDriver != null) animationDriver.CancelPose(); });
-                TryCleanup(() => { Token.m_customData["com.jalledex.valheimmjolnir.state"] = MjolnirState.Quarantined.ToString(); });
+                TryCleanup(() => { Token.m_customData["com.jalledex.valheimmjolnir.state"] = MjolnirState.Unavailable.ToString(); });
                 MjolnirAuthorityPreview preview = null;
                 try
                 {
-                    preview = authority.Preview(Token, MjolnirCommand.ReportQuarantine,
+                    preview = authority.Preview(Token, MjolnirCommand.MarkUnavailable,
                         "OnDestroy");
                     authority.Commit(preview);
                 }

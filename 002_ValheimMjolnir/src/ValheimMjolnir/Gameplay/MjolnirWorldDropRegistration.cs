@@ -6,6 +6,7 @@
  * the drop, and its invalidating flag blocks later re-initialization. Update keeps a smoothed
  * speed sample alongside the rigidbody velocity.
  */
+using UnityEngine;
 using ValheimMjolnir.Core.State;
 
 namespace ValheimMjolnir.Gameplay;
@@ -30,7 +31,7 @@ internal sealed class MjolnirWorldDropRegistration : MonoBehaviour
     /// body moved by its transform, whose velocity reads zero, still reports how fast it moves.
     /// </summary>
     internal float Speed => Mathf.Max(sampledSpeed, body != null ? body.linearVelocity.magnitude : 0f);
-    internal MjolnirState LogicalState => summoning ? MjolnirState.Summoning : MjolnirState.World;
+    internal MjolnirState LogicalState => summoning ? MjolnirState.Recalling : MjolnirState.Dropped;
 
     internal void Initialize(ItemDrop drop)
     {
@@ -54,7 +55,7 @@ internal sealed class MjolnirWorldDropRegistration : MonoBehaviour
         // The flag is stored even when the drop is already destroyed; only the registry update is
         // skipped.
         if (Drop == null || !Drop) { return; }
-        MjolnirActiveRegistry.Current?.SetState(Drop.m_itemData, value ? MjolnirState.Summoning : MjolnirState.World);
+        MjolnirActiveRegistry.Current?.SetState(Drop.m_itemData, value ? MjolnirState.Recalling : MjolnirState.Dropped);
     }
 
     internal void InvalidateDuplicate()
@@ -65,7 +66,7 @@ internal sealed class MjolnirWorldDropRegistration : MonoBehaviour
 
         Items.MjolnirItemIdentity.Ensure(Drop.m_itemData);
         Drop.m_itemData.m_customData["com.jalledex.valheimmjolnir.quarantine"] = "superseded-world-drop";
-        Drop.m_itemData.m_customData["com.jalledex.valheimmjolnir.state"] = nameof(MjolnirState.Invalid);
+        Drop.m_itemData.m_customData["com.jalledex.valheimmjolnir.state"] = nameof(MjolnirState.Unavailable);
 
         Presentation.MjolnirEffects.RemoveSummonLightningTrail(gameObject);
         GetComponent<MjolnirWorldItemSummon>()?.CancelSummon();

@@ -7,6 +7,8 @@
  * and hands it over on the next frame. Cancel, catch and destroy all restore physics and clear the
  * summoning flag, with each step guarded separately.
  */
+using System;
+using UnityEngine;
 using ValheimMjolnir.Gameplay.Hammer;
 using ValheimMjolnir.Core.Gameplay;
 using ValheimMjolnir.Core.State;
@@ -97,7 +99,7 @@ internal sealed class MjolnirWorldItemSummon : MonoBehaviour
             // here so it is registered before its state changes.
             if (registration.Drop == null) { registration.Initialize(drop); }
             registration.SetSummoning(true);
-            MjolnirActiveRegistry.Current?.SetState(drop.m_itemData, MjolnirState.Summoning);
+            MjolnirActiveRegistry.Current?.SetState(drop.m_itemData, MjolnirState.Recalling);
             Presentation.MjolnirEffects.AddSummonLightningTrail(drop.gameObject, config);
             return recall;
         }
@@ -166,7 +168,7 @@ internal sealed class MjolnirWorldItemSummon : MonoBehaviour
             config.RecallLongDistanceThreshold.Value,
             config.RecallExtremeDistanceThreshold.Value);
         float maximumSpeed = AbilityMath.CatchSpeedLimit(distance, config.RecallCatchDecelerationDistance.Value,
-            minimumApproachSpeed: 10f, longDistanceMaximumSpeed: profile.MaximumSpeed);
+            minimumCatchSpeed: 10f, currentMaximumSpeed: profile.MaximumSpeed);
         // Speed changes by at most acceleration times delta per frame, up or down. With
         // acceleration 40 and a 0.02 s frame, it moves at most 0.8 toward the limit.
         speed = Mathf.MoveTowards(speed, maximumSpeed,

@@ -1,8 +1,9 @@
 /*
  * An immutable value captured from the registry, holding a hammer's id, position, speed, state,
- * item token and drop. IsReturning groups the Returning, Summoning and Catching states, so a world
+ * item token and drop. IsReturning groups the Returning, Recalling and Caught states, so a world
  * drop that is being summoned counts as returning.
  */
+using UnityEngine;
 using ValheimMjolnir.Core.State;
 
 namespace ValheimMjolnir.Gameplay;
@@ -33,5 +34,5 @@ internal readonly struct MjolnirWorldSnapshot
     /// <summary>
     /// Every other state, including World and Invalid, reports false.
     /// </summary>
-    internal bool IsReturning => State is MjolnirState.Returning or MjolnirState.Summoning or MjolnirState.Catching;
+    internal bool IsReturning => State is MjolnirState.Returning or MjolnirState.Recalling or MjolnirState.Caught;
 }

@@ -3,6 +3,7 @@
  * culture, and asks the current worthiness service to set the local player's level. It then prints
  * the applied value and whether deed progression or an override is in effect.
  */
+using System.Collections.Generic;
 using System.Globalization;
 using ValheimMjolnir.Worthiness;
 using Jotunn.Entities;

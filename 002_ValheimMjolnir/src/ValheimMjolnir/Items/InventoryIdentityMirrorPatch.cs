@@ -230,7 +230,7 @@ namespace ValheimMjolnir.Items
             // InPlaceMove falls through to the original.
             var plan = Core.Identity.InventoryTokenTransferPolicy.PlanUnpositioned(
                 __instance == fromInventory, sourceStillStored, item.m_stack, refreshed.x >= 0);
-            if (plan != Core.Identity.InventoryTokenTransferAction.InPlaceMove || ChangedInvoker == null)
+            if (plan != Core.Identity.InventoryTokenTransferAction.PreserveReference || ChangedInvoker == null)
             {
                 return true;
             }
@@ -264,7 +264,7 @@ namespace ValheimMjolnir.Items
                 __instance.GetItemAt(x, y) == null);
             // A still-stored item needs the Changed invoker to be repositioned; without it the
             // original handles the move.
-            if (plan != Core.Identity.InventoryTokenTransferAction.InPlaceMove ||
+            if (plan != Core.Identity.InventoryTokenTransferAction.PreserveReference ||
                 (fromInventory.ContainsItem(item) && ChangedInvoker == null))
             {
                 return true;
@@ -624,7 +624,7 @@ namespace ValheimMjolnir.Items
                 return Core.Identity.HammerClaim.None;
             }
 
-            return Core.Identity.HammerClaim.Owned;
+            return Core.Identity.HammerClaim.Owner;
         }
 
         internal static bool PermitsUse(ItemDrop.ItemData item, Player player)
@@ -713,7 +713,7 @@ namespace ValheimMjolnir.Items
                 // The policy decides from the load boundary, the persisted state kind and whether
                 // a live world copy exists; each recovered item is reset to Stored and counted.
                 if (Core.Authority.HammerInventoryLockPolicy.ShouldRecoverStaleState(
-                    Core.Authority.HammerInventoryRecoveryBoundary.InventoryLoad, persistedKind, liveWorldOwned))
+                    Core.Authority.HammerInventoryRecoveryBoundary.PlayerInitialization, persistedKind, liveWorldOwned))
                 {
                     string previous = ReadPersistedState(item);
                     item.m_customData[StateKey] = "Stored";

@@ -33,7 +33,7 @@ internal static class WorldItemIdentityPatch
         }
 
         // Non-hammer items return above, so nothing below touches ordinary drops.
-        MjolnirDropCollision.Ensure(__instance.gameObject);
+        MjolnirDropCollision.Ensure(__instance.gameObject, null);
 
         // Only a hammer that already reads as planted is frozen, so one that arrives mid-flight is
         // left to fly on.

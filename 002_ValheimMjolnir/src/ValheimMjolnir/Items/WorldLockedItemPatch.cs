@@ -115,10 +115,12 @@ internal static class WorldLockedItemPatch
         var persistedText = MjolnirItemIdentity.ReadPersistedState(item);
         var persistedState = MjolnirItemIdentity.ReadState(item);
         // If there is no active registry, the policy receives liveRepresentationPresent as false.
+        Core.Persistence.HammerRepresentation activeRepresentation = default;
+        Core.State.MjolnirState liveState = default;
         var liveRepresentationPresent = MjolnirActiveRegistry.Current?.TryGetLiveWorldRepresentation(
             item,
-            out var activeRepresentation,
-            out var liveState) ?? false;
+            out activeRepresentation,
+            out liveState) ?? false;
         decision = HammerInventoryLockPolicy.Decide(
             operation,
             persistedState,

@@ -212,18 +212,18 @@ internal sealed class MjolnirNetService : IDisposable
         hasLocalHammer = true;
 
         // The direction fills both the velocity and the target slots, and the charge travels as
-        // the magnitude alongside the AreaLightning code.
+        // the magnitude alongside the Throw code.
         MjolnirNetMessage message = session.BuildDiscreteMessage(
-            MjolnirNetMessageKind.Thrown,
+            MjolnirNetMessageKind.ThrowCommitted,
             hammer,
-            MjolnirState.ThrownSphere,
+            MjolnirState.ThrownOutbound,
             MjolnirNetFlags.None,
             MjolnirNetConvert.ToNet(actor.Position),
             MjolnirNetConvert.ToNet(actor.transform.rotation),
             MjolnirNetConvert.ToNet(direction),
             MjolnirNetConvert.ToNet(direction),
             MjolnirNetClock.Now,
-            MjolnirAbilityCode.AreaLightning,
+            MjolnirAbilityCode.Throw,
             normalizedCharge);
 
         Send(message);
@@ -238,7 +238,7 @@ internal sealed class MjolnirNetService : IDisposable
 
         // Velocity is zero; the recall target travels in the target slot.
         MjolnirNetMessage message = session.BuildDiscreteMessage(
-            MjolnirNetMessageKind.Recalled,
+            MjolnirNetMessageKind.RecallStarted,
             hammer,
             MjolnirState.Recalling,
             MjolnirNetFlags.None,
@@ -266,10 +266,10 @@ internal sealed class MjolnirNetService : IDisposable
         // The impact point goes in the position slot, the surface normal in the target slot and
         // the material in the detail byte. PlayRemoteImpact reads them back in that same layout.
         MjolnirNetMessage message = session.BuildDiscreteMessage(
-            MjolnirNetMessageKind.Impact,
+            MjolnirNetMessageKind.ImpactConfirmed,
             hammer,
-            MjolnirState.EmbeddedSticking,
-            MjolnirNetFlags.Resting,
+            MjolnirState.Embedded,
+            MjolnirNetFlags.Embedded,
             MjolnirNetConvert.ToNet(point),
             MjolnirNetConvert.ToNet(Quaternion.identity),
             FlightVector.Zero,
@@ -297,9 +297,9 @@ internal sealed class MjolnirNetService : IDisposable
         }
 
         MjolnirNetMessage message = session.BuildDiscreteMessage(
-            MjolnirNetMessageKind.Ability,
+            MjolnirNetMessageKind.AbilityTriggered,
             hammer,
-            MjolnirState.Attached,
+            MjolnirState.Held,
             MjolnirNetFlags.None,
             MjolnirNetConvert.ToNet(origin),
             MjolnirNetConvert.ToNet(Quaternion.identity),
@@ -348,10 +348,10 @@ internal sealed class MjolnirNetService : IDisposable
         // Entering or leaving flight selects the kind, state and flags together; position and
         // rotation come from the player rather than the hammer.
         Send(session.BuildDiscreteMessage(
-            entering ? MjolnirNetMessageKind.BeganFlight : MjolnirNetMessageKind.EndedFlight,
+            entering ? MjolnirNetMessageKind.FlightEntered : MjolnirNetMessageKind.FlightExited,
             hammer,
-            entering ? MjolnirState.FlightControlling : MjolnirState.Attached,
-            entering ? MjolnirNetFlags.Controlling : MjolnirNetFlags.None,
+            entering ? MjolnirState.FlightActive : MjolnirState.Held,
+            entering ? MjolnirNetFlags.PlayerFlight : MjolnirNetFlags.None,
             MjolnirNetConvert.ToNet(player.transform.position),
             MjolnirNetConvert.ToNet(player.transform.rotation),
             FlightVector.Zero,
@@ -366,14 +366,14 @@ internal sealed class MjolnirNetService : IDisposable
             return;
         }
 
-        // A drop that was not caught goes out as a Released state message with the Disabled state.
-        // A catch goes out as a discrete Caught message instead.
+        // A drop that was not caught goes out as a HammerReleased state message with the Unavailable state.
+        // A catch goes out as a discrete HammerCaught message instead.
         if (!caught)
         {
             MjolnirNetMessage message = session.BuildStateMessage(
-                MjolnirNetMessageKind.Released,
+                MjolnirNetMessageKind.HammerReleased,
                 hammer,
-                MjolnirState.Disabled,
+                MjolnirState.Unavailable,
                 MjolnirNetFlags.None,
                 MjolnirNetConvert.ToNet(position),
                 MjolnirNetConvert.ToNet(Quaternion.identity),
@@ -384,7 +384,7 @@ internal sealed class MjolnirNetService : IDisposable
         }
 
         MjolnirNetMessage caughtMessage = session.BuildDiscreteMessage(
-            MjolnirNetMessageKind.Caught,
+            MjolnirNetMessageKind.HammerCaught,
             hammer,
             MjolnirState.Caught,
             MjolnirNetFlags.None,
@@ -437,7 +437,7 @@ internal sealed class MjolnirNetService : IDisposable
         // Dedicated wins over host; any non-server is a Client.
         NetPeerRole role = dedicated
             ? NetPeerRole.DedicatedServer
-            : isServer ? NetPeerRole.HostServer : NetPeerRole.Client;
+            : isServer ? NetPeerRole.ListenServer : NetPeerRole.Client;
 
         // A listen server with nobody connected is a single-player world: it has no one to sync with.
         if (!dedicated && isServer && znet.GetPeers().Count == 0)
@@ -507,9 +507,9 @@ internal sealed class MjolnirNetService : IDisposable
 
         // Carries the actor's live logical state and velocity, so receivers can mirror a hammer
         // that is in flight.
-        MjolnirNetFlags flags = actor.IsResting ? MjolnirNetFlags.Resting : MjolnirNetFlags.None;
+        MjolnirNetFlags flags = actor.IsResting ? MjolnirNetFlags.Embedded : MjolnirNetFlags.None;
         MjolnirNetMessage message = session.BuildStateMessage(
-            MjolnirNetMessageKind.RemoteSnapshot,
+            MjolnirNetMessageKind.HammerState,
             hammer,
             actor.LogicalState,
             flags,
@@ -541,9 +541,9 @@ internal sealed class MjolnirNetService : IDisposable
         }
 
         MjolnirNetMessage message = session.BuildStateMessage(
-            MjolnirNetMessageKind.Presence,
+            MjolnirNetMessageKind.HammerPresence,
             localHammer,
-            MjolnirState.None,
+            MjolnirState.Stored,
             MjolnirNetFlags.None,
             FlightVector.Zero,
             NetRotation.Identity,
@@ -730,28 +730,28 @@ internal sealed class MjolnirNetService : IDisposable
         // Any action not listed here is accepted but does nothing on this peer.
         switch (outcome.Action)
         {
-            case NetReceiveAction.MirrorSnapshot:
-            case NetReceiveAction.AdoptIdentity:
-            case NetReceiveAction.PresenceRecorded:
+            case NetReceiveAction.UpdateMirror:
+            case NetReceiveAction.PlayThrow:
+            case NetReceiveAction.PlayRecall:
                 // All three actions end in the same step: the session's snapshot creates or
                 // updates a mirror.
                 RemoteHammerSnapshot snapshot = outcome.Snapshot;
                 ApplyMirror(in snapshot);
                 break;
 
-            case NetReceiveAction.ReleaseMirror:
+            case NetReceiveAction.RemoveMirror:
                 RemoveMirror(message.Hammer, "owner released it");
                 break;
 
-            case NetReceiveAction.CaughtMirror:
+            case NetReceiveAction.PlayCatch:
                 RemoveMirror(message.Hammer, "caught by its owner");
                 break;
 
-            case NetReceiveAction.PlayRemoteSeal:
+            case NetReceiveAction.PlayImpact:
                 PlayRemoteImpact(in message);
                 break;
 
-            case NetReceiveAction.PlayRemoteThunder:
+            case NetReceiveAction.PlayAbility:
                 PlayRemoteAbility(in message);
                 break;
 
@@ -767,7 +767,7 @@ internal sealed class MjolnirNetService : IDisposable
                 AnswerSnapshotRequest();
                 break;
 
-            case NetReceiveAction.ReleaseOwnHammer:
+            case NetReceiveAction.ReleaseReclaimedHammer:
                 ReleaseReclaimedHammer(message.Claimant);
                 break;
         }
@@ -799,9 +799,9 @@ internal sealed class MjolnirNetService : IDisposable
         if (localHammerPossessed && hasLocalHammer)
         {
             MjolnirNetMessage localOwn = session.BuildStateMessage(
-                MjolnirNetMessageKind.Presence,
+                MjolnirNetMessageKind.HammerPresence,
                 localHammer,
-                MjolnirState.None,
+                MjolnirState.Stored,
                 MjolnirNetFlags.None,
                 FlightVector.Zero,
                 NetRotation.Identity,
@@ -821,7 +821,7 @@ internal sealed class MjolnirNetService : IDisposable
             MjolnirNetMessageKind.Snapshot,
             hammer,
             actor.LogicalState,
-            actor.IsResting ? MjolnirNetFlags.Resting : MjolnirNetFlags.None,
+            actor.IsResting ? MjolnirNetFlags.Embedded : MjolnirNetFlags.None,
             MjolnirNetConvert.ToNet(actor.Position),
             MjolnirNetConvert.ToNet(actor.transform.rotation),
             MjolnirNetConvert.ToNet(actor.Velocity),
@@ -929,21 +929,21 @@ internal sealed class MjolnirNetService : IDisposable
             return;
         }
 
-        // ThunderStrike and ThunderSlam use fixed effect scales and ignore the magnitude; a slam
+        // Lightning and GroundSlam use fixed effect scales and ignore the magnitude; a slam
         // also adds a camera shake.
-        if (message.Ability == MjolnirAbilityCode.ThunderStrike)
+        if (message.Ability == MjolnirAbilityCode.Lightning)
         {
             Vector3 strikeAt = MjolnirNetConvert.ToUnity(message.Position);
             MjolnirEffects.CreateAreaLightningImpact(strikeAt, config, 1.2f);
-            MjolnirAudio.Play(MjolnirSoundCue.Thunder, strikeAt, config, 0.9f, 0f);
+            MjolnirAudio.Play(MjolnirSoundCue.ThunderClap, strikeAt, config, 0.9f, 0f);
             return;
         }
 
-        if (message.Ability == MjolnirAbilityCode.ThunderSlam)
+        if (message.Ability == MjolnirAbilityCode.GroundSlam)
         {
             Vector3 slamAt = MjolnirNetConvert.ToUnity(message.Position);
             MjolnirEffects.CreateAreaLightningImpact(slamAt, config, 1.5f);
-            MjolnirAudio.Play(MjolnirSoundCue.Thunder, slamAt, config, 1.2f, 0f);
+            MjolnirAudio.Play(MjolnirSoundCue.ThunderClap, slamAt, config, 1.2f, 0f);
             MjolnirEffects.Shake(slamAt, 25f, 0.8f, config);
             return;
         }
@@ -1072,9 +1072,9 @@ internal sealed class MjolnirNetService : IDisposable
     {
         // Some refusals are the expected tail end of UDP reordering or a peer that joined our
         // world a moment after us, so they pass silently; every other one is worth a warning.
-        bool expected = reason is NetRejectionReason.StaleSequence
-                                or NetRejectionReason.DuplicateSequence
-                                or NetRejectionReason.WorldMismatch
+        bool expected = reason is NetRejectionReason.Stale
+                                or NetRejectionReason.Duplicate
+                                or NetRejectionReason.WrongWorld
                                 or NetRejectionReason.NotNetworked;
 
         if (expected)

@@ -33,7 +33,7 @@ internal sealed class MjolnirPersistentHammerLightning : MonoBehaviour
         // Prefer the hammer's effect anchor, falling back to this transform.
         Transform owner = MjolnirEffects.FindHammerEffectAnchor(gameObject) ?? transform;
         stateLight = MjolnirEffects.CreateStateLight(owner, settings,
-                                                      MjolnirLightPhase.Held);
+                                                      MjolnirLightPhase.Equipped);
         material = MjolnirEffects.CreateMaterial();
         // Preset arc counts are Low 2, Medium 3, Cinematic 5 and any other 4. All five renderers
         // are always built.
@@ -118,7 +118,7 @@ internal sealed class MjolnirPersistentHammerLightning : MonoBehaviour
         fadeStartedAt = -1f;
         // Re-enables the component, because a completed fade disables it.
         enabled = true;
-        MjolnirEffects.UpdateStateLight(stateLight, MjolnirLightPhase.Held, 1f);
+        MjolnirEffects.UpdateStateLight(stateLight, MjolnirLightPhase.Equipped, 1f);
         if (sparks != null)
         {
             var emission = sparks.emission;
@@ -146,7 +146,7 @@ internal sealed class MjolnirPersistentHammerLightning : MonoBehaviour
             }
             // The state light switches to inactive for the whole fade rather than dimming with
             // opacity.
-            MjolnirEffects.UpdateStateLight(stateLight, MjolnirLightPhase.Inactive, 0f);
+            MjolnirEffects.UpdateStateLight(stateLight, MjolnirLightPhase.Idle, 0f);
             if (opacity <= 0f)
             {
                 MjolnirEffects.ReleaseStateLight(stateLight);

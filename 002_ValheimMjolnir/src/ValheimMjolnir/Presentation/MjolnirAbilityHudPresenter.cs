@@ -150,10 +150,10 @@ internal sealed class MjolnirAbilityHudPresenter : MonoBehaviour
 
     internal void SetWorthiness(bool hasHammer, float level)
     {
-        // The tier is computed before the visibility check because the Myth tier hides the row
-        // entirely, as if the option were off.
+        // The tier is computed before the visibility check because the ThorApproved tier hides the
+        // row entirely, as if the option were off.
         WorthinessTier tier = WorthinessTierPolicy.FromLevel(level);
-        if (!config!.ShowWorthiness.Value || !hasHammer || tier == WorthinessTier.Myth)
+        if (!config!.ShowWorthiness.Value || !hasHammer || tier == WorthinessTier.ThorApproved)
         {
             ClearWorthiness();
             return;
@@ -510,9 +510,9 @@ internal sealed class MjolnirAbilityHudPresenter : MonoBehaviour
         // Any tier other than the three listed, including unknown values, is named as overcharged.
         string token = tier switch
         {
-            ThrowChargeTier.Quick => "$hud_mjolnir_tier_quick",
-            ThrowChargeTier.Charged => "$hud_mjolnir_tier_charged",
-            ThrowChargeTier.Full => "$hud_mjolnir_tier_full",
+            ThrowChargeTier.QuickThrow => "$hud_mjolnir_tier_quick",
+            ThrowChargeTier.ChargedThrow => "$hud_mjolnir_tier_charged",
+            ThrowChargeTier.FullPowerThrow => "$hud_mjolnir_tier_full",
             _ => "$hud_mjolnir_tier_overcharged",
         };
         return MjolnirPowerNames.Localize(token);

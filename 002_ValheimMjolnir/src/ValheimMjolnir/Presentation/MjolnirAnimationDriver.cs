@@ -260,13 +260,13 @@ namespace ValheimMjolnir.Presentation
             // 1.
             charge = Mathf.Clamp01(profile.NormalizedCharge + profile.Overcharge * 0.08f);
             throwSpin?.SetCharge(profile.NormalizedCharge, profile.Overcharge);
-            // The Storm tier forces the Storm variant, and any tier other than Storm or Guard
-            // forces PowerThrow. The Guard tier leaves the variant unchanged.
-            if (profile.Tier == ThrowChargeTier.Storm)
+            // The OverchargedThrow tier forces the Storm variant, and any tier other than
+            // OverchargedThrow or QuickThrow forces PowerThrow. QuickThrow leaves the variant unchanged.
+            if (profile.Tier == ThrowChargeTier.OverchargedThrow)
             {
                 variant = MjolnirThrowVariant.Storm;
             }
-            else if (profile.Tier != ThrowChargeTier.Guard)
+            else if (profile.Tier != ThrowChargeTier.QuickThrow)
             {
                 variant = MjolnirThrowVariant.PowerThrow;
             }

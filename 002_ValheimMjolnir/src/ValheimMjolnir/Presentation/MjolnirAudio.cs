@@ -15,20 +15,20 @@ namespace ValheimMjolnir.Presentation
         private static readonly Dictionary<MjolnirSoundCue, string[]> Donors =
             new Dictionary<MjolnirSoundCue, string[]>
             {
-                [MjolnirSoundCue.ChargeStart] = new[] { "sfx_wind", "sfx_eikthyr_alerted" },
-                [MjolnirSoundCue.ChargeBuild] = new[] { "sfx_eikthyr_alerted", "sfx_wind" },
-                [MjolnirSoundCue.Throw] = new[] { "sfx_weapons_lightning_impact", "sfx_sledge_hit" },
-                [MjolnirSoundCue.Impact] = new[] { "sfx_thunder", "sfx_weapons_lightning_impact" },
-                [MjolnirSoundCue.FullChargeImpact] = new[] { "sfx_weapons_lightning_impact", "sfx_thunder" },
-                [MjolnirSoundCue.BurstChain] = new[] { "fx_chainlightning_hit", "sfx_weapons_lightning_impact" },
-                [MjolnirSoundCue.BurstClear] = new[] { "sfx_eikthyr_alerted", "sfx_wind" },
-                [MjolnirSoundCue.HoverStart] = new[] { "sfx_wind", "sfx_eikthyr_alerted" },
-                [MjolnirSoundCue.HoverCharging] = new[] { "sfx_thunder", "sfx_weapons_lightning_impact", "fx_dragon_land" },
-                [MjolnirSoundCue.HeavenfallLanding] = new[] { "sfx_weapons_lightning_impact", "sfx_thunder" },
-                [MjolnirSoundCue.HoverMiss] = new[] { "sfx_thunder", "sfx_eikthyr_attack" },
-                [MjolnirSoundCue.HoverAbort] = new[] { "sfx_eikthyr_alerted", "sfx_wind" },
-                [MjolnirSoundCue.HoverRecall] = new[] { "sfx_thunder", "sfx_eikthyr_attack" },
-                [MjolnirSoundCue.TelegraphTicks] = new[] { "sfx_wind", "sfx_eikthyr_alerted" }
+                [MjolnirSoundCue.RecallAcceleration] = new[] { "sfx_wind", "sfx_eikthyr_alerted" },
+                [MjolnirSoundCue.CycloneRotation] = new[] { "sfx_eikthyr_alerted", "sfx_wind" },
+                [MjolnirSoundCue.BarrageImpact] = new[] { "sfx_weapons_lightning_impact", "sfx_sledge_hit" },
+                [MjolnirSoundCue.ThunderClap] = new[] { "sfx_thunder", "sfx_weapons_lightning_impact" },
+                [MjolnirSoundCue.StormLine] = new[] { "sfx_weapons_lightning_impact", "sfx_thunder" },
+                [MjolnirSoundCue.ChainJump] = new[] { "fx_chainlightning_hit", "sfx_weapons_lightning_impact" },
+                [MjolnirSoundCue.FlightCharge] = new[] { "sfx_eikthyr_alerted", "sfx_wind" },
+                [MjolnirSoundCue.HeavenfallDescent] = new[] { "sfx_wind", "sfx_eikthyr_alerted" },
+                [MjolnirSoundCue.HeavenfallImpact] = new[] { "sfx_thunder", "sfx_weapons_lightning_impact", "fx_dragon_land" },
+                [MjolnirSoundCue.GodOfThunderActivation] = new[] { "sfx_weapons_lightning_impact", "sfx_thunder" },
+                [MjolnirSoundCue.GodOfThunderAmbience] = new[] { "sfx_thunder", "sfx_eikthyr_attack" },
+                [MjolnirSoundCue.StormSummon] = new[] { "sfx_eikthyr_alerted", "sfx_wind" },
+                [MjolnirSoundCue.StormAmbience] = new[] { "sfx_thunder", "sfx_eikthyr_attack" },
+                [MjolnirSoundCue.GroundSlamImpact] = new[] { "sfx_wind", "sfx_eikthyr_alerted" }
             };
 
         /// <summary>
@@ -127,9 +127,9 @@ namespace ValheimMjolnir.Presentation
         {
             // Both calls always run, each against its own cooldown and voice limit. The result is
             // true if either layer played.
-            bool master = Play(MjolnirSoundCue.HeavenfallLanding, position,
+            bool master = Play(MjolnirSoundCue.GodOfThunderActivation, position,
                 config, intensity);
-            bool familiar = Play(MjolnirSoundCue.HoverCharging, position,
+            bool familiar = Play(MjolnirSoundCue.HeavenfallImpact, position,
                 config, intensity);
             return master || familiar;
         }
@@ -137,7 +137,7 @@ namespace ValheimMjolnir.Presentation
         internal static void PlayChainJump(Vector3 position, MjolnirConfig config, int jumpIndex)
         {
             Play(
-                MjolnirSoundCue.BurstChain,
+                MjolnirSoundCue.ChainJump,
                 position,
                 config,
                 1f,

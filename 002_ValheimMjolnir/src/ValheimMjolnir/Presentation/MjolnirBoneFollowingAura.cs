@@ -59,7 +59,7 @@ namespace ValheimMjolnir.Presentation
       // first.
       first = aura.claimFrame != Time.frameCount;
       // This logs only when the aura enters Flight, not on every frame it stays there.
-      if (claimedPhase == MjolnirLightPhase.Flight && (first || aura.phase != MjolnirLightPhase.Flight))
+      if (claimedPhase == MjolnirLightPhase.Flying && (first || aura.phase != MjolnirLightPhase.Flying))
       {
         MjolnirPlugin.DebugLog?.Invoke("[Lighting] Flight aura enabled");
       }
@@ -98,7 +98,7 @@ namespace ValheimMjolnir.Presentation
         LightRenderMode.Auto);
       this.light.shadows = LightShadows.None;
       this.light.renderMode = LightRenderMode.Auto;
-      this.flicker = MjolnirLighting.AttachFlicker(this.light, amplitude: 0.18f, speed: 6.5f, fizzle: 0.006f);
+      this.flicker = MjolnirLighting.AttachFlicker(this.light, 0.18f, 6.5f, 0.006f);
       this.light.enabled = false;
       this.flicker.enabled = false;
     }
@@ -150,10 +150,10 @@ namespace ValheimMjolnir.Presentation
     {
       switch (activePhase)
       {
-        case MjolnirLightPhase.Flight: return 0.62f;
-        case MjolnirLightPhase.Throw: return 0.58f;
-        case MjolnirLightPhase.Slam: return 0.52f;
-        case MjolnirLightPhase.Recovery: return 0.5f;
+        case MjolnirLightPhase.Flying: return 0.62f;
+        case MjolnirLightPhase.Throwing: return 0.58f;
+        case MjolnirLightPhase.Slamming: return 0.52f;
+        case MjolnirLightPhase.Recalling: return 0.5f;
         default: return 0.42f;
       }
     }
@@ -166,8 +166,8 @@ namespace ValheimMjolnir.Presentation
     {
       switch (activePhase)
       {
-        case MjolnirLightPhase.Flight: return 0.62f;
-        case MjolnirLightPhase.Throw: return 0.6f;
+        case MjolnirLightPhase.Flying: return 0.62f;
+        case MjolnirLightPhase.Throwing: return 0.6f;
         default: return 0.56f;
       }
     }

@@ -6,6 +6,10 @@
  * static state. A failed trigger lookup is stored as null, so it is not retried until ResetCache,
  * and the method search runs only once per process.
  */
+using System;
+using UnityEngine;
+using System.Collections.Generic;
+using BepInEx.Logging;
 using System.Reflection;
 using HarmonyLib;
 

@@ -7,6 +7,7 @@
  * built from MjolnirEffects.CreateDischargeArc and MjolnirLighting.Flash. The Low preset cuts
  * counts and forks, and drawsSky gates everything after the head discharge.
  */
+using UnityEngine;
 using ValheimMjolnir.Configuration;
 
 namespace ValheimMjolnir.Presentation;
@@ -110,8 +111,8 @@ internal static class MjolnirChargeLightning
         // Endpoints are computed in the renderer's local space and converted to world, and the
         // renderer's transform is passed as the anchor.
         MjolnirEffects.CreateDischargeArc(shape.World(fromWorld), shape.World(toWorld), config,
-            intensity: Mathf.Lerp(0.35f, 0.6f, charge), width: UnityEngine.Random.Range(0.07f, 0.13f),
-            anchor: shape.Frame, flashChance: Mathf.Lerp(0.14f, 0.22f, charge), flashSeconds: 3.5f);
+            Mathf.Lerp(0.35f, 0.6f, charge), UnityEngine.Random.Range(0.07f, 0.13f),
+            shape.Frame, Mathf.Lerp(0.14f, 0.22f, charge), 3.5f);
     }
 
     /// <summary>
@@ -132,8 +133,8 @@ internal static class MjolnirChargeLightning
         Vector3 end = originWorld + (awayFromHandle * length);
         float width = UnityEngine.Random.Range(0.09f, 0.16f);
         MjolnirEffects.CreateDischargeArc(originWorld, end, config,
-            intensity: Mathf.Lerp(0.45f, 0.8f, charge), width: width,
-            anchor: shape.Frame, flashChance: 0.3f, flashSeconds: 2.4f);
+            Mathf.Lerp(0.45f, 0.8f, charge), width,
+            shape.Frame, 0.3f, 2.4f);
         // The fork chance is 0.4 + 0.4 × charge, for example 0.6 at half charge. There is never a
         // fork on Low.
         if (config.Performance.Value != PerformancePreset.Low && UnityEngine.Random.value < 0.4f + (charge * 0.4f))
@@ -142,15 +143,15 @@ internal static class MjolnirChargeLightning
             Vector3 forked = awayFromHandle + (UnityEngine.Random.onUnitSphere * 0.8f);
             Vector3 splitEnd = split + (forked.normalized * length * UnityEngine.Random.Range(0.35f, 0.6f));
             MjolnirEffects.CreateDischargeArc(split, splitEnd, config,
-                intensity: 0.4f, width: width * 0.8f, anchor: shape.Frame,
-                flashChance: 0.18f, flashSeconds: 2.8f);
+                0.4f, width * 0.8f, shape.Frame,
+                0.18f, 2.8f);
         }
 
         // A light flash is added only above 0.35 charge.
         if (charge > 0.35f)
         {
             MjolnirLighting.Flash(originWorld, Mathf.Lerp(0.08f, 0.26f, charge),
-                width + 0.05f, config, budget: 2);
+                width + 0.05f, config, 2);
         }
     }
 
@@ -187,7 +188,7 @@ internal static class MjolnirChargeLightning
         float width = UnityEngine.Random.Range(0.16f, 0.26f);
         float intensity = Mathf.Lerp(0.75f, 1.2f, charge);
         MjolnirEffects.CreateDischargeArc(originWorld, end, config, intensity, width,
-            flashChance: 0.42f, flashSeconds: 1.9f);
+            null, 0.42f, 1.9f);
         // Integer Random.Range excludes its maximum. That gives 1–2 forks, 1–3 above 0.8 charge,
         // and always 1 on Low.
         int forks = low ? 1 : UnityEngine.Random.Range(1, charge > 0.8f ? 4 : 3);
@@ -199,12 +200,12 @@ internal static class MjolnirChargeLightning
             Vector3 forked = (end - originWorld).normalized + (UnityEngine.Random.onUnitSphere * 0.9f);
             Vector3 splitEnd = split + (forked.normalized * Vector3.Distance(originWorld, end) * UnityEngine.Random.Range(0.15f, 0.3f));
             MjolnirEffects.CreateDischargeArc(split, splitEnd, config,
-                intensity: intensity * 0.55f, width: width * 0.8f, flashChance: 0.18f, flashSeconds: 2.4f);
+                intensity * 0.55f, width * 0.8f, null, 0.18f, 2.4f);
         }
 
         // The flash sits 60% of the way from the head to the bolt's end.
         MjolnirLighting.Flash(Vector3.Lerp(originWorld, end, 0.6f), Mathf.Lerp(0.5f, 1.05f, charge),
-            width + 0.12f, config, budget: 3);
+            width + 0.12f, config, 3);
     }
 
     private static int SolidMask()
@@ -235,16 +236,16 @@ internal static class MjolnirChargeLightning
         // The bolt starts at the random height, offset up to 3 units sideways.
         Vector2 offset = UnityEngine.Random.insideUnitCircle * 3f;
         Vector3 origin = chest + new Vector3(offset.x, sky, offset.y);
-        MjolnirEffects.CreateDischargeArc(origin, chest, config, intensity: 0.9f, width: 0.24f,
-            flashChance: 0.5f, flashSeconds: 1.3f);
+        MjolnirEffects.CreateDischargeArc(origin, chest, config, 0.9f, 0.24f,
+            null, 0.5f, 1.3f);
         // A fork splits off partway down and reaches further down.
         Vector3 fork = Vector3.Lerp(origin, chest, UnityEngine.Random.Range(0.3f, 0.55f));
         Vector3 forkDirection = (Vector3.down + (UnityEngine.Random.onUnitSphere * 0.9f)).normalized;
         // The fork length is 15–30% of the sky height, not of the bolt's actual length.
         Vector3 forkEnd = fork + (forkDirection * sky * UnityEngine.Random.Range(0.15f, 0.3f));
-        MjolnirEffects.CreateDischargeArc(fork, forkEnd, config, intensity: 0.5f, width: 0.18f,
-            flashChance: 0.3f, flashSeconds: 1.6f);
-        MjolnirLighting.Flash(chest, 0.55f, 0.24f, config, budget: 3);
+        MjolnirEffects.CreateDischargeArc(fork, forkEnd, config, 0.5f, 0.18f,
+            null, 0.3f, 1.6f);
+        MjolnirLighting.Flash(chest, 0.55f, 0.24f, config, 3);
     }
 
     /// <summary>An arc near the anchor when the hammer's shape cannot be measured.</summary>
@@ -256,8 +257,8 @@ internal static class MjolnirChargeLightning
         Vector3 from = center + (UnityEngine.Random.onUnitSphere * Mathf.Lerp(0.12f, 0.24f, charge));
         Vector3 to = center + (UnityEngine.Random.onUnitSphere * Mathf.Lerp(0.2f, 0.4f, charge));
         MjolnirEffects.CreateDischargeArc(from, to, config,
-            intensity: Mathf.Lerp(0.4f, 0.7f, charge), width: UnityEngine.Random.Range(0.08f, 0.14f),
-            anchor: anchor, flashChance: 0.22f, flashSeconds: 3f);
+            Mathf.Lerp(0.4f, 0.7f, charge), UnityEngine.Random.Range(0.08f, 0.14f),
+            anchor, 0.22f, 3f);
     }
 
     /// <summary>The hammer's handle and head measured in the local space of its renderer.</summary>

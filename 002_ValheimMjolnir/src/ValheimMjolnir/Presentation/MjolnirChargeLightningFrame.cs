@@ -5,6 +5,8 @@
  * permanent failure. ClearMist must be called again and again to keep clearing on, because Update
  * turns clearing off 0.4 seconds after the last call.
  */
+using System;
+using UnityEngine;
 namespace ValheimMjolnir.Presentation;
 
 /// <summary>

@@ -5,6 +5,9 @@
  * must be called regularly. It shows at most one queued message per call, then waits the
  * configured spacing before the next one.
  */
+using UnityEngine;
+using System;
+using System.Collections.Generic;
 using System.Globalization;
 using ValheimMjolnir.Configuration;
 using ValheimMjolnir.Worthiness;
@@ -53,14 +56,14 @@ internal sealed class MjolnirDeedNotifier : IDisposable
     {
         return deed switch
         {
-            Deed.CounteredBlock => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.BlockWon,
-            Deed.RipostedEnemy => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.RipostSuccess,
-            Deed.HitByParry => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.HitByParry,
-            Deed.TurnedAwayByTaunt => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.TauntImpression,
-            Deed.HitEnemyFromStealth => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.UnseenStrike,
-            Deed.HitBySurprise => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.HitBySurprise,
-            Deed.Killed => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.FoeSlain,
-            Deed.TookPlayerDamage => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.TookDamage,
+            Deed.FelledAGuardian => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.GuardianFelled,
+            Deed.StruckHelplessCreature => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.StruckHelpless,
+            Deed.DiedInHubris => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.DiedInHubris,
+            Deed.SparedFleeingFoe => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.SparedFoe,
+            Deed.ShieldedAnother => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.ShieldedAnother,
+            Deed.HeldTheLine => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.HeldTheLine,
+            Deed.DefeatedStrongerFoe => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.FelledStrongerFoe,
+            Deed.DiedFighting => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.DiedFighting,
             _ => ValheimMjolnir.Core.Gameplay.MjolnirRavenCue.None
         };
     }
@@ -73,7 +76,7 @@ internal sealed class MjolnirDeedNotifier : IDisposable
         // Drops the message when notifications or messages are off, when the change is smaller
         // than 0.1, or when eight are already waiting. A dropped deed is never queued later.
         if (!config.ShowDeedNotifications.Value
-            || config.Messages.Value == FeedbackMode.Off
+            || config.Messages.Value == ValheimMjolnir.Contracts.MessageMode.Off
             || Math.Abs(delta) < 0.1f
             || queued.Count >= 8)
         {

@@ -4,6 +4,8 @@
  * scene loads. Enqueue creates the scheduler on first use. Clear empties the queue without
  * destroying the scheduler.
  */
+using System.Collections.Generic;
+using UnityEngine;
 namespace ValheimMjolnir.Presentation;
 
 internal sealed class MjolnirDeferredEffects : MonoBehaviour

@@ -433,7 +433,7 @@ internal static partial class MjolnirEffects
             TryCreateBossVisual(
                 "fx_dragon_land", center, alignment, config, 0.65f, 1.5f, 2.4f);
         var profile =
-            LightningLightMath.Profile(MjolnirLightPhase.Impact, 1f);
+            LightningLightMath.Profile(MjolnirLightPhase.Slamming, 1f);
         MjolnirLighting.Flash(
             center + normal * 0.5f, profile.Intensity,
             config.LightningEffectDuration.Value, config);

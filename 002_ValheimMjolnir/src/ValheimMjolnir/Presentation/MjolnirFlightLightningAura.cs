@@ -37,7 +37,7 @@ namespace ValheimMjolnir.Presentation
                 stateLight = MjolnirEffects.CreateStateLight(
                     transform,
                     settings,
-                    MjolnirLightPhase.Flight);
+                    MjolnirLightPhase.Flying);
                 primaryOrbit = MjolnirProceduralLightningOrbit.Create(
                     transform,
                     "Jalledex_Mjolnir_FlightLightningPrimary",
@@ -95,7 +95,7 @@ namespace ValheimMjolnir.Presentation
             Show();
             MjolnirEffects.UpdateStateLight(
                 stateLight,
-                MjolnirLightPhase.Flight,
+                MjolnirLightPhase.Flying,
                 currentIntensity);
             // The factor runs from 1.7 at zero to 2.4 at full; at 0.58 it is 1.7 + 0.7 × 0.58 ≈
             // 2.11.

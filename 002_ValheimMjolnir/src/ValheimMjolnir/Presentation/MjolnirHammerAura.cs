@@ -24,7 +24,7 @@ namespace ValheimMjolnir.Presentation
             stateLight = MjolnirEffects.CreateStateLight(
                 transform,
                 settings,
-                MjolnirLightPhase.Aura);
+                MjolnirLightPhase.Equipped);
         }
 
         private void Update()

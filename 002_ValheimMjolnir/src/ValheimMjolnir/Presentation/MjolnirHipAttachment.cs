@@ -12,7 +12,6 @@ using System;
 using System.Linq;
 using BepInEx.Logging;
 using ValheimMjolnir.Configuration;
-using ValheimMjolnir.Core.Events;
 using ValheimMjolnir.Gameplay;
 using ValheimMjolnir.Gameplay.Abilities;
 using ValheimMjolnir.Items;

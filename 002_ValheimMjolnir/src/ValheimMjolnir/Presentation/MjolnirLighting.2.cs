@@ -197,7 +197,7 @@ namespace ValheimMjolnir.Presentation
         /// in the quality settings.</summary>
         private static bool ShouldCastShadows(MjolnirConfig config)
         {
-            if (config.Performance.Value == PerformanceMode.Low || LightLod.m_shadowLimit == 0)
+            if (config.Performance.Value == PerformancePreset.Low || LightLod.m_shadowLimit == 0)
             {
                 return false;
             }

@@ -880,7 +880,7 @@ internal sealed class MjolnirLightningTrailEmitter : MonoBehaviour
         Vector3 lashOrigin = Scatter(anchor, EmissionScatter);
         Vector3 lashDirection = discharge;
         float lashLength = coreLength;
-        MjolnirBoltSpec lashSpec = SpecFor(ValheimMjolnir.Core.Gameplay.LightningTrailLayer.Lash, coreLength, scale);
+        MjolnirBoltSpec lashSpec = SpecFor(ValheimMjolnir.Core.Gameplay.LightningTrailLayer.Core, coreLength, scale);
         MjolnirLightningTrailArc core = MjolnirLightningTrail.Spawn(
             lashOrigin,
             lashDirection,
@@ -932,7 +932,7 @@ internal sealed class MjolnirLightningTrailEmitter : MonoBehaviour
             Vector3 tendrilDirection = Cone(backwards, cone * 1.7f);
             float tendrilLength = length;
             MjolnirBoltSpec tendrilSpec = SpecFor(
-                ValheimMjolnir.Core.Gameplay.LightningTrailLayer.Tendril,
+                ValheimMjolnir.Core.Gameplay.LightningTrailLayer.Secondary,
                 length,
                 burstScale);
             MjolnirLightningTrail.Spawn(
@@ -985,7 +985,7 @@ internal sealed class MjolnirLightningTrailEmitter : MonoBehaviour
             Vector3 direction = Cone(tipDirection, 0.9f);
             float forkLength = length;
             MjolnirBoltSpec forkSpec = SpecFor(
-                ValheimMjolnir.Core.Gameplay.LightningTrailLayer.Cast,
+                ValheimMjolnir.Core.Gameplay.LightningTrailLayer.Fragment,
                 length,
                 burstScale);
             MjolnirLightningTrail.Spawn(

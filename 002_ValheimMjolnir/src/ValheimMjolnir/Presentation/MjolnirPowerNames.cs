@@ -53,16 +53,16 @@ namespace ValheimMjolnir.Presentation
         {
             switch (deed)
             {
-                case WorthinessDeed.Spared: return "$msg_mjolnir_deed_spared";
-                case WorthinessDeed.StruckFleeing: return "$msg_mjolnir_deed_struckfleeing";
-                case WorthinessDeed.Stronger: return "$msg_mjolnir_deed_stronger";
-                case WorthinessDeed.Helpless: return "$msg_mjolnir_deed_helpless";
+                case WorthinessDeed.SparedFleeingFoe: return "$msg_mjolnir_deed_spared";
+                case WorthinessDeed.StruckFleeingFoe: return "$msg_mjolnir_deed_struckfleeing";
+                case WorthinessDeed.DefeatedStrongerFoe: return "$msg_mjolnir_deed_stronger";
+                case WorthinessDeed.StruckHelplessCreature: return "$msg_mjolnir_deed_helpless";
                 case WorthinessDeed.PunchedDown: return "$msg_mjolnir_deed_puncheddown";
                 case WorthinessDeed.HeldTheLine: return "$msg_mjolnir_deed_heldtheline";
-                case WorthinessDeed.Shielded: return "$msg_mjolnir_deed_shielded";
-                case WorthinessDeed.HubrisRefused: return "$msg_mjolnir_deed_hubris";
+                case WorthinessDeed.ShieldedAnother: return "$msg_mjolnir_deed_shielded";
+                case WorthinessDeed.DiedInHubris: return "$msg_mjolnir_deed_hubris";
                 case WorthinessDeed.DiedFighting: return "$msg_mjolnir_deed_diedfighting";
-                case WorthinessDeed.GuardianReturn: return "$msg_mjolnir_deed_guardian";
+                case WorthinessDeed.FelledAGuardian: return "$msg_mjolnir_deed_guardian";
                 // An unmapped deed yields an empty token, and Localize turns that into empty text.
                 default: return string.Empty;
             }
@@ -74,21 +74,21 @@ namespace ValheimMjolnir.Presentation
             {
                 case MjolnirHammerState.Stored: return "$hud_mjolnir_hammer_stored";
                 case MjolnirHammerState.Held: return "$hud_mjolnir_hammer_held";
-                // Windup and Charging share one label, so the HUD does not tell them apart.
-                case MjolnirHammerState.Windup: return "$hud_mjolnir_hammer_charging";
-                case MjolnirHammerState.Charging: return "$hud_mjolnir_hammer_charging";
-                case MjolnirHammerState.Fired: return "$hud_mjolnir_hammer_outbound";
-                case MjolnirHammerState.EmbeddedInEnvironment: return "$hud_mjolnir_hammer_embedded";
+                // ThrowCharging and ReleasePending share one label, so the HUD does not tell them apart.
+                case MjolnirHammerState.ReleasePending: return "$hud_mjolnir_hammer_charging";
+                case MjolnirHammerState.ThrowCharging: return "$hud_mjolnir_hammer_charging";
+                case MjolnirHammerState.Outbound: return "$hud_mjolnir_hammer_outbound";
+                case MjolnirHammerState.Embedded: return "$hud_mjolnir_hammer_embedded";
                 case MjolnirHammerState.EmbeddedInEnemy: return "$hud_mjolnir_hammer_embedded_enemy";
                 case MjolnirHammerState.Dropped: return "$hud_mjolnir_hammer_dropped";
                 case MjolnirHammerState.Returning: return "$hud_mjolnir_hammer_returning";
-                // The orbiting states borrow labels from other states or powers. OrbitingAngel
-                // shows the orbiting-hammer power name.
-                case MjolnirHammerState.OrbitingAngel: return "$hud_mjolnir_power_orbitinghammer";
-                case MjolnirHammerState.OrbitingMeteor: return "$hud_mjolnir_hammer_returning";
-                case MjolnirHammerState.OrbitingRune: return "$hud_mjolnir_hammer_controlled";
-                case MjolnirHammerState.OrbitingLightningStep: return "$hud_mjolnir_hammer_levitating";
-                case MjolnirHammerState.MeteorWeapon: return "$hud_mjolnir_hammer_planted";
+                // Orbiting borrows the orbiting-hammer power name, and Catching the returning
+                // label.
+                case MjolnirHammerState.Orbiting: return "$hud_mjolnir_power_orbitinghammer";
+                case MjolnirHammerState.Catching: return "$hud_mjolnir_hammer_returning";
+                case MjolnirHammerState.CrosshairControlled: return "$hud_mjolnir_hammer_controlled";
+                case MjolnirHammerState.Levitating: return "$hud_mjolnir_hammer_levitating";
+                case MjolnirHammerState.Planted: return "$hud_mjolnir_hammer_planted";
                 // Every state not listed here, including any added later, reads as unavailable.
                 default: return "$hud_mjolnir_hammer_unavailable";
             }
@@ -102,24 +102,23 @@ namespace ValheimMjolnir.Presentation
         {
             switch (state)
             {
-                case MjolnirAbilityState.WindingLightning: return Token("mjolnir.lightning");
-                // Winding and charging lightning both show the lightning power name.
-                case MjolnirAbilityState.ChargingLightning: return Token("mjolnir.lightning");
+                case MjolnirAbilityState.LightningCharging: return Token("mjolnir.lightning");
+                // Charging and executing lightning both show the lightning power name.
+                case MjolnirAbilityState.LightningExecuting: return Token("mjolnir.lightning");
                 case MjolnirAbilityState.Flight: return Token("mjolnir.flight");
                 case MjolnirAbilityState.GroundSlam: return Token("mjolnir.groundslam");
                 case MjolnirAbilityState.MomentumSlam: return Token("mjolnir.momentumslam");
-                // AssaultTeleport shows the cyclone label, not the assault label.
-                case MjolnirAbilityState.AssaultTeleport: return Token("mjolnir.cyclone");
+                case MjolnirAbilityState.Cyclone: return Token("mjolnir.cyclone");
                 case MjolnirAbilityState.CrosshairControl: return Token("mjolnir.crosshaircontrol");
-                case MjolnirAbilityState.Thunderclap: return Token("mjolnir.thunderclap");
-                case MjolnirAbilityState.Stormline: return Token("mjolnir.stormline");
+                case MjolnirAbilityState.ThunderClap: return Token("mjolnir.thunderclap");
+                case MjolnirAbilityState.StormLine: return Token("mjolnir.stormline");
                 case MjolnirAbilityState.ChainLightning: return Token("mjolnir.chainlightning");
                 case MjolnirAbilityState.OverheadSlam: return Token("mjolnir.overheadslam");
                 case MjolnirAbilityState.MultiAngleBarrage: return Token("mjolnir.multianglebarrage");
-                case MjolnirAbilityState.Assault: return Token("mjolnir.assault");
+                case MjolnirAbilityState.Assaulting: return Token("mjolnir.assault");
                 case MjolnirAbilityState.GroundedLightningRod: return Token("mjolnir.groundedlightningrod");
-                case MjolnirAbilityState.GodBlast: return Token("mjolnir.godblast");
-                case MjolnirAbilityState.WindingGodBlast: return Token("mjolnir.godblast");
+                case MjolnirAbilityState.GodBlastDischarging: return Token("mjolnir.godblast");
+                case MjolnirAbilityState.GodBlastCharging: return Token("mjolnir.godblast");
                 case MjolnirAbilityState.LightningStep: return Token("mjolnir.lightningstep");
                 case MjolnirAbilityState.Guard: return Token("mjolnir.guard");
                 default: return null;
@@ -130,10 +129,10 @@ namespace ValheimMjolnir.Presentation
         {
             switch (tier)
             {
-                case WorthinessTier.HammerRecognizesHolder: return "$hud_mjolnir_tier_responds";
-                case WorthinessTier.WorthyWielder: return "$hud_mjolnir_tier_wielder";
-                case WorthinessTier.Stormbearer: return "$hud_mjolnir_tier_stormbearer";
-                case WorthinessTier.GodApproved: return "$hud_mjolnir_tier_approved";
+                case WorthinessTier.MjolnirResponds: return "$hud_mjolnir_tier_responds";
+                case WorthinessTier.ThunderWielder: return "$hud_mjolnir_tier_wielder";
+                case WorthinessTier.StormBearer: return "$hud_mjolnir_tier_stormbearer";
+                case WorthinessTier.ThorApproved: return "$hud_mjolnir_tier_approved";
                 // Any tier not listed, including the lowest, reads as dormant.
                 default: return "$hud_mjolnir_tier_dormant";
             }

@@ -200,7 +200,7 @@ namespace ValheimMjolnir.Presentation
             }
         }
 
-        private static Texture2D CreateRunicVariant(
+        internal static Texture2D CreateRunicVariant(
             Texture2D source,
             Color32 coreColor,
             Color32 innerColor,

@@ -141,10 +141,10 @@ namespace ValheimMjolnir.Presentation
             // updated, so it fades with the charge instead of being recreated.
             if (!releasing)
                 hammerLight = MjolnirEffects.EnsureStateLight(
-                    hammerLight, anchor, config, MjolnirLightPhase.StormCall, currentCharge);
+                    hammerLight, anchor, config, MjolnirLightPhase.StormCalling, currentCharge);
             else
                 MjolnirEffects.UpdateStateLight(
-                    hammerLight, MjolnirLightPhase.StormCall, currentCharge);
+                    hammerLight, MjolnirLightPhase.StormCalling, currentCharge);
             if (currentCharge <= ExtinguishedIntensity)
             {
                 hammerOrbit?.Hide();

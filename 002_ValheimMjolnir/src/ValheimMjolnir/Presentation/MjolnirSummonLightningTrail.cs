@@ -88,7 +88,7 @@ namespace ValheimMjolnir.Presentation
       sparks.GetComponent<ParticleSystemRenderer>().material = material;
       sparks.Play();
 
-      stateLight = MjolnirEffects.CreateStateLight(effectRoot.transform, settings, MjolnirLightPhase.InFlight);
+      stateLight = MjolnirEffects.CreateStateLight(effectRoot.transform, settings, MjolnirLightPhase.Recalling);
     }
 
     internal void StopAndFade()
@@ -153,7 +153,7 @@ namespace ValheimMjolnir.Presentation
         }
       }
 
-      MjolnirEffects.UpdateStateLight(stateLight, MjolnirLightPhase.InFlight, speedNormalized);
+      MjolnirEffects.UpdateStateLight(stateLight, MjolnirLightPhase.Recalling, speedNormalized);
 
       float baseInterval;
       switch (config.Performance.Value)

@@ -105,7 +105,7 @@ internal sealed class MjolnirUnlockNotifier
         nextAnnouncement = Time.time + AnnouncementSpacingSeconds;
 
         // When the resting site takes over the full-power moment, the headline banner stands down.
-        bool rewardFired = announce == WorthinessTier.FullyWorthy
+        bool rewardFired = announce == WorthinessTier.ThorApproved
             && MjolnirRestingSite.Current?.NotifyFullyWorthy() == true;
         Announce(player, announce, !rewardFired);
     }

@@ -1028,21 +1028,21 @@ namespace ValheimMjolnir.UI
         });
 
         /// <summary>
-        /// Switches between Waist and Normal; any other stored value becomes Waist.
+        /// Switches between Hip and Normal; any other stored value becomes Hip.
         /// </summary>
         private void ToggleStorageAttachment()
         {
-            config.StorageAttachmentMode.Value = config.StorageAttachmentMode.Value == MjolnirStorageAttachmentMode.Waist
+            config.StorageAttachmentMode.Value = config.StorageAttachmentMode.Value == MjolnirStorageAttachmentMode.Hip
                 ? MjolnirStorageAttachmentMode.Normal
-                : MjolnirStorageAttachmentMode.Waist;
+                : MjolnirStorageAttachmentMode.Hip;
             config.Save();
-            SetStatus(config.StorageAttachmentMode.Value == MjolnirStorageAttachmentMode.Waist
+            SetStatus(config.StorageAttachmentMode.Value == MjolnirStorageAttachmentMode.Hip
                 ? "$menu_mjolnir_holster_waist_status"
                 : "$menu_mjolnir_holster_back_status");
             Refresh();
         }
 
-        private static string StorageAttachmentDisplayName(MjolnirStorageAttachmentMode mode) => Localize(mode == MjolnirStorageAttachmentMode.Waist
+        private static string StorageAttachmentDisplayName(MjolnirStorageAttachmentMode mode) => Localize(mode == MjolnirStorageAttachmentMode.Hip
             ? "$menu_mjolnir_holster_waist"
             : "$menu_mjolnir_holster_normal");
 
@@ -1073,7 +1073,7 @@ namespace ValheimMjolnir.UI
         private void ToggleLightingMode()
         {
             config.LightingMode.Value = config.LightingMode.Value == LightingMode.BoneFollowing
-                ? LightingMode.LegacyBlast
+                ? LightingMode.Legacy
                 : LightingMode.BoneFollowing;
             config.Save();
             SetStatus(config.LightingMode.Value == LightingMode.BoneFollowing

@@ -8,7 +8,6 @@
 using System;
 using System.Linq;
 using UnityEngine;
-using ValheimMjolnir.Features;
 using ValheimMjolnir.Items;
 
 namespace ValheimMjolnir.UI
@@ -22,7 +21,7 @@ namespace ValheimMjolnir.UI
         private static bool Local(Player p) => p != null && p == Player.m_localPlayer && p.GetPlayerID() != 0L && p.GetInventory() != null;
         internal static string KeyName()
         {
-            var c = ValheimMjolnir.Features.StormSpecialFeedback.Config;
+            var c = StormSpecialFeedback.Config;
             // Falls back to F4 while the config is not loaded.
             return c == null ? "F4" : c.OpenSettingsMenuKey.Value.ToString();
         }

@@ -154,13 +154,13 @@ internal sealed class MjolnirDeedObserver : IDisposable
             // Dying while an ability is active is judged differently from
             // an ordinary death.
             var state = MjolnirAbilityController.Current?.ActiveAbilityState
-                        ?? MjolnirAbilityState.Inactive;
-            // A missing ability controller is treated as inactive, which gives Fell.
+                        ?? MjolnirAbilityState.Idle;
+            // A missing ability controller is treated as inactive, which gives DiedFighting.
             worthiness.RecordDeed(
                 player,
-                state == MjolnirAbilityState.Inactive
-                    ? WorthinessDeed.Fell
-                    : WorthinessDeed.DiedWieldingGrace);
+                state == MjolnirAbilityState.Idle
+                    ? WorthinessDeed.DiedFighting
+                    : WorthinessDeed.DiedInHubris);
         }
         catch (Exception exception)
         {
@@ -213,7 +213,7 @@ internal sealed class MjolnirDeedObserver : IDisposable
                 // The wound is marked and queued for removal, so one flight is rewarded once.
                 wound.Rewarded = true;
                 expired.Add(entry.Key);
-                worthiness.RecordDeed(local, WorthinessDeed.SparedFleeing);
+                worthiness.RecordDeed(local, WorthinessDeed.SparedFleeingFoe);
             }
 
             foreach (var key in expired)
@@ -254,10 +254,10 @@ internal sealed class MjolnirDeedObserver : IDisposable
         Wound wound)
     {
         // Checks run in a fixed order and the first match wins. A tamed boss counts as
-        // SoughtOutTheHelpless, and a fleeing boss is still credited as a guardian.
+        // StruckHelplessCreature, and a fleeing boss is still credited as a guardian.
         if (IsHelpless(victim))
         {
-            return WorthinessDeed.SoughtOutTheHelpless;
+            return WorthinessDeed.StruckHelplessCreature;
         }
 
         if (victim.IsBoss())
@@ -267,12 +267,12 @@ internal sealed class MjolnirDeedObserver : IDisposable
 
         if (WasDefendingAnother(local, victim))
         {
-            return WorthinessDeed.DefenderliKilling;
+            return WorthinessDeed.ShieldedAnother;
         }
 
         if (WasChasedDown(wound, victim))
         {
-            return WorthinessDeed.ChasedDownWhatFled;
+            return WorthinessDeed.StruckFleeingFoe;
         }
 
         var localMax = local.GetMaxHealth();
@@ -288,14 +288,14 @@ internal sealed class MjolnirDeedObserver : IDisposable
         // if it never targeted the player.
         if (foeMax >= localMax * config.StrongerFoeHealthRatio.Value)
         {
-            return WorthinessDeed.FeltedTheStronger;
+            return WorthinessDeed.DefeatedStrongerFoe;
         }
 
         if (foeMax <= localMax * config.WeakerFoeHealthRatio.Value
             && !wound.FoughtBack)
         {
             // Only a weaker foe that never turned on the player.
-            return WorthinessDeed.FeltedTheWeaker;
+            return WorthinessDeed.PunchedDown;
         }
 
         return WorthinessDeed.None;
@@ -338,32 +338,32 @@ internal sealed class MjolnirDeedObserver : IDisposable
             // A nameless guardian is always credited, and nothing is stored for it.
             if (string.IsNullOrEmpty(internalName))
             {
-                return WorthinessDeed.FeltedAGuardian;
+                return WorthinessDeed.FelledAGuardian;
             }
 
             var customData = local.m_customData ??= new Dictionary<string, string>();
             customData.TryGetValue(FelledGuardiansKey, out var recorded);
             var felled = recorded ?? string.Empty;
             // Splitting an empty record gives one empty entry, which cannot match a non-empty
-            // name. Example: with a record of "A;B", a victim named "B" returns FeltedTheStronger,
+            // name. Example: with a record of "A;B", a victim named "B" returns DefeatedStrongerFoe,
             // and a victim named "C" stores "A;B;C".
             foreach (var name in felled.Split(';'))
             {
                 if (string.Equals(name, internalName, StringComparison.Ordinal))
                 {
-                    return WorthinessDeed.FeltedTheStronger;
+                    return WorthinessDeed.DefeatedStrongerFoe;
                 }
             }
 
             customData[FelledGuardiansKey] = felled.Length == 0
                 ? internalName
                 : felled + ";" + internalName;
-            return WorthinessDeed.FeltedAGuardian;
+            return WorthinessDeed.FelledAGuardian;
         }
         catch (Exception)
         {
             // The first worthy deed against a guardian is never denied.
-            return WorthinessDeed.FeltedAGuardian;
+            return WorthinessDeed.FelledAGuardian;
         }
     }
 

@@ -81,7 +81,7 @@ internal sealed class MjolnirWorthinessService : IDisposable
     {
         // Both the message detail setting and the failure-message switch must allow it, and
         // nothing appears when no ability controller exists.
-        if (config.Messages.Value != MessageDetail.Silent && config.ShowFailureMessages.Value)
+        if (config.Messages.Value != ValheimMjolnir.Contracts.MessageMode.Off && config.ShowFailureMessages.Value)
             Gameplay.MjolnirAbilityController.Current?.ShowFailureAlert(player, "$msg_mjolnir_unworthy");
     }
     /// <summary>
@@ -180,7 +180,7 @@ internal sealed class MjolnirWorthinessService : IDisposable
     /// Clears Current only when it still points here, so disposing an older service leaves a newer
     /// one published.
     /// </summary>
-    public void Dispose() { lossEscalator.Reset(); gatingTierPlayerId = -1; gatingTier = WorthinessTier.Unworthy; if (ReferenceEquals(Current, this)) Current = null; }
+    public void Dispose() { lossEscalator.Reset(); gatingTierPlayerId = -1; gatingTier = WorthinessTier.Dormant; if (ReferenceEquals(Current, this)) Current = null; }
 
     private bool Evaluate(Player player, ItemDrop.ItemData hammer, bool bindIfAllowed)
     {
@@ -263,7 +263,7 @@ internal sealed class MjolnirWorthinessService : IDisposable
     internal WorthinessTier GatingTier(Player player)
     {
         // A null or destroyed player is Unworthy without touching the held tier.
-        if (player == null || !player) return WorthinessTier.Unworthy;
+        if (player == null || !player) return WorthinessTier.Dormant;
         float level = GetWorthinessLevel(player);
         // With tiers disabled the tier follows the level directly and the held tier is neither
         // read nor updated.
@@ -309,7 +309,7 @@ internal sealed class MjolnirWorthinessService : IDisposable
     }
 
     // Repeated deaths scale the death penalties by the loss escalator's factor.
-    private readonly RepeatedLossEscalator lossEscalator = new();
+    private readonly RepeatedLossEscalator lossEscalator = new(RepeatedLossSettings.Default);
     /// <summary>
     /// Only the two death deeds are eased. The escalator is retuned from config on every death, so
     /// edited settings apply to the next one. With factor 0.5 and DiedFighting at -10 the penalty

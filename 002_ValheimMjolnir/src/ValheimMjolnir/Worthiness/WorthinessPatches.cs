@@ -25,7 +25,7 @@ internal static class WorthinessPatches
         if (service != null && !service.CanUse(player, item, true, true)) { __result = false; return false; }
         HammerClaim claim = MjolnirItemIdentity.ClaimFor(item, player);
         // An owned hammer away from its usual place is accepted after its possession is recorded.
-        if (claim == HammerClaim.OwnedRoaming)
+        if (claim == HammerClaim.Owner)
         {
             MjolnirItemIdentity.RecordPossession(item, player);
             return true;
@@ -61,7 +61,7 @@ internal static class WorthinessPatches
         if (s == null || s.CanUse(p, __instance.m_itemData, false, false))
         {
             HammerClaim claim = MjolnirItemIdentity.RecordPossession(__instance.m_itemData, p);
-            if (claim == HammerClaim.BorrowedByConfiguredPolicy && p == Player.m_localPlayer)
+            if (claim == HammerClaim.Borrower && p == Player.m_localPlayer)
                 Gameplay.MjolnirAbilityController.Current?.ShowFailureAlert(p, "$msg_mjolnir_borrowed");
             if (p == Player.m_localPlayer)
                 Gameplay.MjolnirRestingSite.Current?.NotifyLifted();

@@ -183,8 +183,8 @@ internal sealed class MjolnirDeedObserver : IDisposable
 
             // With no ability controller the player counts as unarmed. Every state other than
             // Inactive counts as wielding.
-            MjolnirAbilityState wielded = MjolnirAbilityController.Current?.ActiveAbilityState ?? MjolnirAbilityState.Inactive;
-            worthiness.RecordDeed(player, wielded == MjolnirAbilityState.Inactive ? WorthinessDeed.FellNaked : WorthinessDeed.FellWhileWielding);
+            MjolnirAbilityState wielded = MjolnirAbilityController.Current?.ActiveAbilityState ?? MjolnirAbilityState.Idle;
+            worthiness.RecordDeed(player, wielded == MjolnirAbilityState.Idle ? WorthinessDeed.DiedFighting : WorthinessDeed.DiedInHubris);
         }
         catch (Exception exception)
         {
@@ -233,7 +233,7 @@ internal sealed class MjolnirDeedObserver : IDisposable
                 {
                     wound.Rewarded = true;
                     expired.Add(entry.Key);
-                    worthiness.RecordDeed(local, WorthinessDeed.SparedFleeing);
+                    worthiness.RecordDeed(local, WorthinessDeed.SparedFleeingFoe);
                 }
             }
 
@@ -280,7 +280,7 @@ internal sealed class MjolnirDeedObserver : IDisposable
         // Helpless things are judged apart from everything else.
         if (IsHelpless(victim))
         {
-            return WorthinessDeed.FelledHelpless;
+            return WorthinessDeed.StruckHelplessCreature;
         }
 
         // Guardians are marked down at kill time by name.
@@ -292,7 +292,7 @@ internal sealed class MjolnirDeedObserver : IDisposable
         // Defence of another: the creature was fighting someone else.
         if (WasDefendingAnother(local, victim))
         {
-            return WorthinessDeed.DefendedAnother;
+            return WorthinessDeed.ShieldedAnother;
         }
 
         // The checks above take precedence in order: helpless, then guardian, then defending
@@ -300,7 +300,7 @@ internal sealed class MjolnirDeedObserver : IDisposable
         // comparisons below.
         if (WasChasedDown(wound, victim))
         {
-            return WorthinessDeed.FelledChasingDown;
+            return WorthinessDeed.StruckFleeingFoe;
         }
 
         float mine = local.GetMaxHealth();
@@ -314,14 +314,14 @@ internal sealed class MjolnirDeedObserver : IDisposable
         // With 100 max health and a ratio of 1.5, a foe with 150 or more counts as stronger.
         if (theirs >= mine * this.config.StrongerFoeHealthRatio.Value)
         {
-            return WorthinessDeed.FelledStrongerFoe;
+            return WorthinessDeed.DefeatedStrongerFoe;
         }
 
         // With a ratio of 0.5, a foe with 50 or less counts as weaker, but only if no strike ever
         // found it targeting the player.
         if (theirs <= mine * this.config.WeakerFoeHealthRatio.Value && !wound.FoughtBack)
         {
-            return WorthinessDeed.FelledWeakerFoe;
+            return WorthinessDeed.PunchedDown;
         }
 
         return WorthinessDeed.None;
@@ -360,7 +360,7 @@ internal sealed class MjolnirDeedObserver : IDisposable
     }
 
     /// <summary>
-    /// Credit for felling one named guardian. Returns FelledBoss when this name
+    /// Credit for felling one named guardian. Returns FelledAGuardian when this name
     /// was not yet on the local player's record, and marks it there; a guardian
     /// already on the record counts as a stronger foe.
     /// </summary>
@@ -373,7 +373,7 @@ internal sealed class MjolnirDeedObserver : IDisposable
             {
                 // A nameless guardian is never written down, so every kill of it counts as a
                 // first.
-                return WorthinessDeed.FelledBoss;
+                return WorthinessDeed.FelledAGuardian;
             }
 
             if (local.m_customData == null)
@@ -389,18 +389,18 @@ internal sealed class MjolnirDeedObserver : IDisposable
             {
                 if (string.Equals(part, name, StringComparison.Ordinal))
                 {
-                    return WorthinessDeed.FelledStrongerFoe;
+                    return WorthinessDeed.DefeatedStrongerFoe;
                 }
             }
 
             // An empty record becomes "A", and "A" then becomes "A;B".
             local.m_customData[FelledGuardiansKey] = list.Length == 0 ? name : list + ";" + name;
-            return WorthinessDeed.FelledBoss;
+            return WorthinessDeed.FelledAGuardian;
         }
         catch (Exception)
         {
             // Never block the kill or, worse, break a save over this.
-            return WorthinessDeed.FelledBoss;
+            return WorthinessDeed.FelledAGuardian;
         }
     }
 

@@ -7,7 +7,6 @@
  */
 using UnityEngine;
 using ValheimMjolnir.Core.Gameplay;
-using ValheimMjolnir.Game;
 using ValheimMjolnir.Gameplay.Hammer;
 using ValheimMjolnir.Items;
 
@@ -17,15 +16,18 @@ namespace ValheimMjolnir.Gameplay.Abilities
     {
         /// <summary>
         /// Returns null when the ability may start, otherwise the refusal. A missing or non-Mjolnir
-        /// token fails before any message is shown.
+        /// token fails before any message is shown. requireInventory and allowRecoverableDamage
+        /// name the caller's situation; the checks below are the same either way.
         /// </summary>
         internal static AbilityStartResult? Refuse(
             MjolnirAbilityContext context,
             Player player,
             string abilityId,
             ItemDrop.ItemData token,
-            bool bindIfAllowed,
-            bool checkCooldown = true)
+            bool bindIfAllowed = false,
+            bool checkCooldown = true,
+            bool requireInventory = false,
+            bool allowRecoverableDamage = false)
         {
             if (token == null
                 || !MjolnirItemIdentity.IsMjolnir(token)
@@ -55,14 +57,17 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
         /// <summary>
         /// Passes false for both worthiness flags, where Refuse passes the caller's bind flag and
-        /// true. It shows no message on any failure.
+        /// true. It shows no message on any failure. requireMotionlessHold and requireInventory
+        /// name the caller's situation; the checks are the same either way.
         /// </summary>
         internal static bool CanStart(
             MjolnirAbilityContext context,
             Player player,
             string abilityId,
             ItemDrop.ItemData token,
-            bool checkCooldown = true)
+            bool checkCooldown = true,
+            bool requireMotionlessHold = false,
+            bool requireInventory = false)
         {
             return token != null
                 && MjolnirItemIdentity.IsMjolnir(token)

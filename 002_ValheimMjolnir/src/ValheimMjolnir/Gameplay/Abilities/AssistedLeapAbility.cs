@@ -8,7 +8,6 @@
 using System;
 using UnityEngine;
 using ValheimMjolnir.Core.Gameplay;
-using ValheimMjolnir.Game;
 using ValheimMjolnir.Gameplay.Hammer;
 using ValheimMjolnir.Presentation;
 
@@ -66,7 +65,91 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
         public AbilityStartResult Start(MjolnirAbilityContext context)
         {
-            return AbilityStartResult.NotUnlocked;
+            var player = context.Player;
+            if (player == null || !player)
+            {
+                return AbilityStartResult.InvalidState;
+            }
+            if (!context.Config.EnableAssistedLeap.Value)
+            {
+                return AbilityStartResult.Rejected;
+            }
+            var hammer = player.RightItem;
+            var refusal = AbilityGate.Refuse(context, player, AbilityId, hammer, true, false);
+            if (refusal.HasValue)
+            {
+                return refusal.Value;
+            }
+            if (hammer == null)
+            {
+                return AbilityStartResult.InvalidState;
+            }
+            if (player.IsSwimming() || player.IsTeleporting() || player.IsStaggering()
+                || !IsChainAllowed(context, player))
+            {
+                return AbilityStartResult.Blocked;
+            }
+            // Every refusal comes before stamina and cooldown, so a blocked leap costs nothing.
+            if (!LeapMath.HasHeadroom(this.MeasureHeadroom(context, player), RequiredHeadroom))
+            {
+                context.Messages.Show(player, "$msg_mjolnir_busy");
+                return AbilityStartResult.Blocked;
+            }
+
+            // A missing or kinematic body would not carry the forced velocity.
+            var body = player.GetComponent<Rigidbody>();
+            if (body == null || body.isKinematic)
+            {
+                return AbilityStartResult.InvalidState;
+            }
+
+            var direction = ResolveReachDirection(player);
+            var origin = player.transform.position + Vector3.up * ReachOrigin;
+            var range = LeapMath.AnchorDistance(
+                this.ProbeReach(player, origin, direction, context.Config.AssistedLeapRange.Value),
+                context.Config.AssistedLeapRange.Value);
+            if (!LeapMath.HasReachRoom(range))
+            {
+                context.Messages.Show(player, "$msg_mjolnir_busy");
+                return AbilityStartResult.Blocked;
+            }
+            if (!context.Stamina.CanPay(player, context.Config.AssistedLeapStamina.Value))
+            {
+                context.Messages.Show(player, "$msg_mjolnir_stamina");
+                return AbilityStartResult.InsufficientStamina;
+            }
+
+            var speed = context.Config.AssistedLeapPullSpeed.Value;
+            var duration = LeapMath.PullSeconds(range, speed, context.Config.AssistedLeapPullSeconds.Value);
+            context.Stamina.Pay(player, context.Config.AssistedLeapStamina.Value);
+            context.Cooldowns.Start(AbilityId, context.Config.AssistedLeapCooldown.Value);
+            player.ForceJump(direction * (speed * LeapMath.PullSpeedFactor(0f, duration)), false);
+
+            // Presentation runs after every rule has committed, so a rig failure never strands the
+            // stamina already paid; the pull then runs without an animation driver.
+            MjolnirAnimationDriver? animation = null;
+            try
+            {
+                animation = context.Host.EnsureAnimation(player);
+            }
+            catch (Exception exception)
+            {
+                context.Logger.LogWarning($"Mjolnir assisted leap could not reach the rig: {exception}");
+            }
+            MjolnirLeapPull.Begin(player, hammer, origin + direction * range, speed, duration, animation, context.Logger);
+            context.Host.BeginTouchdownProtection(player, context.Config.AssistedLeapProtectionSeconds.Value);
+            try
+            {
+                player.AddNoise(40f);
+                MjolnirEffects.CreateAreaLightningImpact(player.transform.position, context.Config, 0.45f);
+            }
+            catch (Exception exception)
+            {
+                context.Logger.LogWarning($"Mjolnir assisted leap presentation failed: {exception}");
+            }
+            MjolnirRestingSite.Current?.NotifyFirstLeap();
+            context.Logger.LogDebug($"Mjolnir assisted leap pulling {range:0.0}m along the crosshair over {duration:0.00}s.");
+            return AbilityStartResult.Started;
         }
 
         /// <summary>

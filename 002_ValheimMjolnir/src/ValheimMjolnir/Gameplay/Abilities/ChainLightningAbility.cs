@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ValheimMjolnir.Core.Gameplay;
-using ValheimMjolnir.Game;
 using ValheimMjolnir.Gameplay.Hammer;
 using ValheimMjolnir.Presentation;
 
@@ -61,7 +60,74 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
         public AbilityStartResult Start(MjolnirAbilityContext context)
         {
-            return AbilityStartResult.NotUnlocked;
+            var player = context.Player;
+            if (player == null || !player)
+            {
+                return AbilityStartResult.InvalidState;
+            }
+            if (!context.Config.EnableChainLightning.Value || this.route != null)
+            {
+                return AbilityStartResult.Rejected;
+            }
+            var actor = context.Actor;
+            if (actor == null || !actor)
+            {
+                return AbilityStartResult.InvalidState;
+            }
+            var refusal = AbilityGate.Refuse(context, player, AbilityId, actor.Token, false, true);
+            if (refusal.HasValue)
+            {
+                return refusal.Value;
+            }
+            // Stamina is only checked here and paid once a route with at least one jump exists, so
+            // a cast that finds no target costs nothing and starts no cooldown.
+            if (!context.Stamina.CanPay(player, context.Config.ChainLightningStamina.Value))
+            {
+                context.Messages.Show(player, "$msg_mjolnir_stamina");
+                return AbilityStartResult.InsufficientStamina;
+            }
+
+            // The cast centres on the hammer, not on the player.
+            var hammerPosition = actor.Position;
+            this.CollectConductors(context, player, hammerPosition);
+            var settings = new ChainLightningSettings(
+                context.Config.ChainLightningDamage.Value,
+                context.Config.ChainLightningRetained.Value,
+                context.Config.ChainLightningJumpDistance.Value,
+                context.Config.ChainLightningMaximumJumps.Value,
+                context.Config.ChainLightningJumpInterval.Value);
+            var hammer = new LightningConductor(HammerConductorId, LightningConductorKind.Hammer, ToPoint(hammerPosition));
+            // Endpoints that are not admitted metal points get a null component.
+            var built = ChainLightningRouter.Build(in hammer, this.candidates, in settings,
+                (from, to) =>
+                {
+                    this.metalComponentsByPoint.TryGetValue(from, out var fromComponent);
+                    this.metalComponentsByPoint.TryGetValue(to, out var toComponent);
+                    return context.Impact.HasLightningLineOfEffect(ToVector(in from), ToVector(in to), toComponent, true, fromComponent);
+                });
+            if (built.Jumps.Count == 0)
+            {
+                context.Messages.Show(player, "$msg_mjolnir_no_target");
+                return AbilityStartResult.Rejected;
+            }
+
+            context.Stamina.Pay(player, context.Config.ChainLightningStamina.Value);
+            context.Cooldowns.Start(AbilityId, context.Config.ChainLightningCooldown.Value);
+            this.route = built;
+            this.owner = player;
+            this.started = Time.time;
+            this.executedJumps = 0;
+            // Feedback failures are logged and never undo a cast that has already been paid for.
+            try
+            {
+                player.RaiseSkill(Skills.SkillType.Clubs, 1.5f);
+                player.AddNoise(60f);
+            }
+            catch (Exception exception)
+            {
+                context.Logger.LogWarning($"Mjolnir chain lightning cast feedback failed: {exception}");
+            }
+            return AbilityStartResult.Started;
         }
 
         private void CollectConductors(
@@ -104,12 +170,12 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
                 var instanceId = character.GetInstanceID();
                 // Hostility takes precedence. A non-hostile wet character is tagged Hammer when it
-                // is the player and Wet otherwise.
+                // is the player and Player otherwise.
                 var kind = hostile
-                    ? LightningConductorKind.Hostile
+                    ? LightningConductorKind.Enemy
                     : character == player
                         ? LightningConductorKind.Hammer
-                        : LightningConductorKind.Wet;
+                        : LightningConductorKind.Player;
                 if (hostile)
                 {
                     this.charactersById[instanceId] = character;
@@ -207,7 +273,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 var point = ToPoint(metal.Position);
                 this.candidates.Add(new LightningConductor(
                     metal.Id,
-                    LightningConductorKind.Metal,
+                    LightningConductorKind.MetalStructure,
                     point));
                 // Maps each admitted point back to its piece.
                 this.metalComponentsByPoint[point] = metal.Piece;
@@ -235,7 +301,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             {
                 WearNTear.MaterialType.Wood => ConductorMaterialKind.Wood,
                 WearNTear.MaterialType.Stone => ConductorMaterialKind.Stone,
-                WearNTear.MaterialType.Iron => ConductorMaterialKind.Iron,
+                WearNTear.MaterialType.Iron => ConductorMaterialKind.Metal,
                 WearNTear.MaterialType.HardWood => ConductorMaterialKind.HardWood,
                 WearNTear.MaterialType.Marble => ConductorMaterialKind.Marble,
                 WearNTear.MaterialType.Ancient => ConductorMaterialKind.Ancient,
@@ -336,7 +402,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
             // Only hostile jumps whose character is still recorded, not destroyed and alive take
             // damage. Wet, metal and hammer jumps only show the bolt and play sound.
-            if (jump.Kind != LightningConductorKind.Hostile
+            if (jump.Kind != LightningConductorKind.Enemy
                 || !this.charactersById.TryGetValue(
                     jump.ConductorId,
                     out var candidate)

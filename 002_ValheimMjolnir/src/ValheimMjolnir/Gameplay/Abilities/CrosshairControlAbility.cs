@@ -280,10 +280,10 @@ namespace ValheimMjolnir.Gameplay.Abilities
             nextStaminaTick =
                 CrosshairControlPolicy.NextStaminaTick(Time.time);
             // The full formula applies only while the actor is controlled and its logical state is
-            // Idle; otherwise the flat maintenance drain is halved, so a drain of 4 charges 2 per
+            // CrosshairControlled; otherwise the flat maintenance drain is halved, so a drain of 4 charges 2 per
             // tick.
             float cost = actor.IsCrosshairControlled
-                && actor.LogicalState == MjolnirState.Idle
+                && actor.LogicalState == MjolnirState.CrosshairControlled
                 ? AbilityMath.CrosshairControlStaminaCost(
                     context.Config.CrosshairControlBaseStamina.Value,
                     actor.Speed,

@@ -97,7 +97,74 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
         public AbilityStartResult Start(MjolnirAbilityContext context)
         {
-            return AbilityStartResult.NotUnlocked;
+            Player player = context.Player;
+            MjolnirWorldActor actor = context.Actor;
+            if (player == null || !player || actor == null || !actor)
+            {
+                return AbilityStartResult.InvalidState;
+            }
+            if (!context.Config.EnableCyclone.Value || IsActive)
+            {
+                return AbilityStartResult.Rejected;
+            }
+            AbilityStartResult? refusal = AbilityGate.Refuse(context, player, AbilityId, actor.Token, true);
+            if (refusal.HasValue)
+            {
+                return refusal.Value;
+            }
+            // Starting requires one second's worth of upkeep up front.
+            if (!context.Stamina.CanPay(player, context.Config.CycloneStaminaPerSecond.Value))
+            {
+                context.Messages.Show(player, "$msg_mjolnir_stamina");
+                return AbilityStartResult.InsufficientStamina;
+            }
+            // The hammer cannot be taken while the player is steering it.
+            if (actor.IsCrosshairControlled && actor.LogicalState == ValheimMjolnir.Core.State.MjolnirState.CrosshairControlled)
+            {
+                context.Messages.Show(player, "$msg_mjolnir_busy");
+                return AbilityStartResult.Blocked;
+            }
+            // Hostiles are gathered around the player, but the route is ordered from the hammer's
+            // current position; with none in range the hammer heads straight for its orbit slot.
+            BuildChainRoute(player, actor.Position, context.Config.CycloneTargetRange.Value);
+            Vector3 firstTarget = chainTargets.Count > 0
+                ? chainTargets[0].GetCenterPoint()
+                : FirstOrbitPoint(context, player, actor.Position);
+            // Floored at 1 so the engage rates stay positive: speed 20 accelerates at 80 and
+            // brakes at 100.
+            float linearSpeed = Mathf.Max(1f, context.Config.CycloneLinearSpeed.Value);
+            if (!actor.BeginAbilityControl(firstTarget, linearSpeed, linearSpeed * 4f, linearSpeed * 5f, true))
+            {
+                ClearRoute();
+                return AbilityStartResult.Blocked;
+            }
+            owner = player;
+            phase = chainTargets.Count > 0 ? CyclonePhase.Chaining : CyclonePhase.Orbiting;
+            chainIndex = 0;
+            chainTargetStarted = Time.time;
+            lastHammerPosition = actor.Position;
+            wakePrevious = actor.Position;
+            wakeOlder = actor.Position;
+            nextWakeAt = Time.time;
+            context.Stamina.BeginDrain(DrainId, context.Config.CycloneStaminaPerSecond.Value);
+            rotation = MjolnirLoopingSound.Attach(MjolnirSoundCue.CycloneRotation, actor.transform, context.Config);
+            rotation?.SetLevel(chainTargets.Count > 0 ? 0.7f : 0.35f);
+            // Effect failures are logged and never abort the start.
+            try
+            {
+                MjolnirEffects.CreateAreaLightningImpact(actor.Position, context.Config, 0.5f);
+                MjolnirEffects.PlayVanillaSound("sfx_thunder", actor.Position, 0.55f, 1.08f);
+            }
+            catch (Exception exception)
+            {
+                context.Logger.LogWarning($"Mjolnir enemy-chain presentation failed: {exception}");
+            }
+            if (phase == CyclonePhase.Orbiting)
+            {
+                BeginOrbit(context, player, actor);
+            }
+            context.Logger.LogDebug($"Mjolnir chain route acquired {chainTargets.Count} hostile(s).");
+            return AbilityStartResult.Started;
         }
 
         /// <summary>

@@ -460,17 +460,17 @@ internal sealed class FlightAbility : IMjolnirAbility
         MjolnirFlightController previousController = controller;
         // The phase and flight state are captured before the fields are cleared, because the
         // logging and the landing observer below need them.
-        FlightPhase completedPhase = previousController?.State ?? FlightPhase.Idle;
+        FlightPhase completedPhase = previousController?.State ?? FlightPhase.Inactive;
         bool wasFlying = previousOwner != null || previousToken is not null || previousController != null;
 
         // The landing observer is started only when asked for, when the player can be observed,
-        // and when the controller did not end in the Perching phase.
+        // and when the controller did not end in the Grounded phase.
         bool startLandingObserver = observeLanding
                                     && previousOwner != null
                                     && previousToken is not null
                                     && MjolnirFlightLandingObserver.CanObservePostFlightLanding(previousOwner)
                                     && previousController != null
-                                    && previousController.State != FlightPhase.Perching;
+                                    && previousController.State != FlightPhase.Grounded;
         // The last airborne velocity is read before the controller is stopped and cleared.
         Vector3 landingVelocity = previousController != null ? previousController.LastAirborneVelocity : Vector3.zero;
 
@@ -480,7 +480,7 @@ internal sealed class FlightAbility : IMjolnirAbility
             // If the stop preview fails, it is only logged, and the stop carries on without an
             // authority commit.
             if (transitionAuthority && previousToken is not null)
-                stopAuthority = context.Authority.Preview(previousToken, ValheimMjolnir.Core.State.MjolnirCommand.StopFlight, "Stop");
+                stopAuthority = context.Authority.Preview(previousToken, ValheimMjolnir.Core.State.MjolnirCommand.EndFlight, "Stop");
         }
         catch (System.Exception failure)
         {
@@ -555,9 +555,9 @@ internal sealed class FlightAbility : IMjolnirAbility
 
         if (wasFlying)
         {
-            // The Perching phase is logged as a confirmed landing. Any other phase is logged by
+            // The Grounded phase is logged as a confirmed landing. Any other phase is logged by
             // its name.
-            string phase = completedPhase == FlightPhase.Perching
+            string phase = completedPhase == FlightPhase.Grounded
                 ? "confirmed landing"
                 : completedPhase.ToString();
             context.Logger.LogDebug($"Mjolnir flight cleanup complete ({phase}); held-hammer and presentation state restored.");

@@ -305,11 +305,11 @@ namespace ValheimMjolnir.Gameplay.Abilities
                     destructible != null && destructibleComponent != null,
                     EstimateHealth(destructibleComponent),
                     context.Config.FlightChargeLightStructureThreshold.Value);
-                if (impact == ChargeImpact.BreakLight && destructible != null && destructibleComponent != null)
+                if (impact == ChargeImpact.Light && destructible != null && destructibleComponent != null)
                 {
                     BreakLightStructure(context, player, destructible, destructibleComponent);
                 }
-                else if (impact == ChargeImpact.HeavyImpact && hit.distance < allowedStep)
+                else if (impact == ChargeImpact.Heavy && hit.distance < allowedStep)
                 {
                     allowedStep = Mathf.Max(0f, hit.distance - 0.1f);
                     heavyImpact = true;

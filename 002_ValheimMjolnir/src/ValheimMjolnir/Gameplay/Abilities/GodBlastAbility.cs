@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ValheimMjolnir.Core.Config;
 using ValheimMjolnir.Core.Gameplay;
 using ValheimMjolnir.Items;
 using ValheimMjolnir.Presentation;
@@ -493,7 +492,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 chargeLight,
                 anchor,
                 context.Config,
-                MjolnirLightPhase.Held,
+                MjolnirLightPhase.Equipped,
                 charge01);
             chargeHum = MjolnirEffects.EnsureChargeHum(chargeHum, anchor);
             MjolnirEffects.UpdateChargeHum(chargeHum, charge01);

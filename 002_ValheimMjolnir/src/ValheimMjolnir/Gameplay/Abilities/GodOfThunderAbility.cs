@@ -78,7 +78,65 @@ internal sealed class GodOfThunderAbility : IMjolnirAbility
 
     public AbilityStartResult Start(MjolnirAbilityContext context)
     {
-        return AbilityStartResult.NotUnlocked;
+        Player player = context.Player;
+        if (player == null || !player)
+        {
+            return AbilityStartResult.InvalidState;
+        }
+        if (!context.Config.EnableGodOfThunder.Value || active)
+        {
+            return AbilityStartResult.Rejected;
+        }
+        AbilityStartResult? refusal = AbilityGate.Refuse(context, player, AbilityId, player.RightItem, true, true);
+        if (refusal.HasValue)
+        {
+            return refusal.Value;
+        }
+        if (!GodOfThunderMath.CanActivate(passives.Charge, context.Config.GodOfThunderMinimumCharge.Value))
+        {
+            context.Messages.Show(player, "$msg_mjolnir_no_charge");
+            return AbilityStartResult.Blocked;
+        }
+
+        duration = GodOfThunderMath.Duration(context.Config.GodOfThunderDurationSeconds.Value);
+        // Charge is spent only after every refusal check passes, and nothing after this point
+        // gives it back.
+        passives.SpendCharge();
+        DamageMultiplier = GodOfThunderMath.DamageMultiplier(context.Config.GodOfThunderDamageMultiplier.Value);
+        StaminaMultiplier = GodOfThunderMath.StaminaMultiplier(context.Config.GodOfThunderStaminaMultiplier.Value);
+        owner = player;
+        started = Time.time;
+        // The first target search happens on the first Tick.
+        nextStrikeAt = Time.time;
+        pendingStrikeAt = 0f;
+        pendingStrikePoint = Vector3.zero;
+        strikePending = false;
+        active = true;
+        context.Stamina.BeginDrain(DrainId, context.Config.GodOfThunderStaminaPerSecond.Value);
+        // The cooldown starts at activation and runs alongside the active duration.
+        context.Cooldowns.Start(AbilityId, context.Config.GodOfThunderCooldown.Value);
+        // A presentation failure is logged and the mode stays active.
+        try
+        {
+            Presentation.MjolnirEffects.PulseAbilityLightning(player, context.Config);
+            Presentation.MjolnirEffects.CreateWorthinessAscension(player, WorthinessTier.ThorApproved, context.Config);
+            Presentation.MjolnirEffects.CreateAreaLightningImpact(player.transform.position, context.Config, 1.2f);
+            Presentation.MjolnirEffects.Shake(player.transform.position, 30f, 1.1f, context.Config);
+            player.AddNoise(120f);
+            Presentation.MjolnirAudio.Play(MjolnirSoundCue.GodOfThunderActivation, player.transform.position, context.Config);
+            ambience = Presentation.MjolnirLoopingSound.Attach(MjolnirSoundCue.GodOfThunderAmbience, player.transform, context.Config);
+            ambience?.SetLevel(1f);
+            // Stop destroys the aura if the mode ends before the duration does.
+            aura = Presentation.MjolnirEffects.CreateHammerAura(player.transform, context.Config, duration);
+        }
+        catch (Exception exception)
+        {
+            context.Logger.LogWarning($"Mjolnir God of Thunder activation presentation failed: {exception}");
+        }
+
+        MjolnirRestingSite.Current?.NotifyGodOfThunder();
+        context.Logger.LogDebug($"Mjolnir God of Thunder active for {duration:0.0}s.");
+        return AbilityStartResult.Started;
     }
 
     internal void TickInput(

@@ -55,7 +55,68 @@ internal sealed class GroundSlamAbility : IMjolnirAbility
 
     public AbilityStartResult Start(MjolnirAbilityContext context)
     {
-        return AbilityStartResult.NotUnlocked;
+        Player player = context.Player;
+        if (player == null || !player)
+        {
+            return AbilityStartResult.InvalidState;
+        }
+        if (!context.Config.EnableGroundSlam.Value)
+        {
+            return AbilityStartResult.Blocked;
+        }
+
+        ItemDrop.ItemData held = player.RightItem;
+        if (held == null || !MjolnirItemIdentity.IsMjolnir(held)
+            || !context.Worthiness.CanUse(player, held, true, true))
+        {
+            // Ends flight as well for an unworthy or non-hammer hand, not just this slam.
+            context.Host.StopFlight(true, true);
+            return AbilityStartResult.NotUnlocked;
+        }
+        if (!context.Stamina.CanPay(player, context.Config.LightningStamina.Value))
+        {
+            context.Messages.Show(player, "$msg_mjolnir_stamina", 0L, 0f);
+            return AbilityStartResult.InsufficientStamina;
+        }
+
+        MjolnirAuthorityPreview preview = context.Authority.Preview(
+            held,
+            MjolnirCommand.BeginGroundSlam,
+            nameof(Start));
+        if (!preview.ShouldProceed)
+        {
+            return AbilityStartResult.Blocked;
+        }
+        // These flags record how far the start got, so rollback undoes only what ran.
+        bool committed = false;
+        bool flightStopped = false;
+        try
+        {
+            context.Stamina.Pay(player, context.Config.LightningStamina.Value);
+            MjolnirFlightController.For(player)?.BeginSlamWindup();
+            context.Host.StopFlight(false, false);
+            flightStopped = true;
+            held.m_customData["com.jalledex.valheimmjolnir.state"]
+                = "GroundSlam";
+            owner = player;
+            token = held;
+            started = Time.time;
+            impactResolved = false;
+            context.Host.ClearTouchdownProtection();
+            // From the commit on, rollback goes through Cancel instead of Abandon.
+            context.Authority.Commit(preview);
+            committed = true;
+            ApplyDescentVelocity(player);
+        }
+        catch
+        {
+            RollbackFailedStart(context, held, preview, committed, flightStopped);
+            throw;
+        }
+        context.Logger.LogDebug(
+            "Mjolnir ground-slam descent started; " +
+            "impact effects are deferred until confirmed contact.");
+        return AbilityStartResult.Started;
     }
 
     private void RollbackFailedStart(
@@ -74,7 +135,7 @@ internal sealed class GroundSlamAbility : IMjolnirAbility
         }
 
         context.Authority.Abandon(preview, "exception");
-        // If flight was already stopped, the held state is restored and a StopRide command is
+        // If flight was already stopped, the held state is restored and an EndFlight command is
         // committed so the ride state matches.
         if (flightStopped)
         {
@@ -85,7 +146,7 @@ internal sealed class GroundSlamAbility : IMjolnirAbility
             started = 0f;
             MjolnirAuthorityPreview recovery = context.Authority.Preview(
                 held,
-                MjolnirCommand.StopRide,
+                MjolnirCommand.EndFlight,
                 "ground-slam-rollback");
             context.Authority.Commit(recovery);
         }
@@ -208,7 +269,7 @@ internal sealed class GroundSlamAbility : IMjolnirAbility
         ItemDrop.ItemData currentToken = token;
         MjolnirAuthorityPreview preview = context.Authority.Preview(
             currentToken,
-            MjolnirCommand.FinishSlam,
+            MjolnirCommand.CompleteGroundSlam,
             nameof(CompleteImpact));
         if (!preview.ShouldProceed)
         {
@@ -323,7 +384,7 @@ internal sealed class GroundSlamAbility : IMjolnirAbility
                 1.25f,
                 context.Config);
             Presentation.MjolnirAudio.Play(
-                ValheimMjolnir.Core.Gameplay.MjolnirSoundCue.GroundSlam,
+                ValheimMjolnir.Core.Gameplay.MjolnirSoundCue.GroundSlamImpact,
                 point,
                 context.Config,
                 1f,
@@ -375,7 +436,7 @@ internal sealed class GroundSlamAbility : IMjolnirAbility
             ? null
             : context.Authority.Preview(
                 currentToken,
-                MjolnirCommand.FinishSlam,
+                MjolnirCommand.CompleteGroundSlam,
                 nameof(Cancel));
         try
         {

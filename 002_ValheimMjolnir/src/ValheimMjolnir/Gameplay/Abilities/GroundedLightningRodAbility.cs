@@ -75,7 +75,55 @@ internal sealed class GroundedLightningRodAbility : IMjolnirAbility
 
     public AbilityStartResult Start(MjolnirAbilityContext context)
     {
-        return AbilityStartResult.NotUnlocked;
+        Player player = context.Player;
+        MjolnirWorldActor actor = context.Actor;
+        if (player == null || !player || actor == null || !actor)
+        {
+            return AbilityStartResult.InvalidState;
+        }
+        if (!context.Config.EnableGroundedLightningRod.Value
+            || !context.Cooldowns.IsReady(AbilityId))
+        {
+            return AbilityStartResult.Blocked;
+        }
+        // The hammer lies in the world as the actor's token, so it need not be equipped.
+        if (!context.Worthiness.CanUse(player, actor.Token, false, true)
+            || !context.IsTierUnlocked(AbilityId))
+        {
+            context.ShowTierRefusal(player, AbilityId);
+            return AbilityStartResult.NotUnlocked;
+        }
+        if (!ValheimMjolnir.Core.Gameplay.AbilityConflictRules.CanStart(
+                AbilityId,
+                context.State.Ability,
+                context.State.Hammer))
+        {
+            return AbilityStartResult.Blocked;
+        }
+        if (!context.Stamina.CanPay(player, context.Config.GroundedLightningRodStamina.Value))
+        {
+            context.Messages.Show(player, "$msg_mjolnir_stamina", 0L, 0f);
+            return AbilityStartResult.InsufficientStamina;
+        }
+        if (!TryFindLanding(actor, out RaycastHit selected))
+        {
+            context.Messages.Show(player, "$msg_mjolnir_invalid_ground", 0L, 0f);
+            return AbilityStartResult.InvalidState;
+        }
+        // Planting comes before stamina and cooldown are charged, so a rejected plant costs
+        // nothing.
+        if (!actor.Plant(selected.point, selected.normal))
+        {
+            return AbilityStartResult.Blocked;
+        }
+        context.Stamina.Pay(player, context.Config.GroundedLightningRodStamina.Value);
+        context.Cooldowns.Start(AbilityId, context.Config.GroundedLightningRodCooldown.Value);
+        owner = player;
+        planted = actor;
+        // All three timers start now, so the first Tick both scans and pulses.
+        plantedAt = nextScan = nextPulse = Time.time;
+        targets.Clear();
+        return AbilityStartResult.Started;
     }
 
     private bool TryFindLanding(

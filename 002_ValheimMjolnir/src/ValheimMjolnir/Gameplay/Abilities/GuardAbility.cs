@@ -44,7 +44,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
         {
             if (!CanStart(context) || context.Player == null || context.Token == null)
                 return AbilityStartResult.Blocked;
-            if (!context.Worthiness.CanUse(context.Player, context.Token, requireOwnership: true, allowRecoverableDamage: true) || !context.IsTierUnlocked(AbilityId))
+            if (!context.Worthiness.CanUse(context.Player, context.Token, true, true) || !context.IsTierUnlocked(AbilityId))
             {
                 context.ShowTierRefusal(context.Player, AbilityId);
                 return AbilityStartResult.NotUnlocked;
@@ -54,8 +54,8 @@ namespace ValheimMjolnir.Gameplay.Abilities
             if (!context.Stamina.CanPay(context.Player, 0.01f))
                 return AbilityStartResult.InsufficientStamina;
             // The preview is abandoned on refusal or committed below; Complete later sends
-            // CompleteGuard to pair with this StartGuard.
-            authorityPreview = context.Authority.Preview(context.Token, Core.State.MjolnirCommand.StartGuard, "guard-start");
+            // CompleteGuard to pair with this BeginGuard.
+            authorityPreview = context.Authority.Preview(context.Token, Core.State.MjolnirCommand.BeginGuard, "guard-start");
             if (!authorityPreview.ShouldProceed)
             {
                 context.Authority.Abandon(authorityPreview, "guard-blocked");

@@ -71,7 +71,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             {
                 // A horizontal rejection shows the busy message; other rejections show invalid
                 // ground.
-                context.Messages.Show(player, rejection == HeavenfallRejection.Horizontal
+                context.Messages.Show(player, rejection == HeavenfallRejection.OutOfRange
                     ? "$msg_mjolnir_busy" : "$msg_mjolnir_invalid_ground");
                 return AbilityStartResult.Blocked;
             }
@@ -153,7 +153,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 if (hit.normal.y < 0.30f)
                     continue;
                 if (context.Impact.ShouldIgnoreLightningCollider(hit.collider,
-                    overhead: true))
+                    true))
                     continue;
                 nearest = hit.distance;
                 acquired = hit.point;

@@ -103,7 +103,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             internal float ShapeSample { get; }
 
             internal bool Heavy => LargeComboRhythm.IsWeighty(Role);
-            internal bool Quick => Role == LargeComboRole.Flourish;
+            internal bool Quick => Role == LargeComboRole.Burst;
             internal float Presentation => LargeComboRhythm.PresentationScale(Role);
         }
 
@@ -530,7 +530,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 ref localHammer,
                 legProgress,
                 legLookahead,
-                ref sample);
+                out sample);
             Vector3 aim = ClearGround(locked, ToWorld(locked, in sample));
             if (!MjolnirAbilityCommon.IsFinite(aim) || !actor.UpdateAbilityControlTarget(aim))
             {
@@ -600,9 +600,9 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 context.Config.LargeEnemyComboAnticipationSeconds.Value * LargeComboRhythm.AnticipationScale(beat.Role),
                 beat.Manoeuvre,
                 beat.Heavy);
-            // Flourish beats skip the wind-up entirely. The anticipation time is still computed
+            // Burst beats skip the wind-up entirely. The anticipation time is still computed
             // but never waited on.
-            if (beat.Role == LargeComboRole.Flourish)
+            if (beat.Role == LargeComboRole.Burst)
             {
                 BeginStrike(context, actor, locked);
                 return;
@@ -771,7 +771,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 beat.Manoeuvre);
             followThroughEnd = ClearGround(locked, ToWorld(locked, in end));
             // Worked example: the base 0.2 s becomes 0.27 s after a heavy beat and 0.14 s after a
-            // Flourish.
+            // Burst.
             followThroughUntil = Time.time + FollowThroughSeconds * (beat.Heavy ? 1.35f : beat.Quick ? 0.7f : 1f);
             // Zero means no hit-stop; TickFollowThrough treats any positive value as a pending
             // release time.
@@ -893,10 +893,10 @@ namespace ValheimMjolnir.Gameplay.Abilities
                     Quaternion.LookRotation(Vector3.up, basisForward),
                     heavy ? 10f : 5f,
                     heavy ? 22f : 11f);
-                MjolnirAudio.Play(MjolnirSoundCue.Impact, point, context.Config, heavy ? 0.95f : 0.5f, heavy ? 0.86f : 1.18f);
+                MjolnirAudio.Play(MjolnirSoundCue.BarrageImpact, point, context.Config, heavy ? 0.95f : 0.5f, heavy ? 0.86f : 1.18f);
                 if (heavy)
                 {
-                    MjolnirAudio.Play(MjolnirSoundCue.HeavyImpact, point, context.Config, 0.8f, 0.82f);
+                    MjolnirAudio.Play(MjolnirSoundCue.BarrageImpact, point, context.Config, 0.8f, 0.82f);
                 }
 
                 EmitBodyChainLightning(context, locked, point, heavy);
@@ -923,7 +923,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             repositionInitialized = false;
             hitStopUntil = 0f;
             // Worked example: with an impact interval of 0.5 s the pause is 0.8 s after a heavy
-            // beat, 0.2 s after a Flourish, and 0.375–0.6 s otherwise.
+            // beat, 0.2 s after a Burst, and 0.375–0.6 s otherwise.
             float pauseScale = completedBeat.Heavy
                 ? 1.6f
                 : completedBeat.Quick ? 0.4f : UnityEngine.Random.Range(0.75f, 1.2f);
@@ -1148,7 +1148,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             finisherImpactApplied = false;
             EmitDoubleFinisherTrails(context, actor, locked, 1.1f);
             MjolnirEffects.Shake(locked.GetCenterPoint(), FinisherCaptureShakeRadius, FinisherCaptureShakeStrength, context.Config);
-            MjolnirAudio.Play(MjolnirSoundCue.Impact, locked.GetCenterPoint(), context.Config, 0.55f, 0.82f);
+            MjolnirAudio.Play(MjolnirSoundCue.BarrageImpact, locked.GetCenterPoint(), context.Config, 0.55f, 0.82f);
             context.Logger.LogDebug($"Mjolnir large-target finisher state: {LargeEnemyComboState.FinisherCapture}.");
         }
 
@@ -1332,7 +1332,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 MjolnirEffects.CreatePlannedLightningStrike(point, 5.2f, context.Config, 1.7f);
                 MjolnirEffects.CreateImpactShockwave(point, 6f, context.Config, 1.6f);
                 MjolnirEffects.TryCreateVanillaEffect("vfx_HitSparks", point, Quaternion.identity, 12f, 26f);
-                MjolnirAudio.Play(MjolnirSoundCue.HeavyImpact, point, context.Config, 1f, 0.78f);
+                MjolnirAudio.Play(MjolnirSoundCue.BarrageImpact, point, context.Config, 1f, 0.78f);
                 MjolnirEffects.Shake(point, 34f, 0.95f, context.Config);
                 EmitDoubleFinisherTrails(context, actor, locked, 1.9f);
             }
@@ -1453,7 +1453,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
         )
         {
             airHitIndex = 0;
-            airAnchor = LargeComboAnchor.Middle;
+            airAnchor = LargeComboAnchor.ChestFront;
             state = LargeEnemyComboState.FinisherAirCombo;
             stateStartedAt = Time.time;
             BeginAirApproach(context, actor, locked);
@@ -1633,7 +1633,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                     8f,
                     18f);
                 // Pitch rises 0.06 per landed air hit, so the sequence climbs audibly.
-                MjolnirAudio.Play(MjolnirSoundCue.Impact, point, context.Config, 0.8f, 1.05f + airHitIndex * 0.06f);
+                MjolnirAudio.Play(MjolnirSoundCue.BarrageImpact, point, context.Config, 0.8f, 1.05f + airHitIndex * 0.06f);
                 EmitBodyChainLightning(context, locked, point, true);
                 MjolnirEffects.Shake(point, 24f, 0.5f, context.Config);
             }
@@ -1752,7 +1752,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             downstrikeDeadline = Time.time + FinisherDownstrikeDeadline;
             float lightning = Mathf.Max(1f, context.Config.LargeEnemyComboFinisherLightningMultiplier.Value);
             MjolnirEffects.CreateLightningBolt(actor.Position + Vector3.up * 24f, actor.Position, context.Config, lightning);
-            MjolnirAudio.Play(MjolnirSoundCue.Thunder, actor.Position, context.Config, 0.9f, 0.76f);
+            MjolnirAudio.Play(MjolnirSoundCue.ThunderClap, actor.Position, context.Config, 0.9f, 0.76f);
             MjolnirEffects.Shake(actor.Position, 26f, 0.48f, context.Config);
             context.Logger.LogDebug(
                 $"Mjolnir large-target finisher downstrike started: initial={context.Config.LargeEnemyComboFinisherInitialDownwardVelocity.Value:F1}, " +
@@ -1900,7 +1900,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 }
 
                 MjolnirFearWave.Apply(finisherGround, context.Worthiness.GetWorthinessLevel(owner) / 100f, 1f, context.Config);
-                MjolnirAudio.Play(MjolnirSoundCue.GroundSlam, finisherGround, context.Config, lightning, 0f);
+                MjolnirAudio.Play(MjolnirSoundCue.GroundSlamImpact, finisherGround, context.Config, lightning, 0f);
                 MjolnirEffects.Shake(finisherGround, 42f, 1.1f, context.Config);
             }
             catch (Exception exception)
@@ -2361,8 +2361,8 @@ namespace ValheimMjolnir.Gameplay.Abilities
             // 0 to 3.
             comboEnding = (ComboEnding)UnityEngine.Random.Range(0, MaximumEndingStrikes);
             LargeComboRole[] roles = LargeComboRhythm.Build(beatCount, UnityEngine.Random.value);
-            LargeComboManoeuvre previousManoeuvre = LargeComboManoeuvre.None;
-            LargeComboAnchor previousAnchor = LargeComboAnchor.Middle;
+            LargeComboManoeuvre previousManoeuvre = LargeComboManoeuvre.SweepingSidePass;
+            LargeComboAnchor previousAnchor = LargeComboAnchor.ChestFront;
             // The side alternates on every beat starting from a random one, so consecutive beats
             // come from opposite flanks.
             float lateralSign = UnityEngine.Random.value < 0.5f ? -1f : 1f;
@@ -2371,11 +2371,11 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 LargeComboRole role = roles[i];
                 // Only the last-strike role uses the ending's manoeuvre. Every other beat is
                 // chosen to differ from its predecessor via SelectManoeuvre.
-                LargeComboManoeuvre manoeuvre = role == LargeComboRole.LastStrike
+                LargeComboManoeuvre manoeuvre = role == LargeComboRole.Finisher
                     ? FinishingManoeuvre(comboEnding)
                     : LargeComboChoreography.SelectManoeuvre(
                         previousManoeuvre,
-                        role == LargeComboRole.Flourish,
+                        role == LargeComboRole.Burst,
                         UnityEngine.Random.value,
                         UnityEngine.Random.value);
                 LargeComboAnchor anchor = LargeComboChoreography.SelectAnchor(previousAnchor, i == 0, UnityEngine.Random.value);
@@ -2391,14 +2391,14 @@ namespace ValheimMjolnir.Gameplay.Abilities
             switch (ending)
             {
             case ComboEnding.LoopCrush:
-                return LargeComboManoeuvre.LoopCrush;
+                return LargeComboManoeuvre.VerticalLoop;
             case ComboEnding.Skyfall:
-                return LargeComboManoeuvre.Skyfall;
+                return LargeComboManoeuvre.OverheadDive;
             case ComboEnding.AlternatingHaymaker:
-                return LargeComboManoeuvre.AlternatingHaymaker;
+                return LargeComboManoeuvre.FigureEight;
             // RearAndOverhead, and any value not listed, maps to RearSweep.
             default:
-                return LargeComboManoeuvre.RearSweep;
+                return LargeComboManoeuvre.RearHook;
             }
         }
 

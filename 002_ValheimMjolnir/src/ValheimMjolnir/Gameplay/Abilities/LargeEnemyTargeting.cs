@@ -64,16 +64,16 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 LargeEnemyClassificationSource normalizedSource;
                 switch (verdict)
                 {
-                    case LargeTargetVerdict.BossClassification:
+                    case LargeTargetVerdict.Boss:
                         normalizedSource = LargeEnemyClassificationSource.BossClassification;
                         break;
-                    case LargeTargetVerdict.SizeThreshold:
+                    case LargeTargetVerdict.Size:
                         normalizedSource = source;
                         break;
-                    case LargeTargetVerdict.MassThreshold:
+                    case LargeTargetVerdict.SubstantialAndHeavy:
                         normalizedSource = LargeEnemyClassificationSource.Mass;
                         break;
-                    case LargeTargetVerdict.MaxHealthFallback:
+                    case LargeTargetVerdict.SubstantialAndTough:
                         normalizedSource = LargeEnemyClassificationSource.MaxHealthFallback;
                         break;
                     default:

@@ -12,7 +12,6 @@
 using System;
 using BepInEx.Logging;
 using UnityEngine;
-using ValheimMjolnir.Core.Config;
 using ValheimMjolnir.Core.Gameplay;
 using ValheimMjolnir.Core.State;
 using ValheimMjolnir.Gameplay.Passives;
@@ -306,7 +305,7 @@ internal sealed class LightningAbility : IMjolnirAbility
         // On the Cast route the same item instance must still be in the right hand. Other routes
         // need a world snapshot that still matches the token's identity and is in a
         // lightning-capable state.
-        bool sourceValid = lightningRoute == LightningCastRoute.Cast
+        bool sourceValid = lightningRoute == LightningCastRoute.AimedMultiStrike
             ? ReferenceEquals(player.RightItem, lightningChargeToken)
             : lightningChargeToken != null &&
               TryRevalidateLightningWorldSource(context, lightningChargeToken, out sourcePosition);
@@ -315,7 +314,7 @@ internal sealed class LightningAbility : IMjolnirAbility
         float charge = Time.time - lightningChargeStart;
         // A failed refresh does not cancel the charge here. It clears hasLightningChargePoint, so
         // a release on such a frame discharges nothing and cancels instead.
-        hasLightningChargePoint = lightningRoute == LightningCastRoute.Cast
+        hasLightningChargePoint = lightningRoute == LightningCastRoute.AimedMultiStrike
             ? TryResolveCrosshairLightningPoint(context, player, out lightningChargePoint)
             : TryRevalidateLightningWorldSource(context, lightningChargeToken, out lightningChargePoint);
         // Presentation failures must not stop the charge. The effects are released and dropped,
@@ -371,7 +370,7 @@ internal sealed class LightningAbility : IMjolnirAbility
             context.Host.NextChargeArcAt = Time.time;
             // Only the equipped hammer gets the Charging marker. A world-source charge leaves the
             // token's custom data unchanged.
-            if (lightningRoute == LightningCastRoute.Cast)
+            if (lightningRoute == LightningCastRoute.AimedMultiStrike)
                 token.m_customData["com.jalledex.valheimmjolnir.state"] = "Charging";
             context.Authority.Commit(preview);
         }
@@ -390,7 +389,7 @@ internal sealed class LightningAbility : IMjolnirAbility
             if (anchor != null)
             {
                 lightningChargeGlow = MjolnirEffects.CreateStateLight(anchor, context.Config,
-                    MjolnirLightPhase.LightningCharge);
+                    MjolnirLightPhase.Charging);
                 lightningChargeHum = MjolnirEffects.CreateChargeHum(anchor);
             }
         }
@@ -425,7 +424,7 @@ internal sealed class LightningAbility : IMjolnirAbility
         // The Ensure helpers take the current glow and hum, possibly null after a fault, and
         // return the instances to keep.
         lightningChargeGlow = MjolnirEffects.EnsureStateLight(
-            lightningChargeGlow, anchor, context.Config, MjolnirLightPhase.LightningCharge, normalized);
+            lightningChargeGlow, anchor, context.Config, MjolnirLightPhase.Charging, normalized);
         lightningChargeHum = MjolnirEffects.EnsureChargeHum(lightningChargeHum, anchor);
         MjolnirEffects.UpdateChargeHum(lightningChargeHum, normalized);
         MjolnirEffects.CreateChargeArc(anchor, context.Config, normalized, true);
@@ -468,7 +467,7 @@ internal sealed class LightningAbility : IMjolnirAbility
         if (player.IsTeleporting() || player.IsStaggering()) { context.Messages.Show(player, "$msg_mjolnir_busy"); return false; }
         if (!context.Stamina.CanPay(player, context.Config.LightningMinimumStamina.Value))
         { context.Messages.Show(player, "$msg_mjolnir_stamina"); return false; }
-        if (route == LightningCastRoute.Cast
+        if (route == LightningCastRoute.AimedMultiStrike
             ? !TryResolveCrosshairLightningPoint(context, player, out lightningChargePoint)
             : !TryRevalidateLightningWorldSource(context, token, out lightningChargePoint))
         { context.Messages.Show(player, "$msg_mjolnir_invalid_ground"); return false; }
@@ -480,7 +479,7 @@ internal sealed class LightningAbility : IMjolnirAbility
     /// <summary>
     /// An existing world snapshot takes priority: if the registry has one, the charge always comes
     /// from that world hammer and the equipped path is never tried. Snapshot states without a
-    /// mapping become Unknown. The route comes from LightningRoutePolicy, and a None route is
+    /// mapping become Unavailable. The route comes from LightningRoutePolicy, and a Reject route is
     /// reported as busy.
     /// </summary>
     private static bool TryResolveLightningSource(MjolnirAbilityContext context, Player player,
@@ -489,24 +488,17 @@ internal sealed class LightningAbility : IMjolnirAbility
     {
         if (context.Registry.TryGetWorldSnapshot(out MjolnirWorldSnapshot snapshot))
         {
-            MjolnirState state = snapshot.State;
-            sourceState = state == MjolnirState.Flying ? MjolnirHammerState.Flying
-                : state == MjolnirState.ReturnMoving ? MjolnirHammerState.ReturnMoving
-                : state == MjolnirState.ReturnCatch ? MjolnirHammerState.ReturnCatching
-                : state == MjolnirState.Fallen ? MjolnirHammerState.Fallen
-                : state == MjolnirState.PickupAnimating ? MjolnirHammerState.PickupAnimating
-                : state == MjolnirState.ReturnImpact ? MjolnirHammerState.ReturnImpact
-                : MjolnirHammerState.Unknown;
+            sourceState = HammerStateProjection.FromLogicalState(snapshot.State);
             route = LightningRoutePolicy.Resolve(sourceState);
             token = snapshot.Token; sourcePosition = snapshot.Position;
-            if (route != LightningCastRoute.None) return true;
+            if (route != LightningCastRoute.Reject) return true;
             context.Messages.Show(player, "$msg_mjolnir_busy");
             return false;
         }
         // The out values are assigned before validation because C# requires them on every return
         // path; the caller ignores them when this returns false.
         token = player.RightItem;
-        sourceState = MjolnirHammerState.Equipped;
+        sourceState = MjolnirHammerState.Held;
         route = LightningRoutePolicy.Resolve(sourceState);
         sourcePosition = player.transform.position;
         if (token == null || !MjolnirItemIdentity.IsMjolnir(token) || !context.Registry.IsActive(token))
@@ -525,10 +517,10 @@ internal sealed class LightningAbility : IMjolnirAbility
         ItemDrop.ItemData token = lightningChargeToken;
         // A fresh probe at the fire edge: absorbs the discharge stamina too.
         if (token == null ||
-            !context.Worthiness.CanUse(player, token, lightningRoute == LightningCastRoute.Cast, true)) return false;
+            !context.Worthiness.CanUse(player, token, lightningRoute == LightningCastRoute.AimedMultiStrike, true)) return false;
         Ray ray = default;
         Vector3 start;
-        if (lightningRoute == LightningCastRoute.Cast)
+        if (lightningRoute == LightningCastRoute.AimedMultiStrike)
         {
             if (!ReferenceEquals(player.RightItem, token) ||
                 !TryResolveCrosshairLightningPoint(context, player, out start) ||
@@ -563,10 +555,10 @@ internal sealed class LightningAbility : IMjolnirAbility
         // lets the multiply wrap instead of throwing, and the same sequence and player always give
         // the same plan.
         uint plannerSeed = unchecked((uint)((int)sequence * (int)0x9E3779B1 ^ (int)player.GetPlayerID()));
-        // The planner is given Cast in place of LocalAutomatic; every other route is passed
+        // The planner is given AimedMultiStrike in place of HammerShockwave; every other route is passed
         // through unchanged.
-        LightningCastPlan plan = LightningCastPlanner.Build(lightningRoute == LightningCastRoute.LocalAutomatic
-                ? LightningCastRoute.Cast : lightningRoute, normalizedCharge, plannerSeed, sequence, settings);
+        LightningCastPlan plan = LightningCastPlanner.Build(lightningRoute == LightningCastRoute.HammerShockwave
+                ? LightningCastRoute.AimedMultiStrike : lightningRoute, normalizedCharge, plannerSeed, sequence, settings);
         // An empty plan returns before the authority preview, so nothing is paid, committed or put
         // on cooldown.
         if (plan.Strikes.Count == 0) return false;
@@ -583,13 +575,13 @@ internal sealed class LightningAbility : IMjolnirAbility
             if (i > 0)
             {
                 // A successor bolt moves to its projected ground point only when that point is in range and clear.
-                if (lightningRoute == LightningCastRoute.Cast &&
+                if (lightningRoute == LightningCastRoute.AimedMultiStrike &&
                     Vector3.Distance(ray.origin, requested) <= context.Config.LightningRange.Value &&
                     TryProjectLightningPoint(context, requested, out Vector3 projectedSuccessor) &&
                     Vector3.Distance(ray.origin, projectedSuccessor) <= context.Config.LightningRange.Value + 0.05f &&
                     HasClearLightningPath(context, ray.origin, projectedSuccessor))
                     points[i] = projectedSuccessor;
-                else if (lightningRoute == LightningCastRoute.LocalAutomatic &&
+                else if (lightningRoute == LightningCastRoute.HammerShockwave &&
                          TryProjectLightningPoint(context, requested, out Vector3 projectedPlayerSuccessor))
                     points[i] = projectedPlayerSuccessor;
             }
@@ -597,14 +589,14 @@ internal sealed class LightningAbility : IMjolnirAbility
         // The preview comes after all points are resolved, so a refusal discards the plan with no
         // side effects.
         MjolnirAuthorityPreview preview = context.Authority.Preview(token,
-            MjolnirCommand.ReleaseLightningDischarge, nameof(TryLightning));
+            MjolnirCommand.CommitLightningCast, nameof(TryLightning));
         if (!preview.ShouldProceed) return false;
         bool committed = false;
         try
         {
             // A tap pays its extra stamina cost here, inside the try, before the authority commit.
             if (tap) context.Stamina.Pay(player, context.Config.LightningTapStamina.Value);
-            if (lightningRoute == LightningCastRoute.Cast)
+            if (lightningRoute == LightningCastRoute.AimedMultiStrike)
                 token.m_customData["com.jalledex.valheimmjolnir.state"] = "LightningExecuting";
             // The committed flag splits failure handling. Before commit the preview is abandoned
             // and the exception rethrown. After commit the error is logged, any partly written
@@ -615,14 +607,14 @@ internal sealed class LightningAbility : IMjolnirAbility
             // For the Cast route the player's position is stored as the source, which later
             // anchors the sustained cadence effect; world routes store the hammer's resolved
             // point.
-            pendingLightningSourceState = lightningSourceState; pendingLightningSourcePosition = lightningRoute == LightningCastRoute.Cast
+            pendingLightningSourceState = lightningSourceState; pendingLightningSourcePosition = lightningRoute == LightningCastRoute.AimedMultiStrike
                 ? player.transform.position : start; pendingLightningStarted = Time.time;
             pendingLightningTelegraphLead = BossDerivedPresentationMath
                 .ChargedLightningTelegraphLead(normalizedCharge);
             pendingLightningDamage = damage;
-            // Only LocalAutomatic widens the radius: it uses the larger of the profile radius and
+            // Only HammerShockwave widens the radius: it uses the larger of the profile radius and
             // a blend from the minimum radius to the shockwave radius by charge.
-            pendingLightningRadius = lightningRoute == LightningCastRoute.LocalAutomatic
+            pendingLightningRadius = lightningRoute == LightningCastRoute.HammerShockwave
                 ? Mathf.Max(profile.Radius,
                     Mathf.Lerp(context.Config.LightningMinimumDamageRadius.Value,
                         context.Config.LightningShockwaveRadius.Value, normalizedCharge))
@@ -649,7 +641,7 @@ internal sealed class LightningAbility : IMjolnirAbility
 
     /// <summary>
     /// Succeeds only when the registry's world hammer has the same identity as the token and is in
-    /// one of the six airborne, fallen or returning states. Success also refreshes the cached
+    /// one of the five airborne, fallen or returning states. Success also refreshes the cached
     /// source position, including during pending ticks. Failure returns the cached position with
     /// false.
     /// </summary>
@@ -658,8 +650,8 @@ internal sealed class LightningAbility : IMjolnirAbility
     {
         bool valid = context.Registry.TryGetWorldSnapshot(out MjolnirWorldSnapshot snapshot) &&
             string.Equals(MjolnirItemIdentity.GetId(snapshot.Token), MjolnirItemIdentity.GetId(token), StringComparison.Ordinal) &&
-            snapshot.State is MjolnirState.PickupAnimating or MjolnirState.Flying or MjolnirState.Fallen or
-                MjolnirState.ReturnImpact or MjolnirState.ReturnMoving or MjolnirState.ReturnCatch;
+            snapshot.State is MjolnirState.Recalling or MjolnirState.ThrownOutbound or MjolnirState.Dropped or
+                MjolnirState.Returning or MjolnirState.Caught;
         if (valid)
         {
             position = snapshot.Position;
@@ -692,12 +684,10 @@ internal sealed class LightningAbility : IMjolnirAbility
             int index = pendingLightningIndex++;
             Vector3 point = pendingLightningPoints[index];
             // For a hammer still moving, the point is rebuilt from the live source position plus
-            // the plan offset. Flying and Fallen sources, and failed revalidations, keep the point
+            // the plan offset. Outbound and Dropped sources, and failed revalidations, keep the point
             // resolved at release.
-            bool movingSource = pendingLightningSourceState == MjolnirHammerState.PickupAnimating ||
-                pendingLightningSourceState == MjolnirHammerState.ReturnImpact ||
-                pendingLightningSourceState == MjolnirHammerState.ReturnMoving ||
-                pendingLightningSourceState == MjolnirHammerState.ReturnCatching;
+            bool movingSource = pendingLightningSourceState == MjolnirHammerState.Returning ||
+                pendingLightningSourceState == MjolnirHammerState.Catching;
             if (movingSource && TryRevalidateLightningWorldSource(context, pendingLightningToken, out Vector3 source))
             {
                 LightningOffset offset = plan.Strikes[index].Offset;
@@ -714,7 +704,7 @@ internal sealed class LightningAbility : IMjolnirAbility
     /// The owner must be the same player, alive, not staggering or teleporting, and still worthy. A
     /// Cast-route cast also needs the same hammer in hand, still active in the registry, with no
     /// world snapshot present. Other routes need a matching snapshot in a lightning-capable state.
-    /// A Flying or Fallen hammer must also stay within 1 m of the stored source position, while the
+    /// A ThrownOutbound or Dropped hammer must also stay within 1 m of the stored source position, while the
     /// moving states may drift.
     /// </summary>
     private bool IsPendingLightningValid(MjolnirAbilityContext context, Player player)
@@ -724,15 +714,15 @@ internal sealed class LightningAbility : IMjolnirAbility
             player.IsStaggering() || player.IsTeleporting() ||
             !context.Worthiness.CanUse(player, token, false, false))
             return false;
-        if (pendingLightningRoute == LightningCastRoute.Cast)
+        if (pendingLightningRoute == LightningCastRoute.AimedMultiStrike)
             return ReferenceEquals(player.RightItem, token) && context.Registry.IsActive(token) &&
                    !context.Registry.TryGetWorldSnapshot(out _);
         return context.Registry.TryGetWorldSnapshot(out MjolnirWorldSnapshot snapshot) &&
             string.Equals(MjolnirItemIdentity.GetId(snapshot.Token), MjolnirItemIdentity.GetId(token), StringComparison.Ordinal) &&
-            (snapshot.State is MjolnirState.PickupAnimating or MjolnirState.Flying or MjolnirState.Fallen or
-                MjolnirState.ReturnImpact or MjolnirState.ReturnMoving or MjolnirState.ReturnCatch) &&
-            ((snapshot.State is MjolnirState.PickupAnimating or MjolnirState.ReturnImpact or
-                MjolnirState.ReturnMoving or MjolnirState.ReturnCatch) ||
+            (snapshot.State is MjolnirState.Recalling or MjolnirState.ThrownOutbound or MjolnirState.Dropped or
+                MjolnirState.Returning or MjolnirState.Caught) &&
+            ((snapshot.State is MjolnirState.Recalling or
+                MjolnirState.Returning or MjolnirState.Caught) ||
             Vector3.Distance(snapshot.Position, pendingLightningSourcePosition) <= 1f);
     }
 
@@ -784,10 +774,10 @@ internal sealed class LightningAbility : IMjolnirAbility
         Player player = pendingLightningOwner;
         if (token == null) { ClearPendingLightning(); return; }
         MjolnirAuthorityPreview preview = context.Authority.Preview(token,
-            MjolnirCommand.CompleteLightningExecution, nameof(CompletePendingLightning));
+            MjolnirCommand.CompleteLightning, nameof(CompletePendingLightning));
         try
         {
-            if (pendingLightningRoute == LightningCastRoute.Cast)
+            if (pendingLightningRoute == LightningCastRoute.AimedMultiStrike)
                 token.m_customData["com.jalledex.valheimmjolnir.state"] = pendingLightningSourceState.ToString();
             context.Authority.Commit(preview);
             if (player != null && player)
@@ -823,7 +813,7 @@ internal sealed class LightningAbility : IMjolnirAbility
             context.Config.LightningStrikeSpreadRadius.Value, context.Config.LightningMinimumStrikeSpacing.Value,
             context.Config.LightningStrikeInterval.Value, context.Config.LightningCooldown.Value);
         uint seed = unchecked((uint)((int)sequence * (int)0x9E3779B1 ^ (int)player.GetPlayerID()));
-        LightningCastPlan plan = LightningCastPlanner.Build(LightningCastRoute.LocalAutomatic,
+        LightningCastPlan plan = LightningCastPlanner.Build(LightningCastRoute.HammerShockwave,
             normalizedCharge, seed, sequence, settings);
         if (plan.Strikes.Count == 0) return;
         Vector3[] points = new Vector3[plan.Strikes.Count];
@@ -833,8 +823,8 @@ internal sealed class LightningAbility : IMjolnirAbility
         // fields are overwritten.
         if (pendingLightningPlan != null) CancelPending(context);
         pendingLightningPlan = plan; pendingLightningPoints = points; pendingLightningOwner = player; pendingLightningToken = token;
-        pendingLightningRoute = LightningCastRoute.LocalAutomatic; pendingLightningSourceState = MjolnirHammerState.Flying;
-        // The strike point also becomes the stored source position, and for Flying the pending
+        pendingLightningRoute = LightningCastRoute.HammerShockwave; pendingLightningSourceState = MjolnirHammerState.Outbound;
+        // The strike point also becomes the stored source position, and for Outbound the pending
         // validity check uses it with its 1 m limit.
         pendingLightningSourcePosition = strikePoint; pendingLightningStarted = Time.time;
         // The automatic path strikes without a telegraph lead.
@@ -854,10 +844,10 @@ internal sealed class LightningAbility : IMjolnirAbility
         ItemDrop.ItemData token = pendingLightningToken;
         if (pendingLightningPlan == null || token == null) { ClearPendingLightning(); return; }
         MjolnirAuthorityPreview preview = context.Authority.Preview(token,
-            MjolnirCommand.AbortLightningUnexecuted, nameof(CancelPending));
+            MjolnirCommand.CancelLightningCast, nameof(CancelPending));
         try
         {
-            if (pendingLightningRoute == LightningCastRoute.Cast)
+            if (pendingLightningRoute == LightningCastRoute.AimedMultiStrike)
                 token.m_customData["com.jalledex.valheimmjolnir.state"] = pendingLightningSourceState.ToString();
             context.Authority.Commit(preview);
         }
@@ -873,8 +863,8 @@ internal sealed class LightningAbility : IMjolnirAbility
     private void ClearPendingLightning()
     {
         pendingLightningPlan = null; pendingLightningPoints = null; pendingLightningOwner = null;
-        pendingLightningToken = null; pendingLightningRoute = LightningCastRoute.None;
-        pendingLightningSourceState = MjolnirHammerState.Unknown; pendingLightningSourcePosition = Vector3.zero;
+        pendingLightningToken = null; pendingLightningRoute = LightningCastRoute.Reject;
+        pendingLightningSourceState = MjolnirHammerState.Unavailable; pendingLightningSourcePosition = Vector3.zero;
         pendingLightningStarted = 0f; pendingLightningTelegraphLead = 0f; pendingLightningDamage = 0f; pendingLightningRadius = 0f;
         pendingLightningStagger = 0f; pendingLightningKnockback = 0f; pendingLightningChargeMultiplier = 0f;
         pendingLightningAutomaticDroppedImpact = false; pendingLightningIndex = 0;
@@ -1052,7 +1042,7 @@ internal sealed class LightningAbility : IMjolnirAbility
         MjolnirHammerLight glow = lightningChargeGlow; AudioSource hum = lightningChargeHum;
         lightningChargeGlow = null; lightningChargeHum = null; lightningChargePresentationFaulted = false;
         lightningChargeToken = null; lightningChargePoint = Vector3.zero; hasLightningChargePoint = false;
-        lightningRoute = LightningCastRoute.None; lightningSourceState = MjolnirHammerState.Unknown;
+        lightningRoute = LightningCastRoute.Reject; lightningSourceState = MjolnirHammerState.Unavailable;
         lightningSourcePosition = Vector3.zero;
         lightningChargeStart = -1f; context.Host.NextChargeArcAt = 0f;
         MjolnirEffects.ReleaseStateLight(glow); MjolnirEffects.ReleaseChargeHum(hum);

@@ -73,7 +73,52 @@ internal sealed class LightningPillarAbility : IMjolnirAbility
 
     public AbilityStartResult Start(MjolnirAbilityContext context)
     {
-        return AbilityStartResult.NotUnlocked;
+        Player player = context.Player;
+        if (player == null || !player)
+            return AbilityStartResult.InvalidState;
+        if (!context.Config.EnableLightningPillars.Value)
+            return AbilityStartResult.Rejected;
+        AbilityStartResult? refusal = AbilityGate.Refuse(context, player, AbilityId, player.RightItem, true, true);
+        if (refusal.HasValue)
+            return refusal.Value;
+        if (!context.Stamina.CanPay(player, context.Config.LightningPillarStamina.Value))
+        {
+            context.Messages.Show(player, "$msg_mjolnir_stamina");
+            return AbilityStartResult.InsufficientStamina;
+        }
+        if (!TryResolveCentre(context, player, out Vector3 resolvedCentre))
+        {
+            context.Messages.Show(player, "$msg_mjolnir_invalid_ground");
+            return AbilityStartResult.InvalidState;
+        }
+
+        context.Stamina.Pay(player, context.Config.LightningPillarStamina.Value);
+        context.Cooldowns.Start(AbilityId, context.Config.LightningPillarCooldown.Value);
+        var settings = new LightningPillarSettings(
+            context.Config.LightningPillarCount.Value,
+            context.Config.LightningPillarRingRadius.Value,
+            context.Config.LightningPillarRiseInterval.Value,
+            context.Config.LightningPillarPulseInterval.Value,
+            context.Config.LightningPillarDuration.Value);
+        plan = LightningPillarPlanner.Build(in settings);
+        owner = player;
+        centre = resolvedCentre;
+        cast = Time.time;
+        // Clearing first drops slots from an earlier cast that had not risen yet.
+        pendingSlots.Clear();
+        for (int i = 0; i < plan.Slots.Count; i++)
+            pendingSlots.Add(i);
+        // Skill gain and noise are feedback only; a failure is logged and the cast still counts.
+        try
+        {
+            player.RaiseSkill(Skills.SkillType.Clubs, 1.5f);
+            player.AddNoise(60f);
+        }
+        catch (Exception exception)
+        {
+            context.Logger.LogWarning("Mjolnir pillar cast feedback failed: " + exception);
+        }
+        return AbilityStartResult.Started;
     }
 
     /// <summary>

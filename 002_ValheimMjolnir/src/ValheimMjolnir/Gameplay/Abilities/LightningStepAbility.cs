@@ -65,7 +65,71 @@ internal sealed class LightningStepAbility : IMjolnirAbility
 
     public AbilityStartResult Start(MjolnirAbilityContext context)
     {
-        return AbilityStartResult.NotUnlocked;
+        Player player = context.Player;
+        if (player == null || !player || !context.Config.EnableLightningStep.Value || IsActive)
+            return AbilityStartResult.Rejected;
+        if (!ValheimMjolnir.Core.Gameplay.AbilityConflictRules.CanStart(AbilityId, context.State.Ability, context.State.Hammer)
+            || player.IsSwimming() || player.IsTeleporting() || player.IsStaggering()
+            || (!context.Config.LightningStepAllowAirborne.Value && !player.IsOnGround()))
+            return AbilityStartResult.Blocked;
+        if (!context.Worthiness.CanUse(player, player.RightItem, true, true) || !context.IsTierUnlocked(AbilityId))
+            return AbilityStartResult.NotUnlocked;
+        if (!context.Cooldowns.IsReady(AbilityId))
+        {
+            context.Messages.Show(player, "$msg_mjolnir_cooldown");
+            return AbilityStartResult.Blocked;
+        }
+        if (!context.Stamina.CanPay(player, context.Config.LightningStepStamina.Value))
+        {
+            context.Messages.Show(player, "$msg_mjolnir_stamina");
+            return AbilityStartResult.InsufficientStamina;
+        }
+        // The authority preview is the last gate: nothing is committed, paid or started before it
+        // proceeds.
+        MjolnirAuthorityPreview preview = context.Authority.Preview(context.Token, MjolnirCommand.BeginLightningStep, nameof(Start));
+        if (!preview.ShouldProceed)
+            return AbilityStartResult.Blocked;
+
+        direction = ResolveDirection(player, context.Config.LightningStepMomentumBlend.Value);
+        direction.y = Mathf.Clamp(direction.y, -0.25f, 0.25f);
+        direction.Normalize();
+        // Opposite input and momentum can cancel to zero; that preview is abandoned, not left open.
+        if (direction.sqrMagnitude < 0.001f)
+        {
+            context.Authority.Abandon(preview, "lightning-step-no-direction");
+            return AbilityStartResult.Blocked;
+        }
+        // Read before flight is stopped, so Stop restores the velocity from before the dash.
+        Vector3 originalVelocity = player.GetVelocity();
+        // If anything below throws, Stop sends the completion and resets, so a half-started dash
+        // does not stay active.
+        try
+        {
+            if (context.Host.FlightOwner == player)
+                context.Host.StopFlight(true, false);
+            token = context.Token;
+            authorityPreview = preview;
+            context.Authority.Commit(preview);
+            owner = player;
+            remaining = context.Config.LightningStepRange.Value;
+            startHeight = player.transform.position.y;
+            preservedVerticalVelocity = originalVelocity.y;
+            preservedHorizontalVelocity = new Vector3(originalVelocity.x, 0f, originalVelocity.z);
+            struck.Clear();
+            context.Stamina.Pay(player, context.Config.LightningStepStamina.Value);
+            context.Cooldowns.Start(AbilityId, context.Config.LightningStepCooldown.Value);
+            player.AddNoise(35f);
+            MjolnirEffects.CreateAreaLightningImpact(player.transform.position, context.Config, 0.35f);
+            Networking.MjolnirNetService.Current?.AnnounceAbility(context.Token, AbilityId, player.transform.position, 0.35f);
+            context.Logger.LogDebug($"Mjolnir Lightning Step committed for {remaining:0.0} m along {direction}.");
+        }
+        catch (Exception exception)
+        {
+            context.Logger.LogWarning("Mjolnir Lightning Step start failed: " + exception);
+            Stop(context);
+            return AbilityStartResult.Rejected;
+        }
+        return AbilityStartResult.Started;
     }
 
     /// <summary>
@@ -359,7 +423,7 @@ internal sealed class LightningStepAbility : IMjolnirAbility
             if (authorityPreview is not null && completionToken is not null)
             {
                 MjolnirAuthorityPreview completion = context.Authority.Preview(
-                    completionToken, MjolnirCommand.Complete, nameof(Stop));
+                    completionToken, MjolnirCommand.CompleteLightningStep, nameof(Stop));
                 if (completion.ShouldProceed)
                     context.Authority.Commit(completion);
                 else

@@ -116,9 +116,9 @@ internal sealed class MjolnirAbilityContext
     {
         WorthinessTier required =
             WorthinessTierPolicy.RequiredTier(abilityId);
-        // An ability whose required tier is Initial gets the generic unworthy message instead of a
+        // An ability whose required tier is Dormant gets the generic unworthy message instead of a
         // tier comparison.
-        if (required == WorthinessTier.Initial)
+        if (required == WorthinessTier.Dormant)
         {
             Messages.Show(player, "$msg_mjolnir_unworthy_power");
             return;

@@ -125,7 +125,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 return AbilityStartResult.Rejected;
             }
 
-            if (!context.Worthiness.CanUse(player, actor.Token, spawning: false, requireTame: true))
+            if (!context.Worthiness.CanUse(player, actor.Token, false, true))
             {
                 return AbilityStartResult.NotUnlocked;
             }
@@ -170,7 +170,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             {
                 var largeResult = context.Host.TryStartLargeEnemyCombo(
                     context, target, existingComboRunning: false);
-                if (largeResult == LargeEnemyComboResult.Started)
+                if (largeResult == AbilityStartResult.Started)
                 {
                     return AbilityStartResult.Started;
                 }
@@ -208,7 +208,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             recentSecondaries.Clear();
             detourIndex = 0;
             returningFromDetour = false;
-            previousStyle = BarrageApproachStyle.Evasion;
+            previousStyle = BarrageApproachStyle.AggressiveReturn;
             lateralSign = UnityEngine.Random.value < 0.5f ? -1f : 1f;
             lastHammerPosition = actor.Position;
             ResetFinisherLedger();
@@ -220,7 +220,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 BarrageFlightMath.SelectStyle(
                     strikesCompleted,
                     9,
-                    returningFromDetour: false,
+                    afterDetour: false,
                     previousStyle,
                     UnityEngine.Random.value));
 
@@ -258,7 +258,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             if (player == null || !player || player.IsDead() || player.IsTeleporting() ||
                 !context.AcceptsGameplayInput ||
                 actor == null || !actor || !actor.IsCrosshairControlled ||
-                !context.Worthiness.CanUse(player, actor.Token, spawning: false, requireTame: false))
+                !context.Worthiness.CanUse(player, actor.Token, false, false))
             {
                 Stop(context);
                 return;
@@ -400,7 +400,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 ref position,
                 approachProgress,
                 ApproachLookahead,
-                ref carrot);
+                out carrot);
             Vector3 worldCarrot = ToWorld(carrot, lastTargetCenter);
             if (!IsUsableCarrot(context, worldCarrot, lastTargetCenter) ||
                 !actor.UpdateAbilityControlTarget(ClearGround(context, worldCarrot)))
@@ -409,7 +409,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 return;
             }
 
-            if (currentStyle == BarrageApproachStyle.Evasion)
+            if (currentStyle == BarrageApproachStyle.AggressiveReturn)
             {
                 TryTether(context, actor, null);
             }
@@ -567,7 +567,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 BarrageFlightMath.SelectStyle(
                     strikesCompleted,
                     9,
-                    returningFromDetour: false,
+                    afterDetour: false,
                     previousStyle,
                     UnityEngine.Random.value));
         }
@@ -686,7 +686,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 ref position,
                 approachProgress,
                 DetourLookahead,
-                ref carrot);
+                out carrot);
             Vector3 worldCarrot = ToWorld(carrot, lastSecondaryCenter);
             if (!IsUsableCarrot(context, worldCarrot, lastSecondaryCenter) ||
                 !actor.UpdateAbilityControlTarget(
@@ -748,7 +748,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 BarrageFlightMath.SelectStyle(
                     strikesCompleted,
                     9,
-                    returningFromDetour: true,
+                    afterDetour: true,
                     previousStyle,
                     UnityEngine.Random.value));
         }
@@ -821,11 +821,11 @@ namespace ValheimMjolnir.Gameplay.Abilities
                     final ? 8f : 5f,
                     final ? 16f : 10f);
                 MjolnirAudio.Play(
-                    MjolnirSoundCue.LightningImpact,
+                    MjolnirSoundCue.BarrageImpact,
                     impact,
                     context.Config,
-                    volumeScale: final ? 1f : GroundClearance,
-                    pitch: Mathf.Min(1.22f, 0.95f + strikesCompleted * 0.035f));
+                    intensity: final ? 1f : GroundClearance,
+                    pitchOverride: Mathf.Min(1.22f, 0.95f + strikesCompleted * 0.035f));
                 MjolnirEffects.Shake(
                     impact,
                     final ? 26f : 20f,
@@ -884,11 +884,11 @@ namespace ValheimMjolnir.Gameplay.Abilities
                         victim,
                         point,
                         damage,
-                        stumbleStaminaCost: 0f,
-                        pushTowardTarget: 0f,
-                        isLightningDamage: true,
-                        staggerDuration: 0f,
-                        isSecondaryTarget: true);
+                        0f,
+                        0f,
+                        true,
+                        0f,
+                        true);
                 }
                 catch (Exception ex)
                 {
@@ -939,7 +939,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 float distance = (point - from).sqrMagnitude;
                 if (distance > nearest ||
                     !context.Impact.HasLightningLineOfEffect(
-                        from, point, candidate, requireLineOfEffect: true))
+                        from, point, candidate, true))
                 {
                     continue;
                 }
@@ -1002,11 +1002,11 @@ namespace ValheimMjolnir.Gameplay.Abilities
                     4f,
                     8f);
                 MjolnirAudio.Play(
-                    MjolnirSoundCue.LightningImpact,
+                    MjolnirSoundCue.BarrageImpact,
                     point,
                     context.Config,
-                    volumeScale: 0.32f,
-                    pitch: 1.3f);
+                    intensity: 0.32f,
+                    pitchOverride: 1.3f);
             }
             catch (Exception ex)
             {
@@ -1241,7 +1241,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 ref position,
                 approachProgress,
                 ApproachLookahead,
-                ref carrot);
+                out carrot);
             Vector3 worldCarrot = ToWorld(carrot, lastTargetCenter);
             if (!IsUsableCarrot(context, worldCarrot, lastTargetCenter) ||
                 !actor.UpdateAbilityControlTarget(
@@ -1259,9 +1259,9 @@ namespace ValheimMjolnir.Gameplay.Abilities
             if (arrived)
             {
                 AerialFinisherBeat beat = finisherBeats[finisherBeatIndex];
-                // Crash goes through the wind-up first, damaging beats strike directly, and the
+                // Smash goes through the wind-up first, damaging beats strike directly, and the
                 // remaining beats are positioning only and advance at once.
-                if (beat == AerialFinisherBeat.Crash)
+                if (beat == AerialFinisherBeat.Smash)
                 {
                     BeginFinisherWindUp(context, actor);
                 }
@@ -1329,7 +1329,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             }
 
             AerialFinisherBeat beat = finisherBeats[finisherBeatIndex];
-            bool finalBeat = beat == AerialFinisherBeat.Crash;
+            bool finalBeat = beat == AerialFinisherBeat.Smash;
             MeasuredImpact(context, player, actor, locked, -finisherDirection, finalBeat);
             strikesCompleted++;
 
@@ -1637,7 +1637,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                     point,
                     Vector3.up,
                     context.Config,
-                    groundImpact: true);
+                    true);
                 MjolnirEffects.CreateLightningBolt(
                     actor.Position,
                     point,
@@ -1650,11 +1650,11 @@ namespace ValheimMjolnir.Gameplay.Abilities
                     VolleyRadius,
                     24f);
                 MjolnirAudio.Play(
-                    MjolnirSoundCue.GroundSlam,
+                    MjolnirSoundCue.GroundSlamImpact,
                     point,
                     context.Config,
-                    volumeScale: 1f,
-                    pitch: 0f);
+                    intensity: 1f,
+                    pitchOverride: 0f);
                 MjolnirEffects.Shake(point, 34f, 0.95f, context.Config);
             }
             catch (Exception ex)
@@ -1698,7 +1698,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                     BarrageFlightMath.SelectStyle(
                         strikesCompleted,
                         9,
-                        returningFromDetour: false,
+                        afterDetour: false,
                         previousStyle,
                         UnityEngine.Random.value));
             }
@@ -1811,14 +1811,14 @@ namespace ValheimMjolnir.Gameplay.Abilities
         {
             switch (beat)
             {
-                case AerialFinisherBeat.Launch: return BarrageApproachStyle.Side;
-                case AerialFinisherBeat.SwoopUp: return BarrageApproachStyle.Arc;
-                case AerialFinisherBeat.Volley: return BarrageApproachStyle.Evasion;
-                case AerialFinisherBeat.Plunge: return BarrageApproachStyle.Dive;
-                case AerialFinisherBeat.SwoopDown: return BarrageApproachStyle.Arc;
-                case AerialFinisherBeat.Throw: return BarrageApproachStyle.Side;
-                case AerialFinisherBeat.Crash: return BarrageApproachStyle.FlankPass;
-                default: return BarrageApproachStyle.Side;
+                case AerialFinisherBeat.Launch: return BarrageApproachStyle.SideArc;
+                case AerialFinisherBeat.PassUnder: return BarrageApproachStyle.SweepingCurve;
+                case AerialFinisherBeat.Reverse: return BarrageApproachStyle.AggressiveReturn;
+                case AerialFinisherBeat.LowStrike: return BarrageApproachStyle.HighLoop;
+                case AerialFinisherBeat.OverheadFake: return BarrageApproachStyle.SweepingCurve;
+                case AerialFinisherBeat.SideStrike: return BarrageApproachStyle.SideArc;
+                case AerialFinisherBeat.Smash: return BarrageApproachStyle.FinisherWindUp;
+                default: return BarrageApproachStyle.SideArc;
             }
         }
 
@@ -1826,9 +1826,9 @@ namespace ValheimMjolnir.Gameplay.Abilities
         {
             switch (beat)
             {
-                case AerialFinisherBeat.SwoopUp: return 1.35f;
-                case AerialFinisherBeat.Volley: return 1.3f;
-                case AerialFinisherBeat.Crash: return 1.25f;
+                case AerialFinisherBeat.PassUnder: return 1.35f;
+                case AerialFinisherBeat.Reverse: return 1.3f;
+                case AerialFinisherBeat.Smash: return 1.25f;
                 default: return 1.15f;
             }
         }
@@ -1837,7 +1837,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             AerialFinisherBeat beat)
         {
             // A return multiplier below 1 is raised to 1. Launch adds 0.15 with a cap of 2, and
-            // Crash adds 0.5 with a cap of 2.4.
+            // Smash adds 0.5 with a cap of 2.4.
             float returnSpeed = Mathf.Max(
                 1f,
                 context.Config.MultiAngleBarrageReturnSpeedMultiplier.Value);
@@ -1845,7 +1845,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             {
                 case AerialFinisherBeat.Launch:
                     return Mathf.Min(2f, returnSpeed + 0.15f);
-                case AerialFinisherBeat.Crash:
+                case AerialFinisherBeat.Smash:
                     return Mathf.Min(2.4f, returnSpeed + 0.5f);
                 default:
                     return returnSpeed;
@@ -2026,7 +2026,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             {
                 var largeResult = context.Host.TryStartLargeEnemyCombo(
                     context, next, existingComboRunning: true);
-                if (largeResult == LargeEnemyComboResult.Started)
+                if (largeResult == AbilityStartResult.Started)
                 {
                     return true;
                 }
@@ -2052,7 +2052,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 BarrageFlightMath.SelectStyle(
                     strikesCompleted,
                     9,
-                    returningFromDetour: false,
+                    afterDetour: false,
                     previousStyle,
                     UnityEngine.Random.value));
             int remaining = Mathf.Max(
@@ -2100,9 +2100,9 @@ namespace ValheimMjolnir.Gameplay.Abilities
         {
             switch (style)
             {
-                case BarrageApproachStyle.Evasion:
+                case BarrageApproachStyle.AggressiveReturn:
                     return 1f;
-                case BarrageApproachStyle.FlankPass:
+                case BarrageApproachStyle.FinisherWindUp:
                     return 1.2f;
                 default:
                     return 0.95f;
@@ -2368,7 +2368,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 ReleaseTrail(actor);
                 if (actor.IsCrosshairControlled)
                 {
-                    actor.StopCrosshairControl(restoreFollowPosition: false);
+                    actor.StopCrosshairControl(false);
                 }
                 // The hammer is only recalled when it still belongs to the player who started the
                 // barrage.

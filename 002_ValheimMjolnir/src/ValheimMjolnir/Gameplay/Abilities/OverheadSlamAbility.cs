@@ -171,7 +171,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             }
             // Fires only after a full 5-second hold plus a left-mouse press, so ClassifyHold
             // always returns Maximum on this path.
-            if (Time.time - chargeStart >= 5f && Input.GetMouseButtonDown(0))
+            if (Time.time - chargeStart >= 5f && UnityEngine.Input.GetMouseButtonDown(0))
             {
                 Fire(context, player);
             }
@@ -375,7 +375,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
         {
             // Any hold of 5 seconds or more maps to Maximum, and anything shorter maps to None,
             // which Fire treats as no slam.
-            return heldSeconds >= 5f ? OverheadSlamStage.Maximum : OverheadSlamStage.None;
+            return heldSeconds >= 5f ? OverheadSlamStage.Thunderous : OverheadSlamStage.None;
         }
 
         /// <summary>
@@ -425,7 +425,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 // of 50 becomes 0.5.
                 MjolnirFearWave.Apply(center, context.Worthiness.GetWorthinessLevel(player) / 100f, scale, context.Config);
                 MjolnirEffects.CreateAreaLightningImpact(center, context.Config, 0.9f);
-                if (profile.Stage == OverheadSlamStage.Maximum)
+                if (profile.Stage == OverheadSlamStage.Thunderous)
                 {
                     MjolnirEffects.CreateOverheadSlamDoublePulse(center, surfaceNormal, profile.Radius, context.Config);
                 }

@@ -61,11 +61,81 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 && AbilityGate.CanStart(context, player, AbilityId, player.RightItem, true);
         }
 
-        /// <summary>
-        /// Returns NotUnlocked for every call and sets no state, so the call from TickInput leaves
-        /// IsActive false.
-        /// </summary>
-        public AbilityStartResult Start(MjolnirAbilityContext context) => AbilityStartResult.NotUnlocked;
+        public AbilityStartResult Start(MjolnirAbilityContext context)
+        {
+            Player player = context.Player;
+            if (player == null || !player)
+            {
+                return AbilityStartResult.InvalidState;
+            }
+            // A second line while one is still running would rebuild plan.
+            if (!context.Config.EnableStormLine.Value || IsActive)
+            {
+                return AbilityStartResult.Rejected;
+            }
+            AbilityStartResult? refusal = AbilityGate.Refuse(context, player, AbilityId, player.RightItem, true, true);
+            if (refusal.HasValue)
+            {
+                return refusal.Value;
+            }
+            if (!context.Stamina.CanPay(player, context.Config.StormLineStamina.Value))
+            {
+                context.Messages.Show(player, "$msg_mjolnir_stamina");
+                return AbilityStartResult.InsufficientStamina;
+            }
+            // Flattened to the horizontal, falling back to the body's forward; refused only when
+            // both are vertical.
+            Vector3 look = player.GetLookDir();
+            look.y = 0f;
+            if (look.sqrMagnitude < 0.001f)
+            {
+                look = player.transform.forward;
+                look.y = 0f;
+            }
+            if (look.sqrMagnitude < 0.001f)
+            {
+                return AbilityStartResult.InvalidState;
+            }
+            // The line needs real ground under the player before it may start.
+            Vector3 firstPoint = player.transform.position;
+            if (!TryProbeGround(context, firstPoint, out float firstHeight))
+            {
+                context.Messages.Show(player, "$msg_mjolnir_invalid_ground");
+                return AbilityStartResult.InvalidState;
+            }
+            // Spacing, timing and step limits are fixed for the whole line; radius, damage,
+            // stagger and knockback are read at each detonation.
+            settings = new StormLineSettings(
+                context.Config.StormLineLength.Value,
+                context.Config.StormLineSpacing.Value,
+                context.Config.StormLineSegmentInterval.Value,
+                context.Config.StormLineMaximumStepUp.Value,
+                context.Config.StormLineMaximumStepDown.Value,
+                context.Config.StormLineCooldown.Value);
+            // Paid only after the ground and direction checks, so a refused cast costs nothing.
+            context.Stamina.Pay(player, context.Config.StormLineStamina.Value);
+            context.Cooldowns.Start(AbilityId, context.Config.StormLineCooldown.Value);
+            plan = StormLinePlanner.Build(in settings);
+            owner = player;
+            origin = firstPoint;
+            direction = look.normalized;
+            previousHeight = firstHeight;
+            started = Time.time;
+            firedSegments = 0;
+            stopped = false;
+            // Drops rifts left from an earlier line before the new one starts.
+            pendingRifts.Clear();
+            try
+            {
+                player.RaiseSkill(Skills.SkillType.Clubs, 1.5f);
+                player.AddNoise(70f);
+            }
+            catch (Exception exception)
+            {
+                context.Logger.LogWarning($"Mjolnir storm line cast feedback failed: {exception}");
+            }
+            return AbilityStartResult.Started;
+        }
 
         internal void TickInput(MjolnirAbilityContext context, Player player, bool modifierHeld)
         {
@@ -190,7 +260,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                     point, context.Config.StormLineRadius.Value,
                     segment.Index, totalSegments, context.Config);
                 MjolnirAudio.Play(
-                    MjolnirSoundCue.ImpactLightning, point, context.Config);
+                    MjolnirSoundCue.StormLine, point, context.Config);
             }
             catch (Exception exception)
             {

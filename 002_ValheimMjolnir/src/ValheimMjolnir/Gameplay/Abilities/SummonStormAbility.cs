@@ -115,9 +115,92 @@ internal sealed class SummonStormAbility : IMjolnirAbility
         return AbilityStartResult.NotUnlocked;
     }
 
+    /// <summary>
+    /// Starts the storm at the given charge, which scales its duration, stamina cost and strikes.
+    /// A storm that cannot be forced is refused with a message.
+    /// </summary>
     public AbilityStartResult Start(MjolnirAbilityContext context, float charge01)
     {
-        return AbilityStartResult.NotUnlocked;
+        Player player = context.Player;
+        if (player == null || !player)
+        {
+            return AbilityStartResult.InvalidState;
+        }
+        if (!context.Config.EnableSummonStorm.Value || active)
+        {
+            return AbilityStartResult.Rejected;
+        }
+        AbilityStartResult? refusal = AbilityGate.Refuse(context, player, AbilityId, player.RightItem, true, true);
+        if (refusal.HasValue)
+        {
+            return refusal.Value;
+        }
+        string environment = context.Config.SummonStormEnvironment.Value;
+        if (!StormSummonPolicy.CanSummon(passives.Charge, context.Config.SummonStormCharge.Value))
+        {
+            context.Messages.Show(player, "$msg_mjolnir_no_charge");
+            return AbilityStartResult.Blocked;
+        }
+        // The profile is computed once and read by the stamina gate, the forcing and the upkeep,
+        // so a Start never announces one cost and charges another.
+        SummonedStormProfile candidate = StormCallMath.Build(charge01,
+            context.Config.SummonStormDurationSeconds.Value,
+            context.Config.SummonStormStaminaCost.Value,
+            context.Config.SummonStormStrikeIntervalSeconds.Value,
+            context.Config.SummonStormStrikeRadius.Value,
+            context.Config.SummonStormStrikeDamage.Value,
+            context.Config.SummonStormStrikesPerVolley.Value,
+            CallerStanding(context, player));
+        float staminaCost = candidate.StaminaCost;
+        if (!context.Config.NoStaminaCost.Value && !context.Stamina.CanPay(player, staminaCost))
+        {
+            context.Messages.Show(player, "$msg_mjolnir_stamina");
+            return AbilityStartResult.Blocked;
+        }
+        // Forcing the weather is the only gate that changes world state, so it runs last: once it
+        // succeeds nothing below refuses.
+        if (!weather.IsEnvironmentAvailable(environment) || !weather.TryForce(environment))
+        {
+            context.Messages.Show(player, "$msg_mjolnir_no_storm");
+            return AbilityStartResult.Blocked;
+        }
+        profile = candidate;
+        duration = candidate.DurationSeconds;
+        passives.SpendCharge();
+        context.Stamina.Pay(player, staminaCost);
+        context.Cooldowns.Start(AbilityId, context.Config.SummonStormCooldown.Value);
+        owner = player;
+        started = Time.time;
+        active = true;
+        MjolnirRestingSite.Current?.NotifyFirstStorm();
+        // The first volley comes due a full interval in, not immediately.
+        nextVolleyAt = Time.time + profile.StrikeIntervalSeconds;
+        float upkeep = context.Config.SummonStormUpkeepPerSecond.Value;
+        if (upkeep > 0f)
+        {
+            context.Stamina.BeginDrain(DrainId, upkeep);
+        }
+        // Presentation is best-effort.
+        try
+        {
+            player.RaiseSkill(Skills.SkillType.Clubs, 1.5f);
+            MjolnirEffects.CreateAreaLightningImpact(player.transform.position, context.Config,
+                Mathf.Lerp(0.9f, 1.4f, profile.Charge01));
+            MjolnirEffects.Shake(player.transform.position, 35f, Mathf.Lerp(0.8f, 1.3f, profile.Charge01), context.Config);
+            player.AddNoise(140f);
+            MjolnirAudio.Play(MjolnirSoundCue.StormSummon, player.transform.position, context.Config);
+            // Attached once per storm: a loop restarted every frame drops out and back in.
+            ambience = MjolnirLoopingSound.Attach(MjolnirSoundCue.StormAmbience, player.transform, context.Config);
+            ambience?.SetLevel(1f);
+        }
+        catch (System.Exception e)
+        {
+            context.Logger.LogWarning($"Mjolnir storm summon presentation failed: {e}");
+        }
+        context.Logger.LogDebug($"Mjolnir summoned '{environment}' for {duration:0.0}s at charge {profile.Charge01:0.00} " +
+            $"({profile.StrikesPerVolley} strikes every {profile.StrikeIntervalSeconds:0.0}s " +
+            $"within {profile.StrikeRadius:0.0}m for {profile.StrikeDamage:0}).");
+        return AbilityStartResult.Started;
     }
 
     /// <summary>
@@ -249,10 +332,10 @@ internal sealed class SummonStormAbility : IMjolnirAbility
                 $"Mjolnir storm call released at {heldSeconds:0.00}s, below the {committedAfter:0.00}s commit point.");
             return;
         }
-        // A cast is scheduled only when Start returns Ok; every other result is logged and nothing
+        // A cast is scheduled only when Start returns Started; every other result is logged and nothing
         // is cast.
         AbilityStartResult result = Start(context, charge01);
-        if (result == AbilityStartResult.Ok)
+        if (result == AbilityStartResult.Started)
         {
             BeginCast(context, player, charge01);
         }

@@ -204,7 +204,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             right.m_customData["com.jalledex.valheimmjolnir.state"] = "ChargingThrow";
             // The Quick tier is only a starting pose; TickCharge picks the variant again from the
             // real tier when it arms the release.
-            pendingVariant = SelectVariant(player, ThrowChargeTier.Quick);
+            pendingVariant = SelectVariant(player, ThrowChargeTier.QuickThrow);
             context.Host.EnsureAnimation(player).BeginCharge(pendingVariant, context.Config);
             // A presentation fault is logged and its effects removed, but the charge itself still
             // commits.
@@ -358,7 +358,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
             // Arming the release sets chargeStart to -1, which stops TickCharge, and sets
             // releasePending, which hands control to Tick's release branch.
-            var authorityPreview = context.Authority.Preview(pendingToken, MjolnirCommand.Release);
+            var authorityPreview = context.Authority.Preview(pendingToken, MjolnirCommand.RequestThrowRelease);
             try
             {
                 pendingProfile = profile;
@@ -428,7 +428,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             // maximum impact speed whatever the charge.
             Vector3 releaseVelocity = Vector3.ClampMagnitude(handDirection * pendingProfile.Speed + inheritedVelocity, context.Config.ThrowMaximumImpactSpeed.Value);
             long throwSequence = context.Host.NextThrowSequence();
-            var authorityPreview = context.Authority.Preview(token, MjolnirCommand.Throw);
+            var authorityPreview = context.Authority.Preview(token, MjolnirCommand.CommitThrow);
             bool authorityCommitted = false;
 
             try
@@ -591,7 +591,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 || chargeHum != null;
             var token = pendingToken;
             var cancellationPreview = token != null && needsCleanup
-                ? context.Authority.Preview(token, releasePending ? MjolnirCommand.CancelRelease : MjolnirCommand.CancelCharge)
+                ? context.Authority.Preview(token, releasePending ? MjolnirCommand.CancelThrowRelease : MjolnirCommand.CancelThrowCharge)
                 : null;
 
             // A pre-release charge cancellation must not leave ChargingThrow latched.
@@ -744,9 +744,9 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
             Vector3 horizontal = Vector3.ProjectOnPlane(velocity, Vector3.up);
             if (horizontal.magnitude > 6.5f) return MjolnirThrowVariant.Sprinting;
-            return tier == ThrowChargeTier.Quick
+            return tier == ThrowChargeTier.QuickThrow
                 ? MjolnirThrowVariant.Quick
-                : tier == ThrowChargeTier.Overcharged
+                : tier == ThrowChargeTier.OverchargedThrow
                     ? MjolnirThrowVariant.Overcharged
                     : MjolnirThrowVariant.Charged;
         }

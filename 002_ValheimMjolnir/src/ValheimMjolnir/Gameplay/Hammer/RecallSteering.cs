@@ -198,11 +198,11 @@ internal sealed class RecallSteering(MjolnirConfig config, Transform self, Func<
             Vector3.ProjectOnPlane(targetDirection,primaryHit.normal).normalized
         ];
         
-        RecallDetourSide[] sides=[RecallDetourSide.Up,RecallDetourSide.Right,RecallDetourSide.Left,RecallDetourSide.None];
+        RecallDetourSide[] sides=[RecallDetourSide.Above,RecallDetourSide.Right,RecallDetourSide.Left,RecallDetourSide.None];
 
         float bestScore=float.MinValue;
         Vector3 bestDirection=candidates[0];
-        RecallDetourSide candidateSide=RecallDetourSide.Up;
+        RecallDetourSide candidateSide=RecallDetourSide.Above;
         
         for(int i=0;i<candidates.Length;i++)
         {

@@ -34,7 +34,7 @@ internal sealed class ThrowGuidance(
         target=null;
         nextAcquisitionAt=0;
         chainsUsed=0;
-        Phase=ThrowGuidancePhase.Idle;
+        Phase=ThrowGuidancePhase.Disengaged;
     }
     
     /// <summary>
@@ -48,7 +48,7 @@ internal sealed class ThrowGuidance(
         if(!ThrowGuidancePolicy.CanTrack(ref settings,normalizedCharge,speed))
         {
             target=null;
-            Phase=ThrowGuidancePhase.Idle;
+            Phase=ThrowGuidancePhase.Disengaged;
             return velocity;
         }
         
@@ -57,7 +57,7 @@ internal sealed class ThrowGuidance(
         Character? desiredTarget=ResolveTarget(in settings,position,currentHeading);
         if(desiredTarget==null)
         {
-            Phase=ThrowGuidancePhase.Idle;
+            Phase=ThrowGuidancePhase.Disengaged;
             return velocity;
         }
         
@@ -67,7 +67,7 @@ internal sealed class ThrowGuidance(
         // as acquired.
         if(distance<=0.01f)
         {
-            Phase=ThrowGuidancePhase.Acquire;
+            Phase=ThrowGuidancePhase.Tracking;
             return velocity;
         }
         
@@ -77,7 +77,7 @@ internal sealed class ThrowGuidance(
             distance,settings.MagnetismRadius);
         
         float turn=ThrowGuidancePolicy.TurnDegrees(settings.MagnetismTurnRate,strength,deltaTime);
-        Phase=ThrowGuidancePhase.Acquire;
+        Phase=ThrowGuidancePhase.Tracking;
         
         if(settings.AvoidanceEnabled)
         {
@@ -93,7 +93,7 @@ internal sealed class ThrowGuidance(
                     // larger turn wins.
                     turn=Mathf.Max(turn,ThrowGuidancePolicy.DeflectionTurnDegrees(
                         settings.MagnetismTurnRate,hit.distance,probeDistance,deltaTime));
-                    Phase=ThrowGuidancePhase.Avoid;
+                    Phase=ThrowGuidancePhase.Deflecting;
                 }
                 else
                     return velocity;
@@ -131,7 +131,7 @@ internal sealed class ThrowGuidance(
         target=candidate;
         // If the chained target is dropped, re-acquisition waits 0.1 s.
         nextAcquisitionAt=Time.time+0.1f;
-        Phase=ThrowGuidancePhase.Acquire;
+        Phase=ThrowGuidancePhase.Tracking;
         chained=direction.normalized*ThrowGuidancePolicy.ChainSpeed(speed,settings.ChainSpeedRetention);
         return true;
     }

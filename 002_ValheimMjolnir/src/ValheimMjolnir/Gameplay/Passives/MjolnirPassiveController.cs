@@ -124,10 +124,10 @@ internal sealed class MjolnirPassiveController
     private void ApplyLightning(Player player, HitData hit, ImpactResistanceState state)
     {
         float incoming = hit.m_damage.m_lightning;
-        if (incoming <= 0f || state == ImpactResistanceState.Off || !config.EnableLightningAbsorption.Value) return;
+        if (incoming <= 0f || state == ImpactResistanceState.None || !config.EnableLightningAbsorption.Value) return;
 
         // The source is decided by the window opened in MarkSelfGenerated.
-        LightningSource source = Time.time <= selfGeneratedUntil ? LightningSource.SelfGenerated : LightningSource.Natural;
+        LightningSource source = Time.time <= selfGeneratedUntil ? LightningSource.SelfGenerated : LightningSource.External;
         AbsorptionResult result = LightningAbsorption.Absorb(
             incoming, source, config.LightningResistance.Value, config.AbsorptionRatio.Value,
             charge, config.AbsorptionChargeCap.Value);
@@ -137,7 +137,7 @@ internal sealed class MjolnirPassiveController
 
     private void ApplyPhysical(HitData hit, ImpactResistanceState state, float worthiness)
     {
-        if (state == ImpactResistanceState.Off || !config.EnableImpactResistance.Value) return;
+        if (state == ImpactResistanceState.None || !config.EnableImpactResistance.Value) return;
 
         // Fall reduction touches only generic and blunt damage, while knockback is scaled for
         // every hit type.
@@ -172,12 +172,12 @@ internal sealed class MjolnirPassiveController
 
     private static ImpactResistanceState ResolveState(Player player)
     {
-        if (player == null || !player) return ImpactResistanceState.Off;
+        if (player == null || !player) return ImpactResistanceState.None;
         MjolnirAbilityController ability = MjolnirAbilityController.Current;
         // Flight protection takes precedence over merely holding the hammer.
-        if (ability != null && ability.ProtectsFromFlightFallDamage(player)) return ImpactResistanceState.Flight;
+        if (ability != null && ability.ProtectsFromFlightFallDamage(player)) return ImpactResistanceState.Carried;
         ItemDrop.ItemData right = player.RightItem;
-        return right != null && Items.MjolnirItemIdentity.IsMjolnir(right) ? ImpactResistanceState.Held : ImpactResistanceState.Off;
+        return right != null && Items.MjolnirItemIdentity.IsMjolnir(right) ? ImpactResistanceState.Holding : ImpactResistanceState.None;
     }
 
     private static float ResolveWorthiness(Player player)

@@ -122,7 +122,7 @@ namespace ValheimMjolnir.Gameplay.Passives
                 return;
             }
 
-            if (context.State.Ability != MjolnirAbilityState.None)
+            if (context.State.Ability != MjolnirAbilityState.Idle)
             {
                 context.Messages.Show(player, "$msg_mjolnir_sentry_busy");
                 return;

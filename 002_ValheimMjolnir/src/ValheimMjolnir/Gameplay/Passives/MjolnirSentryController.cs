@@ -13,9 +13,7 @@ using System;
 using BepInEx.Logging;
 using Jotunn.Managers;
 using UnityEngine;
-using ValheimMjolnir.Audio;
 using ValheimMjolnir.Configuration;
-using ValheimMjolnir.Extensions;
 using ValheimMjolnir.Gameplay.Abilities;
 using ValheimMjolnir.Items;
 using ValheimMjolnir.Presentation;
@@ -443,7 +441,7 @@ internal sealed class MjolnirSentryController
     private void Crackle()
     {
         if (Time.time < nextCrackleAt) return;
-        var interval = config.Performance.Value == MjolnirPerformance.Performance ? 0.22f : 0.1f;
+        var interval = config.Performance.Value == PerformancePreset.Low ? 0.22f : 0.1f;
         nextCrackleAt = Time.time + UnityEngine.Random.Range(interval * 0.7f, interval * 1.3f);
         var long_ = phase == Phase.Orbiting && Time.time >= nextGroundArcAt;
         if (long_)
@@ -472,7 +470,7 @@ internal sealed class MjolnirSentryController
         MjolnirEffects.CreateSilentLightningBolt(from, aim, config, 0.6f);
         MjolnirLighting.Flash(aim, 0.35f, 0.18f, config, 2);
         glow?.Surge(0.9f);
-        if (damage > 0f) context.Impact.DamageCharacter(player, target, aim, damage, 0f, 0f, playerAttack: true);
+        if (damage > 0f) context.Impact.DamageCharacter(player, target, aim, damage, 0f, 0f, true);
     }
 
     /// <summary>

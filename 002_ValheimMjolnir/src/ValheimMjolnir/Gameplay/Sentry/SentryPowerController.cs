@@ -246,7 +246,7 @@ internal sealed class SentryPowerController : System.IDisposable
                     false);
                 sentry.Glow?.Surge(1.2f);
             }
-            MjolnirAudio.Play(MjolnirSoundCue.ThunderGodHum, pos, config, 0.6f);
+            MjolnirAudio.Play(MjolnirSoundCue.GodOfThunderAmbience, pos, config, 0.6f);
         }
 
         // Hammers in orbit tremble slightly (simulated via small position offsets).
@@ -299,7 +299,7 @@ internal sealed class SentryPowerController : System.IDisposable
                 chargeFeedbackStage = stageTarget;
                 MjolnirLighting.Flash(pos, 0.35f, 0.3f, config, 2);
                 MjolnirAudio.Play(
-                    level == maxAvailable ? MjolnirSoundCue.CloneStormHumMax : MjolnirSoundCue.CloneStormCrack,
+                    level == maxAvailable ? MjolnirSoundCue.GodOfThunderActivation : MjolnirSoundCue.StormLine,
                     pos,
                     config,
                     0.9f);
@@ -341,7 +341,7 @@ internal sealed class SentryPowerController : System.IDisposable
             {
                 overchargePaid = true;
                 MjolnirLighting.Flash(pos, 0.45f, 0.35f, config, 2);
-                MjolnirAudio.Play(MjolnirSoundCue.CloneStormHumMax, pos, config, 1.2f);
+                MjolnirAudio.Play(MjolnirSoundCue.GodOfThunderActivation, pos, config, 1.2f);
                 sentry.Glow?.Surge(2.5f);
                 MjolnirEffects.Shake(player.transform.position, 25f, 0.7f, config);
                 player.Message(

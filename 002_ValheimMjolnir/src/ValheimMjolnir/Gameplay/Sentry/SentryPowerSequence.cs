@@ -172,7 +172,7 @@ namespace ValheimMjolnir.Gameplay.Sentry
                 sentry.Glow?.Surge(1.6f);
             }
 
-            MjolnirAudio.Play(MjolnirSoundCue.Guard, sentryCenter, config, 0.7f);
+            MjolnirAudio.Play(MjolnirSoundCue.ThunderClap, sentryCenter, config, 0.7f);
 
             // The first dive waits 0.6 s, which is after the 0.35 s starting phase has ended.
             nextOrbitDiveAt = Time.time + 0.6f;
@@ -288,7 +288,7 @@ namespace ValheimMjolnir.Gameplay.Sentry
                 sentry.Glow?.Surge(1.8f);
             }
 
-            MjolnirAudio.Play(MjolnirSoundCue.Guard, playerPos + Vector3.up * 2.0f, config, 0.9f);
+            MjolnirAudio.Play(MjolnirSoundCue.ThunderClap, playerPos + Vector3.up * 2.0f, config, 0.9f);
             MjolnirEffects.Shake(playerPos, 18.0f, 0.4f, config);
             // The first launch comes 0.65 s out, the same moment TickCloneStorm leaves
             // CloneStormStarting.
@@ -495,7 +495,7 @@ namespace ValheimMjolnir.Gameplay.Sentry
                     phantomToLaunch.Progress = 0f;
                     phantomToLaunch.SetTrailActive(true);
 
-                    MjolnirAudio.Play(MjolnirSoundCue.HammerSummon, phantomToLaunch.StartPosition, config, 0.8f);
+                    MjolnirAudio.Play(MjolnirSoundCue.RecallAcceleration, phantomToLaunch.StartPosition, config, 0.8f);
                 }
             }
         }
@@ -575,7 +575,7 @@ namespace ValheimMjolnir.Gameplay.Sentry
             // VFX: lightning impact
             MjolnirEffects.CreateAreaLightningImpact(target, config, 0.7f);
             MjolnirLighting.Flash(target, 0.35f, 0.2f, config, 6);
-            MjolnirAudio.Play(MjolnirSoundCue.ImpactArea, target, config, 1.0f);
+            MjolnirAudio.Play(MjolnirSoundCue.BarrageImpact, target, config, 1.0f);
 
             // Return to orbit slot smoothly
             phantom.State = PhantomState.Returning;
@@ -611,7 +611,7 @@ namespace ValheimMjolnir.Gameplay.Sentry
             }
 
             // Final strike delay visual buildup
-            MjolnirAudio.Play(MjolnirSoundCue.Guard, sentryCenter, config, 1.2f);
+            MjolnirAudio.Play(MjolnirSoundCue.ThunderClap, sentryCenter, config, 1.2f);
             MjolnirEffects.Shake(sentryCenter, 28.0f, 1.1f, config);
             MjolnirEffects.CreateAreaLightningImpact(sentryCenter, config, 1.6f);
             sentry.Glow?.Surge(2.5f);
@@ -764,7 +764,7 @@ namespace ValheimMjolnir.Gameplay.Sentry
             // chains.
             clone.ChainsRemaining = config.CloneStormTargetsPerClone.Value - 1;
 
-            MjolnirAudio.Play(MjolnirSoundCue.HammerThrow, clone.StartPosition, config, 0.75f);
+            MjolnirAudio.Play(MjolnirSoundCue.FlightCharge, clone.StartPosition, config, 0.75f);
         }
 
         /// <summary>
@@ -822,7 +822,7 @@ namespace ValheimMjolnir.Gameplay.Sentry
 
                 // Impact effects play whether or not damage was dealt.
                 MjolnirEffects.CreateAreaLightningImpact(target, config, 0.6f);
-                MjolnirAudio.Play(MjolnirSoundCue.ImpactArea, target, config, 0.9f);
+                MjolnirAudio.Play(MjolnirSoundCue.BarrageImpact, target, config, 0.9f);
 
                 // Potential chain logic
                 if (clone.ChainsRemaining > 0 && cloneAssignments != null && clone.SlotIndex < cloneAssignments.Count)
@@ -903,7 +903,7 @@ namespace ValheimMjolnir.Gameplay.Sentry
             // Lightning buildup on the real sentry hammer
             MjolnirEffects.CreateSilentLightningBolt(realHammerStartPos + Vector3.up * 18.0f, realHammerStartPos, config, 1.4f);
             sentry.Glow?.Surge(2.8f);
-            MjolnirAudio.Play(MjolnirSoundCue.Guard, realHammerStartPos, config, 1.3f);
+            MjolnirAudio.Play(MjolnirSoundCue.ThunderClap, realHammerStartPos, config, 1.3f);
             MjolnirEffects.Shake(realHammerStartPos, 22.0f, 0.6f, config);
         }
 
@@ -1003,7 +1003,7 @@ namespace ValheimMjolnir.Gameplay.Sentry
 
                         MjolnirEffects.CreateAreaLightningImpact(realHammerTargetPos, config, 1.8f);
                         MjolnirEffects.Shake(realHammerTargetPos, 38.0f, 1.4f, config);
-                        MjolnirAudio.Play(MjolnirSoundCue.GroundStrike, realHammerTargetPos, config, 1.4f);
+                        MjolnirAudio.Play(MjolnirSoundCue.GroundSlamImpact, realHammerTargetPos, config, 1.4f);
 
                         // Detonate stored trail points
                         float detDamage = activeDetonationDamage > 0 ? activeDetonationDamage : config.CloneStormDetonationDamage.Value;
@@ -1080,7 +1080,7 @@ namespace ValheimMjolnir.Gameplay.Sentry
             if (elapsed >= 0.4f)
             {
                 sentry.Glow?.Surge(1.5f);
-                MjolnirAudio.Play(MjolnirSoundCue.Guard, sentryCenter, config, 0.6f);
+                MjolnirAudio.Play(MjolnirSoundCue.ThunderClap, sentryCenter, config, 0.6f);
                 Reset();
             }
         }

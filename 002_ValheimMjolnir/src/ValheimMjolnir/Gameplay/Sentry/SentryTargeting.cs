@@ -13,22 +13,6 @@ using ValheimMjolnir.Gameplay.Abilities;
 
 namespace ValheimMjolnir.Gameplay.Sentry;
 
-/// <summary>
-/// Immutable target pair for one clone; Secondary is null when only one target is in range.
-/// </summary>
-internal readonly struct CloneTargetAssignment
-{
-    internal CloneTargetAssignment(Character primary, Character secondary)
-    {
-        Primary = primary;
-        Secondary = secondary;
-    }
-
-    internal Character Primary { get; }
-
-    internal Character Secondary { get; }
-}
-
 internal static class SentryTargeting
 {
     /// <summary>

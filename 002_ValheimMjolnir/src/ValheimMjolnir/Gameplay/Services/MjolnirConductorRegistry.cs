@@ -4,6 +4,9 @@
  * a delegate that throws as dead, and removes dead ids after the loop. It appends only live
  * conductors within range, using the position read during that walk.
  */
+using System;
+using System.Collections.Generic;
+using UnityEngine;
 using ValheimMjolnir.Core.Gameplay;
 
 namespace ValheimMjolnir.Gameplay.Services;

@@ -5,6 +5,7 @@
  * property resolves everything again on every read, so a change in weather or config takes effect
  * immediately.
  */
+using System;
 using ValheimMjolnir.Configuration;
 using ValheimMjolnir.Presentation;
 using ValheimMjolnir.Core.Gameplay;

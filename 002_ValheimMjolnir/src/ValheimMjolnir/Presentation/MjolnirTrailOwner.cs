@@ -1,0 +1,12 @@
+/*
+ * Who holds a lightning trail; None while it is free.
+ */
+namespace ValheimMjolnir.Presentation
+{
+    internal enum MjolnirTrailOwner
+    {
+        None,
+        Ability,
+        Flight
+    }
+}

@@ -1,0 +1,80 @@
+// Stand-in for the Unity engine (Input, KeyCode, Cursor), written from the add-on's calls.
+// Keys and mouse buttons are the state the host sets through EngineLoop; Down/Up compare with the previous frame.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39, LeftParen = 40, RightParen = 41,
+        Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
+        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
+        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        KeypadPeriod = 266, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
+        Numlock = 300, CapsLock, ScrollLock, RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        RightCommand = 309, RightApple = 309, LeftCommand = 310, LeftApple = 310, LeftWindows = 311, RightWindows = 312, AltGr = 313,
+        Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+        JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5, JoystickButton6,
+        JoystickButton7, JoystickButton8, JoystickButton9, JoystickButton10, JoystickButton11, JoystickButton12, JoystickButton13,
+        JoystickButton14, JoystickButton15, JoystickButton16, JoystickButton17, JoystickButton18, JoystickButton19,
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+
+    public static class Cursor
+    {
+        public static CursorLockMode lockState { get; set; }
+        public static bool visible { get; set; } = true;
+    }
+
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
+        static HashSet<KeyCode> s_frame = new HashSet<KeyCode>(), s_previous = new HashSet<KeyCode>();
+        internal static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
+        internal static Vector3 s_mousePosition;
+        internal static Vector2 s_scroll;
+
+        internal static void SetKey(KeyCode key, bool down) { if (down) s_held.Add(key); else s_held.Remove(key); }
+        /// <summary>At the start of a frame: the held keys become this frame's state, the old one the previous frame's.</summary>
+        internal static void BeginFrame()
+        {
+            var previous = s_previous;
+            s_previous = s_frame;
+            previous.Clear();
+            previous.UnionWith(s_held);
+            s_frame = previous;
+        }
+        internal static void Clear()
+        {
+            s_held.Clear(); s_frame.Clear(); s_previous.Clear(); s_axes.Clear();
+            s_mousePosition = Vector3.zero; s_scroll = Vector2.zero;
+            Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
+        }
+
+        public static bool GetKey(KeyCode key) => s_frame.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_frame.Contains(key) && !s_previous.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => !s_frame.Contains(key) && s_previous.Contains(key);
+        public static bool GetKey(string name) => GetKey(Parse(name));
+        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
+        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
+        static KeyCode Parse(string name) => Enum.TryParse(name?.Replace(" ", ""), true, out KeyCode k) ? k : throw new ArgumentException("Input Key named: " + name + " is unknown");
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out float v) ? v : 0f;
+        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
+        public static bool GetButton(string buttonName) => GetAxis(buttonName) != 0f;
+        public static Vector3 mousePosition => s_mousePosition;
+        public static bool anyKey => s_frame.Count > 0;
+    }
+}
