@@ -247,6 +247,8 @@ public partial class Character : MonoBehaviour, IDestructible
         float total = hit.m_damage.GetTotalDamage();
         if (total <= 0.1f) return;
         SetHealth(GetHealth() - total);
+        // The floating damage number the player sees.
+        if (showDamageText) ValheimStandIn.GameWorld.Show("damage", $"{m_name} -{total:0.#} ({GetHealth():0.#}/{GetMaxHealth():0.#})");
         if (GetHealth() <= 0f) OnDeath();
     }
 

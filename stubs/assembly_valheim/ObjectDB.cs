@@ -26,13 +26,19 @@ public partial class ObjectDB : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    /// <summary>Rebuilds the name-hash map after items were added.</summary>
+    /// <summary>Rebuilds the name-hash map after items were added, and tells each item its drop prefab.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateRegisters()
     {
         m_itemByHash.Clear();
         foreach (var item in m_items)
-            if (item != null) m_itemByHash[item.name.GetStableHashCode()] = item;
+        {
+            if (item == null) continue;
+            m_itemByHash[item.name.GetStableHashCode()] = item;
+            // An item knows the prefab it drops as.
+            var drop = item.GetComponent<ItemDrop>();
+            if (drop != null && drop.m_itemData.m_dropPrefab == null) drop.m_itemData.m_dropPrefab = item;
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
