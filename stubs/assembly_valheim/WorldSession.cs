@@ -23,6 +23,8 @@ namespace ValheimStandIn
 
         public static void Start(string dataFolder, string worldName, IEnumerable<GameObject> prefabs)
         {
+            // The game's sea lies at height 30 (ZoneSystem.m_waterLevel); the land rises 10 m above it.
+            EngineLoop.GroundHeight = 40f;
             new ZDOMan();
             new ZRoutedRpc();
             s_root = new GameObject("_NetScene");

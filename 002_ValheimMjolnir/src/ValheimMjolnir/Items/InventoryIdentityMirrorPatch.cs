@@ -635,6 +635,12 @@ namespace ValheimMjolnir.Items
 
         internal static Core.Identity.HammerClaim RecordPossession(ItemDrop.ItemData item, Player player)
         {
+            // The first player to hold an unowned hammer becomes its owner.
+            if (IsMjolnir(item) && player != null && player && GetHammerOwner(item) == null)
+            {
+                item.m_customData[HammerOwnerKey] = PlayerIdentity(player);
+            }
+
             return ClaimFor(item, player);
         }
 

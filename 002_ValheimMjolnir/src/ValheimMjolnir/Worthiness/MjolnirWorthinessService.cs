@@ -1,6 +1,6 @@
 /*
  * Decides whether a player may use or benefit from the hammer, and by how much. CanUse checks
- * binding and the quarantine entry, HasHeldPowers adds the active registry's ownership check and
+ * the worthiness mode, binding and the quarantine entry, HasHeldPowers adds the active registry's ownership check and
  * caches its answer per frame and player, and ApplyDamageBonus turns a worthiness level into
  * damage multipliers. GetWorthinessLevel picks the level source by mode: the Living ledger, a
  * saved override, boss progression keys, the Clubs skill or a configured default. In Living mode
@@ -62,14 +62,15 @@ internal sealed class MjolnirWorthinessService : IDisposable
     }
 
     /// <summary>
-    /// Worthiness level plays no part here: only the binding to this player and the absence of the
-    /// quarantine entry decide. With showMessage false a refusal is neither logged nor shown, which
-    /// the held-power and damage paths depend on.
+    /// The worthiness mode (Evaluate, which may bind on first equip) unless bypassed, a hammer bound
+    /// to this player or to nobody, and the absence of the quarantine entry decide. With showMessage
+    /// false a refusal is neither logged nor shown, which the held-power and damage paths depend on.
     /// </summary>
     internal bool CanUse(Player player, ItemDrop.ItemData hammer, bool bindIfAllowed, bool showMessage = true)
     {
         Items.MjolnirItemIdentity.Ensure(hammer);
-        bool result = Items.MjolnirItemIdentity.IsBoundTo(hammer, player)
+        bool result = (IsBypassed || Evaluate(player, hammer, bindIfAllowed))
+            && (Items.MjolnirItemIdentity.IsBoundTo(hammer, player) || Items.MjolnirItemIdentity.GetHammerOwner(hammer) == null)
             && !hammer.m_customData.ContainsKey("com.jalledex.valheimmjolnir.quarantine");
         if (!result && showMessage)
             UnityEngine.Debug.Log($"Stormcaller ownership denied: character={Items.MjolnirItemIdentity.PlayerIdentity(player)} owner={Items.MjolnirItemIdentity.GetHammerOwner(hammer)} id={Items.MjolnirItemIdentity.GetId(hammer)}");
