@@ -194,13 +194,13 @@ namespace ValheimStandIn
             return go;
         }
 
-        /// <summary>A crafting station and its extensions ("NAME_ext1".."NAME_ext5"), each raising its level by one.</summary>
+        /// <summary>A crafting station and its extensions ("NAME_ext1".."NAME_ext10"), each raising its level by one.</summary>
         static void Station(string prefab, string name)
         {
             Localization.instance.AddWord(name.Substring(1), prefab);
             var station = Piece(prefab, name).AddComponent<CraftingStation>();
             station.m_name = name;
-            for (int i = 1; i <= 5; i++)
+            for (int i = 1; i <= 10; i++)
                 Piece(prefab + "_ext" + i, name + "_ext" + i).AddComponent<StationExtension>().m_craftingStation = station;
         }
 
