@@ -46,6 +46,7 @@ namespace ValheimStandIn
             UnityEngine.Object.DontDestroyOnLoad(s_main);
             var db = s_main.AddComponent<ObjectDB>();
             db.m_items.AddRange(VanillaPrefabs.Items);
+            db.m_recipes.AddRange(VanillaPrefabs.Recipes);
             db.m_StatusEffects.AddRange(VanillaPrefabs.StatusEffects);
             s_main.SetActive(true);
             WorldSession.Start(dataFolder, worldName, VanillaPrefabs.All());

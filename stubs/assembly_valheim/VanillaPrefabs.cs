@@ -27,13 +27,23 @@ namespace ValheimStandIn
 
         static readonly string[] s_stations = { "piece_workbench", "forge", "blackforge", "piece_magetable" };
 
+        /// <summary>A few of the game's own recipes, one at each station (item, station, material, amount).</summary>
+        static readonly (string item, string station, string material, int amount)[] s_recipes =
+        {
+            ("Club", "piece_workbench", "Wood", 6), ("MaceSilver", "forge", "Wood", 10),
+            ("Battleaxe", "blackforge", "Wood", 10), ("StaffLightning", "piece_magetable", "Wood", 10),
+        };
+
         static GameObject s_container;
         static Sprite s_icon;
+        static Mesh s_box;
+        static Material s_material;
 
         public static List<GameObject> Items { get; } = new List<GameObject>();
         public static List<GameObject> Pieces { get; } = new List<GameObject>();
         public static List<GameObject> Creatures { get; } = new List<GameObject>();
         public static List<StatusEffect> StatusEffects { get; } = new List<StatusEffect>();
+        public static List<Recipe> Recipes { get; } = new List<Recipe>();
         public static GameObject Player { get; private set; }
 
         /// <summary>Every prefab that goes into ZNetScene.</summary>
@@ -54,6 +64,8 @@ namespace ValheimStandIn
             Object.DontDestroyOnLoad(s_container);
             var texture = new Texture2D(1, 1);
             s_icon = Sprite.Create(texture, new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
+            s_box = Box(new Vector3(0.1f, 1f, 0.1f));
+            s_material = new Material(Shader.Find("Standard")) { name = "placeholder" };
 
             foreach (var (prefab, name, stack) in s_materials)
             {
@@ -78,6 +90,15 @@ namespace ValheimStandIn
 
             foreach (var station in s_stations) Station(station, "$piece_" + station.Replace("piece_", ""));
             Foundry();
+            foreach (var (item, station, material, amount) in s_recipes)
+            {
+                var recipe = ScriptableObject.CreateInstance<Recipe>();
+                recipe.name = "Recipe_" + item;
+                recipe.m_item = Items.Find(i => i.name == item).GetComponent<ItemDrop>();
+                recipe.m_craftingStation = Pieces.Find(p => p.name == station).GetComponent<CraftingStation>();
+                recipe.m_resources = new[] { new Piece.Requirement { m_resItem = Items.Find(i => i.name == material).GetComponent<ItemDrop>(), m_amount = amount } };
+                Recipes.Add(recipe);
+            }
 
             Creature("Greyling", "$enemy_greyling", 20f, 4f, 6f, 1f);
             Creature("Troll", "$enemy_troll", 600f, 3f, 50f, 3f);
@@ -97,7 +118,7 @@ namespace ValheimStandIn
         {
             if (s_container != null) Object.DestroyImmediate(s_container);
             s_container = null;
-            Items.Clear(); Pieces.Clear(); Creatures.Clear(); StatusEffects.Clear();
+            Items.Clear(); Pieces.Clear(); Creatures.Clear(); StatusEffects.Clear(); Recipes.Clear();
             Player = null;
         }
 
@@ -178,8 +199,21 @@ namespace ValheimStandIn
         {
             var model = new GameObject(name);
             model.transform.SetParent(parent, false);
-            model.AddComponent<MeshFilter>();
-            model.AddComponent<MeshRenderer>();
+            model.AddComponent<MeshFilter>().sharedMesh = s_box;
+            model.AddComponent<MeshRenderer>().sharedMaterial = s_material;
+        }
+
+        /// <summary>The blank model: a box of the given size centred on its object.</summary>
+        static Mesh Box(Vector3 size)
+        {
+            var mesh = new Mesh { name = "placeholder box" };
+            var corners = new Vector3[8];
+            for (int i = 0; i < 8; i++)
+                corners[i] = Vector3.Scale(size * 0.5f, new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f));
+            mesh.vertices = corners;
+            mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+            mesh.RecalculateNormals();
+            return mesh;
         }
 
         static GameObject Piece(string prefab, string name)
