@@ -45,7 +45,7 @@ namespace ValheimMjolnir.Gameplay
             var itemPrefab = recipe.m_item.gameObject.name;
             // Matches either the prefab name or the localisation token, using an exact
             // case-sensitive comparison.
-            if (!string.Equals(itemPrefab, "Jalledex_Mjolnir_Item", StringComparison.Ordinal)
+            if (!string.Equals(itemPrefab, "FIT_Mjolnir", StringComparison.Ordinal)
                 && !string.Equals(itemPrefab, "$item_jalledex_mjolnir", StringComparison.Ordinal))
             {
                 return;
