@@ -61,6 +61,13 @@ public partial class Minimap : MonoBehaviour
         m_pinUpdateRequired = false;
     }
 
+    /// <summary>The large map shows each pin with its name where it stands.</summary>
+    void OnGUI()
+    {
+        if (m_mode != MapMode.Large) return;
+        foreach (PinData pin in m_pins) GUI.Label(new Rect(0f, 0f, 200f, 20f), $"pin {pin.m_name} ({pin.m_pos.x:0}, {pin.m_pos.z:0})");
+    }
+
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default)

@@ -23,6 +23,8 @@ namespace ValheimStandIn
 
         public static void Start(string dataFolder, string worldName, IEnumerable<GameObject> prefabs)
         {
+            // The game's sea lies at 30 m (ZoneSystem keeps it 10 m below the ground): the world's land stands above it.
+            EngineLoop.GroundHeight = 40f;
             new ZDOMan();
             new ZRoutedRpc();
             s_root = new GameObject("_NetScene");
