@@ -23,7 +23,7 @@ namespace ValheimStandIn
 
         public static void Start(string dataFolder, string worldName, IEnumerable<GameObject> prefabs)
         {
-            // The game's sea lies at 30 m (ZoneSystem keeps it 10 m below the ground): the world's land stands above it.
+            // The game's sea lies at height 30 (ZoneSystem.m_waterLevel); the land rises 10 m above it.
             EngineLoop.GroundHeight = 40f;
             new ZDOMan();
             new ZRoutedRpc();
