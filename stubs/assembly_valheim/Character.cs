@@ -122,11 +122,12 @@ public partial class Character : MonoBehaviour, IDestructible
 
     protected virtual Vector3 GetFaceDir() => m_moveDir;
 
-    /// <summary>Contact with the ground below (the engine has no contact solver): keeps the character on it.</summary>
+    /// <summary>Contact with the floor below (a piece, a dungeon floor or the ground; the engine has no contact solver): keeps the character on it.</summary>
     void DetectGroundContact()
     {
         Vector3 pos = transform.position;
-        float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(pos) : EngineLoop.GroundHeight;
+        float ground = EngineLoop.GroundHeight;
+        if (ZoneSystem.instance != null) ZoneSystem.instance.FindFloor(pos, out ground);
         if (pos.y > ground + 0.05f || GetVelocity().y > 0.01f) return;
         m_groundContact = true;
         m_groundContactPoint = new Vector3(pos.x, ground, pos.z);
