@@ -307,7 +307,7 @@ namespace UnityEngine
         {
             get
             {
-                if (s_ground == null) { s_ground = new GameObject("Ground", typeof(TerrainCollider)); Object.DontDestroyOnLoad(s_ground); }
+                if (s_ground == null) { s_ground = new GameObject("Ground", typeof(Terrain), typeof(TerrainCollider)); Object.DontDestroyOnLoad(s_ground); }
                 s_ground.transform.position = new Vector3(0f, s_groundHeight, 0f);
                 s_ground.layer = Mathf.Max(0, s_groundLayer);
                 s_ground.SetActive(s_groundLayer >= 0);
