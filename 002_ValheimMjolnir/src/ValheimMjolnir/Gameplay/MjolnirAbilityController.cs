@@ -953,6 +953,40 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
         TickHud(player);
         TickTeleportWatch(player);
         TickUnequipWatch(player);
+        imbuement.Tick(actor, currentPlayer);
+        passives.Tick(player, Time.deltaTime);
+        sentry.Tick(player, Context(player));
+        try { sentryPowers.Tick(player, Context(player), sentry, Time.deltaTime); }
+        catch (Exception exception) { logger.LogError("Sentry powers tick failed: " + exception); }
+        statusEffects.Tick(player, empowerment.IsActive, godOfThunderAbility.IsActive, godOfThunderAbility.RemainingSeconds,
+            summonStormAbility.IsActive, summonStormAbility.RemainingSeconds);
+        // These timed effects advance every frame, even when menus block input or a later branch
+        // returns early.
+        godOfThunderAbility.Tick(Context(player), Time.deltaTime);
+        summonStormAbility.Tick(Context(player), Time.deltaTime);
+        thunderClapAbility.TickRing(Context(player), Time.deltaTime);
+        stormLineAbility.TickSegments(Context(player));
+        chainLightningAbility.TickArcs(Context(player));
+        lightningPillarAbility.TickPillars(Context(player));
+        groundedLightningRodAbility.Tick(Context(player), Time.deltaTime);
+        cycloneAbility.Tick(Context(player), Time.deltaTime);
+        largeEnemyComboAbility.Tick(Context(player), Time.deltaTime);
+        multiAngleBarrageAbility.Tick(Context(player), Time.deltaTime);
+        godBlastAbility.Tick(Context(player), Time.deltaTime);
+        guardAbility.Tick(Context(player), Time.deltaTime);
+        TickAbilityLightning(player);
+        // Once the drains can no longer be paid, every draining power is cancelled and all drains
+        // stop together.
+        if (!stamina.TickDrains(player, Time.deltaTime))
+        {
+            CancelGuarded(cycloneAbility, AbilityCancelReason.OutOfStamina);
+            CancelGuarded(overheadSlamAbility, AbilityCancelReason.OutOfStamina);
+            CancelGuarded(godOfThunderAbility, AbilityCancelReason.OutOfStamina);
+            CancelGuarded(summonStormAbility, AbilityCancelReason.OutOfStamina);
+            CancelGuarded(guardAbility, AbilityCancelReason.OutOfStamina);
+            CancelGuarded(godBlastAbility, AbilityCancelReason.OutOfStamina);
+            stamina.StopAllDrains();
+        }
         // An actor owned by another player is dropped from this controller's view without being
         // recovered.
         if (actor != null && actor.Owner != player)
@@ -981,11 +1015,31 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
         // flag tells it whether another hammer activity is already under way.
         if (StormBifrost.Tick(Context(player), actor != null || StormRecallMemory.Flying(player) || StormSentry.IsActive || overheadSlamAbility.IsActive || throwAbility.IsActive || flightAbility.IsActive || crosshairControlAbility.IsActive || lightningAbility.IsBusy || StormThunderLegacy.HudCharge(player) >= 0f))
             return;
+        // The release is checked before the early return below. Otherwise God Blast could never
+        // finish charging.
+        if (godBlastAbility.IsCharging && input.IsUp(input.GodBlast))
+            godBlastAbility.Release(Context(player));
+        if (godBlastAbility.IsActive) return;
+        if (heavenfallAbility.IsActive)
+        {
+            heavenfallAbility.Tick(Context(player), Time.deltaTime);
+            return;
+        }
+        if (groundSlamAbility.IsActive)
+        {
+            groundSlamAbility.Tick(Context(player), Time.deltaTime);
+            return;
+        }
+        if (largeEnemyComboAbility.IsActive || multiAngleBarrageAbility.IsActive)
+            return;
         // Input is blocked by a menu, the inventory or chat. Only the inventory lets a throw
         // charge or a slam charge continue; a pending throw release is cancelled there, and every
-        // other blocker cancels the throw charge.
+        // other blocker cancels the throw charge. Held guard, step and God Blast are cancelled.
         if (!CanAcceptGameplayInput(player))
         {
+            CancelGuarded(lightningStepAbility, AbilityCancelReason.Conflict);
+            CancelGuarded(guardAbility, AbilityCancelReason.Conflict);
+            CancelGuarded(godBlastAbility, AbilityCancelReason.Conflict);
             if (flightAbility.Owner == player)
             {
                 flightAbility.Tick(Context(player), Time.deltaTime);
@@ -1049,23 +1103,44 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
         var rightItem = player.RightItem;
         var holdingMjolnir = rightItem is not null && MjolnirItemIdentity.IsMjolnir(rightItem);
         var missingAdvancedDenied = StormRecallMemory.HasStormbreaker(player) ? "Equip Stormcaller first." : "Equip Mjolnir first.";
-        // When the legacy thunder tick reports that it acted, it takes the whole frame.
-        if (StormThunderLegacy.Tick(Context(player), input.IsDown(input.GodBlast))) return;
-        // A Flight press below quality 2 shows an alert but does not return, so the later flight
-        // check applies its own quality gate.
-        if (input.IsDown(input.Flight)) { if (!holdingMjolnir || rightItem.m_quality < 2) ShowFailureAlert(player, holdingMjolnir ? "Flight locked at Bronze level." : missingAdvancedDenied); }
-        if (MjolnirAbilityCommon.FindToken(player) is not null || actor != null)
+        // When the legacy thunder tick reports that it acted, it takes the whole frame. The God
+        // Blast key reaches it unless a Mjolnir that is not the Stormcaller is in hand.
+        if (StormThunderLegacy.Tick(Context(player), input.IsDown(input.GodBlast) && (!holdingMjolnir || StormRecallMemory.IsStormbreaker(rightItem)))) return;
+        // While flying, Lightning Step comes first, then flight charge, Thunder Spear,
+        // Heavenfall, and finally plain flight with the directional pull. Each one ends the frame.
+        if (flightAbility.Owner == player)
         {
-            // Lightning below quality 5, slam below 4 and sentry below 6 report as locked. So do
-            // the rod, God Blast, Lightning Step and modifier plus throw on every press here.
-            // Quality 3 or more reads Silver, 2 reads Iron, and lower reads Bronze. Processing
-            // still continues after the alert.
+            var shiftHeld = input.IsModifierHeld;
+            if (TickLightningStep(player))
+                return;
+            if (flightChargeAbility.IsActive)
+            {
+                flightChargeAbility.Tick(Context(player), Time.deltaTime);
+                flightAbility.Tick(Context(player), Time.deltaTime);
+                return;
+            }
+            if (thunderSpearAbility.TickInput(Context(player), shiftHeld))
+            {
+                flightAbility.Tick(Context(player), Time.deltaTime);
+                return;
+            }
+            heavenfallAbility.TickInput(Context(player), player, shiftHeld);
+            if (heavenfallAbility.IsActive) return;
+            flightChargeAbility.TickInput(Context(player), player, shiftHeld);
+            if (!shiftHeld && !flightChargeAbility.IsActive) flightAbility.TickDirectionalPull(Context(player), player);
+            flightAbility.Tick(Context(player), Time.deltaTime);
+            return;
+        }
+        // A Flight press below quality 2 shows an alert but does not return, so the later flight
+        // check applies its own quality gate. Modifier presses belong to the modifier powers.
+        if (!input.IsModifierHeld && input.IsDown(input.Flight)) { if (!holdingMjolnir || rightItem.m_quality < 2) ShowFailureAlert(player, holdingMjolnir ? "Flight locked at Bronze level." : missingAdvancedDenied); }
+        if (!input.IsModifierHeld && (MjolnirAbilityCommon.FindToken(player) is not null || actor != null))
+        {
+            // Lightning below quality 5 and slam below 4 report as locked. Quality 3 or more
+            // reads Silver, 2 reads Iron, and lower reads Bronze. Processing still continues
+            // after the alert.
             if ((input.IsDown(input.Lightning) && (!holdingMjolnir || rightItem.m_quality < 5)) ||
-                (input.IsDown(input.OverheadSlam) && (!holdingMjolnir || rightItem.m_quality < 4)) ||
-                input.IsDown(input.GroundedLightningRod) || input.IsDown(input.GodBlast) ||
-                input.IsDown(input.LightningStep) ||
-                (input.IsDown(input.Sentry) && (!holdingMjolnir || rightItem.m_quality < 6)) ||
-                input.IsModifierHeld && input.IsDown(input.ThrowRecall)) { logger.LogInfo("Stormcaller: advanced ability blocked."); ShowFailureAlert(player, !holdingMjolnir ? missingAdvancedDenied : rightItem.m_quality >= 3 ? "Ability locked at Silver level." : rightItem.m_quality >= 2 ? "Ability locked at Iron level." : "Ability locked at Bronze level."); }
+                (input.IsDown(input.OverheadSlam) && (!holdingMjolnir || rightItem.m_quality < 4))) { logger.LogInfo("Stormcaller: advanced ability blocked."); ShowFailureAlert(player, !holdingMjolnir ? missingAdvancedDenied : rightItem.m_quality >= 3 ? "Ability locked at Silver level." : rightItem.m_quality >= 2 ? "Ability locked at Iron level." : "Ability locked at Bronze level."); }
         }
         // The slam is ticked every frame, before its input gate, so an active slam advances even
         // on frames without the key.
@@ -1082,7 +1157,21 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
             StormSentry.Start(Context(player));
             return;
         }
-        if (holdingMjolnir && rightItem.m_quality >= 5 && input.IsDown(input.Lightning))
+        // With the modifier held, or a sentry power running, input goes to the sentry powers.
+        // Otherwise the sentry key toggles, and throw/recall calls an active sentry home.
+        if (input.IsModifierHeld || sentryPowers.IsPowerActive)
+        {
+            try { sentryPowers.HandleInput(player, Context(player), sentry, input.IsModifierHeld); }
+            catch (Exception exception) { logger.LogError("Sentry powers input handling failed: " + exception); }
+        }
+        else if (input.IsDown(input.Sentry))
+            sentry.Toggle(player, Context(player), actor, () => RecoverActor(false));
+        else if (sentry.IsActive && input.IsDown(input.ThrowRecall))
+        {
+            sentry.BeginReturn(player);
+            sentryPowers.Cancel(AbilityCancelReason.Manual, sentry);
+        }
+        if (holdingMjolnir && rightItem.m_quality >= 5 && !input.IsModifierHeld && input.IsDown(input.Lightning))
         {
             lightningAbility.Start(Context(player));
             return;
@@ -1091,7 +1180,7 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
         // whenever crosshair control is already active.
         if (actor != null && actor.Token is not null && actor.Token.m_quality >= 3 || crosshairControlAbility.IsActive)
             crosshairControlAbility.TickInput(Context(player), input.IsModifierHeld);
-        else if (input.IsDown(input.CrosshairControl) && actor != null)
+        else if (!input.IsModifierHeld && input.IsDown(input.CrosshairControl) && actor != null)
             ShowFailureAlert(player, "Crosshair control unlocks at Silver level.");
         if (crosshairControlAbility.IsActive)
             return;
@@ -1105,6 +1194,24 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
             throwAbility.Tick(Context(player), Time.deltaTime);
             return;
         }
+
+        var held = input.IsModifierHeld;
+        if (TickLightningStep(player))
+            return;
+        thunderClapAbility.TickInput(Context(player), player, held);
+        stormLineAbility.TickInput(Context(player), player, held);
+        summonStormAbility.TickInput(Context(player), player, held);
+        cycloneAbility.TickInput(Context(player), player, held);
+        chainLightningAbility.TickInput(Context(player), player, held);
+        lightningPillarAbility.TickInput(Context(player), player, held);
+        groundedLightningRodAbility.TickInput(Context(player), player);
+        multiAngleBarrageAbility.TickInput(Context(player), player, held);
+        if (largeEnemyComboAbility.IsActive) return;
+        godOfThunderAbility.TickInput(Context(player), player, held);
+        guardAbility.TickInput(Context(player), player);
+        if (input.IsDown(input.GodBlast) && godBlastAbility.Start(Context(player)) == AbilityStartResult.Started)
+            return;
+        assistedLeapAbility.TickInput(Context(player), player, held);
 
         // Flight runs if this player already flies, or once an unmodified Flight hold with a
         // hammer of quality 2 or more lasts long enough. A tap leaves the owner unset and falls
@@ -1480,6 +1587,29 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
         if (actor != null && actor.IsReturning)
             actor.UpdateRecallHold(input.IsPressed(input.ThrowRecall));
         throwAbility.Tick(Context(player), Time.deltaTime);
+    }
+
+    /// <summary>
+    /// Drives a running Lightning Step, or starts one on its key. Throw/recall cancels the step and
+    /// is handled as a throw press in the same frame. True ends the frame.
+    /// </summary>
+    private bool TickLightningStep(Player player)
+    {
+        if (lightningStepAbility.IsActive)
+        {
+            if (input.IsDown(input.ThrowRecall))
+            {
+                lightningStepAbility.Cancel(Context(player), AbilityCancelReason.Manual);
+                TickThrowInput(player);
+                return true;
+            }
+            lightningStepAbility.Tick(Context(player), Time.deltaTime);
+            return true;
+        }
+        if (!input.IsDown(input.LightningStep))
+            return false;
+        lightningStepAbility.Start(Context(player));
+        return true;
     }
 
     /// <summary>
