@@ -86,8 +86,8 @@ namespace ValheimHost
                     float hold = words.Length > 2 ? float.Parse(words[2], CultureInfo.InvariantCulture) : FrameSeconds;
                     foreach (var key in keys) EngineLoop.SetKey(key, true);
                     Wait(hold);
-                    foreach (var key in keys) EngineLoop.SetKey(key, false);
-                    Frames(1);
+                    // Released as a player lets go of a chord: the last key first, a frame apart.
+                    for (int i = keys.Count - 1; i >= 0; i--) { EngineLoop.SetKey(keys[i], false); Frames(1); }
                     break;
                 case "wait":
                     Wait(float.Parse(words[1], CultureInfo.InvariantCulture));

@@ -972,7 +972,6 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
         cycloneAbility.Tick(Context(player), Time.deltaTime);
         largeEnemyComboAbility.Tick(Context(player), Time.deltaTime);
         multiAngleBarrageAbility.Tick(Context(player), Time.deltaTime);
-        godBlastAbility.Tick(Context(player), Time.deltaTime);
         guardAbility.Tick(Context(player), Time.deltaTime);
         TickAbilityLightning(player);
         // Once the drains can no longer be paid, every draining power is cancelled and all drains
@@ -984,7 +983,6 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
             CancelGuarded(godOfThunderAbility, AbilityCancelReason.OutOfStamina);
             CancelGuarded(summonStormAbility, AbilityCancelReason.OutOfStamina);
             CancelGuarded(guardAbility, AbilityCancelReason.OutOfStamina);
-            CancelGuarded(godBlastAbility, AbilityCancelReason.OutOfStamina);
             stamina.StopAllDrains();
         }
         // An actor owned by another player is dropped from this controller's view without being
@@ -1015,11 +1013,6 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
         // flag tells it whether another hammer activity is already under way.
         if (StormBifrost.Tick(Context(player), actor != null || StormRecallMemory.Flying(player) || StormSentry.IsActive || overheadSlamAbility.IsActive || throwAbility.IsActive || flightAbility.IsActive || crosshairControlAbility.IsActive || lightningAbility.IsBusy || StormThunderLegacy.HudCharge(player) >= 0f))
             return;
-        // The release is checked before the early return below. Otherwise God Blast could never
-        // finish charging.
-        if (godBlastAbility.IsCharging && input.IsUp(input.GodBlast))
-            godBlastAbility.Release(Context(player));
-        if (godBlastAbility.IsActive) return;
         if (heavenfallAbility.IsActive)
         {
             heavenfallAbility.Tick(Context(player), Time.deltaTime);
@@ -1034,12 +1027,11 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
             return;
         // Input is blocked by a menu, the inventory or chat. Only the inventory lets a throw
         // charge or a slam charge continue; a pending throw release is cancelled there, and every
-        // other blocker cancels the throw charge. Held guard, step and God Blast are cancelled.
+        // other blocker cancels the throw charge. A held guard or step is cancelled.
         if (!CanAcceptGameplayInput(player))
         {
             CancelGuarded(lightningStepAbility, AbilityCancelReason.Conflict);
             CancelGuarded(guardAbility, AbilityCancelReason.Conflict);
-            CancelGuarded(godBlastAbility, AbilityCancelReason.Conflict);
             if (flightAbility.Owner == player)
             {
                 flightAbility.Tick(Context(player), Time.deltaTime);
@@ -1103,9 +1095,8 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
         var rightItem = player.RightItem;
         var holdingMjolnir = rightItem is not null && MjolnirItemIdentity.IsMjolnir(rightItem);
         var missingAdvancedDenied = StormRecallMemory.HasStormbreaker(player) ? "Equip Stormcaller first." : "Equip Mjolnir first.";
-        // When the legacy thunder tick reports that it acted, it takes the whole frame. The God
-        // Blast key reaches it unless a Mjolnir that is not the Stormcaller is in hand.
-        if (StormThunderLegacy.Tick(Context(player), input.IsDown(input.GodBlast) && (!holdingMjolnir || StormRecallMemory.IsStormbreaker(rightItem)))) return;
+        // When the legacy thunder tick reports that it acted, it takes the whole frame.
+        if (StormThunderLegacy.Tick(Context(player), input.IsDown(input.GodBlast))) return;
         // While flying, Lightning Step comes first, then flight charge, Thunder Spear,
         // Heavenfall, and finally plain flight with the directional pull. Each one ends the frame.
         if (flightAbility.Owner == player)
@@ -1209,8 +1200,6 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
         if (largeEnemyComboAbility.IsActive) return;
         godOfThunderAbility.TickInput(Context(player), player, held);
         guardAbility.TickInput(Context(player), player);
-        if (input.IsDown(input.GodBlast) && godBlastAbility.Start(Context(player)) == AbilityStartResult.Started)
-            return;
         assistedLeapAbility.TickInput(Context(player), player, held);
 
         // Flight runs if this player already flies, or once an unmodified Flight hold with a

@@ -93,7 +93,8 @@ internal sealed class MjolnirAbilityContext
     /// <summary>
     /// Throw and summon are always unlocked; the others need minimum token quality: flight 2, guard
     /// 3, overhead slam 4, lightning 5, god blast 7. A quality-4 token unlocks flight, guard and
-    /// overhead slam but not lightning. Unknown ids and a missing token return false.
+    /// overhead slam but not lightning. A missing token returns false. Every other power follows
+    /// the worthiness tiers, which disabled tiers or a bypass unlock.
     /// </summary>
     internal bool IsTierUnlocked(string abilityId)
     {
@@ -108,8 +109,11 @@ internal sealed class MjolnirAbilityContext
             return Token is not null && Token.m_quality >= 5;
         if (abilityId == "mjolnir.godblast")
             return Token is not null && Token.m_quality >= 7;
-        return abilityId == "mjolnir.overheadslam"
-            && Token is not null && Token.m_quality >= 4;
+        if (abilityId == "mjolnir.overheadslam")
+            return Token is not null && Token.m_quality >= 4;
+        if (!Config.EnableWorthinessTiers.Value || Worthiness.IsBypassed)
+            return true;
+        return Player is not null && Player && WorthinessTierPolicy.IsUnlocked(abilityId, Worthiness.GatingTier(Player));
     }
 
     internal void ShowTierRefusal(Player player, string abilityId)
