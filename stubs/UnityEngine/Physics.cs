@@ -208,20 +208,55 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The flat ground: the half-space below the horizontal plane through its transform's height.</summary>
+    /// <summary>
+    /// The ground: the half-space below the horizontal plane through its transform's height, lowered or raised
+    /// where the game has edited the terrain (offsetAt, within lowestOffset..highestOffset).
+    /// </summary>
     public class TerrainCollider : Collider
     {
+        public Func<Vector3, float> offsetAt;
+        public float lowestOffset, highestOffset;
         float H => transform.position.y;
+        float HeightAt(Vector3 p) => offsetAt != null ? H + offsetAt(p) : H;
         internal override Bounds WorldBounds() => new Bounds(new Vector3(0f, H - 50f, 0f), new Vector3(1e6f, 100f, 1e6f));
-        internal override Vector3 Closest(Vector3 p) => p.y <= H ? p : new Vector3(p.x, H, p.z);
+        internal override Vector3 Closest(Vector3 p) { float h = HeightAt(p); return p.y <= h ? p : new Vector3(p.x, h, p.z); }
         internal override bool Cast(Vector3 o, Vector3 d, float radius, out float t, out Vector3 normal)
         {
             normal = Vector3.up;
             t = 0f;
             float top = H + radius;
-            if (o.y <= top || d.y >= 0f) return false;
-            t = (o.y - top) / -d.y;
-            return true;
+            if (offsetAt == null || highestOffset - lowestOffset < 0.001f)
+            {
+                top += offsetAt != null ? lowestOffset : 0f;
+                if (o.y <= top || d.y >= 0f) return false;
+                t = (o.y - top) / -d.y;
+                return true;
+            }
+            if (o.y <= HeightAt(o) + radius) return false;
+            // Marches the part of the ray within the band of edited heights in quarter-metre steps (at most 500 m).
+            float low = top + lowestOffset, high = top + highestOffset, from = 0f, to = 500f;
+            if (Mathf.Abs(d.y) > 1e-6f)
+            {
+                float a = (high - o.y) / d.y, b = (low - o.y) / d.y;
+                from = Mathf.Max(0f, Mathf.Min(a, b));
+                to = Mathf.Min(to, Mathf.Max(a, b));
+            }
+            else if (o.y > high) return false;
+            for (float s = from, last = from; s <= to + 0.25f; last = s, s += 0.25f)
+            {
+                if (o.y + d.y * s > HeightAt(o + d * s) + radius) continue;
+                for (int i = 0; i < 10; i++)
+                {
+                    float mid = (last + s) * 0.5f;
+                    if (o.y + d.y * mid > HeightAt(o + d * mid) + radius) last = mid; else s = mid;
+                }
+                t = s;
+                Vector3 p = o + d * s;
+                normal = new Vector3(HeightAt(p - Vector3.right * 0.25f) - HeightAt(p + Vector3.right * 0.25f), 0.5f,
+                    HeightAt(p - Vector3.forward * 0.25f) - HeightAt(p + Vector3.forward * 0.25f)).normalized;
+                return true;
+            }
+            return false;
         }
         internal override Vector3 Core(Vector3 towards, out float r) { r = 0f; return Closest(towards); }
     }

@@ -24,7 +24,12 @@ public partial class TerrainComp : MonoBehaviour
         Load();
     }
 
-    void OnDestroy() { if (instance == this) instance = null; }
+    void OnDestroy()
+    {
+        if (instance != this) return;
+        instance = null;
+        if (EngineLoop.Ground != null && EngineLoop.Ground.GetComponent<TerrainCollider>() is TerrainCollider ground) ground.offsetAt = null;
+    }
 
     void Update() => Load();
 
@@ -46,6 +51,7 @@ public partial class TerrainComp : MonoBehaviour
         if (settings == null) return;
         if (settings.m_raise) Raise(position, settings);
         Save();
+        ShapeGround();
     }
 
     /// <summary>Raises (or with a negative delta lowers) the ground within the radius, least at the edge.</summary>
@@ -100,5 +106,19 @@ public partial class TerrainComp : MonoBehaviour
         m_deltas.Clear();
         var pkg = new ZPackage(data);
         for (int i = pkg.ReadInt(); i > 0; i--) m_deltas[pkg.ReadLong()] = pkg.ReadSingle();
+        ShapeGround();
+    }
+
+    /// <summary>Hands the edits to the engine's ground collider, so physics queries meet the edited ground.</summary>
+    void ShapeGround()
+    {
+        if (EngineLoop.Ground == null || !(EngineLoop.Ground.GetComponent<TerrainCollider>() is TerrainCollider ground)) return;
+        ground.offsetAt = GetDelta;
+        ground.lowestOffset = ground.highestOffset = 0f;
+        foreach (float delta in m_deltas.Values)
+        {
+            ground.lowestOffset = Mathf.Min(ground.lowestOffset, delta);
+            ground.highestOffset = Mathf.Max(ground.highestOffset, delta);
+        }
     }
 }
