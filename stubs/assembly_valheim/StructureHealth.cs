@@ -34,8 +34,11 @@ namespace ValheimStandIn
         {
             if (hit.m_toolTier < MinToolTier) return;
             bool networked = m_nview != null && m_nview.IsValid();
-            float health = (networked ? m_nview.GetZDO().GetFloat("health", MaxHealth) : m_current > 0f ? m_current : MaxHealth) - Mathf.Max(0f, DamageFrom(hit));
+            float damage = Mathf.Max(0f, DamageFrom(hit));
+            float health = (networked ? m_nview.GetZDO().GetFloat("health", MaxHealth) : m_current > 0f ? m_current : MaxHealth) - damage;
             m_current = health;
+            // The floating damage number the player sees.
+            if (damage > 0.1f) GameWorld.Show("damage", $"{(GetComponent<Piece>() is Piece piece ? piece.m_name : name)} -{damage:0.#} ({Mathf.Max(0f, health):0.#}/{MaxHealth:0.#})");
             if (networked) m_nview.GetZDO().Set("health", health);
             if (health <= 0f) DestroyWith(this, Remains());
         }
