@@ -46,6 +46,8 @@ public partial class Terminal : MonoBehaviour
             t.AddString("Dev commands: " + m_cheat);
         });
         AddCommand("spawn", "spawn <prefab> [amount] [level] - put objects in front of you", true, Spawn);
+        AddCommand("pos", "pos - print your position", true, (args, t) =>
+            t.AddString(Player.m_localPlayer != null ? "Player position (X,Y,Z): " + Player.m_localPlayer.transform.position.ToString("F1") : "No local player"));
         AddCommand("dungeon", "dungeon - place a dungeon above you and step into it", true, (args, t) => t.AddString(DungeonGenerator.PlaceAbove(Player.m_localPlayer)));
     }
 
