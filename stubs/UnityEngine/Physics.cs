@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (colliders, Rigidbody, Physics queries), written from the add-on's calls.
 // Queries run against the enabled sphere/capsule/box/mesh(bounds box) colliders of the scene and a flat
-// ground plane; bodies integrate velocity and gravity in the fixed step; there is no contact solver.
+// ground plane (shaped where the game edits the terrain); bodies integrate velocity and gravity in the fixed
+// step; there is no contact solver.
 using System;
 using System.Collections.Generic;
 using System.Linq;
