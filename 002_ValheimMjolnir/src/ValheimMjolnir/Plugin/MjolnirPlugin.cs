@@ -95,7 +95,7 @@ namespace ValheimMjolnir.Plugin
                 // The world anchor now carries the new-world arrival; the old
                 // first-spawn shouldering would drop the hammer into New Game's
                 // starting inventory instead.
-                FirstSpawnMjolnirPatch.SupersededByWorldPlacement = true;
+                FirstSpawnMjolnirPatch.SupersededByWorldPlacement = config.WorldPlacedHammer.Value;
                 // The two StormPowerCommand instances differ only by their constructor flag.
                 CommandManager.Instance.AddConsoleCommand(new StormPowerCommand(true));
                 CommandManager.Instance.AddConsoleCommand(new StormPowerCommand(false));

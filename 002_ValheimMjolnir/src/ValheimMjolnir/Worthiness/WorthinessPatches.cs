@@ -89,6 +89,8 @@ internal static class WorthinessPatches
         // Refusal here shows no message, unlike the Interact path.
         if (s != null && !s.CanUse(p, __instance.m_itemData, false, false)) return false;
         MjolnirItemIdentity.RecordPossession(__instance.m_itemData, p);
+        // Lifted from the world, the hammer is stored again and no longer world-locked.
+        __instance.m_itemData.m_customData[MjolnirItemIdentity.StateKey] = Core.State.MjolnirState.Stored.ToString();
         return true;
     }
 }
