@@ -124,11 +124,11 @@ namespace ValheimHost
                 output.WriteLine("[exception] " + exceptions[reportedExceptions]);
         }
 
-        /// <summary>Clicks the open UI button with that label, or the IMGUI button drawn with it.</summary>
+        /// <summary>Clicks the open UI button with that label (a label over several lines typed on one), or the IMGUI button drawn with it.</summary>
         void Click(string label)
         {
             var button = UnityEngine.Object.FindObjectsOfType<Button>()
-                .FirstOrDefault(b => b.isActiveAndEnabled && b.interactable && b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label));
+                .FirstOrDefault(b => b.isActiveAndEnabled && b.interactable && b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label || string.Join(" ", t.text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)) == label));
             if (button != null) button.onClick.Invoke();
             else EngineLoop.ClickGui(label);
             Frames(2);
