@@ -51,9 +51,11 @@ namespace ValheimMjolnir.Gameplay
                 return;
             }
 
-            if (MjolnirActiveRegistry.Current?.ActiveId != null && __instance.m_craftButton != null)
+            if (MjolnirActiveRegistry.Current?.ActiveId != null && __instance.m_craftButton != null
+                && StormCraftSelection.UpgradeOf(__instance) == null)
             {
-                // Keep the row visible but make the unique craft impossible while a hammer is active.
+                // Keep the row visible but make the unique craft impossible while a hammer is active;
+                // upgrading the active hammer stays possible.
                 __instance.m_craftButton.interactable = false;
             }
         }
