@@ -1,0 +1,136 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace ValheimMjolnir.Tests.Host;
+
+/// <summary>
+/// Items, recipes, crafting and progression as a player meets them: materials spawned and picked up, crafting
+/// at the game's stations, the Stormcaller reforge trial, moulds in a dungeon, old names.
+/// </summary>
+public class CraftingTests
+{
+    /// <summary>The hammer's recipe with both add-ons loaded (003's: blackforge level 6).</summary>
+    private static readonly (string Prefab, int Amount)[] HammerMaterials =
+    {
+        ("FlametalNew", 30), ("CelestialFeather", 10), ("MoltenCore", 10), ("ProustitePowder", 10), ("FrostCore", 10),
+        ("NornThread", 10), ("OrbThunderBlood", 10), ("Thunderstone", 20), ("YggdrasilWood", 30), ("Eitr", 20),
+        ("Carapace", 20), ("Gold", 20), ("StaffLightning", 1),
+    };
+
+    /// <summary>Spawns the materials (times a factor, plus extra items), walks over them, then builds a blackforge with its extensions.</summary>
+    private static string[] AtTheBlackforge(int factor, params string[] extra) =>
+        new[] { "devcommands" }
+            .Concat(extra)
+            .Concat(HammerMaterials.Select(m => $"spawn {m.Prefab} {m.Amount * factor}"))
+            .Concat(new[] { "wait 1.5", "key W 9", "spawn blackforge" })
+            .Concat(Enumerable.Range(1, 10).Select(i => "spawn blackforge_ext" + i))
+            .Concat(new[] { "key E" })
+            .ToArray();
+
+    private static string[] UpgradeTo(int quality) =>
+        Enumerable.Range(2, quality - 1).SelectMany(q => new[] { "click Mjölnir " + q, "click Upgrade" }).ToArray();
+
+    private static int Count(string output, string text) => Regex.Matches(output, Regex.Escape(text)).Count;
+
+    /// <summary>Materials for two hammers: one crafted, a second craft tried, then upgrades to quality 6.</summary>
+    private static readonly Lazy<string> Session = new Lazy<string>(() => HostProcess.Run(null,
+        AtTheBlackforge(2).Concat(new[] { "click Craft", "click Craft", "screen", "click Mjölnir 2", "screen" })
+            .Concat(UpgradeTo(6)).Concat(new[] { "screen" }).ToArray()));
+
+    [Fact]
+    public void TheHammerIsCraftedAtTheBlackforgeAndUpgradedToQualitySix()
+    {
+        string output = Session.Value;
+
+        Assert.Contains("[topleft] Crafted Mjölnir", output);
+        // 30 of the 60 Flametal are taken.
+        Assert.Contains("[ui] Flametal\n[ui] 30/30", output.Replace("\r", ""));
+        Assert.Equal(5, Count(output, "[topleft] Upgraded Mjölnir"));
+        Assert.DoesNotContain("[ui] Mjölnir 7", output);
+        Assert.DoesNotContain("[exception]", output);
+    }
+
+    [Fact]
+    public void ASecondHammerCannotBeCraftedWhileOneIsActive()
+    {
+        string output = Session.Value;
+
+        Assert.Equal(1, Count(output, "[topleft] Crafted Mjölnir"));
+        Assert.Contains("[ui] Flametal\n[ui] 30/30", output.Replace("\r", ""));
+    }
+
+    [Fact]
+    public void TheCraftedHammerOffersItsNextUpgradeAndAnnouncesTheNewAbility()
+    {
+        string output = Session.Value;
+
+        Assert.Contains("[ui] Mjölnir 2", output);
+        Assert.Contains("[center] New Ability Unlocked: Hammer Flight", output);
+        Assert.Contains("[center] New Ability Unlocked: Thunder Guard", output);
+    }
+
+    [Fact]
+    public void TheUpgradeCardShowsTheTierTextDamageAndDurabilityOfTheNextQuality()
+    {
+        string output = Session.Value;
+
+        Assert.Contains("Iron - Level 2", output);
+        Assert.Contains("Tier benefits: Hammer Flight (1s).", output);
+        Assert.Contains("Damage: 67", output);
+        Assert.Contains("Durability: 100% (300/300)", output);
+    }
+
+    [Fact]
+    public void WithoutAllTheMaterialsNothingIsCraftedAndNothingIsTaken()
+    {
+        var lines = AtTheBlackforge(1).Select(l => l == "spawn FlametalNew 30" ? "spawn FlametalNew 12" : l);
+        string output = HostProcess.Run(null, lines.Concat(new[] { "click Craft", "screen" }).ToArray());
+
+        Assert.Contains("[ui] Flametal\n[ui] 12/30", output.Replace("\r", ""));
+        Assert.DoesNotContain("Crafted Mjölnir", output);
+    }
+
+    [Fact]
+    public void TheStormcallerReforgeTrialRunsFromCastToCrownJewel()
+    {
+        var lines = AtTheBlackforge(1, "spawn FrozenFuel 10", "spawn FIT_Stormcaller_Mould", "spawn Gold 15", "spawn CrownJewel",
+                "spawn FIT_Root_Staff 1 5")
+            .Concat(new[] { "click Craft" }).Concat(UpgradeTo(6))
+            .Concat(new[] { "click Stormcaller Cast", "click Craft", "key Escape", "key W 1", "spawn piece_FrostFoundry" })
+            .Concat(Enumerable.Repeat("key Alpha1", 10))
+            .Concat(new[] { "key E", "wait 101", "key E", "key W 1", "spawn piece_magetable" })
+            .Concat(Enumerable.Range(1, 4).Select(i => "spawn piece_magetable_ext" + i))
+            .Concat(new[] { "key E", "click Stormcaller", "click Craft", "click Stormcaller 8", "click Upgrade", "screen" });
+        string output = HostProcess.Run(null, lines.ToArray());
+
+        Assert.Contains("[center] Stormcaller Cast forged and bound to this character.", output);
+        Assert.Contains("[center] Stormcaller Cast cooling in Frost Foundry.", output);
+        Assert.Contains("[center] Stormcaller Axe Head recovered from Frost Foundry.", output);
+        Assert.Contains("[center] Stormcaller forged!", output);
+        Assert.Contains("[center] Stormcaller 2 forged!", output);
+        Assert.DoesNotContain("[ui] Crown jewel", output.Substring(output.LastIndexOf("> screen", StringComparison.Ordinal)));
+    }
+
+    [Fact]
+    public void TheCompanionItemsAreRegisteredBeforeASavedInventoryLoads()
+    {
+        string folder = HostProcess.NewDataFolder();
+        string[] items = { "FIT_Root_Staff", "FIT_Stormcaller_AxeHead", "FIT_Stormcaller_Mould", "FIT_Stormcaller_Cast", "FIT_Stormcaller" };
+        HostProcess.Run(folder, new[] { "devcommands" }.Concat(items.Select(i => "spawn " + i))
+            .Concat(new[] { "wait 1.2", "key W 0.6", "key E" }).ToArray());
+        string output = HostProcess.Run(folder, "key Tab", "screen");
+
+        foreach (var name in new[] { "Root Staff", "Stormcaller Axe Head", "Stormcaller Mould", "Stormcaller Cast", "Stormcaller" })
+            Assert.Contains("[ui] " + name + "\n", output.Replace("\r", ""));
+    }
+
+    [Fact]
+    public void MouldsAreLaidInTheRoomsOfADungeon()
+    {
+        string output = HostProcess.Run(null, "devcommands", "dungeon", "wait 7");
+
+        Assert.Matches(@"\[REFORGE\]\[MOULD SPAWN\] 1/\d room=hole_(room|corridor)", output);
+    }
+}
