@@ -34,10 +34,15 @@ public class CraftingTests
 
     private static int Count(string output, string text) => Regex.Matches(output, Regex.Escape(text)).Count;
 
-    /// <summary>Materials for two hammers: one crafted, a second craft tried, then upgrades to quality 6.</summary>
+    /// <summary>
+    /// Materials for two hammers: one crafted, a second craft tried, upgrades to quality 6, then the hammer taken in
+    /// hand against a greyling and a troll.
+    /// </summary>
     private static readonly Lazy<string> Session = new Lazy<string>(() => HostProcess.Run(null,
         AtTheBlackforge(2).Concat(new[] { "click Craft", "click Craft", "screen", "click Mjölnir 2", "screen" })
-            .Concat(UpgradeTo(6)).Concat(new[] { "screen" }).ToArray()));
+            .Concat(UpgradeTo(6))
+            .Concat(new[] { "key Escape", "key Tab", "click Mjölnir", "key Tab", "spawn Greyling", "key Mouse0", "wait 1", "screen",
+                "spawn Troll", "key Mouse1 2", "screen" }).ToArray()));
 
     [Fact]
     public void TheHammerIsCraftedAtTheBlackforgeAndUpgradedToQualitySix()
@@ -72,14 +77,28 @@ public class CraftingTests
     }
 
     [Fact]
-    public void TheUpgradeCardShowsTheTierTextDamageAndDurabilityOfTheNextQuality()
+    public void TheUpgradeCardNamesTheNextTierAndItsBenefits()
     {
         string output = Session.Value;
 
-        Assert.Contains("Iron - Level 2", output);
+        Assert.Contains("<color=#EBC568>Iron - Level 2</color>", output);
         Assert.Contains("Tier benefits: Hammer Flight (1s).", output);
-        Assert.Contains("Damage: 67", output);
-        Assert.Contains("Durability: 100% (300/300)", output);
+        Assert.Contains("Press [F4] to view abilities and controls.", output);
+    }
+
+    [Fact]
+    public void TheHammersStatsFollowItsQuality()
+    {
+        string text = Session.Value.Replace("\r", "");
+
+        // The quality 2 card: damage, durability, block armor and movement of that quality.
+        Assert.Contains("Damage: 67\nBlock armor: 25\nMovement: +15%", text);
+        Assert.Contains("Durability: 100% (300/300)", text);
+        // At quality 6 a swing deals 160 and costs 11 stamina; a block has a 65% chance to be enhanced.
+        Assert.Matches(@"\[damage\] \$enemy_greyling -160(\.\d)? \(0/20\)", text);
+        Assert.Contains("Stamina 89/100", text);
+        Assert.Contains("[hud] Enhanced Block\n[hud] 65% chance", text);
+        Assert.Contains("Stormcaller block: tier=6, chance=65%", text);
     }
 
     [Fact]
@@ -124,6 +143,18 @@ public class CraftingTests
 
         foreach (var name in new[] { "Root Staff", "Stormcaller Axe Head", "Stormcaller Mould", "Stormcaller Cast", "Stormcaller" })
             Assert.Contains("[ui] " + name + "\n", output.Replace("\r", ""));
+    }
+
+    [Fact]
+    public void OldItemAndCommandNamesReachTheCurrentOnes()
+    {
+        string output = HostProcess.Run(null, "devcommands", "spawn Jalledex_Groot_Item", "wait 1.2", "key W 0.6", "storm_reforge_audit");
+
+        Assert.Contains("[console] Spawning object FIT_Root_Staff", output);
+        Assert.Contains("[topleft] Added Root Staff", output);
+        Assert.Contains("[console] Stormcaller native integration audit written to LogOutput.log.", output);
+        // 003 finds the hammer's recipe under the hammer's old prefab name.
+        Assert.Contains("Mjolnir recipe overridden: blackforge level 6, 13 requirements.", output);
     }
 
     [Fact]
