@@ -250,7 +250,7 @@ namespace ValheimStandIn
             return se;
         }
 
-        /// <summary>The player: body, collider, controller, skills, the hand joints its equipment is shown on.</summary>
+        /// <summary>The player: body, collider, controller, skills, a blank humanoid rig whose hands its equipment is shown on.</summary>
         static GameObject PlayerPrefab(ItemDrop unarmed)
         {
             var go = New("Player");
@@ -265,8 +265,9 @@ namespace ValheimStandIn
             go.AddComponent<ZSyncAnimation>();
             go.AddComponent<Skills>();
             var equipment = go.AddComponent<VisEquipment>();
-            equipment.m_rightHand = Joint(go, "RightHand", new Vector3(0.3f, 1.2f, 0.2f));
-            equipment.m_leftHand = Joint(go, "LeftHand", new Vector3(-0.3f, 1.2f, 0.2f));
+            Transform[] rig = Rig(go);
+            equipment.m_rightHand = System.Array.Find(rig, bone => bone.name == "RightHand");
+            equipment.m_leftHand = System.Array.Find(rig, bone => bone.name == "LeftHand");
             equipment.m_backMelee = Joint(go, "BackMelee", new Vector3(0f, 1.3f, -0.2f));
             equipment.m_backTwohandedMelee = Joint(go, "BackTwohandedMelee", new Vector3(0f, 1.4f, -0.2f));
             var player = go.AddComponent<Player>();
@@ -274,6 +275,35 @@ namespace ValheimStandIn
             player.m_unarmedWeapon = unarmed;
             go.AddComponent<PlayerController>();
             return go;
+        }
+
+        /// <summary>The bones the add-ons pose (name, parent, place in the parent), standing 1.8 m tall.</summary>
+        static readonly (string bone, string parent, Vector3 at)[] s_bones =
+        {
+            ("Hips", null, new Vector3(0f, 1f, 0f)), ("Spine", "Hips", new Vector3(0f, 0.1f, 0f)), ("Chest", "Spine", new Vector3(0f, 0.2f, 0f)),
+            ("RightShoulder", "Chest", new Vector3(0.1f, 0.1f, 0f)), ("RightUpperArm", "RightShoulder", new Vector3(0.1f, 0f, 0f)),
+            ("RightLowerArm", "RightUpperArm", new Vector3(0.05f, -0.15f, 0.05f)), ("RightHand", "RightLowerArm", new Vector3(0.05f, -0.05f, 0.15f)),
+            ("RightMiddleProximal", "RightHand", new Vector3(0f, 0f, 0.08f)), ("LeftShoulder", "Chest", new Vector3(-0.1f, 0.1f, 0f)),
+            ("LeftUpperArm", "LeftShoulder", new Vector3(-0.1f, 0f, 0f)), ("LeftLowerArm", "LeftUpperArm", new Vector3(-0.05f, -0.15f, 0.05f)),
+            ("LeftHand", "LeftLowerArm", new Vector3(-0.05f, -0.05f, 0.15f)), ("RightUpperLeg", "Hips", new Vector3(0.1f, -0.05f, 0f)),
+            ("RightLowerLeg", "RightUpperLeg", new Vector3(0f, -0.45f, 0f)), ("RightFoot", "RightLowerLeg", new Vector3(0f, -0.45f, 0.05f)),
+            ("LeftUpperLeg", "Hips", new Vector3(-0.1f, -0.05f, 0f)), ("LeftLowerLeg", "LeftUpperLeg", new Vector3(0f, -0.45f, 0f)),
+            ("LeftFoot", "LeftLowerLeg", new Vector3(0f, -0.45f, 0.05f)),
+        };
+
+        /// <summary>The player's model: a "Visual" object with an animator over bare bones named as the animator finds them (no mesh).</summary>
+        static Transform[] Rig(GameObject owner)
+        {
+            var visual = new GameObject("Visual");
+            visual.transform.SetParent(owner.transform, false);
+            visual.AddComponent<Animator>();
+            var bones = new Transform[s_bones.Length];
+            for (int i = 0; i < s_bones.Length; i++)
+            {
+                var parent = s_bones[i].parent == null ? visual.transform : System.Array.Find(bones, b => b != null && b.name == s_bones[i].parent);
+                bones[i] = Joint(parent.gameObject, s_bones[i].bone, s_bones[i].at);
+            }
+            return bones;
         }
 
         static Transform Joint(GameObject owner, string name, Vector3 localPosition)
