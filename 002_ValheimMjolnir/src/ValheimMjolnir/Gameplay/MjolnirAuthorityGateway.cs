@@ -156,6 +156,12 @@ namespace ValheimMjolnir.Gameplay
             {
                 logger.LogWarning($"Mjolnir shadow authority observed {observation.Outcome} from {source}.");
             }
+            // The world's hammer carries the identity the ledger holds for it, bound to this world.
+            if (observation.Outcome is AuthorityObservationOutcome.ProvisionalSelected
+                or AuthorityObservationOutcome.DuplicateRepresentation)
+            {
+                MjolnirItemIdentity.StampAuthorityIdentity(token, observation.Identity.Value);
+            }
         }
 
         /// <summary>
