@@ -1,0 +1,67 @@
+using System;
+using Xunit;
+
+namespace ValheimMjolnir.Tests.Host;
+
+/// <summary>Jobs 23-26: the hammer's powers, pressed as a player presses them with the hammer in hand.</summary>
+public class PowerTests
+{
+    /// <summary>A worthy player calls the hammer from the sky, walks to it and lifts it.</summary>
+    internal static readonly string[] Lift = { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 8", "key W 1", "key E", "wait 1" };
+
+    internal static string Play(params string[] lines) => HostProcess.Run(null, [.. Lift, .. lines]);
+
+    /// <summary>The text printed after the first line that contains the marker.</summary>
+    internal static string After(string output, string marker) => output.Substring(output.IndexOf(marker, StringComparison.Ordinal));
+
+    [Fact]
+    public void ModifierPowersStrikeFoesAndForceTheStorm()
+    {
+        string output = Play("wait 200", "key LeftAlt+B 4", "vll_mjolnir status", "spawn Greyling 2", "wait 4",
+            "key LeftAlt+G 2", "key LeftAlt+H", "key LeftAlt+J", "wait 1", "screen",
+            "wait 200", "spawn Greyling", "key LeftAlt+Y", "wait 3", "screen");
+
+        Assert.Contains("summonedStorm=active", output);
+        Assert.Contains("forcing ThunderStorm", output);
+        Assert.Contains("[damage] $enemy_greyling", After(output, "> spawn Greyling 2"));
+        foreach (var power in new[] { "Thunder Clap", "Storm Line", "Lightning Pillars" })
+            Assert.Contains("[hud] " + power, output);
+        string godOfThunder = After(output, "> key LeftAlt+Y");
+        Assert.Contains("[ui] God of Thunder", godOfThunder);
+        Assert.Contains("[damage] $enemy_greyling", godOfThunder);
+    }
+
+    [Fact]
+    public void ThrownHammerPowersChainSpinAndComboALargeCreature()
+    {
+        string output = Play("spawn Troll", "key H 0.3", "wait 0.3", "key LeftAlt+G", "key LeftAlt+H", "wait 0.5", "screen");
+        Assert.Contains("[damage] $enemy_troll", After(output, "> key LeftAlt+G"));
+        Assert.Contains("Mjölnir Tempest", output);
+
+        output = Play("spawn Troll", "key H 0.3", "wait 0.3", "key LeftAlt+J", "wait 1");
+        Assert.Contains("large-target combo activated: target=Troll", output);
+        Assert.Contains("[damage] $enemy_troll", After(output, "> key LeftAlt+J"));
+    }
+
+    [Fact]
+    public void DirectKeyPowersStepLeapAndPlantTheRod()
+    {
+        string output = Play("key LeftAlt+Alpha5", "wait 1", "key Y 0.1", "wait 2", "key LeftAlt+Alpha3", "key LeftAlt+Alpha2",
+            "key H 0.3", "wait 1", "key LeftAlt+Alpha3", "wait 0.5", "screen");
+
+        Assert.Contains("Lightning Step committed", output);
+        Assert.Contains("assisted leap pulling", output);
+        Assert.Contains("[center] Throw Mjölnir first", output);
+        Assert.Contains("[center] Equip Stormcaller first.", output);
+        Assert.Contains("[hud] Mjölnir planted  ·  Grounded Lightning Rod", output);
+    }
+
+    [Fact]
+    public void APowerAboveThePlayersTierIsRefused()
+    {
+        string output = Play("vll_worthiness 20", "key LeftAlt+G", "wait 1", "screen");
+
+        Assert.Contains("[center] Mjölnir requires Thunder Wielder. You are Mjölnir Responds.", output);
+        Assert.DoesNotContain("[hud] Thunder Clap", output);
+    }
+}
