@@ -134,13 +134,13 @@ namespace ValheimHost
             Frames(2);
         }
 
-        /// <summary>Prints the texts of the open UI and of the HUD drawn in the last frame.</summary>
+        /// <summary>Prints the texts of the open UI and of the HUD drawn in the last frame (with where it was drawn, from the top left).</summary>
         void Screen()
         {
             foreach (var text in UnityEngine.Object.FindObjectsOfType<TMP_Text>())
                 if (text.isActiveAndEnabled && !string.IsNullOrEmpty(text.text)) output.WriteLine("[ui] " + text.text);
-            foreach (var text in EngineLoop.GuiText)
-                if (!string.IsNullOrEmpty(text)) output.WriteLine("[hud] " + text);
+            for (int i = 0; i < EngineLoop.GuiText.Count; i++)
+                if (!string.IsNullOrEmpty(EngineLoop.GuiText[i])) output.WriteLine($"[hud] {EngineLoop.GuiText[i]}  @{EngineLoop.GuiRects[i].x:0},{EngineLoop.GuiRects[i].y:0}");
         }
 
         /// <summary>Saves and stops the game, then lets every object (and plugin) go.</summary>

@@ -65,6 +65,8 @@ namespace UnityEngine
         public static void SetAxis(string axisName, float value) => Input.s_axes[axisName] = value;
         /// <summary>The strings drawn by IMGUI calls (labels, boxes, buttons) in the last frame's OnGUI.</summary>
         public static IReadOnlyList<string> GuiText => GUI.s_lastFrame;
+        /// <summary>Where each of those strings was drawn (GUI coordinates, from the screen's top left), in the same order.</summary>
+        public static IReadOnlyList<Rect> GuiRects => GUI.s_lastFrameRects;
         /// <summary>Makes the next frame's GUI.Button with this text report a click.</summary>
         public static void ClickGui(string text) => GUI.s_click = text;
         /// <summary>Exceptions the engine caught from messages and coroutines (it logs them and goes on).</summary>

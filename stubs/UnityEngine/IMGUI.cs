@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (immediate-mode GUI), written from the add-on's calls.
-// Calls made during OnGUI record their strings into a per-frame list (EngineLoop.GuiText); nothing is drawn.
+// Calls made during OnGUI record their strings and rects into per-frame lists (EngineLoop.GuiText, GuiRects); nothing is drawn.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -79,6 +79,8 @@ namespace UnityEngine
     {
         internal static readonly List<string> s_frame = new List<string>();
         internal static List<string> s_lastFrame = new List<string>();
+        internal static readonly List<Rect> s_frameRects = new List<Rect>();
+        internal static List<Rect> s_lastFrameRects = new List<Rect>();
         internal static string s_click;
         static string s_clickThisFrame;
         static GUISkin s_skin;
@@ -92,35 +94,37 @@ namespace UnityEngine
         internal static void BeginFrame()
         {
             s_frame.Clear();
+            s_frameRects.Clear();
             s_clickThisFrame = s_click;
             s_click = null;
         }
         internal static void EndFrame()
         {
             s_lastFrame = new List<string>(s_frame);
+            s_lastFrameRects = new List<Rect>(s_frameRects);
         }
         internal static void Clear()
         {
-            s_frame.Clear(); s_lastFrame = new List<string>(); s_click = null; s_skin = null;
+            s_frame.Clear(); s_lastFrame = new List<string>(); s_frameRects.Clear(); s_lastFrameRects = new List<Rect>(); s_click = null; s_skin = null;
             color = backgroundColor = Color.white; enabled = true;
         }
-        static void Record(string text) { if (!string.IsNullOrEmpty(text)) s_frame.Add(text); }
+        static void Record(Rect position, string text) { if (!string.IsNullOrEmpty(text)) { s_frame.Add(text); s_frameRects.Add(position); } }
 
-        public static void Label(Rect position, string text) => Record(text);
-        public static void Label(Rect position, string text, GUIStyle style) => Record(text);
-        public static void Label(Rect position, GUIContent content) => Record(content?.text);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record(content?.text);
-        public static void Box(Rect position, string text) => Record(text);
-        public static void Box(Rect position, string text, GUIStyle style) => Record(text);
-        public static void Box(Rect position, GUIContent content) => Record(content?.text);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record(content?.text);
+        public static void Label(Rect position, string text) => Record(position, text);
+        public static void Label(Rect position, string text, GUIStyle style) => Record(position, text);
+        public static void Label(Rect position, GUIContent content) => Record(position, content?.text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record(position, content?.text);
+        public static void Box(Rect position, string text) => Record(position, text);
+        public static void Box(Rect position, string text, GUIStyle style) => Record(position, text);
+        public static void Box(Rect position, GUIContent content) => Record(position, content?.text);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record(position, content?.text);
         /// <summary>Records the label; true when the host clicked a button with this text (EngineLoop.ClickGui) for this frame.</summary>
         public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
         public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
         public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
-            Record(content?.text);
+            Record(position, content?.text);
             if (!enabled || content?.text == null || content.text != s_clickThisFrame) return false;
             s_clickThisFrame = null;
             return true;
