@@ -12,6 +12,7 @@ public class CompanionTests
     const string LegacyCfg = "com.jalledex.valheimmjolnir.cfg";
     const string CompanionCfg = "odin.obdator.raja.mods.cfg";
     static readonly string[] EquipLightningRing = { "devcommands", "vll_ring give lightning 4", "key Tab", "click Obdator Lightning Ring", "key Tab" };
+    static readonly string[] TakeHammer = { "devcommands", "spawn FIT_Mjolnir", "wait 4", "key W 1", "key E", "wait 1" };
 
     static string ConfigFolder(string data) => Directory.CreateDirectory(Path.Combine(data, "BepInEx", "config")).FullName;
 
@@ -54,11 +55,47 @@ public class CompanionTests
     [Fact]
     public void ALongFallWithTheLightningRingStrikesTheEnemiesWhereThePlayerLands()
     {
-        // The dungeon sits 5000 m up; the player drops from it onto the Greyling spawned below.
-        string output = HostProcess.Run(null, Lines(EquipLightningRing, new[] { "spawn Greyling", "dungeon", "wait 34" }));
+        // The dungeon sits 5000 m up; the player walks off its floor and lands near the Greyling spawned below.
+        string data = HostProcess.NewDataFolder();
+        File.WriteAllText(Path.Combine(ConfigFolder(data), CompanionCfg), "[General]\n\nLandingThunderRadius = 10\n");
+        string output = HostProcess.Run(data, Lines(EquipLightningRing, new[] { "spawn Greyling", "dungeon", "key W 2", "wait 34" }));
 
         Assert.Matches(@"\[damage\] \$enemy_greyling -12\.8 ", output);
         Assert.Contains("[damage] Player -100 (0/100)", output);
+    }
+
+    [Fact]
+    public void AThrownHammerStrikesLightningAroundItsImpactAndHitsStructuresUnlessProtected()
+    {
+        string Throw(bool damagePlayerStructures)
+        {
+            string data = HostProcess.NewDataFolder();
+            File.WriteAllText(Path.Combine(ConfigFolder(data), CompanionCfg), "[Mjolnir Impact]\n\nDamagePlayerStructures = " + damagePlayerStructures.ToString().ToLowerInvariant() + "\n");
+            // The hammer hits the first Greyling; the second one and the workbench stand in the strike's radius.
+            return HostProcess.Run(data, Lines(TakeHammer, new[] { "spawn piece_workbench", "spawn Greyling 2", "key S 1", "key H 0.5", "wait 3", "key W 1", "key E", "screen" }));
+        }
+
+        string unprotected = Throw(true), protectedPieces = Throw(false);
+
+        Assert.Matches(@"\[damage\] \$enemy_greyling -25\d\.\d ", unprotected);
+        Assert.DoesNotContain("[ui] piece_workbench", unprotected);
+        Assert.Matches(@"\[damage\] \$enemy_greyling -25\d\.\d ", protectedPieces);
+        Assert.Contains("[ui] piece_workbench", protectedPieces);
+    }
+
+    [Fact]
+    public void TheHammerRecipeMovesToTheBlackForgeWithTheCompanionsMaterials()
+    {
+        string[] materials = { "FlametalNew", "CelestialFeather", "MoltenCore", "ProustitePowder", "FrostCore", "NornThread", "OrbThunderBlood",
+            "Thunderstone", "YggdrasilWood", "Eitr", "Carapace", "Gold", "StaffLightning" };
+
+        string output = HostProcess.Run(null, Lines(new[] { "devcommands" }, materials.Select(m => "spawn " + m).ToArray(),
+            new[] { "wait 1.5", "key W 0.5", "spawn blackforge", "key E", "screen" }));
+
+        string forge = output.Substring(output.IndexOf("> screen"));
+        Assert.Contains("[ui] blackforge", forge);
+        Assert.Contains("[ui] Mjölnir", forge);
+        Assert.Contains("[ui] Flametal\n[ui] 1/30", forge.Replace("\r", ""));
     }
 
     [Fact]
