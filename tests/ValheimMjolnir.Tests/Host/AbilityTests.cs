@@ -15,12 +15,12 @@ namespace ValheimMjolnir.Tests.Host;
 /// </summary>
 public class AbilityTests
 {
-    /// <summary>A worthy player lifts the hammer, upgrades it to quality 6, steps aside onto flat ground, then types the lines.</summary>
+    /// <summary>A worthy player lifts the hammer, upgrades it to quality 6, takes it in hand, steps aside onto flat ground, then types the lines.</summary>
     private static string WithTheHammer(params string[] lines) => HostProcess.Run(null,
         new[] { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 4", "key W 1", "key E", "spawn blackforge" }
             .Concat(Enumerable.Range(1, 10).Select(i => "spawn blackforge_ext" + i)).Append("key E")
             .Concat(Enumerable.Range(2, 5).SelectMany(q => new[] { "click Mjölnir " + q, "click Upgrade" }))
-            .Concat(new[] { "key Escape", "key A 3", "key S 1" }).Concat(lines).ToArray());
+            .Concat(new[] { "key Escape", "key Alpha1", "key A 3", "key S 1" }).Concat(lines).ToArray());
 
     /// <summary>The heights the pos command printed, in order.</summary>
     private static float[] Heights(string output) => Regex.Matches(output, @"Player position \(X,Y,Z\): \(\S+, (\S+), \S+\)")
@@ -96,7 +96,7 @@ public class AbilityTests
 
         Assert.Matches(@"\[damage\] \$enemy_greyling -[\d.]+ \(0/100\)", output);
         Assert.Contains("Lightning Strike bolt 1/", output);
-        Assert.Contains("[hud] Lightning Strike\n[hud] 8:00", Screen(output, 1));
+        Assert.Matches(@"\[hud\] Lightning Strike .*\n\[hud\] 8:00", Screen(output, 1));
     }
 
     [Fact]
@@ -143,8 +143,8 @@ public class AbilityTests
             "key H 0.1", "wait 2", "key J 0.1", "wait 0.3", "key X 0.1", "screen", "key H 0.1", "wait 3",
             "key Y+Space 1.5", "screen", "key X 0.1", "pos", "screen").Replace("\r", "");
 
-        Assert.Contains("[hud] Thunder Quake\n[hud] Charge", Screen(output, 1));
-        Assert.Contains("[hud] Thunder Quake\n[hud] Ready", Screen(output, 2));
+        Assert.Matches(@"\[hud\] Thunder Quake .*\n\[hud\] Charge", Screen(output, 1));
+        Assert.Matches(@"\[hud\] Thunder Quake .*\n\[hud\] Ready", Screen(output, 2));
         Assert.Contains("[hud] Mjölnir hovering", Screen(output, 3));
         Assert.Contains("[hud] Mjölnir in hand  ·  Flight", Screen(output, 4));
         Assert.True(Heights(output)[0] > 45f);
