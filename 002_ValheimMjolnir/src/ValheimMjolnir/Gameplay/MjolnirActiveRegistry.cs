@@ -204,11 +204,13 @@ namespace ValheimMjolnir.Gameplay
                 return;
             }
 
-            // The same object seen again only refreshes where it lives.
+            // The same object seen again only refreshes where it lives; stored again, it is no
+            // longer the world drop it was picked up from.
             if (ReferenceEquals(this.activeToken, token))
             {
                 this.activeInventory = inventory;
                 this.activeOwner = owner ?? this.activeOwner;
+                this.activeDrop = null;
                 // The active token itself is re-admitted, so any quarantine
                 // marker on it is cleared.
                 token.m_customData.Remove("com.jalledex.valheimmjolnir.quarantine");
