@@ -86,8 +86,8 @@ namespace ValheimHost
                     float hold = words.Length > 2 ? float.Parse(words[2], CultureInfo.InvariantCulture) : FrameSeconds;
                     foreach (var key in keys) EngineLoop.SetKey(key, true);
                     Wait(hold);
-                    foreach (var key in keys) EngineLoop.SetKey(key, false);
-                    Frames(1);
+                    // Released as a player lets go of a chord: the last key first, a frame apart.
+                    for (int i = keys.Count - 1; i >= 0; i--) { EngineLoop.SetKey(keys[i], false); Frames(1); }
                     break;
                 case "wait":
                     Wait(float.Parse(words[1], CultureInfo.InvariantCulture));
@@ -134,13 +134,13 @@ namespace ValheimHost
             Frames(2);
         }
 
-        /// <summary>Prints the texts of the open UI and of the HUD drawn in the last frame.</summary>
+        /// <summary>Prints the texts of the open UI and of the HUD drawn in the last frame (with where it was drawn, from the top left).</summary>
         void Screen()
         {
             foreach (var text in UnityEngine.Object.FindObjectsOfType<TMP_Text>())
                 if (text.isActiveAndEnabled && !string.IsNullOrEmpty(text.text)) output.WriteLine("[ui] " + text.text);
-            foreach (var text in EngineLoop.GuiText)
-                if (!string.IsNullOrEmpty(text)) output.WriteLine("[hud] " + text);
+            for (int i = 0; i < EngineLoop.GuiText.Count; i++)
+                if (!string.IsNullOrEmpty(EngineLoop.GuiText[i])) output.WriteLine($"[hud] {EngineLoop.GuiText[i]}  @{EngineLoop.GuiRects[i].x:0},{EngineLoop.GuiRects[i].y:0}");
         }
 
         /// <summary>Saves and stops the game, then lets every object (and plugin) go.</summary>

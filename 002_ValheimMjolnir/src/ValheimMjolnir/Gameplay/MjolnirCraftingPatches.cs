@@ -45,15 +45,17 @@ namespace ValheimMjolnir.Gameplay
             var itemPrefab = recipe.m_item.gameObject.name;
             // Matches either the prefab name or the localisation token, using an exact
             // case-sensitive comparison.
-            if (!string.Equals(itemPrefab, "Jalledex_Mjolnir_Item", StringComparison.Ordinal)
+            if (!string.Equals(itemPrefab, "FIT_Mjolnir", StringComparison.Ordinal)
                 && !string.Equals(itemPrefab, "$item_jalledex_mjolnir", StringComparison.Ordinal))
             {
                 return;
             }
 
-            if (MjolnirActiveRegistry.Current?.ActiveId != null && __instance.m_craftButton != null)
+            if (MjolnirActiveRegistry.Current?.ActiveId != null && __instance.m_craftButton != null
+                && StormCraftSelection.UpgradeOf(__instance) == null)
             {
-                // Keep the row visible but make the unique craft impossible while a hammer is active.
+                // Keep the row visible but make the unique craft impossible while a hammer is active;
+                // upgrading the active hammer stays possible.
                 __instance.m_craftButton.interactable = false;
             }
         }
