@@ -75,6 +75,7 @@ namespace ValheimStandIn
             }
             Item("MaceSilver", Weapon("MaceSilver", "Frostner", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, 75f, 6f, 4, "swing_axe"));
             Item("Club", Weapon("Club", "Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, 12f, 3f, 4, "swing_axe"));
+            Item("Hammer", Weapon("Hammer", "Hammer", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, 0f, 0f, 1, "swing_hammer"));
             Item("SledgeIron", Weapon("SledgeIron", "Iron sledge", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Clubs, 35f, 6f, 4, "swing_sledge"));
             Item("Battleaxe", Weapon("Battleaxe", "Battleaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Swords, 70f, 6f, 4, "battleaxe_attack"));
             var staff = Weapon("StaffLightning", "Dundr", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, 0f, 0f, 4, "staff_lightning");
