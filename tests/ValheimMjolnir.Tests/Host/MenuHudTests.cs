@@ -24,7 +24,7 @@ public class MenuHudTests
 
         string output = HostProcess.Run(folder, ConsoleCommandTests.LiftTheHammer.Concat(new[]
         {
-            menuKey, "screen", "click H", "key K", "key K 0.5", "screen", "click HUD Settings", "click Show native HUD: On",
+            menuKey, "screen", "click H", "key G", "click Yes", "click G", "key K", "key K 0.5", "screen", "click HUD Settings", "click Show native HUD: On",
             "click Return to F4 settings", menuKey, "screen", "key K 0.5", "wait 1", "screen",
             menuKey, "click Reset Key Bindings", "key Escape", "screen",
         }).ToArray());
@@ -33,6 +33,9 @@ public class MenuHudTests
         Assert.Contains("[ui] ABILITY SPECIFICATIONS", open);
         Assert.Contains("[ui] <color=#FFC65A>MJOLNIR — TIER 1/6</color>", open);
         Assert.Contains("[ui] Throw / Recall\n[ui] H", open);
+        // A conflicting key is asked about; kept, the conflict is reported at once (job 3).
+        Assert.Contains("[popup] Binding conflict: G is also assigned to Lightning Strike. Keep this conflict?", output);
+        Assert.Contains("'Throw / Recall' and 'Lightning' are both bound to G", Between(output, "click Yes", "click G"));
         // While the menu is open, the new key is captured and does not throw.
         string whileOpen = Between(output, "click H", "click HUD Settings");
         Assert.Contains("[ui] Throw / Recall is now bound to K.", whileOpen);
