@@ -61,11 +61,12 @@ public partial class Minimap : MonoBehaviour
         m_pinUpdateRequired = false;
     }
 
-    /// <summary>The large map shows each pin with its name where it stands.</summary>
+    /// <summary>The large map shows each pin with its name and icon where it stands.</summary>
     void OnGUI()
     {
         if (m_mode != MapMode.Large) return;
-        foreach (PinData pin in m_pins) GUI.Label(new Rect(0f, 0f, 200f, 20f), $"pin {pin.m_name} ({pin.m_pos.x:0}, {pin.m_pos.z:0})");
+        foreach (PinData pin in m_pins)
+            GUI.Label(new Rect(0f, 0f, 200f, 20f), $"pin {pin.m_name} ({pin.m_pos.x:0}, {pin.m_pos.z:0})" + (pin.m_icon != null ? " " + pin.m_icon.name : ""));
     }
 
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;

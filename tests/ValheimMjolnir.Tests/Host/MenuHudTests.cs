@@ -71,14 +71,16 @@ public class MenuHudTests
 
         var site = System.Text.RegularExpressions.Regex.Match(output, @"Mjolnir rests at \((-?\d+), (-?\d+)\)");
         Assert.True(site.Success);
-        string sitePin = $"[hud] pin Mjölnir ({site.Groups[1].Value}, {site.Groups[2].Value})";
+        // Both pins carry the add-on's own map marker.
+        const string marker = " Jalledex_Mjolnir_WhiteSvgMapMarker";
+        string sitePin = $"[hud] pin Mjölnir ({site.Groups[1].Value}, {site.Groups[2].Value}){marker}";
         string before = Between(output, "key M", "key H 0.5");
         Assert.Contains(sitePin, before);
         Assert.Single(before.Split('\n'), line => line.StartsWith("[hud] pin "));
         // The thrown hammer gets its own pin where it lands.
         string after = After(output, "wait 1.1");
         Assert.Contains(sitePin, after);
-        Assert.Equal(2, after.Split('\n').Count(line => line.StartsWith("[hud] pin Mjölnir")));
+        Assert.Equal(2, after.Split('\n').Count(line => line.StartsWith("[hud] pin Mjölnir") && line.TrimEnd().EndsWith(marker)));
     }
 
     [Fact]
