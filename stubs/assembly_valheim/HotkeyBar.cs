@@ -50,4 +50,12 @@ public partial class HotkeyBar : MonoBehaviour
             e.m_equiped.SetActive(item.m_equipped);
         }
     }
+
+    /// <summary>Each filled slot shows its item's icon (named, for the host's `screen`).</summary>
+    void OnGUI()
+    {
+        for (int slot = 0; slot < m_elements.Count; slot++)
+            if (m_elements[slot].m_icon.enabled && m_elements[slot].m_icon.sprite != null)
+                GUI.Label(new Rect(0f, 0f, 64f, 64f), $"hotbar {slot + 1}: {m_elements[slot].m_icon.sprite.name}");
+    }
 }

@@ -62,7 +62,7 @@ public class MenuHudTests
     }
 
     [Fact]
-    public void TheMapPinsTheRestingSiteAndTheThrownHammer()
+    public void TheMapPinsAndTheHotbarIconFollowTheHammer()
     {
         string output = HostProcess.Run(null, ConsoleCommandTests.LiftTheHammer.Concat(new[]
         {
@@ -77,9 +77,11 @@ public class MenuHudTests
         string before = Between(output, "key M", "key H 0.5");
         Assert.Contains(sitePin, before);
         Assert.Single(before.Split('\n'), line => line.StartsWith("[hud] pin "));
+        Assert.Contains("[hud] hotbar 1: Jalledex_Mjolnir_Icon_Ready_Tier1", before);
         // The thrown hammer gets its own pin where it lands.
         string after = After(output, "wait 1.1");
         Assert.Contains(sitePin, after);
+        Assert.Contains("[hud] hotbar 1: Jalledex_Mjolnir_Icon_Away", after);
         Assert.Equal(2, after.Split('\n').Count(line => line.StartsWith("[hud] pin Mjölnir") && line.TrimEnd().EndsWith(marker)));
     }
 
