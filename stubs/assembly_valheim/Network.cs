@@ -33,8 +33,9 @@ namespace ValheimStandIn
         }
 
         /// <summary>
-        /// Joins the server at host:port and waits for its answer: afterwards this process is a client in the
-        /// server's world (its own lasting objects and global keys give way to the server's).
+        /// Joins the server at host:port and waits for its answer (given in one of the server's frames, within a
+        /// minute): afterwards this process is a client in the server's world (its own lasting objects and global
+        /// keys give way to the server's).
         /// </summary>
         public static void Connect(string host, int port)
         {
@@ -46,7 +47,7 @@ namespace ValheimStandIn
             hello.Write(ZDOMan.GetSessionID());
             hello.Write(LocalPlayerName());
             link.Write(Hello, hello);
-            if (!link.TryRead(out byte kind, out ZPackage answer, 10000) || kind != Hello)
+            if (!link.TryRead(out byte kind, out ZPackage answer, 60000) || kind != Hello)
             {
                 link.Close();
                 throw new IOException("The server at " + host + ":" + port + " did not answer.");
@@ -97,20 +98,27 @@ namespace ValheimStandIn
             catch (ObjectDisposedException) { }
         }
 
-        /// <summary>Answers a client's hello straight away (the answer only needs values fixed at start), then reads its frames.</summary>
+        /// <summary>
+        /// Reads a client's hello, then reads its frames. The server takes the client in and answers it on its
+        /// main thread, in a frame, as the game's network does, so the client's first calls find the server's
+        /// frame-registered handlers in place.
+        /// </summary>
         static void ServeClient(Link link)
         {
             if (!link.TryRead(out byte kind, out ZPackage hello, 10000) || kind != Hello) { link.Close(); return; }
-            ZNet net = ZNet.instance;
-            if (net == null) { link.Close(); return; }
             var peer = new ZNetPeer(hello.ReadLong(), hello.ReadString(), link);
-            var answer = new ZPackage();
-            answer.Write(ZDOMan.GetSessionID());
-            answer.Write(net.m_serverName);
-            answer.Write(net.GetWorldName());
-            answer.Write(net.GetWorldUID());
-            link.Write(Hello, answer);
-            s_mainThread.Enqueue(() => ZNet.instance?.AddPeer(peer));
+            s_mainThread.Enqueue(() =>
+            {
+                ZNet net = ZNet.instance;
+                if (net == null) { link.Close(); return; }
+                var answer = new ZPackage();
+                answer.Write(ZDOMan.GetSessionID());
+                answer.Write(net.m_serverName);
+                answer.Write(net.GetWorldName());
+                answer.Write(net.GetWorldUID());
+                link.Write(Hello, answer);
+                net.AddPeer(peer);
+            });
             link.ReadLoop();
         }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using ValheimMjolnir.Core.Gameplay;
 using ValheimMjolnir.Core.Identity;
 using ValheimMjolnir.Core.Net;
@@ -14,13 +15,40 @@ namespace ValheimMjolnir.Tests.Host;
 /// <summary>Two hosts on loopback: what one host's add-ons send, the other host receives.</summary>
 public class NetworkTests
 {
-    /// <summary>A data folder whose .cfg raises the add-on's network log to Debug, so received frames are logged.</summary>
-    static string DebugNetworkFolder()
+    /// <summary>A worthy player calls the hammer from the sky, walks to it and lifts it.</summary>
+    static readonly string[] Lift = { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 8", "key W 1", "key E", "wait 1" };
+
+    /// <summary>A data folder whose .cfg raises the add-on's network log (Verbose: every received frame is logged).</summary>
+    static string NetworkFolder(string level = "Debug")
     {
         string folder = HostProcess.NewDataFolder();
         Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "odin.obdator.raja.mods.mjolnir.cfg"), "[Multiplayer]\nLogLevel = Debug\n");
+        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "odin.obdator.raja.mods.mjolnir.cfg"), "[Multiplayer]\nLogLevel = " + level + "\n");
         return folder;
+    }
+
+    /// <summary>Runs the hosts' frames until the condition holds (a host only runs frames on typed lines).</summary>
+    static bool StepUntil(Func<bool> done, params HostProcess[] hosts)
+    {
+        for (int i = 0; i < 300 && !done(); i++)
+        {
+            foreach (var host in hosts) host.Send("wait 0.1");
+            Thread.Sleep(100);
+        }
+        return done();
+    }
+
+    static void Type(HostProcess host, params string[] lines)
+    {
+        foreach (var line in lines) host.Send(line);
+    }
+
+    /// <summary>A second host joins the server's world; the server takes it in during its frames.</summary>
+    static HostProcess Join(HostProcess server, int port, string player)
+    {
+        var client = new HostProcess(NetworkFolder("Verbose"), "--connect", "127.0.0.1:" + port, "--player", player);
+        Assert.True(StepUntil(() => client.Output.Contains("Joined as Client"), server));
+        return client;
     }
 
     static int FreePort()
@@ -33,14 +61,39 @@ public class NetworkTests
     }
 
     [Fact]
+    public void TheOtherHostHearsTheHammerAndMirrorsIt()
+    {
+        int port = FreePort();
+        using var alice = new HostProcess(NetworkFolder("Verbose"), "--listen", port.ToString(), "--player", "Alice");
+        Assert.True(alice.WaitFor("Listening for clients"));
+        Type(alice, [.. Lift, "key H 1.2", "wait 2"]);
+        using var bob = Join(alice, port, "Bob");
+        bool Hears(HostProcess host, string text) => StepUntil(() => host.Output.Contains(text), alice, bob);
+
+        // Bob asks on joining; Alice answers with her hammer where it lies.
+        Assert.True(Hears(bob, "action=Snapshot state=Embedded"));
+        Assert.True(Hears(bob, "Mirrored hammer"));
+        Type(alice, "key H 0.1", "wait 2", "key H 1.2", "wait 1", "key H 0.1", "wait 3", "key LeftAlt+Alpha5", "wait 1");
+        foreach (var action in new[] { "PlayRecall", "PlayCatch", "PlayThrow", "PlayImpact", "PlayAbility" })
+            Assert.True(Hears(bob, "accepted action=" + action), action);
+        Assert.Contains("caught by its owner", bob.Output);
+        Assert.Contains("action=HammerPresence state=Stored", bob.Output);
+        // Bob, without a hammer, asks for his back: every peer hears it.
+        bob.Send("key H");
+        Assert.True(Hears(alice, "action=ReclaimRequested"));
+        Assert.Contains("accepted action=ReleaseReclaimedHammer", alice.Output);
+        Assert.DoesNotContain("[exception]", bob.Finish() + alice.Finish());
+    }
+
+    [Fact]
     public void AForgedOrRepeatedFrameIsRefused()
     {
         int port = FreePort();
-        using var server = new HostProcess(DebugNetworkFolder(), "--listen", port.ToString());
+        using var server = new HostProcess(NetworkFolder(), "--listen", port.ToString());
         Assert.True(server.WaitFor("Listening for clients"));
-        using var rogue = new RoguePeer(port);
-        server.Send("wait 0.5");
-        Assert.True(server.WaitFor("Joined as ListenServer"));
+        var joining = Task.Run(() => new RoguePeer(port));
+        Assert.True(StepUntil(() => joining.IsCompleted && server.Output.Contains("Joined as ListenServer"), server));
+        using var rogue = joining.Result;
 
         var context = new NetPeerContext(NetPeerRole.Client, rogue.Id, rogue.ServerId, rogue.WorldUid);
         var session = new MjolnirNetSession(context);
