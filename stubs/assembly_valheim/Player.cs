@@ -72,9 +72,15 @@ public partial class Player : Humanoid
     }
 
     public void SetLocalPlayer() => m_localPlayer = this;
-    public long GetPlayerID() => m_playerID;
-    public void SetPlayerID(long id, string name) { m_playerID = id; m_playerName = name; }
-    public string GetPlayerName() => m_playerName;
+    /// <summary>Another peer's player is known here by what its owner wrote into its network data.</summary>
+    bool IsRemote => m_nview != null && m_nview.IsValid() && !m_nview.IsOwner();
+    public long GetPlayerID() => IsRemote ? m_nview.GetZDO().GetLong("playerID") : m_playerID;
+    public void SetPlayerID(long id, string name)
+    {
+        m_playerID = id; m_playerName = name;
+        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set("playerID", id); m_nview.GetZDO().Set("playerName", name); }
+    }
+    public string GetPlayerName() => IsRemote ? m_nview.GetZDO().GetString("playerName") : m_playerName;
     public override bool IsPlayer() => true;
     public Skills GetSkills() => m_skills;
     public float GetSkillLevel(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillLevel(skill) : 0f;
