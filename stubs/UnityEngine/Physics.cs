@@ -516,8 +516,7 @@ namespace UnityEngine
         public static bool RayCapsule(Vector3 o, Vector3 d, Vector3 a, Vector3 b, float r, out float t, out Vector3 normal)
         {
             t = float.MaxValue; normal = Vector3.up;
-            // An origin inside the capsule, or on its surface (a character's feet), is not a hit.
-            if ((ClosestOnSegment(a, b, o) - o).magnitude <= r + 1e-4f) return false;
+            if ((ClosestOnSegment(a, b, o) - o).sqrMagnitude <= r * r) return false;
             bool hit = false;
             foreach (var end in new[] { a, b })
                 if (RaySphere(o, d, end, r, out float ts, out var ns) && ts < t) { t = ts; normal = ns; hit = true; }

@@ -256,6 +256,8 @@ namespace ValheimStandIn
         {
             Localization.instance.AddWord(name.Substring(1), prefab);
             var go = New(prefab);
+            // Characters stand on their own layer, which the world's sight and landing masks leave out.
+            go.layer = LayerMask.NameToLayer("character");
             go.AddComponent<ZNetView>();
             var body = go.AddComponent<Rigidbody>();
             body.mass = 50f * size * size * size;
@@ -288,6 +290,7 @@ namespace ValheimStandIn
         static GameObject PlayerPrefab(ItemDrop unarmed)
         {
             var go = New("Player");
+            go.layer = LayerMask.NameToLayer("character");
             go.AddComponent<ZNetView>();
             var body = go.AddComponent<Rigidbody>();
             body.mass = 70f;
