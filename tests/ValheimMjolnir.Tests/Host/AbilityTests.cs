@@ -15,12 +15,12 @@ namespace ValheimMjolnir.Tests.Host;
 /// </summary>
 public class AbilityTests
 {
-    /// <summary>A worthy player lifts the hammer, upgrades it to quality 6, takes it in hand, steps aside onto flat ground, then types the lines.</summary>
+    /// <summary>A worthy player lifts the hammer (it goes to the hand), upgrades it to quality 6, steps aside onto flat ground, then types the lines.</summary>
     private static string WithTheHammer(params string[] lines) => HostProcess.Run(null,
         new[] { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 4", "key W 1", "key E", "spawn blackforge" }
             .Concat(Enumerable.Range(1, 10).Select(i => "spawn blackforge_ext" + i)).Append("key E")
             .Concat(Enumerable.Range(2, 5).SelectMany(q => new[] { "click Mjölnir " + q, "click Upgrade" }))
-            .Concat(new[] { "key Escape", "key Alpha1", "key A 3", "key S 1" }).Concat(lines).ToArray());
+            .Concat(new[] { "key Escape", "key A 3", "key S 1" }).Concat(lines).ToArray());
 
     /// <summary>The heights the pos command printed, in order.</summary>
     private static float[] Heights(string output) => Regex.Matches(output, @"Player position \(X,Y,Z\): \(\S+, (\S+), \S+\)")
@@ -32,6 +32,18 @@ public class AbilityTests
         int at = -1;
         for (int i = 0; i < n; i++) at = output.IndexOf("> " + line + "\n", at + 1, StringComparison.Ordinal);
         return output.Substring(at);
+    }
+
+    /// <summary>Lets both hosts run half a second at a time until the first prints the text (at most 20 s).</summary>
+    private static bool RunUntil(HostProcess host, HostProcess other, string text)
+    {
+        for (int i = 0; i < 40; i++)
+        {
+            host.Send("wait 0.5");
+            other.Send("wait 0.5");
+            if (host.WaitFor(text, 1)) return true;
+        }
+        return false;
     }
 
     private static string Screen(string output, int n) => After(output, "screen", n).Split("\n> ")[0];
@@ -77,14 +89,11 @@ public class AbilityTests
         using var owner = new HostProcess(HostProcess.NewDataFolder(), "--listen", port);
         Assert.True(owner.WaitFor("Listening for clients"));
         using var peer = new HostProcess(peerFolder, "--player", "Bob", "--connect", "127.0.0.1:" + port);
-        peer.Send("wait 1");
-        Assert.True(peer.WaitFor("Joined as Client"));
-        owner.Send("wait 1");
+        Assert.True(RunUntil(peer, owner, "Joined as Client"));
         owner.Send("key H 0.1");
         Assert.True(owner.WaitFor("[center] You call for Mjölnir."));
-        peer.Send("wait 1");
 
-        Assert.True(peer.WaitFor("action=ReclaimRequested"));
+        Assert.True(RunUntil(peer, owner, "action=ReclaimRequested"));
         owner.Finish();
         Assert.Matches("action=ReclaimRequested .* accepted action=ReleaseReclaimedHammer", peer.Finish());
     }
