@@ -18,19 +18,21 @@ public class IdentityTests
     private static string Profile(string data) => Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(data, "characters", "Player.fch")));
 
     [Fact]
-    public void TheLiftedHammerCarriesItsIdentityAndOwnerAndAnArrivingDuplicateIsQuarantined()
+    public void TheLiftedHammerCarriesItsIdentityAndOwnerAndASecondOneLeavesASingleHammer()
     {
         string data = HostProcess.NewDataFolder();
-        string output = HostProcess.Run(data, LiftArrivingHammer.Concat(new[] { "vll_mjolnir spawn", "wait 3" }).ToArray());
+        string output = HostProcess.Run(data, LiftArrivingHammer.Concat(new[] { "wait 1", "vll_mjolnir spawn", "wait 3", "key W 1.2", "key E", "wait 1" }).ToArray());
 
-        Assert.Contains("You already hold this world's Mjolnir; the arriving copy will be quarantined as a duplicate.", output);
-        string duplicate = Regex.Match(output, @"Quarantined incoming Mjolnir world drop ([0-9a-f]{32})").Groups[1].Value;
-        Assert.NotEmpty(duplicate);
+        string first = Regex.Match(output, @"\[InventoryIdentity\] direct-add id=([0-9a-f]{32})").Groups[1].Value;
+        string second = Regex.Match(output, @"Superseded the existing Mjolnir with a new inventory token ([0-9a-f]{32})").Groups[1].Value;
+        Assert.NotEmpty(first);
+        Assert.NotEmpty(second);
+        Assert.NotEqual(first, second);
         string profile = Profile(data);
-        Assert.Matches(@"com\.jalledex\.valheimmjolnir\.id.[0-9a-f]{32}", profile);
+        Assert.Single(Regex.Matches(profile, @"com\.jalledex\.valheimmjolnir\.id.[0-9a-f]{32}"));
+        Assert.Contains(second, profile);
+        Assert.DoesNotContain(first, profile);
         Assert.Matches("com\\.jalledex\\.valheimmjolnir\\.hammer_owner." + PlayerId(output), profile);
-        Assert.DoesNotContain(duplicate, profile);
-        Assert.DoesNotContain("quarantine", profile);
     }
 
     [Fact]

@@ -482,14 +482,14 @@ namespace ValheimMjolnir.Gameplay
         }
 
         /// <summary>
-        /// Admits a ground drop bound to the local player or to nobody (a placed or arriving
-        /// hammer), and nothing happens when there is no local player.
+        /// Admits a ground drop; binding is checked against the local player, and nothing happens
+        /// when there is no local player.
         /// </summary>
         internal void RegisterWorldDrop(MjolnirWorldDropRegistration registration)
         {
             ItemDrop.ItemData token = registration.Drop.m_itemData;
             Player? player = Player.m_localPlayer;
-            if (player == null || !MjolnirItemIdentity.IsBoundTo(token, player) && MjolnirItemIdentity.GetHammerOwner(token) != null)
+            if (player == null || !MjolnirItemIdentity.IsBoundTo(token, player))
             {
                 return;
             }

@@ -571,10 +571,10 @@ internal sealed class MjolnirRestingSite
     }
 
     /// <summary>
-    /// Drops the hammer as a world item, marks it undiscovered and saves it
+    /// Drops the hammer as a world item, marks it undiscovered with its beacon and saves it
     /// when this client owns the dropped object.
     /// </summary>
-    private static void SpawnUndiscovered(ItemDrop prefabDrop, Vector3 spawnPoint)
+    private void SpawnUndiscovered(ItemDrop prefabDrop, Vector3 spawnPoint)
     {
         // Drops a single copy of the prefab's item data.
         ItemDrop dropped = ItemDrop.DropItem(prefabDrop.m_itemData!, 1, spawnPoint, Quaternion.identity);
@@ -585,6 +585,7 @@ internal sealed class MjolnirRestingSite
         // Marked undiscovered before saving, so the saved data carries that state. Only the owning
         // client writes the item to its networked object.
         MjolnirItemIdentity.MarkUndiscovered(dropped.m_itemData!);
+        MjolnirRestingBeacon.Ensure(dropped, this.config);
         ZNetView? view = dropped.GetComponent<ZNetView>();
         if (view != null && view.IsValid() && view.IsOwner()) {
             ItemDrop.SaveToZDO(dropped.m_itemData!, view.GetZDO());
