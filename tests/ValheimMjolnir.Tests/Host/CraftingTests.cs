@@ -34,6 +34,9 @@ public class CraftingTests
 
     private static int Count(string output, string text) => Regex.Matches(output, Regex.Escape(text)).Count;
 
+    /// <summary>The output with plain line ends and without the screen positions of the HUD texts.</summary>
+    internal static string Text(string output) => Regex.Replace(output.Replace("\r", ""), @"  @-?\d+,-?\d+", "");
+
     /// <summary>
     /// Materials for two hammers: one crafted, a second craft tried, upgrades to quality 6, then the hammer taken in
     /// hand against a greyling and a troll.
@@ -51,7 +54,7 @@ public class CraftingTests
 
         Assert.Contains("[topleft] Crafted Mjölnir", output);
         // 30 of the 60 Flametal are taken.
-        Assert.Contains("[ui] Flametal\n[ui] 30/30", output.Replace("\r", ""));
+        Assert.Contains("[ui] Flametal\n[ui] 30/30", Text(output));
         Assert.Equal(5, Count(output, "[topleft] Upgraded Mjölnir"));
         Assert.DoesNotContain("[ui] Mjölnir 7", output);
         Assert.DoesNotContain("[exception]", output);
@@ -63,7 +66,7 @@ public class CraftingTests
         string output = Session.Value;
 
         Assert.Equal(1, Count(output, "[topleft] Crafted Mjölnir"));
-        Assert.Contains("[ui] Flametal\n[ui] 30/30", output.Replace("\r", ""));
+        Assert.Contains("[ui] Flametal\n[ui] 30/30", Text(output));
     }
 
     [Fact]
@@ -89,7 +92,7 @@ public class CraftingTests
     [Fact]
     public void TheHammersStatsFollowItsQuality()
     {
-        string text = Session.Value.Replace("\r", "");
+        string text = Text(Session.Value);
 
         // The quality 2 card: damage, durability, block armor and movement of that quality.
         Assert.Contains("Damage: 67\nBlock armor: 25\nMovement: +15%", text);
@@ -107,7 +110,7 @@ public class CraftingTests
         var lines = AtTheBlackforge(1).Select(l => l == "spawn FlametalNew 30" ? "spawn FlametalNew 12" : l);
         string output = HostProcess.Run(null, lines.Concat(new[] { "click Craft", "screen" }).ToArray());
 
-        Assert.Contains("[ui] Flametal\n[ui] 12/30", output.Replace("\r", ""));
+        Assert.Contains("[ui] Flametal\n[ui] 12/30", Text(output));
         Assert.DoesNotContain("Crafted Mjölnir", output);
     }
 
@@ -142,7 +145,7 @@ public class CraftingTests
         string output = HostProcess.Run(folder, "key Tab", "screen");
 
         foreach (var name in new[] { "Root Staff", "Stormcaller Axe Head", "Stormcaller Mould", "Stormcaller Cast", "Stormcaller" })
-            Assert.Contains("[ui] " + name + "\n", output.Replace("\r", ""));
+            Assert.Contains("[ui] " + name + "\n", Text(output));
     }
 
     [Fact]

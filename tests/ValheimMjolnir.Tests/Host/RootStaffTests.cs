@@ -19,7 +19,7 @@ public class RootStaffTests
         Assert.Contains("Durability: 100% (50/50)", output);
         Assert.Contains("Movement: +10%", output);
         // Level 2 costs 15 ancient bark and 5 tar: the craft left 15 of the 20.
-        Assert.Contains("[ui] Ancient bark\n[ui] 15/15", output.Replace("\r", ""));
+        Assert.Contains("[ui] Ancient bark\n[ui] 15/15", CraftingTests.Text(output));
         Assert.Contains("Root Staff - Level 2", output);
         Assert.Contains("Damage: 100", output);
         Assert.Contains("Durability: 100% (70/70)", output);
@@ -33,7 +33,7 @@ public class RootStaffTests
         string output = HostProcess.Run(null, "devcommands", "spawn FIT_Root_Staff 1 5", "wait 1.2", "key W 0.6",
             "key Mouse2", "wait 0.5", "screen", "spawn Greyling 8", "key Mouse0", "wait 0.8", "key Mouse0", "wait 0.8",
             "spawn Greyling 2", "key Mouse1 3", "screen", "key Tab", "click Root Staff", "key Tab", "wait 9", "screen");
-        string text = output.Replace("\r", "");
+        string text = CraftingTests.Text(output);
 
         // Root shot: its cooldown, 10 stamina and 2 durability.
         Assert.Contains("[hud] Root Shot\n[hud] 2s", text);

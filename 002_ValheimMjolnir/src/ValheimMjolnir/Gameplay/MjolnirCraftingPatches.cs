@@ -51,11 +51,11 @@ namespace ValheimMjolnir.Gameplay
                 return;
             }
 
-            if (MjolnirActiveRegistry.Current?.ActiveId != null && __instance.m_craftButton != null
-                && StormCraftSelection.UpgradeOf(__instance) == null)
+            if (MjolnirActiveRegistry.Current?.TryGetLegitimatelyOwnedToken(Player.m_localPlayer, out _) == true
+                && __instance.m_craftButton != null && StormCraftSelection.UpgradeOf(__instance) == null)
             {
-                // Keep the row visible but make the unique craft impossible while a hammer is active;
-                // upgrading the active hammer stays possible.
+                // Keep the row visible but make the unique craft impossible while the player's hammer is
+                // active (an unclaimed hammer resting in the world is nobody's yet); upgrading it stays possible.
                 __instance.m_craftButton.interactable = false;
             }
         }
