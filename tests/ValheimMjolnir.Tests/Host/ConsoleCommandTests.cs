@@ -9,9 +9,9 @@ namespace ValheimMjolnir.Tests.Host;
 /// </summary>
 public class ConsoleCommandTests
 {
-    /// <summary>Cheats on, full worthiness, the hammer called from the sky and lifted from where it strikes.</summary>
+    /// <summary>Cheats on, full worthiness, the hammer called from the sky, lifted from where it strikes and taken in hand.</summary>
     internal static readonly string[] LiftTheHammer =
-        { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 6", "key W 1", "key E", "wait 1" };
+        { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 6", "key W 1", "key E", "wait 1", "key Alpha1", "wait 0.5" };
 
     [Fact]
     public void FitWorthinessSetsTheLevelClampedAndRefusesANonNumber()
@@ -58,17 +58,17 @@ public class ConsoleCommandTests
     [Fact]
     public void FitPower10ShortensTheCooldownAndFitPowerResetDropsIt()
     {
-        string output = HostProcess.Run(null, LiftTheHammer.Concat(new[]
+        string output = LifecycleTests.Plain(HostProcess.Run(null, LiftTheHammer.Concat(new[]
         {
             "fit_power_10", "key H 6", "wait 0.5", "screen", "fit_power_reset", "wait 0.2", "screen",
-        }).ToArray());
+        }).ToArray()));
 
         Assert.Contains("[console] Testing cooldowns: 10s", output);
         Assert.Contains("Charged throw cooldown started.", output);
         int reset = output.IndexOf("> fit_power_reset", System.StringComparison.Ordinal);
-        Assert.Contains("[hud] Throw / Recall\n[hud] 10s", output.Substring(0, reset).Replace("\r", ""));
+        Assert.Contains("[hud] Throw / Recall\n[hud] 10s", output.Substring(0, reset));
         Assert.Contains("[console] Normal cooldowns restored", output);
-        Assert.Contains("[hud] Throw / Recall\n[hud] Recall", output.Substring(reset).Replace("\r", ""));
+        Assert.Contains("[hud] Throw / Recall\n[hud] Recall", output.Substring(reset));
     }
 
     [Fact]

@@ -19,6 +19,9 @@ public class LifecycleTests
         return folder;
     }
 
+    /// <summary>The host's output without line ends' carriage returns and without where each HUD text was drawn.</summary>
+    internal static string Plain(string output) => Regex.Replace(output.Replace("\r", ""), @"  @-?\d+,-?\d+$", "", RegexOptions.Multiline);
+
     internal static string ConfigPath(string folder, string file) => Path.Combine(folder, "BepInEx", "config", file);
 
     /// <summary>The value of a key in a .cfg section, as the file holds it.</summary>

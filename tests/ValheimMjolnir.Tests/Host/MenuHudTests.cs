@@ -7,7 +7,7 @@ namespace ValheimMjolnir.Tests.Host;
 /// <summary>Jobs 50-53: the settings menu, the HUD, the map pins and the messages.</summary>
 public class MenuHudTests
 {
-    static string After(string output, string line) => output.Substring(output.IndexOf("> " + line, StringComparison.Ordinal)).Replace("\r", "");
+    static string After(string output, string line) => output.Substring(output.IndexOf("> " + line, StringComparison.Ordinal));
 
     static string Between(string output, string from, string to)
     {
@@ -22,12 +22,12 @@ public class MenuHudTests
         string folder = LifecycleTests.DataFolderWith(("odin.obdator.raja.mods.cfg", "[Mjolnir Menu]\nEnabled = true\n"));
         const string menuKey = "key LeftControl+LeftAlt+F10";
 
-        string output = HostProcess.Run(folder, ConsoleCommandTests.LiftTheHammer.Concat(new[]
+        string output = LifecycleTests.Plain(HostProcess.Run(folder, ConsoleCommandTests.LiftTheHammer.Concat(new[]
         {
             menuKey, "screen", "click H", "key G", "click Yes", "click G", "key K", "key K 0.5", "screen", "click HUD Settings", "click Show native HUD: On",
             "click Return to F4 settings", menuKey, "screen", "key K 0.5", "wait 1", "screen",
             menuKey, "click Reset Key Bindings", "key Escape", "screen",
-        }).ToArray());
+        }).ToArray()));
 
         string open = Between(output, menuKey, "click H");
         Assert.Contains("[ui] ABILITY SPECIFICATIONS", open);
@@ -53,7 +53,7 @@ public class MenuHudTests
     [Fact]
     public void TheHudShowsTheHammersAbilityRows()
     {
-        string output = HostProcess.Run(null, ConsoleCommandTests.LiftTheHammer.Append("screen").ToArray());
+        string output = LifecycleTests.Plain(HostProcess.Run(null, ConsoleCommandTests.LiftTheHammer.Append("screen").ToArray()));
 
         string screen = After(output, "screen");
         Assert.Contains("[hud] Mjolnir 1\n[hud] Throw / Recall\n[hud] Ready\n", screen);
@@ -64,10 +64,10 @@ public class MenuHudTests
     [Fact]
     public void TheMapPinsAndTheHotbarIconFollowTheHammer()
     {
-        string output = HostProcess.Run(null, ConsoleCommandTests.LiftTheHammer.Concat(new[]
+        string output = LifecycleTests.Plain(HostProcess.Run(null, ConsoleCommandTests.LiftTheHammer.Concat(new[]
         {
             "vll_mjolnir where", "key M", "screen", "key H 0.5", "wait 1.1", "screen",
-        }).ToArray());
+        }).ToArray()));
 
         var site = System.Text.RegularExpressions.Regex.Match(output, @"Mjolnir rests at \((-?\d+), (-?\d+)\)");
         Assert.True(site.Success);
@@ -88,7 +88,7 @@ public class MenuHudTests
     [Fact]
     public void MessagesReachTheCentreTheTopLeftAndTheRavenOncePerCooldown()
     {
-        string output = HostProcess.Run(null, ConsoleCommandTests.LiftTheHammer.Concat(new[] { "key G", "key G" }).ToArray());
+        string output = LifecycleTests.Plain(HostProcess.Run(null, ConsoleCommandTests.LiftTheHammer.Concat(new[] { "key G", "key G" }).ToArray()));
 
         Assert.Contains("[center] Mjölnir is coming.", output);
         Assert.Contains("[topleft] Power unlocked:  Assisted Leap", output);
