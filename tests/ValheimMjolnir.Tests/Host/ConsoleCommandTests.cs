@@ -9,9 +9,9 @@ namespace ValheimMjolnir.Tests.Host;
 /// </summary>
 public class ConsoleCommandTests
 {
-    /// <summary>Cheats on, full worthiness, the hammer called from the sky, lifted from where it strikes and taken in hand.</summary>
+    /// <summary>Cheats on, full worthiness, the hammer called from the sky and lifted (into the hand) from where it strikes.</summary>
     internal static readonly string[] LiftTheHammer =
-        { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 6", "key W 1", "key E", "wait 1", "key Alpha1", "wait 0.5" };
+        { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 6", "key W 1", "key E", "wait 1" };
 
     [Fact]
     public void FitWorthinessSetsTheLevelClampedAndRefusesANonNumber()
