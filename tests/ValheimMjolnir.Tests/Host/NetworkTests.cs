@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using ValheimMjolnir.Core.Gameplay;
 using ValheimMjolnir.Core.Identity;
@@ -15,8 +16,8 @@ namespace ValheimMjolnir.Tests.Host;
 /// <summary>Two hosts on loopback: what one host's add-ons send, the other host receives.</summary>
 public class NetworkTests
 {
-    /// <summary>A worthy player calls the hammer from the sky, walks to it and lifts it.</summary>
-    static readonly string[] Lift = { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 8", "key W 1", "key E", "wait 1" };
+    /// <summary>A worthy player calls the hammer from the sky, walks to it, lifts it and takes it in hand.</summary>
+    static readonly string[] Lift = { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 8", "key W 1", "key E", "wait 1", "vll_mjolnir recover" };
 
     /// <summary>A data folder whose .cfg raises the add-on's network log (Verbose: every received frame is logged).</summary>
     static string NetworkFolder(string level = "Debug")
@@ -60,8 +61,11 @@ public class NetworkTests
         return port;
     }
 
-    [Fact]
-    public void TheOtherHostHearsTheHammerAndMirrorsIt()
+    /// <summary>
+    /// Alice serves; she lifts the hammer and throws it before Bob joins. Then she recalls, throws, recalls and
+    /// steps, and stows it; Bob, without a hammer, calls for his and blocks with a Root Staff beside her.
+    /// </summary>
+    static readonly Lazy<(string Alice, string Bob)> Session = new Lazy<(string, string)>(() =>
     {
         int port = FreePort();
         using var alice = new HostProcess(NetworkFolder("Verbose"), "--listen", port.ToString(), "--player", "Alice");
@@ -70,19 +74,54 @@ public class NetworkTests
         using var bob = Join(alice, port, "Bob");
         bool Hears(HostProcess host, string text) => StepUntil(() => host.Output.Contains(text), alice, bob);
 
+        Hears(bob, "Mirrored hammer");
+        Type(alice, "key H 0.1", "wait 2", "key H 1.2", "wait 1", "key H 0.1", "wait 3", "key LeftAlt+Alpha5", "wait 1", "key Alpha1");
+        Hears(bob, "accepted action=PlayAbility");
+        Hears(bob, "stowMode=1");
+        Type(bob, "key H", "devcommands", "spawn FIT_Root_Staff 1 5", "wait 1.2", "key W 0.6", "spawn Greyling 2", "key Mouse1 3");
+        Hears(alice, "[ROOT GUARDIAN] refreshed");
+        return (alice.Finish(), bob.Finish());
+    });
+
+    [Fact]
+    public void TheOtherHostHearsTheHammerAndMirrorsIt()
+    {
+        var (alice, bob) = Session.Value;
+
         // Bob asks on joining; Alice answers with her hammer where it lies.
-        Assert.True(Hears(bob, "action=Snapshot state=Embedded"));
-        Assert.True(Hears(bob, "Mirrored hammer"));
-        Type(alice, "key H 0.1", "wait 2", "key H 1.2", "wait 1", "key H 0.1", "wait 3", "key LeftAlt+Alpha5", "wait 1");
+        Assert.Contains("action=Snapshot state=Embedded", bob);
+        Assert.Contains("Mirrored hammer", bob);
         foreach (var action in new[] { "PlayRecall", "PlayCatch", "PlayThrow", "PlayImpact", "PlayAbility" })
-            Assert.True(Hears(bob, "accepted action=" + action), action);
-        Assert.Contains("caught by its owner", bob.Output);
-        Assert.Contains("action=HammerPresence state=Stored", bob.Output);
-        // Bob, without a hammer, asks for his back: every peer hears it.
-        bob.Send("key H");
-        Assert.True(Hears(alice, "action=ReclaimRequested"));
-        Assert.Contains("accepted action=ReleaseReclaimedHammer", alice.Output);
-        Assert.DoesNotContain("[exception]", bob.Finish() + alice.Finish());
+            Assert.Contains("accepted action=" + action, bob);
+        Assert.Contains("caught by its owner", bob);
+        Assert.Contains("action=HammerPresence state=Stored", bob);
+        // Bob's call for his hammer reaches every peer.
+        Assert.Contains("action=ReclaimRequested state=Unavailable", alice);
+        Assert.Contains("accepted action=ReleaseReclaimedHammer", alice);
+        Assert.DoesNotContain("[exception]", alice + bob);
+    }
+
+    [Fact]
+    public void TheOtherHostSeesTheHammersSpinSparksAndSounds()
+    {
+        var (_, bob) = Session.Value;
+
+        // Kind 64 is the spinning hammer's loop, 72 the throw's sound, 71 the lightning step's sparks.
+        foreach (var kind in new[] { 64, 72, 71 })
+            Assert.Contains($"[FIT][VISUAL 4.2M] received cosmetic kind={kind} ", bob);
+        Assert.DoesNotContain("[FIT][VISUAL] receive:", bob);
+    }
+
+    [Fact]
+    public void TheRootStaffShieldAndTheStowedHammerReachTheOtherHost()
+    {
+        var (alice, bob) = Session.Value;
+
+        // Bob's block shields Alice too: the staff's RPC runs on her host.
+        Assert.Contains("[ROOT GUARDIAN] refreshed capacity=50", alice);
+        // Alice's stowed hammer, written in her player's network data, is read on Bob's host.
+        string aliceId = Regex.Match(alice, @"\[FIT\]\[HAMMER SYNC\] player=(\d+) publish").Groups[1].Value;
+        Assert.Contains($"[FIT][HAMMER SYNC] player={aliceId} receive quality=1 stowMode=1", bob);
     }
 
     [Fact]
