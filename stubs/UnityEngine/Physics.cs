@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (colliders, Rigidbody, Physics queries), written from the add-on's calls.
 // Queries run against the enabled sphere/capsule/box/mesh(bounds box) colliders of the scene and a flat
-// ground plane; bodies integrate velocity and gravity in the fixed step; there is no contact solver.
+// ground plane (shaped where the game edits the terrain); bodies integrate velocity and gravity in the fixed
+// step; there is no contact solver.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -551,8 +552,7 @@ namespace UnityEngine
         public static bool RayCapsule(Vector3 o, Vector3 d, Vector3 a, Vector3 b, float r, out float t, out Vector3 normal)
         {
             t = float.MaxValue; normal = Vector3.up;
-            // An origin inside the capsule, or on its surface (a character's feet), is not a hit.
-            if ((ClosestOnSegment(a, b, o) - o).magnitude <= r + 1e-4f) return false;
+            if ((ClosestOnSegment(a, b, o) - o).sqrMagnitude <= r * r) return false;
             bool hit = false;
             foreach (var end in new[] { a, b })
                 if (RaySphere(o, d, end, r, out float ts, out var ns) && ts < t) { t = ts; normal = ns; hit = true; }
