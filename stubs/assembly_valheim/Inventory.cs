@@ -233,7 +233,7 @@ public partial class Inventory
         }
     }
 
-    /// <summary>Replaces the contents with the saved items, each created at its slot (unknown prefabs are dropped).</summary>
+    /// <summary>Replaces the contents with the saved items, each created with its saved data and added at its slot (unknown prefabs are dropped).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(BinaryReader reader)
     {
@@ -255,12 +255,13 @@ public partial class Inventory
             var data = new Dictionary<string, string>();
             int dataCount = reader.ReadInt32();
             for (int i = 0; i < dataCount; i++) data[reader.ReadString()] = reader.ReadString();
-            var item = AddItem(name, stack, quality, variant, crafterID, crafterName, pos, pickedUp);
+            var item = CreateItem(name, stack, quality, variant, crafterID, crafterName, pickedUp);
             if (item == null) continue;
             item.m_durability = durability;
             item.m_equipped = equipped;
             item.m_worldLevel = worldLevel;
             item.m_customData = data;
+            AddItem(item, pos);
         }
         Changed();
     }

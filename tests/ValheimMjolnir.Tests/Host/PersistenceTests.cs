@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace ValheimMjolnir.Tests.Host;
@@ -20,10 +21,12 @@ public class PersistenceTests
             "key E", "wait 1", "vll_mjolnir recover", Menu, "click Holster: Displayed", "click HUD Settings", "click Worthiness: On");
         Assert.Contains("[raven] Nothing More Is Asked", first);
 
+        string hammer = Regex.Match(first, @"\[InventoryIdentity\] direct-add id=(\w+)").Groups[1].Value;
+
         string second = HostProcess.Run(data, "devcommands", "vll_mjolnir status", Menu, "screen", "click HUD Settings", "screen");
-        // Player data: the worthiness; item data: the hammer's state, still in hand.
-        Assert.Contains("state=Held", second);
+        // Player data: the worthiness; item data: the hammer keeps its identity, and is still in hand.
         Assert.Contains("worthiness=100 (ThorApproved)", second);
+        Assert.Contains("[InventoryIdentity] direct-add id=" + hammer + " ", second);
         Assert.Contains("[hud] Mjölnir in hand", second);
         // PlayerPrefs: the hidden holster; the .cfg: the worthiness line turned off.
         Assert.Contains("[ui] Holster: Hidden", second);
