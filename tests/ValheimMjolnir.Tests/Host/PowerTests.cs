@@ -7,7 +7,7 @@ namespace ValheimMjolnir.Tests.Host;
 public class PowerTests
 {
     /// <summary>A worthy player calls the hammer from the sky, walks to it and lifts it.</summary>
-    internal static readonly string[] Lift = { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 8", "key W 1", "key E", "wait 1" };
+    internal static readonly string[] Lift = { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 8", "key W 1", "key E", "key Alpha1", "wait 1" };
 
     internal static string Play(params string[] lines) => HostProcess.Run(null, [.. Lift, .. lines]);
 
