@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Xunit;
 
 namespace ValheimMjolnir.Tests.Host;
@@ -7,9 +8,16 @@ namespace ValheimMjolnir.Tests.Host;
 public class PowerTests
 {
     /// <summary>A worthy player calls the hammer from the sky, walks to it and lifts it.</summary>
-    internal static readonly string[] Lift = { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 8", "key W 1", "key E", "key Alpha1", "wait 1" };
+    internal static readonly string[] Lift = { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 8", "key W 1", "key E", "vll_mjolnir recover", "wait 1" };
 
     internal static string Play(params string[] lines) => HostProcess.Run(null, [.. Lift, .. lines]);
+
+    /// <summary>The lifted hammer upgraded to quality 6 at a blackforge with its ten extensions, then a step back.</summary>
+    internal static string[] AtQualitySix(params string[] lines) =>
+    [
+        .. Lift, "spawn blackforge", .. Enumerable.Range(1, 10).Select(i => "spawn blackforge_ext" + i), "key E",
+        .. Enumerable.Range(2, 5).SelectMany(q => new[] { "click Mjölnir " + q, "click Upgrade" }), "key Escape", "key S 1", .. lines,
+    ];
 
     /// <summary>The text printed after the first line that contains the marker.</summary>
     internal static string After(string output, string marker) => output.Substring(output.IndexOf(marker, StringComparison.Ordinal));
@@ -41,6 +49,24 @@ public class PowerTests
         output = Play("spawn Troll", "key H 0.3", "wait 0.3", "key LeftAlt+J", "wait 1");
         Assert.Contains("large-target combo activated: target=Troll", output);
         Assert.Contains("[damage] $enemy_troll", After(output, "> key LeftAlt+J"));
+    }
+
+    [Fact]
+    public void InFlightPowersPullSpearStepAndChargeAndTheGuardHolds()
+    {
+        string output = HostProcess.Run(null, AtQualitySix("key Y 1", "key H 0.5", "wait 0.2", "key LeftAlt+G", "key LeftAlt+Alpha5",
+            "wait 1", "spawn Troll", "key LeftAlt+Alpha6 3"));
+        Assert.Contains("converted to directional pull", output);
+        Assert.Contains("Thunder Spear fired", output);
+        Assert.Contains("Lightning Step committed", After(output, "> key LeftAlt+Alpha5"));
+        string guard = After(output, "> key LeftAlt+Alpha6");
+        Assert.Contains("[damage] Player -", guard);
+        Assert.DoesNotContain("[damage] Player -50 ", guard);
+
+        // G in flight is Heavenfall, whose target the level crosshair cannot find; Alt+H charges.
+        output = HostProcess.Run(null, AtQualitySix("key Y 1", "key G", "key LeftAlt+H", "wait 1"));
+        Assert.Contains("[center] The lightning cannot find open ground there.", After(output, "> key G"));
+        Assert.Contains("flight charge launched", output);
     }
 
     [Fact]
