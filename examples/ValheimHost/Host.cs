@@ -96,7 +96,7 @@ namespace ValheimHost
                     Click(line.Trim().Substring(5).Trim());
                     break;
                 case "screen":
-                    Screen();
+                    Screen(words.Length > 1 && words[1] == "at");
                     break;
                 default:
                     global::Console.instance.TryRunCommand(line.Trim());
@@ -134,13 +134,13 @@ namespace ValheimHost
             Frames(2);
         }
 
-        /// <summary>Prints the texts of the open UI and of the HUD drawn in the last frame (with where it was drawn, from the top left).</summary>
-        void Screen()
+        /// <summary>Prints the texts of the open UI and of the HUD drawn in the last frame (with "at", where each HUD text was drawn, from the top left).</summary>
+        void Screen(bool at = false)
         {
             foreach (var text in UnityEngine.Object.FindObjectsOfType<TMP_Text>())
                 if (text.isActiveAndEnabled && !string.IsNullOrEmpty(text.text)) output.WriteLine("[ui] " + text.text);
             for (int i = 0; i < EngineLoop.GuiText.Count; i++)
-                if (!string.IsNullOrEmpty(EngineLoop.GuiText[i])) output.WriteLine($"[hud] {EngineLoop.GuiText[i]}  @{EngineLoop.GuiRects[i].x:0},{EngineLoop.GuiRects[i].y:0}");
+                if (!string.IsNullOrEmpty(EngineLoop.GuiText[i])) output.WriteLine("[hud] " + EngineLoop.GuiText[i] + (at ? $"  @{EngineLoop.GuiRects[i].x:0},{EngineLoop.GuiRects[i].y:0}" : ""));
         }
 
         /// <summary>Saves and stops the game, then lets every object (and plugin) go.</summary>

@@ -154,7 +154,7 @@ public class CompanionTests
         string data = HostProcess.NewDataFolder();
         File.WriteAllText(Path.Combine(ConfigFolder(data), CompanionCfg), "[Mjolnir HUD]\n\nRightMargin = 100\nBottomMargin = 200\n");
 
-        string output = HostProcess.Run(data, "screen");
+        string output = HostProcess.Run(data, "screen at");
 
         // The panel (250 px wide) ends 100 px from the right edge of the 1920x1080 screen and at least 200 px above its bottom.
         var at = Regex.Match(output, @"\[hud\] Stored lightning .* @(\d+),(\d+)");
