@@ -105,7 +105,7 @@ public class AbilityTests
 
         Assert.Matches(@"\[damage\] \$enemy_greyling -[\d.]+ \(0/100\)", output);
         Assert.Contains("Lightning Strike bolt 1/", output);
-        Assert.Matches(@"\[hud\] Lightning Strike .*\n\[hud\] 8:00", Screen(output, 1));
+        Assert.Matches(@"\[hud\] Lightning Strike[^\n]*\n\[hud\] 8:00", Screen(output, 1));
     }
 
     [Fact]
@@ -152,8 +152,8 @@ public class AbilityTests
             "key H 0.1", "wait 2", "key J 0.1", "wait 0.3", "key X 0.1", "screen", "key H 0.1", "wait 3",
             "key Y+Space 1.5", "screen", "key X 0.1", "pos", "screen").Replace("\r", "");
 
-        Assert.Matches(@"\[hud\] Thunder Quake .*\n\[hud\] Charge", Screen(output, 1));
-        Assert.Matches(@"\[hud\] Thunder Quake .*\n\[hud\] Ready", Screen(output, 2));
+        Assert.Matches(@"\[hud\] Thunder Quake[^\n]*\n\[hud\] Charge", Screen(output, 1));
+        Assert.Matches(@"\[hud\] Thunder Quake[^\n]*\n\[hud\] Ready", Screen(output, 2));
         Assert.Contains("[hud] Mjölnir hovering", Screen(output, 3));
         Assert.Contains("[hud] Mjölnir in hand  ·  Flight", Screen(output, 4));
         Assert.True(Heights(output)[0] > 45f);
