@@ -74,7 +74,7 @@ public class NetworkTests
         using var bob = Join(alice, port, "Bob");
         bool Hears(HostProcess host, string text) => StepUntil(() => host.Output.Contains(text), alice, bob);
 
-        Hears(bob, "Mirrored hammer");
+        Hears(bob, "action=Snapshot ");
         Type(alice, "key H 0.1", "wait 2", "key H 1.2", "wait 1", "key H 0.1", "wait 3", "key LeftAlt+Alpha5", "wait 1", "key Alpha1");
         Hears(bob, "accepted action=PlayAbility");
         Hears(bob, "stowMode=1");
