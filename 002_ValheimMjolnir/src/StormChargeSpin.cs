@@ -51,7 +51,7 @@ internal static class StormChargeSpin {
         Transform found=hand.GetComponentsInChildren<Transform>(false).FirstOrDefault(t=>t.name=="StormVisual78D");
         if (found==null) {
             // Falls back to matching the mesh by name when no named visual exists.
-            MeshFilter mesh=hand.GetComponentsInChildren<MeshFilter>(false).FirstOrDefault(m=>m.sharedMesh!=null && m.sharedMesh.name=="Kewb_Mjolnir_Mesh");
+            MeshFilter mesh=hand.GetComponentsInChildren<MeshFilter>(false).FirstOrDefault(m=>m.sharedMesh!=null && m.sharedMesh.name=="Jalledex_Mjolnir_Mesh");
             if (mesh!=null) found=mesh.transform;
         }
         if (found==null) return;

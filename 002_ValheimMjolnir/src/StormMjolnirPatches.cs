@@ -40,7 +40,7 @@ internal static class StormHolster {
         foreach (MeshFilter f in p.GetComponentsInChildren<MeshFilter>(true)) {
             // Meshes under the right hand are left alone, so the held hammer stays visible.
             if (hand!=null && f.transform.IsChildOf(hand)) continue;
-            bool hammer=f.sharedMesh!=null && f.sharedMesh.name=="Kewb_Mjolnir_Mesh";
+            bool hammer=f.sharedMesh!=null && f.sharedMesh.name=="Jalledex_Mjolnir_Mesh";
             // Walks up to the player root. Meshes under the hand visual or the back copy count as
             // the hammer even when their mesh name differs.
             for (Transform t=f.transform; t!=null && t!=p.transform; t=t.parent)
