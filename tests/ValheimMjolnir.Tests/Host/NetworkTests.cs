@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -18,6 +19,10 @@ public class NetworkTests
 {
     /// <summary>A worthy player calls the hammer from the sky, walks to it, lifts it and takes it in hand.</summary>
     static readonly string[] Lift = { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 8", "key W 1", "key E", "wait 1", "vll_mjolnir recover" };
+
+    /// <summary>Upgrades the hammer in hand at a blackforge to quality 2 (flight), then takes it in hand again.</summary>
+    static readonly string[] Upgrade = [.. Enumerable.Range(0, 11).Select(i => i == 0 ? "spawn blackforge" : "spawn blackforge_ext" + i),
+        "key E", "click Mjölnir 2", "click Upgrade", "key Escape", "vll_mjolnir recover"];
 
     /// <summary>A data folder whose .cfg raises the add-on's network log (Verbose: every received frame is logged).</summary>
     static string NetworkFolder(string level = "Debug")
@@ -62,24 +67,28 @@ public class NetworkTests
     }
 
     /// <summary>
-    /// Alice serves; she lifts the hammer and throws it before Bob joins. Then she recalls, throws, recalls and
-    /// steps, and stows it; Bob, without a hammer, calls for his and blocks with a Root Staff beside her.
+    /// Alice serves; she lifts the hammer, upgrades it and throws it before Bob joins. Then she recalls, throws,
+    /// recalls and steps; Bob, without a hammer, calls for his and blocks with a Root Staff beside her; she stows
+    /// the hammer, takes it again and flies.
     /// </summary>
     static readonly Lazy<(string Alice, string Bob)> Session = new Lazy<(string, string)>(() =>
     {
         int port = FreePort();
         using var alice = new HostProcess(NetworkFolder("Verbose"), "--listen", port.ToString(), "--player", "Alice");
         Assert.True(alice.WaitFor("Listening for clients"));
-        Type(alice, [.. Lift, "key H 1.2", "wait 2"]);
+        Type(alice, [.. Lift, .. Upgrade, "key H 1.2", "wait 2"]);
         using var bob = Join(alice, port, "Bob");
         bool Hears(HostProcess host, string text) => StepUntil(() => host.Output.Contains(text), alice, bob);
 
         Hears(bob, "action=Snapshot ");
-        Type(alice, "key H 0.1", "wait 2", "key H 1.2", "wait 1", "key H 0.1", "wait 3", "key LeftAlt+Alpha5", "wait 1", "key Alpha1");
+        Type(alice, "key H 0.1", "wait 2", "key H 1.2", "wait 1", "key H 0.1", "wait 3", "key LeftAlt+Alpha5", "wait 1");
         Hears(bob, "accepted action=PlayAbility");
-        Hears(bob, "stowMode=1");
-        Type(bob, "key H", "devcommands", "spawn FIT_Root_Staff 1 5", "wait 1.2", "key W 0.6", "spawn Greyling 2", "key Mouse1 3");
+        Type(bob, "key H", "devcommands", "spawn FIT_Root_Staff 1 5", "wait 1.2", "key W 0.6", "spawn Greyling 4", "key Mouse1 6");
         Hears(alice, "[ROOT GUARDIAN] refreshed");
+        Type(alice, "key Alpha1");
+        Hears(bob, "stowMode=1");
+        Type(alice, "key Alpha1", "key Y+Space 3", "wait 6");
+        Hears(bob, "entered flight");
         return (alice.Finish(), bob.Finish());
     });
 
@@ -91,8 +100,9 @@ public class NetworkTests
         // Bob asks on joining; Alice answers with her hammer where it lies.
         Assert.Contains("action=Snapshot state=Embedded", bob);
         Assert.Contains("Mirrored hammer", bob);
-        foreach (var action in new[] { "PlayRecall", "PlayCatch", "PlayThrow", "PlayImpact", "PlayAbility" })
+        foreach (var action in new[] { "PlayRecall", "PlayCatch", "PlayThrow", "PlayImpact", "PlayAbility", "BeginRemoteFlight" })
             Assert.Contains("accepted action=" + action, bob);
+        Assert.Matches(@"Remote player \d+ entered flight", bob);
         Assert.Contains("caught by its owner", bob);
         Assert.Contains("action=HammerPresence state=Stored", bob);
         // Bob's call for his hammer reaches every peer.
@@ -121,7 +131,7 @@ public class NetworkTests
         Assert.Contains("[ROOT GUARDIAN] refreshed capacity=50", alice);
         // Alice's stowed hammer, written in her player's network data, is read on Bob's host.
         string aliceId = Regex.Match(alice, @"\[FIT\]\[HAMMER SYNC\] player=(\d+) publish").Groups[1].Value;
-        Assert.Contains($"[FIT][HAMMER SYNC] player={aliceId} receive quality=1 stowMode=1", bob);
+        Assert.Contains($"[FIT][HAMMER SYNC] player={aliceId} receive quality=2 stowMode=1", bob);
     }
 
     [Fact]
