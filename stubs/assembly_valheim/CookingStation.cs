@@ -6,7 +6,8 @@ using UnityEngine;
 
 /// <summary>
 /// A cooking station or foundry: items put in its slots turn into their conversion after the cook time while it
-/// has fuel; finished items are taken out by using it. Slots and fuel live in its network object.
+/// has fuel; finished items are taken out by using it. Slots and fuel live in its network object, which its owner
+/// writes: a player using it asks the owner through the station's RPCs.
 /// </summary>
 public partial class CookingStation : MonoBehaviour
 {
@@ -39,6 +40,12 @@ public partial class CookingStation : MonoBehaviour
         var slots = new List<Transform>();
         for (int i = 0; transform.Find("slot" + i) is Transform slot; i++) slots.Add(slot);
         m_slots = slots.ToArray();
+        if (m_nview != null)
+        {
+            m_nview.Register<string, bool>("RPC_AddItem", RPC_AddItem);
+            m_nview.Register<Vector3, int>("RPC_RemoveDoneItem", RPC_RemoveDoneItem);
+            m_nview.Register<float>("RPC_AddFuel", (sender, amount) => SetFuel(GetFuel() + amount));
+        }
         InvokeRepeating(nameof(UpdateCooking), 0f, 1f);
     }
 
@@ -211,7 +218,7 @@ public partial class CookingStation : MonoBehaviour
             GetSlot(i, out string item, out _, out Status status, out _);
             if (item != "" && status == Status.Done)
             {
-                RPC_RemoveDoneItem(0L, user.transform.position, 1);
+                m_nview.InvokeRPC("RPC_RemoveDoneItem", user.transform.position, 1);
                 return true;
             }
         }
@@ -235,7 +242,7 @@ public partial class CookingStation : MonoBehaviour
         {
             if (GetFuel() > m_maxFuel - 1) { if (user is Player full) full.Message(MessageHud.MessageType.Center, "$msg_cantaddmore"); return false; }
             user.GetInventory().RemoveItem(item, 1);
-            SetFuel(GetFuel() + 1f);
+            m_nview.InvokeRPC("RPC_AddFuel", 1f);
             return true;
         }
         return OnUseItem(user, item);
@@ -246,7 +253,7 @@ public partial class CookingStation : MonoBehaviour
     {
         if (item.m_dropPrefab == null || !IsItemAllowed(item.m_dropPrefab.name) || GetFreeSlot() < 0) return false;
         user.GetInventory().RemoveItem(item, 1);
-        RPC_AddItem(0L, item.m_dropPrefab.name, true);
+        m_nview.InvokeRPC("RPC_AddItem", item.m_dropPrefab.name, true);
         return true;
     }
 

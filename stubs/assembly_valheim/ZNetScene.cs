@@ -103,7 +103,13 @@ public partial class ZNetScene : MonoBehaviour
             ZNetView view = pair.Value;
             if (view == null || view.transform.parent != null) continue;
             if (pair.Key.IsOwner()) { pair.Key.SetPosition(view.transform.position); pair.Key.SetRotation(view.transform.rotation); }
-            else view.transform.SetPositionAndRotation(pair.Key.GetPosition(), pair.Key.GetRotation());
+            else
+            {
+                // A follower is placed, not simulated: its body keeps no speed of its own.
+                view.transform.SetPositionAndRotation(pair.Key.GetPosition(), pair.Key.GetRotation());
+                Rigidbody body = view.GetComponent<Rigidbody>();
+                if (body != null && !body.isKinematic) body.linearVelocity = Vector3.zero;
+            }
         }
     }
 
