@@ -122,16 +122,63 @@ public class NetworkTests
         Assert.DoesNotContain("[FIT][VISUAL] receive:", bob);
     }
 
+    /// <summary>
+    /// Bob runs the reforge trial in Alice's world: he casts at his blackforge and cools the Cast in Alice's Frost
+    /// Foundry (placed where he stands), forges the Stormcaller and its crown, then opens a Bifrost ring beside
+    /// her and departs.
+    /// </summary>
+    static readonly Lazy<(string Alice, string Bob)> ReforgeSession = new Lazy<(string, string)>(() =>
+    {
+        int port = FreePort();
+        using var alice = new HostProcess(HostProcess.NewDataFolder(), "--listen", port.ToString(), "--player", "Alice");
+        Assert.True(alice.WaitFor("Listening for clients"));
+        using var bob = Join(alice, port, "Bob");
+        bool Hears(HostProcess host, string text) => StepUntil(() => host.Output.Contains(text), alice, bob);
+        // Types the lines, then waits (running the other host's frames) until the host has run them all.
+        void Runs(HostProcess host, HostProcess other, params string[] lines)
+        {
+            int before = Regex.Matches(host.Output, "Player position").Count;
+            Type(host, [.. lines, "pos"]);
+            StepUntil(() => Regex.Matches(host.Output, "Player position").Count > before, other);
+        }
+
+        Runs(bob, alice, [.. Lift, "spawn FIT_Stormcaller_Mould", "wait 0.5", "key E", "spawn Gold 15", "spawn CrownJewel", "wait 0.5",
+            "key W 2", "wait 1", .. Upgrade[..^2], .. Enumerable.Range(3, 4).SelectMany(q => new[] { "click Mjölnir " + q, "click Upgrade" }),
+            "click Stormcaller Cast", "click Craft", "key Escape", "key S 2", "spawn FrozenFuel 10", "wait 0.5", "key W 2", "key S 3"]);
+        Runs(alice, bob, "devcommands", "key W 1", "key W 2", "key S 2", "key W 2", "key S 3", "spawn piece_FrostFoundry");
+        bob.Send("key E");
+        Hears(alice, "[REFORGE][AUTHORITY] granted");
+        Type(bob, ["key E", .. Enumerable.Repeat("key Alpha2", 10), "wait 105", "key E"]);
+        Hears(bob, "Axe Head recovered");
+        Runs(bob, alice, [ "key S 3", "spawn FIT_Root_Staff 1 5", "wait 0.5", "key E", "key S 3", "spawn piece_magetable", "wait 0.5",
+            .. Enumerable.Range(1, 4).Select(i => "spawn piece_magetable_ext" + i), "key E", "click Stormcaller", "click Craft",
+            "click Stormcaller 8", "click Upgrade", "key Escape", "key S 2", "vll_mjolnir recover", "wait 1"]);
+        Runs(alice, bob, "key S 3", "key S 3", "key S 2");
+        Type(bob, "key M", "key F8", "key M", "key LeftControl+F8", "wait 3");
+        Hears(alice, "Bifrost ring open");
+        Type(bob, "key LeftShift+F8", "wait 10");
+        Hears(alice, "[BIFROST] arrival verified");
+        return (alice.Finish(), bob.Finish());
+    });
+
     [Fact]
-    public void TheRootStaffShieldAndTheStowedHammerReachTheOtherHost()
+    public void TheStaffFoundryAndBifrostRpcsAndTheSyncedDataReachTheOtherHost()
     {
         var (alice, bob) = Session.Value;
-
         // Bob's block shields Alice too: the staff's RPC runs on her host.
         Assert.Contains("[ROOT GUARDIAN] refreshed capacity=50", alice);
         // Alice's stowed hammer, written in her player's network data, is read on Bob's host.
         string aliceId = Regex.Match(alice, @"\[FIT\]\[HAMMER SYNC\] player=(\d+) publish").Groups[1].Value;
         Assert.Contains($"[FIT][HAMMER SYNC] player={aliceId} receive quality=2 stowMode=1", bob);
+
+        (alice, bob) = ReforgeSession.Value;
+        // Alice's foundry grants Bob its use over its RPC, and he cools his Cast in it.
+        Assert.Contains("[REFORGE][AUTHORITY] granted peer=", alice);
+        Assert.Contains("[center] Stormcaller Axe Head recovered from Frost Foundry.", bob);
+        // Bob's Bifrost ring invites Alice, and his departure takes her along.
+        Assert.Contains("[center] Bifrost ring open. Step inside to join; step out to leave.", alice);
+        Assert.Contains("[BIFROST][PARTY] passenger native teleport accepted", alice);
+        Assert.DoesNotContain("[exception]", alice + bob);
     }
 
     [Fact]
