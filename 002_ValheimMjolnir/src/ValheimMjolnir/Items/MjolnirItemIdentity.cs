@@ -155,7 +155,7 @@ namespace ValheimMjolnir.Items
         {
             // The second check catches a destroyed Unity object that is not a true null.
             if (!IsMjolnir(item) || player == null || !player)
-                return HammerClaim.None;
+                return HammerClaim.Unknown;
             return HammerClaimPolicy.Classify(
                 GetHammerOwner(item),
                 GetBorrower(item),
@@ -170,7 +170,7 @@ namespace ValheimMjolnir.Items
         internal static HammerClaim RecordPossession(ItemDrop.ItemData item, Player player)
         {
             if (!IsMjolnir(item) || player == null || !player)
-                return HammerClaim.None;
+                return HammerClaim.Unknown;
 
             Ensure(item);
             string playerId = PlayerIdentity(player);
@@ -263,7 +263,7 @@ namespace ValheimMjolnir.Items
                 // With no active registry, the hammer counts as having no live world copy, so the
                 // policy alone decides.
                 if (!HammerInventoryLockPolicy.ShouldRecoverStaleState(
-                    HammerInventoryRecoveryBoundary.PlayerInitialization,
+                    HammerInventoryRecoveryBoundary.InventoryLoadRecovery,
                     persistedState,
                     MjolnirActiveRegistry.Current?
                         .TryGetLiveWorldRepresentation(

@@ -410,7 +410,7 @@ namespace ValheimMjolnir.Items
             if (InventoryTokenTransferPolicy.PlanUnpositioned(
                     ReferenceEquals(__instance, fromInventory), sourceStillStored, item.m_stack,
                     target.x >= 0) !=
-                InventoryTokenTransferAction.PreserveReference || ChangedInvoker == null)
+                InventoryTokenTransferAction.PreserveObjectMove || ChangedInvoker == null)
                 return true;
 
             // Only the grid position changes, so the same object reference keeps its custom data.
@@ -443,7 +443,7 @@ namespace ValheimMjolnir.Items
                     __instance.GetWidth(), __instance.GetHeight(),
                     x >= 0 && y >= 0 && x < __instance.GetWidth() && y < __instance.GetHeight() &&
                     __instance.GetItemAt(x, y) == null) !=
-                    InventoryTokenTransferAction.PreserveReference ||
+                    InventoryTokenTransferAction.PreserveObjectMove ||
                 (fromInventory.ContainsItem(item) && ChangedInvoker == null)) return true;
 
             Vector2i target = new Vector2i(x, y);

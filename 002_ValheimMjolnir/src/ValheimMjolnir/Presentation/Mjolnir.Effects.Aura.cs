@@ -27,7 +27,7 @@ internal sealed class MjolnirHammerAura : MonoBehaviour
         // The 0.05 s floor gives even a zero duration a short life.
         expiresAt = Time.time + Mathf.Max(0.05f, duration);
         stateLight = MjolnirEffects.CreateStateLight(transform, settings,
-                                                      MjolnirLightPhase.Charging);
+                                                      MjolnirLightPhase.Channel);
     }
 
     void Update()
@@ -78,7 +78,7 @@ internal sealed class MjolnirFlightLightningAura : MonoBehaviour
         if (initialized) return;
         initialized = true;
         stateLight = MjolnirEffects.CreateStateLight(transform, settings,
-                                                      MjolnirLightPhase.Flying);
+                                                      MjolnirLightPhase.Flight);
         // Either orbit may be null without a graphics device, hence the null-conditional calls
         // below.
         primaryOrbit = MjolnirProceduralLightningOrbit.Create(transform,
@@ -124,7 +124,7 @@ internal sealed class MjolnirFlightLightningAura : MonoBehaviour
             return;
         }
         Show();
-        MjolnirEffects.UpdateStateLight(stateLight, MjolnirLightPhase.Flying,
+        MjolnirEffects.UpdateStateLight(stateLight, MjolnirLightPhase.Flight,
                                          currentIntensity);
         // For example, effect intensity 1 at currentIntensity 0.5 gives a width factor of 2.05.
         float width = config.LightningEffectIntensity.Value *

@@ -154,13 +154,13 @@ internal sealed class MjolnirDeedObserver : IDisposable
             // Dying while an ability is active is judged differently from
             // an ordinary death.
             var state = MjolnirAbilityController.Current?.ActiveAbilityState
-                        ?? MjolnirAbilityState.Idle;
-            // A missing ability controller is treated as inactive, which gives DiedFighting.
+                        ?? MjolnirAbilityState.Inactive;
+            // A missing ability controller is treated as inactive, which gives Fell.
             worthiness.RecordDeed(
                 player,
-                state == MjolnirAbilityState.Idle
-                    ? WorthinessDeed.DiedFighting
-                    : WorthinessDeed.DiedInHubris);
+                state == MjolnirAbilityState.Inactive
+                    ? WorthinessDeed.Fell
+                    : WorthinessDeed.DiedWieldingGrace);
         }
         catch (Exception exception)
         {
@@ -213,7 +213,7 @@ internal sealed class MjolnirDeedObserver : IDisposable
                 // The wound is marked and queued for removal, so one flight is rewarded once.
                 wound.Rewarded = true;
                 expired.Add(entry.Key);
-                worthiness.RecordDeed(local, WorthinessDeed.SparedFleeingFoe);
+                worthiness.RecordDeed(local, WorthinessDeed.SparedFleeing);
             }
 
             foreach (var key in expired)
@@ -254,10 +254,10 @@ internal sealed class MjolnirDeedObserver : IDisposable
         Wound wound)
     {
         // Checks run in a fixed order and the first match wins. A tamed boss counts as
-        // StruckHelplessCreature, and a fleeing boss is still credited as a guardian.
+        // SoughtOutTheHelpless, and a fleeing boss is still credited as a guardian.
         if (IsHelpless(victim))
         {
-            return WorthinessDeed.StruckHelplessCreature;
+            return WorthinessDeed.SoughtOutTheHelpless;
         }
 
         if (victim.IsBoss())
@@ -267,12 +267,12 @@ internal sealed class MjolnirDeedObserver : IDisposable
 
         if (WasDefendingAnother(local, victim))
         {
-            return WorthinessDeed.ShieldedAnother;
+            return WorthinessDeed.DefenderliKilling;
         }
 
         if (WasChasedDown(wound, victim))
         {
-            return WorthinessDeed.StruckFleeingFoe;
+            return WorthinessDeed.ChasedDownWhatFled;
         }
 
         var localMax = local.GetMaxHealth();
@@ -288,14 +288,14 @@ internal sealed class MjolnirDeedObserver : IDisposable
         // if it never targeted the player.
         if (foeMax >= localMax * config.StrongerFoeHealthRatio.Value)
         {
-            return WorthinessDeed.DefeatedStrongerFoe;
+            return WorthinessDeed.FeltedTheStronger;
         }
 
         if (foeMax <= localMax * config.WeakerFoeHealthRatio.Value
             && !wound.FoughtBack)
         {
             // Only a weaker foe that never turned on the player.
-            return WorthinessDeed.PunchedDown;
+            return WorthinessDeed.FeltedTheWeaker;
         }
 
         return WorthinessDeed.None;
@@ -338,32 +338,32 @@ internal sealed class MjolnirDeedObserver : IDisposable
             // A nameless guardian is always credited, and nothing is stored for it.
             if (string.IsNullOrEmpty(internalName))
             {
-                return WorthinessDeed.FelledAGuardian;
+                return WorthinessDeed.FeltedAGuardian;
             }
 
             var customData = local.m_customData ??= new Dictionary<string, string>();
             customData.TryGetValue(FelledGuardiansKey, out var recorded);
             var felled = recorded ?? string.Empty;
             // Splitting an empty record gives one empty entry, which cannot match a non-empty
-            // name. Example: with a record of "A;B", a victim named "B" returns DefeatedStrongerFoe,
+            // name. Example: with a record of "A;B", a victim named "B" returns FeltedTheStronger,
             // and a victim named "C" stores "A;B;C".
             foreach (var name in felled.Split(';'))
             {
                 if (string.Equals(name, internalName, StringComparison.Ordinal))
                 {
-                    return WorthinessDeed.DefeatedStrongerFoe;
+                    return WorthinessDeed.FeltedTheStronger;
                 }
             }
 
             customData[FelledGuardiansKey] = felled.Length == 0
                 ? internalName
                 : felled + ";" + internalName;
-            return WorthinessDeed.FelledAGuardian;
+            return WorthinessDeed.FeltedAGuardian;
         }
         catch (Exception)
         {
             // The first worthy deed against a guardian is never denied.
-            return WorthinessDeed.FelledAGuardian;
+            return WorthinessDeed.FeltedAGuardian;
         }
     }
 

@@ -106,7 +106,7 @@ internal sealed class MjolnirWorthinessService : IDisposable
 
     internal void ShowUnworthyMessage(Player player)
     {
-        if (this.config.Messages.Value != ValheimMjolnir.Contracts.MessageMode.Off && this.config.ShowFailureMessages.Value)
+        if (this.config.Messages.Value != MessageMode.None && this.config.ShowFailureMessages.Value)
             MjolnirAbilityController.Current?.ShowFailureAlert(player, "$msg_mjolnir_unworthy");
     }
 
@@ -232,7 +232,7 @@ internal sealed class MjolnirWorthinessService : IDisposable
         // Clears Current only if it still points here, so a newer service stays registered.
         this.lossEscalator.Reset();
         this.gatingTierPlayerId = -1;
-        this.gatingTier = WorthinessTier.Dormant;
+        this.gatingTier = WorthinessTier.Unworthy;
         if (ReferenceEquals(Current, this)) Current = null;
     }
 
@@ -326,7 +326,7 @@ internal sealed class MjolnirWorthinessService : IDisposable
 
     internal WorthinessTier GatingTier(Player player)
     {
-        if (player == null || !player) return WorthinessTier.Dormant;
+        if (player == null || !player) return WorthinessTier.Unworthy;
         float level = GetWorthinessLevel(player);
         // Without tiers the level maps straight to a tier on every call. With tiers, only the
         // first call for a new instance does, and later calls move from the previous tier through
@@ -581,7 +581,7 @@ internal static class WorthinessPatches
         }
         var claim = MjolnirItemIdentity.ClaimFor(item, player);
         // Our own hammer records possession and continues to the original equip.
-        if (claim == HammerClaim.Owner)
+        if (claim == HammerClaim.Ours)
         {
             MjolnirItemIdentity.RecordPossession(item, player);
             return true;
@@ -625,7 +625,7 @@ internal static class WorthinessPatches
             bindIfAllowed: false, showMessage: false) ?? true)
         {
             var keptClaim = MjolnirItemIdentity.RecordPossession(__instance.m_itemData, player);
-            if (keptClaim == HammerClaim.Borrower && player == Player.m_localPlayer)
+            if (keptClaim == HammerClaim.AlreadyKept && player == Player.m_localPlayer)
                 MjolnirAbilityController.Current?.ShowFailureAlert(player, "$msg_mjolnir_borrowed");
             if (player == Player.m_localPlayer)
                 MjolnirRestingSite.Current?.NotifyLifted();

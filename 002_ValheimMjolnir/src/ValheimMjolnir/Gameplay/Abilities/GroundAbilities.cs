@@ -371,7 +371,7 @@ internal sealed class GroundSlamAbility : IMjolnirAbility
         if (!flightStopped) return;
         held.m_customData["com.jalledex.valheimmjolnir.state"] = "Held";
         owner = null; token = null; started = 0f;
-        MjolnirAuthorityPreview restore = context.Authority.Preview(held, MjolnirCommand.EndFlight, "ground-slam-rollback");
+        MjolnirAuthorityPreview restore = context.Authority.Preview(held, MjolnirCommand.CancelGroundSlam, "ground-slam-rollback");
         context.Authority.Commit(restore);
     }
 
@@ -520,7 +520,7 @@ internal sealed class GroundSlamAbility : IMjolnirAbility
             MjolnirFearWave.Apply(impactPoint, context.Worthiness.GetWorthinessLevel(player) / 100f, 1f, context.Config);
             MjolnirEffects.PulseAbilityLightning(player, context.Config);
             MjolnirEffects.Shake(impactPoint, 40f, 1.25f, context.Config);
-            MjolnirAudio.Play(MjolnirSoundCue.GroundSlamImpact, impactPoint, context.Config);
+            MjolnirAudio.Play(MjolnirSoundCue.AbilityImpact, impactPoint, context.Config);
         }
         catch (Exception exception)
         {

@@ -122,7 +122,7 @@ namespace ValheimMjolnir.Gameplay.Passives
                 return;
             }
 
-            if (context.State.Ability != MjolnirAbilityState.Idle)
+            if (context.State.Ability != MjolnirAbilityState.None)
             {
                 context.Messages.Show(player, "$msg_mjolnir_sentry_busy");
                 return;
