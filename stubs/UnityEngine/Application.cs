@@ -19,6 +19,10 @@ namespace UnityEngine
         public static bool isFocused => true;
         public static bool isPlaying => true;
         public static string version => "1.0";
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        /// <summary>Every Debug log line, as it is written.</summary>
+        public static event LogCallback logMessageReceived;
+        internal static void RaiseLog(string text, LogType type) => logMessageReceived?.Invoke(text, string.Empty, type);
     }
 
     public static class Debug
@@ -27,6 +31,7 @@ namespace UnityEngine
         {
             string text = message?.ToString() ?? "Null";
             (type == LogType.Log ? System.Console.Out : System.Console.Error).WriteLine(text);
+            Application.RaiseLog(text, type);
         }
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);

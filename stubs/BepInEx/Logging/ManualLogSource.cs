@@ -1,5 +1,7 @@
-// Stand-in for BepInEx's logging (BepInEx.Logging), written from the add-ons' calls: each line goes to the console.
+// Stand-in for BepInEx's logging (BepInEx.Logging), written from the add-ons' calls: each line goes to the console
+// and, with the engine's log lines, to BepInEx/LogOutput.log.
 using System;
+using System.IO;
 
 namespace BepInEx.Logging
 {
@@ -13,7 +15,12 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void Log(LogLevel level, object data) => System.Console.Out.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        public void Log(LogLevel level, object data)
+        {
+            string line = $"[{level,-7}:{SourceName,10}] {data}";
+            System.Console.Out.WriteLine(line);
+            Logger.WriteToDisk(line);
+        }
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
@@ -23,5 +30,24 @@ namespace BepInEx.Logging
     public static class Logger
     {
         public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
+
+        static StreamWriter disk;
+
+        /// <summary>Appends a line to BepInEx/LogOutput.log, which each start of the game begins anew.</summary>
+        internal static void WriteToDisk(string line)
+        {
+            lock (typeof(Logger)) WriteLine(line);
+        }
+
+        static void WriteLine(string line)
+        {
+            if (disk == null)
+            {
+                Directory.CreateDirectory(Paths.BepInExRootPath);
+                disk = new StreamWriter(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), false) { AutoFlush = true };
+                UnityEngine.Application.logMessageReceived += (text, stackTrace, type) => WriteToDisk(text);
+            }
+            disk.WriteLine(line);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -74,9 +75,10 @@ public class ConsoleCommandTests
     [Fact]
     public void FitReforgeAuditReportsTheFoundryWithoutChangingAnything()
     {
-        string output = HostProcess.Run(null, "devcommands", "fit_reforge_audit");
+        string data = HostProcess.NewDataFolder();
+        string output = HostProcess.Run(data, "devcommands", "fit_reforge_audit");
 
-        Assert.Contains("[REFORGE][BEGIN] phase=read-only", output);
+        Assert.Contains("[REFORGE][BEGIN] phase=read-only", File.ReadAllText(Path.Combine(data, "BepInEx", "LogOutput.log")));
         Assert.Contains("[REFORGE][PREFAB] piece_FrostFoundry components=", output);
         Assert.Contains("[REFORGE][END]", output);
         Assert.Contains("[console] Stormcaller native integration audit written to LogOutput.log. No items or fuel changed.", output);
