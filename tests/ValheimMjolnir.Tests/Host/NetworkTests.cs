@@ -20,9 +20,9 @@ public class NetworkTests
     /// <summary>A worthy player calls the hammer from the sky, walks to it, lifts it and takes it in hand.</summary>
     static readonly string[] Lift = { "devcommands", "vll_worthiness 100", "spawn FIT_Mjolnir", "wait 8", "key W 1", "key E", "wait 1", "vll_mjolnir recover" };
 
-    /// <summary>Upgrades the hammer in hand at a blackforge to quality 2 (flight), then takes it in hand again.</summary>
+    /// <summary>Upgrades the hammer in hand at a blackforge to quality 3 (flight, guard), then takes it in hand again.</summary>
     static readonly string[] Upgrade = [.. Enumerable.Range(0, 11).Select(i => i == 0 ? "spawn blackforge" : "spawn blackforge_ext" + i),
-        "key E", "click Mjölnir 2", "click Upgrade", "key Escape", "vll_mjolnir recover"];
+        "key E", "click Mjölnir 2", "click Upgrade", "click Mjölnir 3", "click Upgrade", "key Escape", "vll_mjolnir recover"];
 
     /// <summary>A data folder whose .cfg raises the add-on's network log (Verbose: every received frame is logged).</summary>
     static string NetworkFolder(string level = "Debug")
@@ -68,7 +68,7 @@ public class NetworkTests
 
     /// <summary>
     /// Alice serves; she lifts the hammer, upgrades it and throws it before Bob joins. Then she recalls, throws,
-    /// recalls and steps; Bob, without a hammer, calls for his and blocks with a Root Staff beside her; she stows
+    /// recalls, steps and guards; Bob, without a hammer, calls for his and blocks with a Root Staff beside her; she stows
     /// the hammer, takes it again and flies.
     /// </summary>
     static readonly Lazy<(string Alice, string Bob)> Session = new Lazy<(string, string)>(() =>
@@ -81,8 +81,9 @@ public class NetworkTests
         bool Hears(HostProcess host, string text) => StepUntil(() => host.Output.Contains(text), alice, bob);
 
         Hears(bob, "action=Snapshot ");
-        Type(alice, "key H 0.1", "wait 2", "key H 1.2", "wait 1", "key H 0.1", "wait 3", "key LeftAlt+Alpha5", "wait 1");
-        Hears(bob, "accepted action=PlayAbility");
+        Type(alice, "key H 0.1", "wait 2", "key H 1.2", "wait 1", "key H 0.1", "wait 3", "key LeftAlt+Alpha5", "wait 1",
+            "key LeftAlt+Alpha6 1", "wait 1");
+        StepUntil(() => Regex.Matches(bob.Output, "action=AbilityTriggered .* accepted").Count >= 3, alice, bob);
         Type(bob, "key H", "devcommands", "spawn FIT_Root_Staff 1 5", "wait 1.2", "key W 0.6", "spawn Greyling 4", "key Mouse1 6");
         Hears(alice, "[ROOT GUARDIAN] refreshed");
         Type(alice, "key Alpha1");
@@ -103,6 +104,8 @@ public class NetworkTests
         foreach (var action in new[] { "PlayRecall", "PlayCatch", "PlayThrow", "PlayImpact", "PlayAbility", "BeginRemoteFlight" })
             Assert.Contains("accepted action=" + action, bob);
         Assert.Matches(@"Remote player \d+ entered flight", bob);
+        // The step, and the guard entered and left.
+        Assert.Equal(3, Regex.Matches(bob, "action=AbilityTriggered .* accepted action=PlayAbility").Count);
         Assert.Contains("caught by its owner", bob);
         Assert.Contains("action=HammerPresence state=Stored", bob);
         // Bob's call for his hammer reaches every peer.
@@ -143,7 +146,7 @@ public class NetworkTests
         }
 
         Runs(bob, alice, [.. Lift, "spawn FIT_Stormcaller_Mould", "wait 0.5", "key E", "spawn Gold 15", "spawn CrownJewel", "wait 0.5",
-            "key W 2", "wait 1", .. Upgrade[..^2], .. Enumerable.Range(3, 4).SelectMany(q => new[] { "click Mjölnir " + q, "click Upgrade" }),
+            "key W 2", "wait 1", .. Upgrade[..^2], .. Enumerable.Range(4, 3).SelectMany(q => new[] { "click Mjölnir " + q, "click Upgrade" }),
             "click Stormcaller Cast", "click Craft", "key Escape", "key S 2", "spawn FrozenFuel 10", "wait 0.5", "key W 2", "key S 3"]);
         Runs(alice, bob, "devcommands", "key W 1", "key W 2", "key S 2", "key W 2", "key S 3", "spawn piece_FrostFoundry");
         bob.Send("key E");
@@ -169,7 +172,7 @@ public class NetworkTests
         Assert.Contains("[ROOT GUARDIAN] refreshed capacity=50", alice);
         // Alice's stowed hammer, written in her player's network data, is read on Bob's host.
         string aliceId = Regex.Match(alice, @"\[FIT\]\[HAMMER SYNC\] player=(\d+) publish").Groups[1].Value;
-        Assert.Contains($"[FIT][HAMMER SYNC] player={aliceId} receive quality=2 stowMode=1", bob);
+        Assert.Contains($"[FIT][HAMMER SYNC] player={aliceId} receive quality=3 stowMode=1", bob);
 
         (alice, bob) = ReforgeSession.Value;
         // Alice's foundry grants Bob its use over its RPC, and he cools his Cast in it.
