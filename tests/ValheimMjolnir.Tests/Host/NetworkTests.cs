@@ -115,13 +115,16 @@ public class NetworkTests
     }
 
     [Fact]
-    public void TheOtherHostSeesTheHammersSpinSparksAndSounds()
+    public void TheOtherHostSeesTheHammersPoseSpinSparksAndSounds()
     {
-        var (_, bob) = Session.Value;
+        var (alice, bob) = Session.Value;
 
         // Kind 64 is the spinning hammer's loop, 72 the throw's sound, 71 the lightning step's sparks.
         foreach (var kind in new[] { 64, 72, 71 })
             Assert.Contains($"[FIT][VISUAL 4.2M] received cosmetic kind={kind} ", bob);
+        // Alice's pose in flight, holding the hammer, is put on her figure on Bob's host.
+        string aliceId = Regex.Match(alice, @"\[FIT\]\[HAMMER SYNC\] player=(\d+) publish").Groups[1].Value;
+        Assert.Contains("[FIT][FLIGHT VISUAL] received held-weapon pose player=" + aliceId, bob);
         Assert.DoesNotContain("[FIT][VISUAL] receive:", bob);
     }
 
