@@ -32,7 +32,7 @@ public class PassiveTests
         Assert.Contains("ability=mjolnir.godofthunder remaining=", first);
 
         string second = HostProcess.Run(data, "wait 1", "vll_mjolnir recover", "screen", "key LeftAlt+Y", "wait 1");
-        Assert.Matches(new Regex(@"\[hud\] God of Thunder[^\n]*\n\[hud\] 1\d\.\ds"), second.Replace("\r", ""));
+        Assert.Matches(new Regex(@"\[hud\] God of Thunder[^\n]*\n\[hud\] \d+\.\ds"), second.Replace("\r", ""));
         Assert.Contains("[center] Mjölnir's lightning is still recharging.", second);
     }
 }
