@@ -116,8 +116,11 @@ public class AbilityTests
         float[] heights = Heights(output);
         Assert.True(heights[1] > heights[0] + 10f, string.Join(", ", heights));
         Assert.Matches(@"Stamina [1-9]\d/100", Screen(output, 1));
+        Assert.Contains("[hud] Mjölnir in hand  ·  Flight\n", Screen(output, 1));
         Assert.Equal(heights[0], heights[2], 1);
         Assert.Contains("Health 100/100", Screen(output, 2));
+        // Landed, the flight has ended: the hammer is only in hand again.
+        Assert.Contains("[hud] Mjölnir in hand\n", Screen(output, 2));
     }
 
     [Fact]

@@ -295,7 +295,7 @@ namespace ValheimMjolnir.Gameplay
             }
 
             ApplyBodyFacing(dt);
-            if (state.Phase == FlightPhase.LandingAssist)
+            if (state.Phase == FlightPhase.LandingAssist || state.Phase == FlightPhase.Grounded)
             {
                 ResolveLanding();
                 if (state.LandingSettled)
