@@ -447,7 +447,7 @@ internal static class StormModel79 {
         // clone source. DestroyImmediate makes them disappear before the visual is built, not at
         // the end of the frame.
         foreach (MeshFilter filter in clone.GetComponentsInChildren<MeshFilter>(true)) {
-            if (filter.sharedMesh == null || filter.sharedMesh.name != "Jalledex_Mjolnir_Mesh") continue;
+            if (filter.sharedMesh == null || filter.sharedMesh.name != "Jalledex_Mjolnir_Mesh" && filter.sharedMesh.name != "Jalledex_Mjolnir_Ornate_Mesh") continue;
             Renderer renderer = filter.GetComponent<Renderer>();
             if (renderer != null) { donorMaterial = renderer.sharedMaterial; UnityEngine.Object.DestroyImmediate(renderer); }
             UnityEngine.Object.DestroyImmediate(filter);

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -139,6 +140,9 @@ public class CraftingTests
     public void TheCompanionItemsAreRegisteredBeforeASavedInventoryLoads()
     {
         string folder = HostProcess.NewDataFolder();
+        // Under the Ornate model, whose mesh serves the Stormcaller as donor.
+        Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "odin.obdator.raja.mods.mjolnir.cfg"), "[Presentation]\nModel = Ornate\n");
         string[] items = { "FIT_Root_Staff", "FIT_Stormcaller_AxeHead", "FIT_Stormcaller_Mould", "FIT_Stormcaller_Cast", "FIT_Stormcaller" };
         HostProcess.Run(folder, new[] { "devcommands" }.Concat(items.Select(i => "spawn " + i))
             .Concat(new[] { "wait 1.2", "key W 0.6", "key E" }).ToArray());
