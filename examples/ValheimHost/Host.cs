@@ -79,15 +79,36 @@ namespace ValheimHost
         {
             string[] words = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) { Frames(1); return; }
+            List<KeyCode> Keys() => words[1].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToList();
             switch (words[0])
             {
                 case "key":
-                    var keys = words[1].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToList();
+                    var keys = Keys();
                     float hold = words.Length > 2 ? float.Parse(words[2], CultureInfo.InvariantCulture) : FrameSeconds;
                     foreach (var key in keys) EngineLoop.SetKey(key, true);
                     Wait(hold);
                     // Released as a player lets go of a chord: the last key first, a frame apart.
                     for (int i = keys.Count - 1; i >= 0; i--) { EngineLoop.SetKey(keys[i], false); Frames(1); }
+                    break;
+                case "press":
+                    foreach (var key in Keys()) EngineLoop.SetKey(key, true);
+                    Frames(1);
+                    break;
+                case "release":
+                    var held = Keys();
+                    for (int i = held.Count - 1; i >= 0; i--) { EngineLoop.SetKey(held[i], false); Frames(1); }
+                    break;
+                case "mouse":
+                    // A move of dx, dy pixels (right, up): the pointer follows it within the screen, and for one frame
+                    // the engine's mouse axes carry it, at 0.1 a pixel (the engine's default sensitivity).
+                    float dx = float.Parse(words[1], CultureInfo.InvariantCulture), dy = float.Parse(words[2], CultureInfo.InvariantCulture);
+                    Vector3 pointer = EngineLoop.MousePosition;
+                    EngineLoop.MousePosition = new Vector3(Mathf.Clamp(pointer.x + dx, 0f, UnityEngine.Screen.width), Mathf.Clamp(pointer.y + dy, 0f, UnityEngine.Screen.height), 0f);
+                    EngineLoop.SetAxis("Mouse X", dx * 0.1f);
+                    EngineLoop.SetAxis("Mouse Y", dy * 0.1f);
+                    Frames(1);
+                    EngineLoop.SetAxis("Mouse X", 0f);
+                    EngineLoop.SetAxis("Mouse Y", 0f);
                     break;
                 case "wait":
                     Wait(float.Parse(words[1], CultureInfo.InvariantCulture));

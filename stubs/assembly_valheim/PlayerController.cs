@@ -8,7 +8,7 @@ public partial class PlayerController : MonoBehaviour
     public float m_mouseSensitivity = 2f;
 
     Player m_character;
-    float m_yaw;
+    float m_yaw, m_pitch;
 
     void Awake() => m_character = GetComponent<Player>();
 
@@ -28,9 +28,11 @@ public partial class PlayerController : MonoBehaviour
             m_character.SetBlocking(false);
             return;
         }
+        // The mouse turns (X) and tilts (Y, up looks up) the view; the body only turns.
         m_yaw += Input.GetAxis("Mouse X") * m_mouseSensitivity;
+        m_pitch = Mathf.Clamp(m_pitch - Input.GetAxis("Mouse Y") * m_mouseSensitivity, -89f, 89f);
         var rotation = Quaternion.Euler(0f, m_yaw, 0f);
-        m_character.SetLookDir(rotation * Vector3.forward);
+        m_character.SetLookDir(Quaternion.Euler(m_pitch, m_yaw, 0f) * Vector3.forward);
         Vector3 move = Vector3.zero;
         if (ZInput.GetButton("Forward")) move += Vector3.forward;
         if (ZInput.GetButton("Backward")) move += Vector3.back;

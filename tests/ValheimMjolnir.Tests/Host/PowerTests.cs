@@ -70,6 +70,14 @@ public class PowerTests
     }
 
     [Fact]
+    public void HeavenfallStrikesTheFoeThePlayerLooksDownAtFromHigh()
+    {
+        string output = HostProcess.Run(null, AtQualitySix("spawn Greyling", "press Y+Space", "wait 3", "release Space", "mouse 0 -400", "key G", "wait 2"));
+        Assert.Contains("Mjolnir Heavenfall committed", output);
+        Assert.Matches(@"\[damage\] \$enemy_greyling -[\d.]+ \(0/20\)", After(output, "> key G"));
+    }
+
+    [Fact]
     public void DirectKeyPowersStepLeapAndPlantTheRod()
     {
         string output = Play("key LeftAlt+Alpha5", "wait 1", "key Y 0.1", "wait 2", "key LeftAlt+Alpha3", "key LeftAlt+Alpha2",
