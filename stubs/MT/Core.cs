@@ -11,6 +11,8 @@ namespace MT.Core
     {
         /// <summary>The Toki Step key, bound by the plugin.</summary>
         public static ConfigEntry<KeyCode> Paso;
+        /// <summary>The Wind Impulse cast key, read by the Caster while a staff is in hand.</summary>
+        public static ConfigEntry<KeyCode> ImpulsoViento;
         /// <summary>True while the add-on's own UI holds the keyboard.</summary>
         public static bool Bloqueadas;
     }

@@ -1,12 +1,13 @@
 // Stand-in for the magic add-on's MT.Magia namespace (plugin "mushokutensei.magia"), written from
 // CalvoDex's calls only: its plugin with the charge settings and Toki Step key, the per-frame
-// Caster, the spell book with Wind Impulse, scroll knowledge, schools and the Wind Impulse VFX
-// hook. The add-on's own staff casting, sounds and effects are not rebuilt.
+// Caster with its plain staff cast of Wind Impulse, the spell book, scroll knowledge, schools and
+// the Wind Impulse VFX hook. The add-on's sounds and effects are not rebuilt.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
 using MT.Core;
+using MT.Core.Mana;
 using UnityEngine;
 
 namespace MT.Magia
@@ -26,6 +27,7 @@ namespace MT.Magia
             CargaVelocidad = Config.Bind("Carga", "CargaVelocidad", 0.4f, "Charge multiplier gained per second of holding.");
             CargaMana = Config.Bind("Carga", "CargaMana", 6f, "Multiple of the spell's mana paid per charge step.");
             MTKeys.Paso = Config.Bind("Teclas", "Paso", KeyCode.F, "Toki Step key.");
+            MTKeys.ImpulsoViento = Config.Bind("Teclas", "ImpulsoViento", KeyCode.Z, "Wind Impulse cast key, with a staff in hand.");
             gameObject.AddComponent<Caster>();
         }
     }
@@ -52,6 +54,29 @@ namespace MT.Magia
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
+            if (this == Instance && CanTakeInput() && !MTKeys.Bloqueadas && MTKeys.ImpulsoViento != null && Input.GetKeyDown(MTKeys.ImpulsoViento.Value))
+                Cast(Player.m_localPlayer, SpellBook.All.Find(s => s.Id == "impulso_viento"));
+        }
+
+        /// <summary>A known spell cast from a staff in hand: eitr, cooldown and skill, then its dash and VFX.</summary>
+        private static void Cast(Player player, Spell spell)
+        {
+            ItemDrop.ItemData staff = player.GetCurrentWeapon();
+            if (staff == null || staff.m_shared.m_skillType != Skills.SkillType.ElementalMagic || !Pergaminos.Knows(player, spell.Id)
+                || !Pergaminos.CanCast(player, spell) || Esperas.Restante(player, spell) > 0f)
+                return;
+            string reason = Agotamiento.IsExhausted(player) ? I18n.Tr.Get("magia_are_exhausted_can_t_cast") : null;
+            if (reason != null || !spell.Alcanza(player, ref reason) || !spell.Pagar(player, out bool _))
+            {
+                if (reason != null)
+                    player.Message(MessageHud.MessageType.TopLeft, reason);
+                return;
+            }
+            UsoMagia.Lanzado(player, spell);
+            PlayLaunchSound(player, spell);
+            player.RaiseSkill(Escuelas.Skill(spell.School), spell.Mana / 10f);
+            player.ForceJump(Fx.AimDir(player) * 26f + Vector3.up * 4f);
+            WindImpulseVfx.Spawn(player);
         }
 
         public static bool CanTakeInput()

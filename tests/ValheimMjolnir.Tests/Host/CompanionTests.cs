@@ -164,13 +164,16 @@ public class CompanionTests
     }
 
     [Fact]
-    public void AltFWithARingChargesAndReleasesWindImpulseWithoutAStaff()
+    public void AltFWithARingChargesAndReleasesWindImpulseWithoutAStaffAndTheStaffCastStrikesToo()
     {
-        string output = HostProcess.Run(null, Lines(EquipLightningRing, new[] { "key LeftAlt+F 1.5", "screen" }));
+        // The staff is picked up into the hand; MT's own cast with it (Z) passes through 003's Wind Impulse patch.
+        string output = HostProcess.Run(null, Lines(EquipLightningRing, new[] { "spawn StaffLightning", "wait 1.5", "key W 0.5",
+            "key LeftAlt+F 1.5", "screen", "wait 2", "spawn Greyling", "key Z" }));
 
         Assert.Contains("[topleft] Skill improved ElementalMagic (1)", output);
         var eitr = Regex.Match(output, @"\[ui\] Health .* Eitr (\d+)/100");
         Assert.InRange(int.Parse(eitr.Groups[1].Value), 55, 70);
+        Assert.Contains("[damage] $enemy_greyling", output.Substring(output.IndexOf("> key Z")));
     }
 
     [Fact]
