@@ -95,6 +95,10 @@ namespace ValheimHost
                 case "click":
                     Click(line.Trim().Substring(5).Trim());
                     break;
+                case "drop":
+                    GameUI.DragOut(line.Trim().Substring(4).Trim());
+                    Frames(2);
+                    break;
                 case "screen":
                     Screen(words.Length > 1 && words[1] == "at");
                     break;

@@ -1,6 +1,7 @@
 // Stand-in door for the host program (the real game has no such class): builds the game's screens (HUD, messages,
 // chat, quick slots, the inventory and crafting screen, the pause menu, text input, popups, the raven) as plain UI
-// objects, in place of the game's scene. Art is a blank placeholder sprite.
+// objects, in place of the game's scene, and drags an item out of the open inventory for the host. Art is a blank
+// placeholder sprite.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -45,6 +46,21 @@ namespace ValheimStandIn
             var button = go.AddComponent<Button>();
             Text(go.transform, "Text", label);
             return button;
+        }
+
+        /// <summary>
+        /// The player drags the item of that (shown) name out of their own grid in the open inventory and lets go
+        /// outside it; false when the inventory is closed or the grid holds no such item.
+        /// </summary>
+        public static bool DragOut(string name)
+        {
+            var gui = InventoryGui.instance;
+            var inventory = InventoryGui.IsVisible() ? gui.m_playerGrid.GetInventory() : null;
+            var item = inventory?.GetAllItems().Find(i => Localization.instance.Localize(i.m_shared.m_name) == name);
+            if (item == null) return false;
+            gui.SetupDragItem(item, inventory, item.m_stack);
+            gui.OnDropOutside();
+            return true;
         }
 
         /// <summary>Builds every screen under one canvas; each wakes only once it is wired.</summary>

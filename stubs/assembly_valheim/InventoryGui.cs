@@ -52,6 +52,9 @@ public partial class InventoryGui : MonoBehaviour
     int m_multiCraftAmount = 1;
     bool m_visible;
     Container m_currentContainer;
+    ItemDrop.ItemData m_dragItem;
+    Inventory m_dragInventory;
+    int m_dragAmount = 1;
     readonly List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
     readonly List<GameObject> m_recipeList = new List<GameObject>();
 
@@ -131,6 +134,23 @@ public partial class InventoryGui : MonoBehaviour
         }
         else if (player.IsItemEquiped(item)) player.UnequipItem(item);
         else player.EquipItem(item);
+    }
+
+    /// <summary>The item taken on the pointer from a shown grid (with the amount dragged), as a drag out of its slot begins.</summary>
+    internal void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
+    {
+        m_dragItem = item;
+        m_dragInventory = inventory;
+        m_dragAmount = amount;
+    }
+
+    /// <summary>The dragged item let go outside the grids: the local player drops it in front of them.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal void OnDropOutside()
+    {
+        var player = Player.m_localPlayer;
+        if (m_dragItem != null && player != null) player.DropItem(m_dragInventory, m_dragItem, m_dragAmount);
+        SetupDragItem(null, null, 1);
     }
 
     void UpdateCraftingPanel()

@@ -48,6 +48,23 @@ public class IdentityTests
     }
 
     [Fact]
+    public void AThrownOrPlantedHammerCannotBeDroppedAndAHeldOneKeepsItsIdThroughADrop()
+    {
+        string output = HostProcess.Run(null, LiftArrivingHammer.Concat(new[]
+        {
+            "wait 0.5", "key H 1.2", "wait 0.3", "key Tab", "drop Mjölnir", "wait 2", "drop Mjölnir", "key Tab",
+            "key H", "wait 3", "key Tab", "drop Mjölnir", "key Tab", "wait 2", "key E", "wait 1",
+        }).ToArray());
+
+        // Refused in flight and again where it struck; taken back in hand, it drops and is lifted with its id.
+        Assert.Equal(2, Regex.Matches(output, @"\[center\] Recall Mjölnir before equipping or dropping it\.").Count);
+        var ids = Regex.Matches(output, @"\[InventoryIdentity\] direct-add id=([0-9a-f]{32})").Select(m => m.Groups[1].Value).ToList();
+        Assert.Equal(2, ids.Count);
+        Assert.Equal(ids[0], ids[1]);
+        Assert.Equal(2, Regex.Matches(output, @"\[topleft\] Added Mjölnir").Count);
+    }
+
+    [Fact]
     public void AnUnworthyPlayerCannotLiftOrSwingTheHammer()
     {
         string output = HostProcess.Run(null, "devcommands", "vll_worthiness 5", "spawn FIT_Mjolnir", "wait 3", "key W 1", "key E", "wait 1",

@@ -50,9 +50,9 @@ public class NetworkTests
     }
 
     /// <summary>A second host joins the server's world; the server takes it in during its frames.</summary>
-    static HostProcess Join(HostProcess server, int port, string player)
+    static HostProcess Join(HostProcess server, int port, string player, string? data = null)
     {
-        var client = new HostProcess(NetworkFolder("Verbose"), "--connect", "127.0.0.1:" + port, "--player", player);
+        var client = new HostProcess(data ?? NetworkFolder("Verbose"), "--connect", "127.0.0.1:" + port, "--player", player);
         Assert.True(StepUntil(() => client.Output.Contains("Joined as Client"), server));
         return client;
     }
@@ -126,6 +126,27 @@ public class NetworkTests
         string aliceId = Regex.Match(alice, @"\[FIT\]\[HAMMER SYNC\] player=(\d+) publish").Groups[1].Value;
         Assert.Contains("[FIT][FLIGHT VISUAL] received held-weapon pose player=" + aliceId, bob);
         Assert.DoesNotContain("[FIT][VISUAL] receive:", bob);
+    }
+
+    [Fact]
+    public void AReclaimTakesTheHammerBackFromTheOtherHost()
+    {
+        // Alice lifts her hammer; Bob's character carries it too (his profile is a copy of hers under his own id).
+        string aliceData = NetworkFolder(), bobData = NetworkFolder();
+        HostProcess.Run(aliceData, Lift);
+        byte[] profile = File.ReadAllBytes(Path.Combine(aliceData, "characters", "Player.fch"));
+        BitConverter.GetBytes(4242L * 4096).CopyTo(profile, 4);
+        Directory.CreateDirectory(Path.Combine(bobData, "characters"));
+        File.WriteAllBytes(Path.Combine(bobData, "characters", "Bob.fch"), profile);
+
+        int port = FreePort();
+        using var alice = new HostProcess(aliceData, "--listen", port.ToString());
+        Assert.True(alice.WaitFor("Listening for clients"));
+        using var bob = Join(alice, port, "Bob", bobData);
+        // Alice drops hers and, with no hammer, calls for it: Bob's host gives its copy up.
+        Type(alice, "key Tab", "drop Mjölnir", "key Tab", "wait 2", "key H");
+        Assert.True(StepUntil(() => bob.Output.Contains("Released a borrowed hammer back to character"), alice, bob));
+        Assert.Contains("[center] Mjölnir tears itself from your grip and answers its owner.", bob.Finish());
     }
 
     /// <summary>
