@@ -15,7 +15,7 @@ public partial class RoomConnection : MonoBehaviour
 
 /// <summary>
 /// A dungeon interior high above the world: when it wakes it lays out its rooms in a row (an entrance,
-/// rooms and corridors, an end cap), each a floor with a doorway toward the previous one.
+/// rooms and corridors, an end cap), each a floor with a doorway toward the previous one; the floors meet at the doorways.
 /// </summary>
 public partial class DungeonGenerator : MonoBehaviour
 {
@@ -41,7 +41,7 @@ public partial class DungeonGenerator : MonoBehaviour
             var floor = new GameObject("floor");
             floor.transform.SetParent(roomObject.transform, false);
             BoxCollider box = floor.AddComponent<BoxCollider>();
-            box.size = new Vector3(RoomSpacing - 2f, 1f, RoomSpacing - 2f);
+            box.size = new Vector3(RoomSpacing, 1f, RoomSpacing - 2f);
             box.center = new Vector3(0f, -0.5f, 0f);
             var door = new GameObject("door");
             door.transform.SetParent(roomObject.transform, false);

@@ -183,11 +183,12 @@ public partial class ItemDrop : MonoBehaviour
         s_instances.Add(this);
     }
 
-    /// <summary>A dropped item comes to rest on the ground below it.</summary>
+    /// <summary>A dropped item comes to rest on the floor below it (a dungeon's floor, a piece, or the ground).</summary>
     void FixedUpdate()
     {
         if (m_body == null || m_body.isKinematic || ZoneSystem.instance == null) return;
         float ground = ZoneSystem.instance.GetGroundHeight(transform.position);
+        if (transform.position.y > ground) ZoneSystem.instance.FindFloor(transform.position, out ground);
         if (transform.position.y > ground) return;
         transform.position = new Vector3(transform.position.x, ground, transform.position.z);
         m_body.linearVelocity = Vector3.zero;

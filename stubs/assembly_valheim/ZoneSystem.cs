@@ -59,13 +59,13 @@ public partial class ZoneSystem : MonoBehaviour
         return true;
     }
 
-    /// <summary>The first solid surface below a point (a floor, a piece, or the ground).</summary>
+    /// <summary>The first solid surface below a point (a floor, a piece, or the ground; characters and items are none).</summary>
     public bool FindFloor(Vector3 p, out float height)
     {
         height = GetGroundHeight(p);
         foreach (RaycastHit hit in Physics.RaycastAll(p + Vector3.up, Vector3.down, 2000f, ~0, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
         {
-            if (hit.collider == null || hit.collider.GetComponentInParent<Character>() != null) continue;
+            if (hit.collider == null || hit.collider.GetComponentInParent<Character>() != null || hit.collider.GetComponentInParent<ItemDrop>() != null) continue;
             height = Mathf.Max(hit.point.y, height);
             break;
         }

@@ -163,8 +163,10 @@ public class CraftingTests
     [Fact]
     public void MouldsAreLaidInTheRoomsOfADungeon()
     {
-        string output = HostProcess.Run(null, "devcommands", "dungeon", "wait 7");
+        string output = HostProcess.Run(null, "devcommands", "dungeon", "wait 7", "key D 7.3", "key E");
 
         Assert.Matches(@"\[REFORGE\]\[MOULD SPAWN\] 1/\d room=hole_(room|corridor)", output);
+        // The first lies at x 31.5, on its room's floor: the player walks the floors to just out of auto-pickup reach and uses it.
+        Assert.Contains("[topleft] Added Stormcaller Mould", output.Substring(output.IndexOf("> key E", StringComparison.Ordinal)));
     }
 }
