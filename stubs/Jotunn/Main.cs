@@ -16,6 +16,8 @@ namespace Jotunn
 
         public static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource(ModName);
 
+        private void Awake() => CommandManager.Instance.Init();
+
         /// <summary>
         /// Host door, called once the game's ObjectDB and ZNetScene hold the vanilla prefabs (after
         /// the Chainloader ran): raises OnVanillaPrefabsAvailable, adds the custom items and their

@@ -33,7 +33,9 @@ public partial class Terminal : MonoBehaviour
 
     public List<string> m_chatBuffer = new List<string>();
 
-    static Terminal()
+    /// <summary>Sets up the console's own commands when a console starts; mods add theirs after it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void InitTerminal()
     {
         AddCommand("help", "List the commands", false, (args, t) =>
         {
@@ -118,7 +120,11 @@ public partial class Console : Terminal
     public static Console instance;
     public bool m_visible;
 
-    void Awake() { instance = this; }
+    void Awake()
+    {
+        instance = this;
+        InitTerminal();
+    }
 
     void OnDestroy() { if (instance == this) instance = null; }
 

@@ -2,13 +2,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using Jotunn.Entities;
 
 namespace Jotunn.Managers
 {
     /// <summary>
-    /// Registers console commands with the game's Terminal. A typed command runs the last command
-    /// of that name still in the list; a name no longer in the list leaves the Terminal again.
+    /// Keeps the plugins' console commands and hands them to the game's Terminal when a console
+    /// starts (after every plugin has loaded). A typed command runs the last command of that name
+    /// still in the list; a name no longer in the list leaves the Terminal again.
     /// </summary>
     public class CommandManager
     {
@@ -25,8 +27,20 @@ namespace Jotunn.Managers
                 return;
             }
             _customCommands.Add(cmd);
-            string name = cmd.Name;
-            Terminal.AddCommand(name, cmd.Help, cmd.IsCheat, (args, terminal) => Run(name, args, terminal));
+        }
+
+        /// <summary>Jotunn's start: the list goes to the console each time one starts.</summary>
+        internal void Init() =>
+            new Harmony(Main.ModGuid).Patch(AccessTools.Method(typeof(Terminal), nameof(Terminal.InitTerminal)),
+                postfix: new HarmonyMethod(typeof(CommandManager), nameof(AddToTerminal)));
+
+        private static void AddToTerminal()
+        {
+            foreach (ConsoleCommand cmd in Instance._customCommands)
+            {
+                string name = cmd.Name;
+                Terminal.AddCommand(name, cmd.Help, cmd.IsCheat, (args, terminal) => Instance.Run(name, args, terminal));
+            }
         }
 
         private void Run(string name, string[] args, Terminal terminal)

@@ -19,7 +19,10 @@ public class StartTests
         Assert.True(hammer >= 0 && hammer < output.IndexOf("Loading [CalvoDex", StringComparison.Ordinal));
         Assert.Contains("[Info   :  CalvoDex] CalvoDex loaded", output);
         Assert.Contains("Mjolnir config path redirected", output);
-        foreach (var command in new[] { "fit_mjolnir", "fit_worthiness", "fit_power_10", "fit_power_reset", "fit_reforge_audit", "vll_mjolnir", "vll_worthiness", "vll_ring" })
+        foreach (var command in new[] { "fit_power_10", "fit_power_reset", "fit_reforge_audit", "vll_mjolnir", "vll_worthiness", "vll_ring" })
             Assert.Contains("[console] " + command + " - ", output);
+        // 003 took these two out of Jotunn's list before the console started; they no longer answer.
+        foreach (var command in new[] { "fit_mjolnir", "fit_worthiness" })
+            Assert.DoesNotContain("[console] " + command + " - ", output);
     }
 }
