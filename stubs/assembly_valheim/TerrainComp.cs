@@ -4,13 +4,16 @@ using UnityEngine;
 
 /// <summary>
 /// The ground's edits: height changes on a half-metre grid, kept in this network object's data so they
-/// last and reach every peer. An operation is sent to the owner, who applies and stores it.
+/// last and reach every peer. An operation is sent to the owner, who applies and stores it. As the game keeps
+/// a compiler per zone, there can be several (one made on each host); the ground keeps all their edits.
 /// </summary>
 public partial class TerrainComp : MonoBehaviour
 {
     public const string PrefabName = "_TerrainCompiler";
     public const float CellSize = 0.5f;
-    public static TerrainComp instance;
+    static readonly List<TerrainComp> s_compilers = new List<TerrainComp>();
+    /// <summary>The first compiler in the scene, or null.</summary>
+    public static TerrainComp instance => s_compilers.Count > 0 ? s_compilers[0] : null;
 
     ZNetView m_nview;
     readonly Dictionary<long, float> m_deltas = new Dictionary<long, float>();
@@ -18,7 +21,7 @@ public partial class TerrainComp : MonoBehaviour
 
     void Awake()
     {
-        instance = this;
+        s_compilers.Add(this);
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null) m_nview.Register<ZPackage>("ApplyOperation", RPC_ApplyOperation);
         Load();
@@ -26,9 +29,7 @@ public partial class TerrainComp : MonoBehaviour
 
     void OnDestroy()
     {
-        if (instance != this) return;
-        instance = null;
-        if (EngineLoop.Ground != null && EngineLoop.Ground.GetComponent<TerrainCollider>() is TerrainCollider ground) ground.offsetAt = null;
+        if (s_compilers.Remove(this)) ShapeGround();
     }
 
     void Update() => Load();
@@ -84,6 +85,14 @@ public partial class TerrainComp : MonoBehaviour
         return Mathf.Lerp(Mathf.Lerp(Cell(x0, z0), Cell(x0 + 1, z0), tx), Mathf.Lerp(Cell(x0, z0 + 1), Cell(x0 + 1, z0 + 1), tx), tz);
     }
 
+    /// <summary>The height change at a point, from every compiler's edits.</summary>
+    public static float GetGroundDelta(Vector3 p)
+    {
+        float delta = 0f;
+        foreach (TerrainComp compiler in s_compilers) delta += compiler.GetDelta(p);
+        return delta;
+    }
+
     float Cell(int x, int z) => m_deltas.TryGetValue(Key(x, z), out float delta) ? delta : 0f;
     static long Key(int x, int z) => ((long)x << 32) | (uint)z;
 
@@ -109,16 +118,23 @@ public partial class TerrainComp : MonoBehaviour
         ShapeGround();
     }
 
-    /// <summary>Hands the edits to the engine's ground collider, so physics queries meet the edited ground.</summary>
-    void ShapeGround()
+    /// <summary>Hands every compiler's edits to the engine's ground collider, so physics queries meet the edited ground.</summary>
+    static void ShapeGround()
     {
         if (EngineLoop.Ground == null || !(EngineLoop.Ground.GetComponent<TerrainCollider>() is TerrainCollider ground)) return;
-        ground.offsetAt = GetDelta;
+        ground.offsetAt = s_compilers.Count > 0 ? GetGroundDelta : (System.Func<Vector3, float>)null;
         ground.lowestOffset = ground.highestOffset = 0f;
-        foreach (float delta in m_deltas.Values)
+        // The sum of each compiler's lowest and highest edit bounds the edited ground.
+        foreach (TerrainComp compiler in s_compilers)
         {
-            ground.lowestOffset = Mathf.Min(ground.lowestOffset, delta);
-            ground.highestOffset = Mathf.Max(ground.highestOffset, delta);
+            float lowest = 0f, highest = 0f;
+            foreach (float delta in compiler.m_deltas.Values)
+            {
+                lowest = Mathf.Min(lowest, delta);
+                highest = Mathf.Max(highest, delta);
+            }
+            ground.lowestOffset += lowest;
+            ground.highestOffset += highest;
         }
     }
 }

@@ -50,7 +50,7 @@ public partial class ZoneSystem : MonoBehaviour
     public float GetGroundHeight(Vector3 p)
     {
         float height = WorldGenerator.instance.GetHeight(p.x, p.z);
-        return TerrainComp.instance != null ? height + TerrainComp.instance.GetDelta(p) : height;
+        return height + TerrainComp.GetGroundDelta(p);
     }
 
     public bool GetGroundHeight(Vector3 p, out float height)
