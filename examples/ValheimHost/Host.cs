@@ -57,7 +57,7 @@ namespace ValheimHost
             if (connect != null)
             {
                 int colon = connect.LastIndexOf(':');
-                ValheimStandIn.Network.Connect(connect.Substring(0, colon), int.Parse(connect.Substring(colon + 1), CultureInfo.InvariantCulture));
+                ValheimStandIn.Network.Connect(connect.Substring(0, colon), int.Parse(connect.Substring(colon + 1), CultureInfo.InvariantCulture), player);
             }
             GameWorld.SpawnPlayer(player);
             Frames(5);

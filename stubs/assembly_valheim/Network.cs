@@ -33,11 +33,11 @@ namespace ValheimStandIn
         }
 
         /// <summary>
-        /// Joins the server at host:port and waits for its answer (given in one of the server's frames, within a
-        /// minute): afterwards this process is a client in the server's world (its own lasting objects and global
-        /// keys give way to the server's).
+        /// Joins the server at host:port as the named player (its profile's name: the player spawns after joining)
+        /// and waits for its answer (given in one of the server's frames, within a minute): afterwards this process
+        /// is a client in the server's world (its own lasting objects and global keys give way to the server's).
         /// </summary>
-        public static void Connect(string host, int port)
+        public static void Connect(string host, int port, string playerName)
         {
             if (ZNet.instance == null || ZDOMan.instance == null) throw new InvalidOperationException("Start the world before connecting.");
             var client = new TcpClient();
@@ -45,7 +45,7 @@ namespace ValheimStandIn
             var link = new Link(client);
             var hello = new ZPackage();
             hello.Write(ZDOMan.GetSessionID());
-            hello.Write(LocalPlayerName());
+            hello.Write(playerName);
             link.Write(Hello, hello);
             if (!link.TryRead(out byte kind, out ZPackage answer, 60000) || kind != Hello)
             {
@@ -79,8 +79,6 @@ namespace ValheimStandIn
                 catch (Exception e) { Debug.LogError("Network message failed: " + e); }
             }
         }
-
-        static string LocalPlayerName() => Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "Player";
 
         static void AcceptLoop(object state)
         {

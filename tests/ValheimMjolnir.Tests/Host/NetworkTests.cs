@@ -81,7 +81,7 @@ public class NetworkTests
         bool Hears(HostProcess host, string text) => StepUntil(() => host.Output.Contains(text), alice, bob);
 
         Hears(bob, "action=Snapshot ");
-        Type(alice, "key H 0.1", "wait 2", "key H 1.2", "wait 1", "key H 0.1", "wait 3", "key LeftAlt+Alpha5", "wait 1",
+        Type(alice, "wait 1", "pos", "key H 0.1", "wait 2", "key H 1.2", "wait 1", "key H 0.1", "wait 3", "key LeftAlt+Alpha5", "wait 1",
             "key LeftAlt+Alpha6 1", "wait 1");
         StepUntil(() => Regex.Matches(bob.Output, "action=AbilityTriggered .* accepted").Count >= 3, alice, bob);
         Type(bob, "key H", "devcommands", "spawn FIT_Root_Staff 1 5", "wait 1.2", "key W 0.6", "spawn Greyling 4", "key Mouse1 6");
@@ -98,6 +98,9 @@ public class NetworkTests
     {
         var (alice, bob) = Session.Value;
 
+        // Bob joins under his name, and Alice still stands in the crater her hammer made before he joined.
+        Assert.Contains("Peer joined: Bob", alice);
+        Assert.Contains("Player position (X,Y,Z): (0.0, 39.3, 4.0)", alice);
         // Bob asks on joining; Alice answers with her hammer where it lies.
         Assert.Contains("action=Snapshot state=Embedded", bob);
         Assert.Contains("Mirrored hammer", bob);
