@@ -15,7 +15,7 @@ public partial class PlayerController : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     bool TakeInput(bool look)
     {
-        return m_character == Player.m_localPlayer && !InventoryGui.IsVisible() && !Menu.IsVisible() &&
+        return m_character == Player.m_localPlayer && !InventoryGui.IsVisible() && !Minimap.IsOpen() && !Menu.IsVisible() &&
                !TextInput.IsVisible() && !UnifiedPopup.IsVisible() && !Console.IsVisible() && (Chat.instance == null || !Chat.instance.HasFocus());
     }
 
