@@ -138,6 +138,7 @@ public class NetworkTests
         string aliceData = NetworkFolder(), bobData = NetworkFolder();
         HostProcess.Run(aliceData, Lift);
         byte[] profile = File.ReadAllBytes(Path.Combine(aliceData, "characters", "Player.fch"));
+        // The player id is the long after the profile's version (an int).
         BitConverter.GetBytes(4242L * 4096).CopyTo(profile, 4);
         Directory.CreateDirectory(Path.Combine(bobData, "characters"));
         File.WriteAllBytes(Path.Combine(bobData, "characters", "Bob.fch"), profile);
