@@ -109,7 +109,7 @@ namespace ValheimMjolnir.Core.Gameplay
         }
 
         /// <summary>
-        /// Probes only these six state pairs. An id is reported as having a rule only if at least
+        /// Probes only these seven state pairs. An id is reported as having a rule only if at least
         /// one of these pairs permits it.
         /// </summary>
         public static bool HasRule(string abilityId)
@@ -120,6 +120,7 @@ namespace ValheimMjolnir.Core.Gameplay
                     || CanStart(abilityId, MjolnirAbilityState.Idle, MjolnirHammerState.Returning)
                     || CanStart(abilityId, MjolnirAbilityState.Idle, MjolnirHammerState.Stored)
                     || CanStart(abilityId, MjolnirAbilityState.Idle, MjolnirHammerState.Unavailable)
+                    || CanStart(abilityId, MjolnirAbilityState.Idle, MjolnirHammerState.Embedded)
                     || CanStart(abilityId, MjolnirAbilityState.Flight, MjolnirHammerState.Held));
         }
 
