@@ -116,10 +116,10 @@ static class GrootPowers{
  static void Send(Character target,int kind,int q){var v=View(target);if(v==null||!v.IsValid())return;if(v.IsOwner())Apply(target,kind,q);else v.InvokeRPC(v.GetZDO().GetOwner(),Rpc,kind,q);}
  /// <summary>
  /// The handler runs only on the owner and drops out-of-range kinds or qualities. It accepts the
- /// request only if the sender owns a player within 8 m (root), 32 m (heal) or 40 m (shield) of the
+ /// request only if the sender owns a player within 8 m (root) or 40 m (heal, shield) of the
  /// target. Roots need a hostile target, and heal and shield need a living player.
  /// </summary>
- internal static void Register(Character c){var v=View(c);if(v==null)return;v.Register<int,int>(Rpc,(sender,kind,q)=>{if(q<1||q>5||kind<1||kind>3||!v.IsOwner())return;var caster=Character.GetAllCharacters().OfType<Player>().FirstOrDefault(x=>{var z=View(x);return z!=null&&z.IsValid()&&z.GetZDO().GetOwner()==sender&&Vector3.Distance(x.transform.position,c.transform.position)<=(kind==1?8:kind==3?40:32);});if(caster==null||caster.IsDead()||(kind!=1&&!(c is Player p&&Friendly(caster,p)))||(kind==1&&!ValheimMjolnir.Gameplay.Abilities.MjolnirAbilityCommon.IsHostile(caster,c)))return;Apply(c,kind,q);});}
+ internal static void Register(Character c){var v=View(c);if(v==null)return;v.Register<int,int>(Rpc,(sender,kind,q)=>{if(q<1||q>5||kind<1||kind>3||!v.IsOwner())return;var caster=Character.GetAllCharacters().OfType<Player>().FirstOrDefault(x=>{var z=View(x);return z!=null&&z.IsValid()&&z.GetZDO().GetOwner()==sender&&Vector3.Distance(x.transform.position,c.transform.position)<=(kind==1?8:40);});if(caster==null||caster.IsDead()||(kind!=1&&!(c is Player p&&Friendly(caster,p)))||(kind==1&&!ValheimMjolnir.Gameplay.Abilities.MjolnirAbilityCommon.IsHostile(caster,c)))return;Apply(c,kind,q);});}
  static void Apply(Character c,int kind,int q)
  {if(c==null||c.IsDead())return;int ix=StormGroot.Ix(q);
   // Players are never rooted. Re-rooting a character simply pushes its end time forward by
