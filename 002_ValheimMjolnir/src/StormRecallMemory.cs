@@ -210,12 +210,13 @@ internal static class StormRecallMemory
         }
         if (Time.time < next) return; next = Time.time + .25f;
         var inventory = p.GetInventory();
-        // Quarantined copies are skipped, so only an active bound copy becomes the saved record.
-        var inventoryCopy = inventory.GetAllItems().FirstOrDefault(i => MjolnirItemIdentity.IsMjolnir(i) && MjolnirItemIdentity.IsBoundTo(i, p) && !i.m_customData.ContainsKey("com.jalledex.valheimmjolnir.quarantine"));
+        // Quarantined and retired copies are skipped, so only an active bound copy becomes the
+        // saved record.
+        var retiredIds = PlayerPrefs.GetString(Retired(p), "").Split('|');
+        var inventoryCopy = inventory.GetAllItems().FirstOrDefault(i => MjolnirItemIdentity.IsMjolnir(i) && MjolnirItemIdentity.IsBoundTo(i, p) && !i.m_customData.ContainsKey("com.jalledex.valheimmjolnir.quarantine") && !(!string.IsNullOrEmpty(MjolnirItemIdentity.GetId(i)) && retiredIds.Contains(MjolnirItemIdentity.GetId(i))));
         if (inventoryCopy != null)
         {
             Save(p, inventoryCopy);
-            var retiredIds = PlayerPrefs.GetString(Retired(p), "").Split('|');
             // Removes other copies owned by this player whose non-empty id is on the retired list;
             // ToList keeps the enumeration off the inventory being modified.
             foreach (var obsolete in inventory.GetAllItems().Where(x => x != inventoryCopy && MjolnirItemIdentity.IsMjolnir(x) && MjolnirItemIdentity.GetHammerOwner(x) == MjolnirItemIdentity.PlayerIdentity(p) && !string.IsNullOrEmpty(MjolnirItemIdentity.GetId(x)) && retiredIds.Contains(MjolnirItemIdentity.GetId(x))).ToList())
