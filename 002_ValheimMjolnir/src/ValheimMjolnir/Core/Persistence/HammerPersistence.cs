@@ -68,7 +68,8 @@ public static class HammerPersistencePolicy {
         };
 
     /// <summary>
-    /// Picks the id in this order: a valid present stable id, then a valid stored id, then the
+    /// A stable id shared with another stable item is replaced by a new GUID; otherwise
+    /// picks the id in this order: a valid present stable id, then a valid stored id, then the
     /// custom id, then the stable id. Returns false when the pick is not a GUID.
     /// </summary>
     public static bool TryReconcile(
@@ -86,7 +87,9 @@ public static class HammerPersistencePolicy {
         var verifiedStoredId = IsValid(storedId) && IdentityComparer.Equals(currentCustomId, storedId)
             ? storedId!
             : null;
-        var candidate = stableIdPresent && IsValid(currentStableId)
+        var candidate = sharesReferenceWithAnotherStableItem
+            ? Guid.NewGuid().ToString("N")
+            : stableIdPresent && IsValid(currentStableId)
             ? currentStableId
             : verifiedStoredId ?? currentCustomId ?? currentStableId;
 
