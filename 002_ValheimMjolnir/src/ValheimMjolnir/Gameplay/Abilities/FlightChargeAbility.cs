@@ -237,7 +237,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
         {
             MjolnirAbilityContext context = driveContext;
             Player dasher = owner;
-            if (context == null || dasher == null || !dasher)
+            if (context == null || dasher == null || !dasher || heavyImpact)
             {
                 return;
             }
