@@ -553,8 +553,12 @@ namespace ValheimMjolnir.Gameplay
             Vector3 groundPoint;
             if (!TryResolveGround(out groundPoint))
             {
-                // No solid ground at this point; move on to the next candidate.
-                TryNextCandidate();
+                // While the site's zone is still loading, wait and try again on a later check.
+                // Once it is loaded and still has no solid ground, move on to the next candidate.
+                if (zones.IsZoneLoaded(SiteWorldPoint()))
+                {
+                    TryNextCandidate();
+                }
                 return;
             }
 
