@@ -105,7 +105,7 @@ internal sealed class PhantomHammerPool : IDisposable
         for (int i = 0; i < pool.Count; i++)
         {
             var phantom = pool[i];
-            if (!phantom.IsActive)
+            if (phantom.GameObject != null && !phantom.IsActive)
             {
                 // Reset deactivates the object, so activation has to follow it.
                 phantom.Reset();
