@@ -238,7 +238,7 @@ namespace ValheimMjolnir.Gameplay.Services
                 // undo a partial summon.
                 previousEnvironment = previous;
                 owner = env;
-                forcedEnvironment = environmentName;
+                forcedEnvironment = target.m_name;
 
                 // Captured before anything is queued. The tick later reasserts it beneath the
                 // forced storm, and it serves as the fallback exit destination.
@@ -267,7 +267,7 @@ namespace ValheimMjolnir.Gameplay.Services
                 // Set before the call. If the write throws, Restore then expects the target name,
                 // finds it absent, and leaves the field alone.
                 forceWritten = true;
-                env.SetForceEnvironment(environmentName);
+                env.SetForceEnvironment(target.m_name);
 
                 logger.LogDebug($"Mjolnir forced the environment to '{environmentName}'.");
 
