@@ -273,7 +273,7 @@ internal sealed class MjolnirWeatherService
 
             previousEnvironment = existing;
             owner = environment;
-            forcedEnvironment = environmentName;
+            forcedEnvironment = target.m_name;
             environmentBeforeSummon = current.Clone();
             // Clearing selfGeneratedWeatherUntil ends any drying window left over from an earlier
             // restore before the new storm starts.
@@ -294,7 +294,7 @@ internal sealed class MjolnirWeatherService
             else
             {
                 forceWritten = true;
-                environment.SetForceEnvironment(environmentName);
+                environment.SetForceEnvironment(target.m_name);
                 logger.LogDebug($"Mjolnir forced the environment to '{environmentName}'.");
             }
 
