@@ -77,14 +77,15 @@ namespace ValheimMjolnir.Items
                 body.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic;
             }
 
-            // Includes inactive children, so an enabled collider component on an inactive child
-            // still counts as solid.
+            // Includes inactive children for the audit log, but an enabled collider component on an
+            // inactive child does not count as solid. Only the objects up to the root are looked at,
+            // so a prefab kept under an inactive holder still counts its own colliders.
             var colliders = root.GetComponentsInChildren<Collider>(true);
             bool solid = false;
             for (int i = 0; i < colliders.Length; i++)
             {
                 var collider = colliders[i];
-                if (collider != null && collider.enabled && !collider.isTrigger)
+                if (collider != null && collider.enabled && ActiveBelow(collider.transform, root.transform) && !collider.isTrigger)
                 {
                     solid = true;
                     break;
@@ -110,6 +111,19 @@ namespace ValheimMjolnir.Items
                 logger?.LogWarning("Mjolnir had no solid collider after the model swap and would have fallen " +
                     $"through the ground; added a {box.size.x:0.00} x {box.size.y:0.00} x {box.size.z:0.00} m box.");
             }
+        }
+
+        private static bool ActiveBelow(Transform node, Transform root)
+        {
+            for (; node != null && node != root; node = node.parent)
+            {
+                if (!node.gameObject.activeSelf)
+                {
+                    return false;
+                }
+            }
+
+            return true;
         }
 
         /// <summary>
