@@ -30,10 +30,11 @@ namespace ValheimMjolnir.Networking
         /// </summary>
         private static MjolnirNetTransport active;
         /// <summary>
-        /// Process-wide: once set, later transports skip registering, and the existing handler
-        /// serves whichever instance is in `active`.
+        /// Process-wide: once set for the current routing instance, later transports skip
+        /// registering, and the existing handler serves whichever instance is in `active`.
         /// </summary>
         private static bool registered;
+        private static ZRoutedRpc registeredRpc;
 
         private readonly MjolnirNetLog log;
         private Action<MjolnirNetMessage> received;
@@ -64,13 +65,14 @@ namespace ValheimMjolnir.Networking
                 return false;
             }
 
-            if (registered)
+            if (registered && ReferenceEquals(registeredRpc, rpc))
             {
                 return true;
             }
 
             rpc.Register<ZPackage>("ValheimMjolnir.Net.v1", OnRoutedMessage);
             registered = true;
+            registeredRpc = rpc;
             log.Lifecycle("Registered routed RPC ValheimMjolnir.Net.v1.");
             return true;
         }
