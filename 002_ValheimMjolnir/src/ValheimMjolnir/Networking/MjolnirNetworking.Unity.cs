@@ -18,6 +18,7 @@ namespace ValheimMjolnir.Networking
     {
         private static MjolnirNetTransport active;
         private static bool registered;
+        private static ZRoutedRpc registeredRpc;
 
         private readonly MjolnirNetLog log;
         private Action<MjolnirNetMessage> received;
@@ -42,12 +43,14 @@ namespace ValheimMjolnir.Networking
             if (disposed) return false;
             ZRoutedRpc rpc = ZRoutedRpc.instance;
             if (rpc == null) return false;
-            // Registration is process-wide. The instance check comes first, so nothing registers
-            // before ZRoutedRpc exists, and later calls return without registering again.
-            if (registered) return true;
+            // Registration is per RPC instance. The instance check comes first, so nothing registers
+            // before ZRoutedRpc exists, and later calls on the same instance return without
+            // registering again.
+            if (registered && ReferenceEquals(registeredRpc, rpc)) return true;
 
             rpc.Register<ZPackage>("ValheimMjolnir.Net.v1", OnRoutedMessage);
             registered = true;
+            registeredRpc = rpc;
             log.Lifecycle("Registered routed RPC ValheimMjolnir.Net.v1.");
             return true;
         }
