@@ -140,10 +140,10 @@ namespace ValheimMjolnir.Presentation
                     targetOffset = new GameObject("equipoffset").transform;
                     targetOffset.SetParent(target.transform, worldPositionStays: false);
                 }
-                // Position and rotation are copied in world space, so they depend on where both
-                // objects are placed. Scale is copied as local scale.
-                targetOffset.position = prefabOffset.position;
-                targetOffset.rotation = prefabOffset.rotation;
+                // Position and rotation are copied as local values, relative to each parent.
+                // Scale is copied as local scale.
+                targetOffset.localPosition = prefabOffset.localPosition;
+                targetOffset.localRotation = prefabOffset.localRotation;
                 targetOffset.localScale = prefabOffset.localScale;
             }
 
