@@ -52,7 +52,7 @@ internal sealed partial class MjolnirHipAttachment : MonoBehaviour
     private Vector3 lastLoggedPosition;
     private Vector3 lastLoggedRotation;
     private float nextDebugLog;
-    private bool hasLoggedTelemetry, failureLogged;
+    private bool hasLoggedTelemetry, failureLogged, sentryHidBackVisual;
 
     internal MjolnirAttachmentState State => state;
     internal string SelectedAttachmentBone => attachmentBone != null ? attachmentBone.name : "unresolved";
@@ -154,7 +154,16 @@ internal sealed partial class MjolnirHipAttachment : MonoBehaviour
         }
         // In back mode, any model moved earlier is returned to its parent every frame.
         if (!hipMode) RestoreBackPlacement();
-        if (sentryOut && nativeBackVisual != null) nativeBackVisual.gameObject.SetActive(false);
+        if (sentryOut && nativeBackVisual != null)
+        {
+            nativeBackVisual.gameObject.SetActive(false);
+            sentryHidBackVisual = true;
+        }
+        else if (!sentryOut && sentryHidBackVisual && nativeBackVisual != null)
+        {
+            nativeBackVisual.gameObject.SetActive(true);
+            sentryHidBackVisual = false;
+        }
         // The state follows a fixed priority: flight, then projectile, then hand, then waist, then
         // back, then none.
         if (flightState) state = MjolnirAttachmentState.Flight;
