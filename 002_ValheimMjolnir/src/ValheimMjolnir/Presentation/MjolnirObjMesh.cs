@@ -34,7 +34,7 @@ namespace ValheimMjolnir.Presentation
             List<Vector3> normals = new List<Vector3>();
             List<Vector2> uvs = new List<Vector2>();
             List<int> triangles = new List<int>();
-            // Keyed by the exact token text, so corners written identically share one vertex.
+            // Keyed by the resolved indices, so corners referring to the same data share one vertex.
             Dictionary<string, int> remap = new Dictionary<string, int>(StringComparer.Ordinal);
             List<int> face = new List<int>(8);
 
@@ -134,7 +134,7 @@ namespace ValheimMjolnir.Presentation
 
             mesh.SetVertices(positions);
 
-            if (normals.Count == positions.Count)
+            if (rawNormals.Count > 0 && normals.Count == positions.Count)
             {
                 mesh.SetNormals(normals);
             }
@@ -146,7 +146,7 @@ namespace ValheimMjolnir.Presentation
 
             mesh.SetTriangles(triangles, 0);
 
-            if (normals.Count != positions.Count)
+            if (rawNormals.Count == 0 || normals.Count != positions.Count)
             {
                 mesh.RecalculateNormals();
             }
@@ -168,16 +168,17 @@ namespace ValheimMjolnir.Presentation
             Dictionary<string, int> remap
         )
         {
-            if (remap.TryGetValue(token, out int existing))
-            {
-                return existing;
-            }
-
             string[] parts = token.Split(SlashSeparator);
             // OBJ corner order is position/uv/normal, and any part may be empty.
             int positionSlot = Index(parts, 0, positions.Count);
             int uvSlot = Index(parts, 1, uvs.Count);
             int normalSlot = Index(parts, 2, normals.Count);
+            string key = positionSlot + "/" + uvSlot + "/" + normalSlot;
+
+            if (remap.TryGetValue(key, out int existing))
+            {
+                return existing;
+            }
 
             // A missing or out-of-range reference falls back to a zero position, a zero UV or an
             // up-facing normal.
@@ -186,7 +187,7 @@ namespace ValheimMjolnir.Presentation
             outNormals.Add(normalSlot >= 0 ? normals[normalSlot] : Vector3.up);
 
             int index = outPositions.Count - 1;
-            remap[token] = index;
+            remap[key] = index;
 
             return index;
         }
