@@ -17,6 +17,7 @@ namespace ValheimMjolnir.Presentation
     internal sealed class MjolnirShockwave : MonoBehaviour
     {
         private float age;
+        private Color baseColor;
         private float lifetime;
         private LineRenderer line;
         private Material material;
@@ -51,6 +52,7 @@ namespace ValheimMjolnir.Presentation
                 ? new Color(0.2f, 0.5f, 0.9f, 0.65f)
                 : new Color(0.8f, 0.95f, 1f, 0.95f);
             line.endColor = line.startColor;
+            baseColor = line.startColor;
         }
 
         private void Update()
@@ -65,8 +67,8 @@ namespace ValheimMjolnir.Presentation
             // Ease-out: the ring grows fast, then slows. Halfway through the lifetime it is at 75%
             // of the maximum radius.
             float currentRadius = radius * (1f - ((1f - normalized) * (1f - normalized)));
-            Color color = line.startColor;
-            // Alpha is multiplied into the current colour every frame, so the fade compounds.
+            Color color = baseColor;
+            // Alpha is derived from the starting colour each frame, so the fade follows the lifetime.
             // Initialize sets the starting colour again on reuse.
             color.a *= 1f - normalized;
             line.startColor = color;
