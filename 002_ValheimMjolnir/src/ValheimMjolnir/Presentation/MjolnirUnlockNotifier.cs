@@ -56,6 +56,8 @@ internal sealed class MjolnirUnlockNotifier
             // Changing players reloads that player's stored tier, so a relog does not repeat a
             // banner.
             announced = ReadAnnouncedTier(player);
+            lastObserved = WorthinessTierProgress.Unannounced;
+            observedAny = false;
             nextSample = 0f;
             nextAnnouncement = 0f;
         }
