@@ -128,7 +128,7 @@ internal sealed class MjolnirDeedObserver : IDisposable
             worthiness.RecordDeed(local, ClassifyKill(local, victim, wound!));
 
             // A kill made while badly wounded also counts as holding the line.
-            if (HeldTheLine(local, victim))
+            if (!wound!.DroveToFlight && HeldTheLine(local, victim))
             {
                 worthiness.RecordDeed(local, WorthinessDeed.HeldTheLine);
             }
@@ -367,10 +367,10 @@ internal sealed class MjolnirDeedObserver : IDisposable
         }
     }
 
-    // A kill of a foe still fighting, made at low health.
+    // A kill of a foe that is not helpless, made at low health. The caller checks flight.
     private bool HeldTheLine(Player local, Character victim)
     {
-        if (IsHelpless(victim) || IsFleeing(victim))
+        if (IsHelpless(victim))
         {
             return false;
         }
