@@ -153,7 +153,7 @@ internal sealed class MjolnirDeedObserver : IDisposable
 
             // Holding the line is judged on the instant of the kill: health is
             // what is left.
-            if (HeldTheLine(local, victim))
+            if (!wound.DroveToFlight && HeldTheLine(local, victim))
             {
                 // Recorded on top of the kill's own deed, so one kill can yield two deeds.
                 worthiness.RecordDeed(local, WorthinessDeed.HeldTheLine);
@@ -405,12 +405,12 @@ internal sealed class MjolnirDeedObserver : IDisposable
     }
 
     /// <summary>
-    /// True when a fair, standing foe was felled while the local player's health
-    /// was at or below the configured ratio.
+    /// True when a fair foe was felled while the local player's health was at or
+    /// below the configured ratio. The caller checks flight.
     /// </summary>
     private bool HeldTheLine(Player local, Character victim)
     {
-        if (IsHelpless(victim) || IsFleeing(victim))
+        if (IsHelpless(victim))
         {
             return false;
         }
