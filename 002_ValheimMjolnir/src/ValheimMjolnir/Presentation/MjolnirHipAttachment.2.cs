@@ -42,6 +42,7 @@ namespace ValheimMjolnir.Presentation
         private float nextDebugLog;
         private bool hasLoggedTelemetry;
         private bool failureLogged;
+        private bool sentryHidBackVisual;
 
         internal static void EnsureFor(Player owner, MjolnirConfig settings)
         {
@@ -202,7 +203,16 @@ namespace ValheimMjolnir.Presentation
             }
 
             // While the sentry is out, the game's back visual is hidden as well.
-            if (outSentry && backVisual != null) backVisual.gameObject.SetActive(false);
+            if (outSentry && backVisual != null)
+            {
+                backVisual.gameObject.SetActive(false);
+                sentryHidBackVisual = true;
+            }
+            else if (!outSentry && sentryHidBackVisual && backVisual != null)
+            {
+                backVisual.gameObject.SetActive(true);
+                sentryHidBackVisual = false;
+            }
 
             // Priority is flight, projectile, hand, hip, back, then none. Hip needs a visual
             // actually placed this frame.
