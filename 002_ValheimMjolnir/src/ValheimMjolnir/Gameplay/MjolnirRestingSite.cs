@@ -518,7 +518,7 @@ internal sealed class MjolnirRestingSite
 
     /// <summary>
     /// One placement attempt at the current candidate: dig the crater, then
-    /// drop the hammer on the re-read ground. Without ground, moves on to the
+    /// drop the hammer on the re-read ground. Without ground in a loaded zone, moves on to the
     /// next candidate.
     /// </summary>
     private void TryPlace(ZoneSystem zones, string placementKey, Vector3 seat)
@@ -531,9 +531,12 @@ internal sealed class MjolnirRestingSite
         }
 
         // Ground that cannot be read, or that lies at or below the waterline, advances to the next
-        // candidate without placing anything this call.
+        // candidate without placing anything this call, once the site's zone has loaded.
         if (!this.TryResolveGround(out Vector3 ground)) {
-            this.TryNextCandidate();
+            if (zones.IsZoneLoaded(this.SiteWorldPoint())) {
+                this.TryNextCandidate();
+            }
+
             return;
         }
 
