@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -37,6 +38,17 @@ public class PowerTests
         string godOfThunder = After(output, "> key LeftAlt+Y");
         Assert.Contains("[ui] God of Thunder", godOfThunder);
         Assert.Contains("[damage] $enemy_greyling", godOfThunder);
+    }
+
+    [Fact]
+    public void AStormNamedInAnotherCaseArrivesAndEmpowers()
+    {
+        string folder = HostProcess.NewDataFolder();
+        Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "odin.obdator.raja.mods.mjolnir.cfg"), "[SummonStorm]\nEnvironmentName = thunderstorm\n");
+        string output = HostProcess.Run(folder, [.. Lift, "wait 200", "key LeftAlt+B 4", "wait 6", "vll_mjolnir status"]);
+
+        Assert.Contains("forcing ThunderStorm), empowered=yes via storm", output);
     }
 
     [Fact]
