@@ -361,8 +361,7 @@ namespace CalvoDex
             private static void PrintList(Terminal context)
             {
                 context.AddString("Obdator rings: lightning, rock, fire, poison, ice.");
-                // 4 matches the clamp in Give and MaxRingQuality in the wind impulse patch.
-                context.AddString("Quality range: 1-" + 4 + ".");
+                context.AddString("Quality range: 1-" + ObdatorRings.MaxQuality + ".");
             }
 
             private static void Give(string[] args, Terminal context)
@@ -378,10 +377,10 @@ namespace CalvoDex
                 int quality = 1;
                 if (args.Length >= 3 && !int.TryParse(args[2], out quality))
                 {
-                    context.AddString("Invalid quality; use a number from 1 to " + 4 + ".");
+                    context.AddString("Invalid quality; use a number from 1 to " + ObdatorRings.MaxQuality + ".");
                     return;
                 }
-                quality = Mathf.Clamp(quality, 1, 4);
+                quality = Mathf.Clamp(quality, 1, ObdatorRings.MaxQuality);
 
                 // Checked before element parsing. Each registry id is tried; failures print their
                 // message and successes are only counted.
