@@ -69,7 +69,7 @@ namespace CalvoDex
         {
             get
             {
-                return Mathf.Clamp01((_chargeMult - 1f) / (float)MaxRingQuality);
+                return Mathf.Clamp01((_chargeMult - 1f) / MaxRingQuality);
             }
         }
 
@@ -84,7 +84,7 @@ namespace CalvoDex
                 {
                     return 0f;
                 }
-                return Mathf.Clamp01((ChargeMaxForQuality(_chargeQuality) - 1f) / (float)MaxRingQuality);
+                return Mathf.Clamp01((ChargeMaxForQuality(_chargeQuality) - 1f) / MaxRingQuality);
             }
         }
 

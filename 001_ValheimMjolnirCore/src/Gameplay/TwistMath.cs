@@ -55,7 +55,7 @@ namespace ValheimMjolnir.Core.Gameplay
             // Example: (0, 0.7071, 0, 0.7071) about Y projects 0.7071, and atan2 gives 45, doubled
             // to 90. With w non-negative the doubled angle lies within -180..180, so -180 is the
             // case the wrap maps to 180.
-            double angle = 2.0 * Math.Atan2((double)projection, (double)w) * 57.29577951308232; // *180/pi
+            double angle = 2.0 * Math.Atan2(projection, w) * 57.29577951308232; // *180/pi
 
             // Wrap into the half-open interval (-180, 180].
             if (angle > 180.0)
