@@ -33,7 +33,8 @@ namespace ValheimMjolnir.Core.Gameplay
         }
 
         /// <summary>Recommended default configuration values.</summary>
-        public static LightningPotencySettings Default => new LightningPotencySettings(0.33f, 0.45f, 1.55f, 0.75f);
+        public static LightningPotencySettings Default => new LightningPotencySettings(LightningPotencyPolicy.DefaultMinimumDamageShare,
+            LightningPotencyPolicy.DefaultMinimumVisualScale, LightningPotencyPolicy.DefaultMaximumVisualScale, LightningPotencyPolicy.DefaultCurveExponent);
         /// <summary>Uncharged compatibility behaviour used when the feature is disabled.</summary>
         public static LightningPotencySettings Disabled => new LightningPotencySettings(1f, 1f, 1f, 1f);
         public float MinimumDamageShare { get; }

@@ -45,21 +45,19 @@ namespace ValheimMjolnir.Core.Gameplay
         {
             get
             {
-                // The literal weights equal DefaultHeldTheLine, DefaultShieldedAnother,
-                // DefaultDiedInHubris and DefaultFloor; changing a constant does not change them.
                 return new WorthinessLedgerSettings(
                     sparedFleeingFoe: DefaultSparedFleeingFoe,
                     struckFleeingFoe: DefaultStruckFleeingFoe,
                     defeatedStrongerFoe: DefaultDefeatedStrongerFoe,
                     struckHelplessCreature: DefaultStruckHelplessCreature,
                     punchedDown: DefaultPunchedDown,
-                    heldTheLine: 1f,
-                    shieldedAnother: 3f,
-                    diedInHubris: -6f,
+                    heldTheLine: DefaultHeldTheLine,
+                    shieldedAnother: DefaultShieldedAnother,
+                    diedInHubris: DefaultDiedInHubris,
                     diedFighting: DefaultDiedFighting,
                     felledAGuardian: DefaultFelledAGuardian,
                     highWorthinessResistance: DefaultHighWorthinessResistance,
-                    floor: 0f);
+                    floor: DefaultFloor);
             }
         }
 
