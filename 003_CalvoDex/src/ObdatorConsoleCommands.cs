@@ -389,14 +389,14 @@ namespace CalvoDex
                     int given = 0;
                     foreach (ElementDef def in ElementRegistry.All)
                     {
-                        string all;
-                        if (ObdatorRings.TryGive(def.Id, quality, out all))
+                        string message;
+                        if (ObdatorRings.TryGive(def.Id, quality, out message))
                         {
                             given++;
                         }
                         else
                         {
-                            context.AddString(all);
+                            context.AddString(message);
                         }
                     }
                     context.AddString("Gave " + given + " Obdator rings at quality " + quality + ".");
