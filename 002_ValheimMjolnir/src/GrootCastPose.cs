@@ -604,7 +604,7 @@ internal static class GrootShotFeedback
             GameObject chip = new GameObject("Root Staff root splinter");
             chip.transform.position = pos;
             chip.transform.rotation = UnityEngine.Random.rotation;
-            try { StormModel79.BuildRootSplinter(chip); }
+            try { StormModel.BuildRootSplinter(chip); }
             catch { Object.Destroy(chip); continue; }
 
             chip.transform.localScale = Vector3.one * UnityEngine.Random.Range(hit ? .18f : .1f,

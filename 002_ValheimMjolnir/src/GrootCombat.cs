@@ -217,7 +217,7 @@ static class GrootPowers{
   if(!CanShoot(p,staff))return false;
   // If the visual fails, the projectile is destroyed and false is returned before any cost is
   // paid.
-  var projectile=new GameObject("Root Staff Root Shot");var visual=new GameObject("Root Staff tumbling root bundle");visual.transform.SetParent(projectile.transform,false);try{StormModel79.BuildRootShot(visual);}catch(Exception e){UnityEngine.Object.Destroy(projectile);Debug.LogWarning("Root Staff Root Shot visual failed: "+e.Message);return false;}
+  var projectile=new GameObject("Root Staff Root Shot");var visual=new GameObject("Root Staff tumbling root bundle");visual.transform.SetParent(projectile.transform,false);try{StormModel.BuildRootShot(visual);}catch(Exception e){UnityEngine.Object.Destroy(projectile);Debug.LogWarning("Root Staff Root Shot visual failed: "+e.Message);return false;}
   // Deviates the aim by up to 1 degree with the armor set or 2 degrees without, drawn as a random
   // point in a circle.
   bool armorActive=ArmorActive(p);float spread=armorActive?1:2;var dev=UnityEngine.Random.insideUnitCircle*spread;direction=Quaternion.LookRotation(direction)*Quaternion.Euler(dev.x,dev.y,0)*Vector3.forward;

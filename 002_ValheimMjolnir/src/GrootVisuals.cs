@@ -135,8 +135,8 @@ internal sealed class GrootEntangleVisual : MonoBehaviour
                 anchor.transform.localRotation = Quaternion.FromToRotation(Vector3.up, new Vector3(-Mathf.Cos(angle) * 0.42f - Mathf.Sin(angle) * tangent, 1f, -Mathf.Sin(angle) * 0.42f + Mathf.Cos(angle) * tangent));
                 GameObject stem = new GameObject("Growing root");
                 stem.transform.SetParent(anchor.transform, false);
-                // The stem's geometry comes from StormModel79.BuildRootSplinter.
-                StormModel79.BuildRootSplinter(stem);
+                // The stem's geometry comes from StormModel.BuildRootSplinter.
+                StormModel.BuildRootSplinter(stem);
                 // Even roots reach 0.62 of body height and odd roots 0.48, each divided by 0.67.
                 // For height 1.8, an even root's y scale is about 1.67.
                 Vector3 size = new Vector3(rootThickness, height * (index % 2 == 0 ? 0.62f : 0.48f) / 0.67f, rootThickness);

@@ -1,7 +1,7 @@
 /*
  * Registers a single-quality axe-head item with Jotunn by cloning the "Iron" prefab under an
  * inactive, persistent holder. The clone gets its own copy of the shared data, its name and stats
- * are set, and StormModel79 builds its model. The clone is then wrapped in a CustomItem built
+ * are set, and StormModel builds its model. The clone is then wrapped in a CustomItem built
  * through whichever constructor fits, found by reflection.
  */
 using System;
@@ -34,7 +34,7 @@ internal static class StormAxeHeadPart
         d.m_shared = (ItemDrop.ItemData.SharedData)typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(d.m_shared, null);
         var s = d.m_shared; s.m_name = "Stormcaller Axe Head"; s.m_description = "A forged metal axe head. A component of Stormcaller.";
         s.m_maxQuality = 1; s.m_maxStackSize = 1; s.m_weight = 4f; d.m_quality = 1; d.m_stack = 1;
-        StormModel79.BuildAxeHead(p);
+        StormModel.BuildAxeHead(p);
         // Accepts a (GameObject, bool, ...) constructor whose remaining parameters are reference
         // types or have default values.
         var constructor = typeof(CustomItem).GetConstructors().FirstOrDefault(c => { var q = c.GetParameters(); return q.Length >= 2 && q[0].ParameterType == typeof(GameObject) && q[1].ParameterType == typeof(bool) && q.Skip(2).All(x => !x.ParameterType.IsValueType || x.HasDefaultValue); });

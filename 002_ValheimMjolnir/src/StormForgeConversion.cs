@@ -168,7 +168,7 @@ static class StormForgeConversion
                 }
             }
 
-            StormModel79.BuildNativeStorm78D(go, donor);
+            StormModel.BuildNativeStorm(go, donor);
             Debug.Log(
                 "Stormcaller: native Battleaxe animation and attack templates applied");
         }
@@ -177,11 +177,11 @@ static class StormForgeConversion
             Debug.LogWarning("Stormcaller: Battleaxe donor missing");
         }
         // Without the donor, only mesh filters with the named mesh, inactive children included, go
-        // to StormModel79.Apply.
+        // to StormModel.Apply.
         if (donor == null)
             foreach (MeshFilter m in go.GetComponentsInChildren<MeshFilter>(true))
                 if (m.sharedMesh != null && m.sharedMesh.name == "Jalledex_Mjolnir_Mesh")
-                    StormModel79.Apply(m, true);
+                    StormModel.Apply(m, true);
         return go;
     }
     static void Prefix() => Register();
@@ -476,7 +476,7 @@ static class StormTierInventoryIcon
         {
             try
             {
-                Sprite sprite = StormModel79.PartIcon(part);
+                Sprite sprite = StormModel.PartIcon(part);
                 if (sprite != null)
                 {
                     __result = sprite;

@@ -55,7 +55,7 @@ internal static class StormFoundryHeadDisplay {
             // it during the native call; Cleanup restores the name.
             __state = new State { Previous = prefab.transform.Find("attach_cook") };
             if(__state.Previous != null) __state.Previous.name = "StormbreakerOriginalCookAttachment";
-            __state.Source = StormModel79.BuildFoundryHeadDisplay(prefab.transform);
+            __state.Source = StormModel.BuildFoundryHeadDisplay(prefab.transform);
             // The existing child is marked so it no longer matches the item name and passes the
             // check above.
             if(child != null && child.name == __1) child.name = "StormbreakerObsoleteHeadDisplay";

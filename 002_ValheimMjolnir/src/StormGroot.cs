@@ -103,7 +103,7 @@ internal static class StormGroot
         // through the GetDamage patch.
         s.m_movementModifier = MovementBonus; s.m_maxQuality = 5; s.m_maxDurability = 50; s.m_durabilityPerLevel = 0; s.m_useDurability = true; s.m_useDurabilityDrain = 1; s.m_durabilityDrain = 0; s.m_damages = new HitData.DamageTypes { m_blunt = 70 }; s.m_damagesPerLevel = new HitData.DamageTypes(); item.m_quality = 1; item.m_durability = 50;
         // If the model build throws, the item keeps the club's visuals and registration continues.
-        try { StormModel79.BuildGroot(prefab); }
+        try { StormModel.BuildGroot(prefab); }
         catch (Exception e) { UnityEngine.Debug.LogWarning("Root Staff model fallback to Club: " + e.Message); }
         // The constructor is chosen by shape: a GameObject, then a bool, then only parameters that
         // are reference types or have defaults, so it can be called with defaults or nulls.

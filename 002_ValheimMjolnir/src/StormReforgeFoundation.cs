@@ -103,7 +103,7 @@ internal static class StormReforgeFoundation
         data.m_customData = new System.Collections.Generic.Dictionary<string, string>();
         // Crafter ID zero leaves the part without a creator.
         data.m_crafterID = 0L;
-        StormModel79.BuildReforgePart(g, model);
+        StormModel.BuildReforgePart(g, model);
         // Logs the mould's pickup flag and the layer of each enabled, non-trigger collider, to
         // show what it can be touched through.
         if (prefab == MoldPrefab) UnityEngine.Debug.Log("[REFORGE][MOULD PICKUP] autoPickup=" + item.m_autoPickup + " colliderLayers=" + string.Join(",", g.GetComponentsInChildren<Collider>(true).Where(c => c.enabled && !c.isTrigger).Select(c => LayerMask.LayerToName(c.gameObject.layer))));

@@ -71,7 +71,7 @@ internal static void SlamVisual(ValheimMjolnir.Gameplay.Abilities.MjolnirAbility
 /// <summary>
 /// Stop leaves bolts alone, so a spiral that is already queued keeps firing.
 /// </summary>
-private static void Stop(){if(rumble!=null)UnityEngine.Object.Destroy(rumble);rumble=null;source=null;end=-1;token=null;tail=0;StormModel79.ChargeGlow(0);}
+private static void Stop(){if(rumble!=null)UnityEngine.Object.Destroy(rumble);rumble=null;source=null;end=-1;token=null;tail=0;StormModel.ChargeGlow(0);}
 private static void Fx(string name,params object[] args)=>HarmonyLib.AccessTools.Method(typeof(ValheimMjolnir.Presentation.MjolnirEffects),name)?.Invoke(null,args);
     internal static float HudCharge(Player p)=>owner==p&&end>=0?UnityEngine.Mathf.Max(0,end-UnityEngine.Time.time):-1;
 /// <summary>
@@ -84,11 +84,11 @@ internal static bool Tick(ValheimMjolnir.Gameplay.Abilities.MjolnirAbilityContex
 // Dying or swapping the right-hand item cancels the charge. ready rises from 0 to 1: with 3.5 s
 // left it is 0.5, and the rumble plays at lerp(0.12, 1, 0.5) = 0.56 × volume. Arcs appear every
 // 0.18 s.
-if(end>=0){if(p.IsDead()||p.RightItem!=token){Stop();return false;}float ready=UnityEngine.Mathf.Clamp01(1-(end-UnityEngine.Time.time)/ChargeSeconds);StormModel79.ChargeGlow(ready);StormReadySparks.Clap(p,c.Config,ready);if(source!=null)Set(source,"volume",volume*UnityEngine.Mathf.Lerp(.12f,1f,ready));if(c.Config.EnablePowerAudio.Value)RumbleNet(p,UnityEngine.Mathf.Lerp(.12f,1f,ready));if(UnityEngine.Time.time<end){if(UnityEngine.Time.time>=arc){arc=UnityEngine.Time.time+.18f;var a=ValheimMjolnir.Presentation.MjolnirEffects.FindHammerEffectAnchor(p.gameObject);if(a!=null)ValheimMjolnir.Presentation.MjolnirEffects.CreateChargeArc(a,c.Config,ready,true);}return true;}
+if(end>=0){if(p.IsDead()||p.RightItem!=token){Stop();return false;}float ready=UnityEngine.Mathf.Clamp01(1-(end-UnityEngine.Time.time)/ChargeSeconds);StormModel.ChargeGlow(ready);StormReadySparks.Clap(p,c.Config,ready);if(source!=null)Set(source,"volume",volume*UnityEngine.Mathf.Lerp(.12f,1f,ready));if(c.Config.EnablePowerAudio.Value)RumbleNet(p,UnityEngine.Mathf.Lerp(.12f,1f,ready));if(UnityEngine.Time.time<end){if(UnityEngine.Time.time>=arc){arc=UnityEngine.Time.time+.18f;var a=ValheimMjolnir.Presentation.MjolnirEffects.FindHammerEffectAnchor(p.gameObject);if(a!=null)ValheimMjolnir.Presentation.MjolnirEffects.CreateChargeArc(a,c.Config,ready,true);}return true;}
 // Stamina is only paid at release, and a failure cancels the charge. The shown cost scales by
 // CostFactor of the weapon's quality, using 7 when no item is held.
 if(token.m_durability<25||!c.Stamina.TryPay(p,StaminaCost)){Stop();c.Messages.Show(p,"Bring the Thunder requires "+(StaminaCost*StormDamage.CostFactor(p.RightItem?.m_quality??7))+" stamina and 25 durability.");return true;}
-token.m_durability-=25;c.Cooldowns.Start("mjolnir.godblast",900);end=-1;token=null;tail=UnityEngine.Time.time+3;StormModel79.ChargeGlow(0);
+token.m_durability-=25;c.Cooldowns.Start("mjolnir.godblast",900);end=-1;token=null;tail=UnityEngine.Time.time+3;StormModel.ChargeGlow(0);
 center=p.transform.position;
 // Each hostile within DamageRadius of the release point takes 1250 × DamageFactor lightning
 // damage, directed away from the center.

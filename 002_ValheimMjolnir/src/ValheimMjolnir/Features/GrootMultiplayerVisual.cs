@@ -112,7 +112,7 @@ using UnityEngine;
             try
             {
                 GameObject roots = new GameObject("Root Staff remote tumbling roots"); roots.transform.SetParent(root.transform, false);
-                StormModel79.BuildRootShot(roots);
+                StormModel.BuildRootShot(roots);
                 // Gravity is clamped to 0..1 and acts as a multiplier on 9.81 in GrootRemoteShot.
                 GrootRemoteShot s = root.AddComponent<GrootRemoteShot>(); s.Visual = roots.transform; s.Velocity = b; s.Gravity = Mathf.Clamp(extra.y, 0f, 1f);
                 GrootShotFeedback.LaunchVisual(root, a, b.normalized); GrootShotFeedback.Sound(a, false);

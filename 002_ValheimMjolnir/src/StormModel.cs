@@ -16,13 +16,13 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 
-/* 79.0.0.1A restored supplied Stormbreaker mesh with five original material groups. */
-internal static class StormModel79 {
+/* Restored supplied Stormbreaker mesh with five original material groups. */
+internal static class StormModel {
     /// <summary>
     /// Material group names in submesh order. Each name also prefixes the group's texture
     /// resources, and the parallel arrays below use the same index.
     /// </summary>
-    static readonly string[] stormNames79 = {
+    static readonly string[] stormNames = {
         "Blade_steel",
         "Hammer_steel_inlays",
         "Polished_silver",
@@ -30,30 +30,30 @@ internal static class StormModel79 {
         "Pommel_engraving"
     };
     /// <summary>
-    /// Per-group metallic values, from 0 to 1. StormSurface79 writes them both to shader floats and
+    /// Per-group metallic values, from 0 to 1. StormSurface writes them both to shader floats and
     /// to a small mask texture.
     /// </summary>
-    static readonly float[] stormMetal79 = { 0.64f, 0.62f, 0.84f, 0f, 0.65f };
+    static readonly float[] stormMetal = { 0.64f, 0.62f, 0.84f, 0f, 0.65f };
     /// <summary>
     /// Per-group smoothness values, stored the same way as the metallic values but in the mask's
     /// alpha channel.
     /// </summary>
-    static readonly float[] stormSmooth79 = { 0.62f, 0.65f, 0.88f, 0.40f, 0.66f };
+    static readonly float[] stormSmooth = { 0.62f, 0.65f, 0.88f, 0.40f, 0.66f };
     /// <summary>
     /// Groups 0, 1 and 4 load an emission texture. ChargeGlow brightens exactly these indices.
     /// </summary>
-    static readonly bool[] stormGlow79 = { true, true, false, false, true };
+    static readonly bool[] stormGlow = { true, true, false, false, true };
     /// <summary>
     /// Shared source material, set by each entry point just before loading. Its shader is inherited
     /// by every surface created while it is set.
     /// </summary>
     static Material donorMaterial;
     /// <summary>
-    /// Filled together with stormMats79 on the first BuildStorm79 call and reused by every later
+    /// Filled together with stormMats on the first BuildStorm call and reused by every later
     /// call.
     /// </summary>
-    static Mesh stormMesh79;
-    static Material[] stormMats79;
+    static Mesh stormMesh;
+    static Material[] stormMats;
     static Mesh rootShotMesh;
 
     /// <summary>
@@ -62,9 +62,9 @@ internal static class StormModel79 {
     /// load this does nothing.
     /// </summary>
     internal static void ChargeGlow(float t) {
-        if (stormMats79 == null) return;
+        if (stormMats == null) return;
         foreach (int i in new[] { 0, 1, 4 }) {
-            Material m = stormMats79[i];
+            Material m = stormMats[i];
             if (m != null && m.HasProperty("_EmissionColor"))
                 m.SetColor("_EmissionColor", Color.white * (1.25f + 3.75f * t));
         }
@@ -75,8 +75,8 @@ internal static class StormModel79 {
     /// RGBA bytes with nothing after them. It returns a mipmapped sRGB texture that repeats when
     /// wrapped.
     /// </summary>
-    static Texture2D StormTexture79(string name) {
-        using (Stream s = typeof(StormModel79).Assembly.GetManifestResourceStream("Storm79." + name + ".rgba.gz")) {
+    static Texture2D StormTexture(string name) {
+        using (Stream s = typeof(StormModel).Assembly.GetManifestResourceStream("Storm79." + name + ".rgba.gz")) {
             if (s == null) throw new InvalidDataException("Missing Stormcaller texture: " + name);
             using (GZipStream z = new GZipStream(s, CompressionMode.Decompress))
             using (BinaryReader r = new BinaryReader(z)) {
@@ -112,7 +112,7 @@ internal static class StormModel79 {
     /// Sets a float only when the shader has the property, so one routine serves shaders with
     /// different property sets.
     /// </summary>
-    static void StormFloat79(Material m, string name, float value) {
+    static void StormFloat(Material m, string name, float value) {
         if (m.HasProperty(name)) m.SetFloat(name, value);
     }
 
@@ -121,7 +121,7 @@ internal static class StormModel79 {
     /// tiling and offset. It returns whether any slot matched, which callers use to detect whether
     /// the shader supports a map type.
     /// </summary>
-    static bool StormMap79(Material m, Texture tex, params string[] names) {
+    static bool StormMap(Material m, Texture tex, params string[] names) {
         bool any = false;
         foreach (string n in names) {
             if (!m.HasProperty(n)) continue;
@@ -138,7 +138,7 @@ internal static class StormModel79 {
     /// render. If that shader has neither main-texture slot, the clone is swapped for a Standard
     /// shader material.
     /// </summary>
-    static Material StormSurface79(int i) {
+    static Material StormSurface(int i) {
         Material m = new Material(donorMaterial);
         if (!m.HasProperty("_MainTex") && !m.HasProperty("_BaseMap")) {
             Shader standard = Shader.Find("Standard");
@@ -149,11 +149,11 @@ internal static class StormModel79 {
             UnityEngine.Object.Destroy(m);
             m = new Material(standard);
         }
-        m.name = "Stormbreaker79 " + stormNames79[i];
-        StormMap79(m, StormTexture79(stormNames79[i] + "_base"), "_MainTex", "_BaseMap");
+        m.name = "Stormbreaker79 " + stormNames[i];
+        StormMap(m, StormTexture(stormNames[i] + "_base"), "_MainTex", "_BaseMap");
         // Clears every inherited map slot first, so no host normal, mask or emission texture
         // bleeds into the new surface.
-        StormMap79(m, null, "_BumpMap", "_NormalMap", "_MetallicGlossMap", "_MaskMap", "_EmissiveTex", "_EmissionMap");
+        StormMap(m, null, "_BumpMap", "_NormalMap", "_MetallicGlossMap", "_MaskMap", "_EmissiveTex", "_EmissionMap");
         // Turns off inherited feature and transparency keywords. Only the keywords re-enabled
         // below stay active.
         foreach (string k in new[] { "_NORMALMAP", "_METALLICGLOSSMAP", "_SMOOTHNESS_TEXTURE_ALBEDO_CHANNEL_A", "_EMISSION",
@@ -162,49 +162,49 @@ internal static class StormModel79 {
             m.DisableKeyword(k);
         foreach (string k in new[] { "_Color", "_BaseColor" })
             if (m.HasProperty(k)) m.SetColor(k, Color.white);
-        StormFloat79(m, "_Metallic", stormMetal79[i]);
-        StormFloat79(m, "_Glossiness", stormSmooth79[i]);
-        StormFloat79(m, "_Smoothness", stormSmooth79[i]);
-        StormFloat79(m, "_SpecularHighlights", 1f);
-        StormFloat79(m, "_GlossyReflections", 1f);
+        StormFloat(m, "_Metallic", stormMetal[i]);
+        StormFloat(m, "_Glossiness", stormSmooth[i]);
+        StormFloat(m, "_Smoothness", stormSmooth[i]);
+        StormFloat(m, "_SpecularHighlights", 1f);
+        StormFloat(m, "_GlossyReflections", 1f);
         // These values together force an opaque, depth-writing, back-face-culled surface whatever
         // blend mode the donor used.
-        StormFloat79(m, "_Mode", 0f);
-        StormFloat79(m, "_Surface", 0f);
-        StormFloat79(m, "_Blend", 0f);
-        StormFloat79(m, "_AlphaClip", 0f);
-        StormFloat79(m, "_SrcBlend", (float)BlendMode.One);
-        StormFloat79(m, "_DstBlend", (float)BlendMode.Zero);
-        StormFloat79(m, "_ZWrite", 1f);
-        StormFloat79(m, "_Cull", 2f);
+        StormFloat(m, "_Mode", 0f);
+        StormFloat(m, "_Surface", 0f);
+        StormFloat(m, "_Blend", 0f);
+        StormFloat(m, "_AlphaClip", 0f);
+        StormFloat(m, "_SrcBlend", (float)BlendMode.One);
+        StormFloat(m, "_DstBlend", (float)BlendMode.Zero);
+        StormFloat(m, "_ZWrite", 1f);
+        StormFloat(m, "_Cull", 2f);
         m.SetOverrideTag("RenderType", "Opaque");
         m.renderQueue = 2000;
         // A 2x2 linear mask with metal in RGB and smoothness in alpha. For group 0, 0.64*255
         // rounds to 163 and 0.62*255 rounds to 158.
         Texture2D scalar = new Texture2D(2, 2, TextureFormat.RGBA32, false, true);
-        byte metal = (byte)Mathf.RoundToInt(stormMetal79[i] * 255f);
-        byte smooth = (byte)Mathf.RoundToInt(stormSmooth79[i] * 255f);
+        byte metal = (byte)Mathf.RoundToInt(stormMetal[i] * 255f);
+        byte smooth = (byte)Mathf.RoundToInt(stormSmooth[i] * 255f);
         Color32 pixel = new Color32(metal, metal, metal, smooth);
         scalar.SetPixels32(new[] { pixel, pixel, pixel, pixel });
         scalar.Apply();
         // The mask keyword and its scale are enabled only when the shader actually has a mask
         // slot. Otherwise the plain float values written above still apply.
-        if (StormMap79(m, scalar, "_MetallicGlossMap", "_MaskMap")) {
+        if (StormMap(m, scalar, "_MetallicGlossMap", "_MaskMap")) {
             m.EnableKeyword("_METALLICGLOSSMAP");
-            StormFloat79(m, "_GlossMapScale", 1f);
-            StormFloat79(m, "_SmoothnessTextureChannel", 0f);
+            StormFloat(m, "_GlossMapScale", 1f);
+            StormFloat(m, "_SmoothnessTextureChannel", 0f);
         }
         // Emission starts black, so the groups that do not glow stay unlit.
         if (m.HasProperty("_EmissionColor")) m.SetColor("_EmissionColor", Color.black);
-        if (stormGlow79[i]) {
-            Texture2D e = StormTexture79(stormNames79[i] + "_emission");
+        if (stormGlow[i]) {
+            Texture2D e = StormTexture(stormNames[i] + "_emission");
             // If the shader has no emission slot, the glow group is left with only its base
             // texture and a warning is logged.
-            if (StormMap79(m, e, "_EmissionMap", "_EmissiveTex")) {
+            if (StormMap(m, e, "_EmissionMap", "_EmissiveTex")) {
                 if (m.HasProperty("_EmissionColor")) m.SetColor("_EmissionColor", Color.white * 1.25f);
                 m.EnableKeyword("_EMISSION");
             } else {
-                Debug.LogWarning("79 shader has no emission map for " + stormNames79[i] + "; colored albedo remains visible");
+                Debug.LogWarning("79 shader has no emission map for " + stormNames[i] + "; colored albedo remains visible");
             }
         }
         return m;
@@ -214,9 +214,9 @@ internal static class StormModel79 {
     /// On first use this parses the packed mesh and builds all five materials, then caches them.
     /// Every call adds a child renderer under parent that shares the cached mesh and materials.
     /// </summary>
-    internal static void BuildStorm79(Transform parent) {
-        if (stormMesh79 == null || stormMats79 == null) {
-            using (Stream s = typeof(StormModel79).Assembly.GetManifestResourceStream("Stormbreaker79.bin")) {
+    internal static void BuildStorm(Transform parent) {
+        if (stormMesh == null || stormMats == null) {
+            using (Stream s = typeof(StormModel).Assembly.GetManifestResourceStream("Stormbreaker79.bin")) {
                 if (s == null) throw new InvalidDataException("Missing Stormbreaker79.bin");
                 using (BinaryReader r = new BinaryReader(s)) {
                     // The resource must start with this fixed Int32 tag. It is followed by the
@@ -226,7 +226,7 @@ internal static class StormModel79 {
                     int vc = r.ReadInt32(), mats = r.ReadInt32();
                     // The group count must equal the five material names, so submesh i always
                     // pairs with material i.
-                    if (vc < 3 || vc > 200000 || mats != stormNames79.Length)
+                    if (vc < 3 || vc > 200000 || mats != stormNames.Length)
                         throw new InvalidDataException("Invalid Stormbreaker79 counts");
                     Vector3[] verts = new Vector3[vc], normals = new Vector3[vc]; Vector2[] uv = new Vector2[vc];
                     for (int i = 0; i < vc; i++) {
@@ -261,12 +261,12 @@ internal static class StormModel79 {
                     // Tangents are recalculated after the triangles and UVs exist. Normal-mapped
                     // shaders need them.
                     mesh.RecalculateTangents();
-                    Material[] ms = new Material[stormNames79.Length];
-                    for (int i = 0; i < ms.Length; i++) ms[i] = StormSurface79(i);
+                    Material[] ms = new Material[stormNames.Length];
+                    for (int i = 0; i < ms.Length; i++) ms[i] = StormSurface(i);
                     // The caches are written only after every material is built, so an exception
                     // leaves them null and the next call tries the whole load again.
-                    stormMesh79 = mesh;
-                    stormMats79 = ms;
+                    stormMesh = mesh;
+                    stormMats = ms;
                     UnityEngine.Debug.Log("79 textured Stormcaller loaded: " + mesh.vertexCount + " vertices, 5 materials, shader " + ms[0].shader.name);
                 }
             }
@@ -275,8 +275,8 @@ internal static class StormModel79 {
         visual.layer = parent.gameObject.layer;
         visual.transform.SetParent(parent, false);
         MeshFilter visualFilter = visual.AddComponent<MeshFilter>();
-        visualFilter.sharedMesh = stormMesh79;
-        visual.AddComponent<MeshRenderer>().sharedMaterials = stormMats79;
+        visualFilter.sharedMesh = stormMesh;
+        visual.AddComponent<MeshRenderer>().sharedMaterials = stormMats;
         try {
             // The crown preparation runs on the new filter. A failure there is logged and does not
             // stop the visual from being built.
@@ -306,10 +306,10 @@ internal static class StormModel79 {
             if (donorMaterial == null) return;
             GameObject go = new GameObject("Stormbreaker79Visual");
             go.transform.SetParent(f.transform, false);
-            BuildStorm79(go.transform);
+            BuildStorm(go.transform);
             child = go.transform;
             Bounds src = f.sharedMesh.bounds;
-            Bounds model = stormMesh79.bounds;
+            Bounds model = stormMesh.bounds;
             // Picks the longest bounds axis: x is 0, y is 1 and z is 2, and the later axis wins
             // ties.
             int axis = src.size.x > src.size.y ? (src.size.x > src.size.z ? 0 : 2) : (src.size.y > src.size.z ? 1 : 2);
@@ -346,7 +346,7 @@ internal static class StormModel79 {
             if (t.name.StartsWith("ReforgedRune74_")) t.gameObject.SetActive(false);
     }
 
-    static void CopyPose78D(Transform target, Transform source) {
+    static void CopyPose(Transform target, Transform source) {
         target.localPosition = source.localPosition;
         target.localRotation = source.localRotation;
         target.localScale = source.localScale;
@@ -357,7 +357,7 @@ internal static class StormModel79 {
     /// its local pose. If the source has no such marker, the target's marker is removed
     /// immediately.
     /// </summary>
-    static void CopyMarker78D(Transform target, Transform source, string name) {
+    static void CopyMarker(Transform target, Transform source, string name) {
         Transform s = source.Find(name);
         Transform t = target.Find(name);
         if (s == null) {
@@ -369,25 +369,25 @@ internal static class StormModel79 {
             t = go.transform;
             t.SetParent(target, false);
         }
-        CopyPose78D(t, s);
+        CopyPose(t, s);
     }
 
     /// <summary>
     /// Unit vector along axis n, where n is 0, 1 or 2.
     /// </summary>
-    static Vector3 Axis78D(int n) { Vector3 v = Vector3.zero; v[n] = 1; return v; }
+    static Vector3 Axis(int n) { Vector3 v = Vector3.zero; v[n] = 1; return v; }
 
     /// <summary>
     /// Spread along the width axis of the points at or beyond cutoff, on the high or low side of
     /// the length axis. It returns 0 when no point falls in that slice.
     /// </summary>
-    static float EndWidth78D(List<Vector3> points, int axis, int width, float cutoff, bool high) {
+    static float EndWidth(List<Vector3> points, int axis, int width, float cutoff, bool high) {
         Vector3[] vertices = points.Where(v => high ? v[axis] >= cutoff : v[axis] <= cutoff).ToArray();
         return vertices.Length > 0 ? vertices.Max(v => v[width]) - vertices.Min(v => v[width]) : 0f;
     }
 
     /* Native geometry-driven Battleaxe attach basis with one unified scale. */
-    internal static void BuildNativeStorm78D(GameObject clone, GameObject donor) {
+    internal static void BuildNativeStorm(GameObject clone, GameObject donor) {
         // Fits the hammer into a cloned item's attachment by measuring the host's geometry in that
         // attachment's local space.
         Transform cloneAttach = clone.transform.Find("attach") ?? clone.transform.Find("attach_skin");
@@ -420,10 +420,10 @@ internal static class StormModel79 {
         float L = span[length];
         if (L < 0.001f) throw new Exception("Invalid Battleaxe length");
         /* Measure both ends before choosing the head direction: the wider end holds the head. */
-        bool headPositive = EndWidth78D(estimate, length, width, hi[length] - 0.30f * L, true)
-                         >= EndWidth78D(estimate, length, width, lo[length] + 0.30f * L, false);
-        Vector3 headAxis = Axis78D(length) * (headPositive ? 1 : -1);
-        Vector3 faceAxis = Axis78D(depth);
+        bool headPositive = EndWidth(estimate, length, width, hi[length] - 0.30f * L, true)
+                         >= EndWidth(estimate, length, width, lo[length] + 0.30f * L, false);
+        Vector3 headAxis = Axis(length) * (headPositive ? 1 : -1);
+        Vector3 faceAxis = Axis(depth);
         // Points in the 45% of the length away from the head. Their averaged width and depth
         // coordinates centre the model on the handle rather than on the asymmetric head.
         Vector3[] butt = estimate.Where(v => headPositive ? v[length] < lo[length] + 0.45f * L : v[length] > hi[length] - 0.45f * L).ToArray();
@@ -438,11 +438,11 @@ internal static class StormModel79 {
         // Moves the centre back from the head tip by 0.29490018 per scale unit. With L = 2.119013
         // the scale is 1, so a tip at 1.5 puts the centre at about 1.205.
         center[length] = (headPositive ? hi[length] : lo[length]) - (headPositive ? 1 : -1) * 0.29490018f * scale;
-        CopyPose78D(cloneAttach, donorAttach);
+        CopyPose(cloneAttach, donorAttach);
         /* Copy the host's socket markers for equipping and back stowage. */
-        CopyMarker78D(clone.transform, donor.transform, "equipoffset");
-        CopyMarker78D(clone.transform, donor.transform, "backAttach");
-        CopyMarker78D(cloneAttach, donorAttach, "backAttach");
+        CopyMarker(clone.transform, donor.transform, "equipoffset");
+        CopyMarker(clone.transform, donor.transform, "backAttach");
+        CopyMarker(cloneAttach, donorAttach, "backAttach");
         // Removes the clone's own mesh and renderer with that name, keeping its material as the
         // clone source. DestroyImmediate makes them disappear before the visual is built, not at
         // the end of the frame.
@@ -459,10 +459,10 @@ internal static class StormModel79 {
         // axes are distinct unit axes, so they are perpendicular.
         visual.localRotation = Quaternion.LookRotation(faceAxis, headAxis);
         visual.localScale = new Vector3(thicknessScale, scale, thicknessScale);
-        BuildStorm79(visual);
+        BuildStorm(visual);
     }
 
-    /* 79.0.0.1A custom reforge silhouettes. Native supplied axe geometry, normals and material
+    /* Custom reforge silhouettes. Native supplied axe geometry, normals and material
        groups are preserved; no procedural mesh substitution. */
     static readonly Dictionary<string, PartMesh> partMeshes = new Dictionary<string, PartMesh>();
     static readonly Dictionary<string, Sprite> partIcons = new Dictionary<string, Sprite>();
@@ -483,14 +483,14 @@ internal static class StormModel79 {
         // If the shared materials are not built yet, a throwaway inactive object forces the full
         // hammer load. This requires donorMaterial to be set, and the object is destroyed even if
         // loading fails.
-        if (stormMats79 == null) {
+        if (stormMats == null) {
             /* Build the five shared surface materials first. */
             GameObject source = new GameObject("Storm material source");
             source.SetActive(false);
-            try { BuildStorm79(source.transform); }
+            try { BuildStorm(source.transform); }
             finally { UnityEngine.Object.Destroy(source); }
         }
-        using (Stream s = typeof(StormModel79).Assembly.GetManifestResourceStream("Storm79." + name + ".bin")) {
+        using (Stream s = typeof(StormModel).Assembly.GetManifestResourceStream("Storm79." + name + ".bin")) {
             if (s == null) throw new InvalidDataException("Missing part mesh " + name);
             using (BinaryReader r = new BinaryReader(s)) {
                 if (r.ReadInt32() != 0x534D4231) throw new InvalidDataException("Invalid part mesh header");
@@ -512,7 +512,7 @@ internal static class StormModel79 {
                     int m = r.ReadInt32(), count = r.ReadInt32();
                     // The material index must select one of the loaded shared materials. The
                     // triangle rules match the hammer's.
-                    if (m < 0 || m >= stormMats79.Length || count < 3 || count % 3 != 0 || count > 600000)
+                    if (m < 0 || m >= stormMats.Length || count < 3 || count % 3 != 0 || count > 600000)
                         throw new InvalidDataException("Invalid part material or triangle count");
                     int[] indices = new int[count];
                     for (int j = 0; j < count; j++) {
@@ -521,7 +521,7 @@ internal static class StormModel79 {
                     }
                     mesh.SetTriangles(indices, i);
                     /* Reforge pieces get their own plain surfaces instead of the hammer's materials. */
-                    ms[i] = name == "ReforgeMold" || name == "ReforgeCast" ? ReforgeMaterial(m) : stormMats79[m];
+                    ms[i] = name == "ReforgeMold" || name == "ReforgeCast" ? ReforgeMaterial(m) : stormMats[m];
                 }
                 mesh.RecalculateBounds(); mesh.RecalculateTangents();
                 PartMesh part = new PartMesh { Mesh = mesh, Materials = ms };
@@ -542,7 +542,7 @@ internal static class StormModel79 {
     static Material ReforgeMaterial(int i) {
         if (reforgeMats[i] != null) return reforgeMats[i];
         /* Clone a loaded material so the shader is always renderable. */
-        Material source = (stormMats79 != null ? stormMats79[2] : null);
+        Material source = (stormMats != null ? stormMats[2] : null);
         if (source == null || source.shader == null) source = donorMaterial;
         if (source == null || source.shader == null) throw new InvalidOperationException("No loaded reforge donor material");
         Material m = new Material(source);
@@ -555,17 +555,17 @@ internal static class StormModel79 {
             new Color32(53, 65, 68, 255)
         };
         // A white main texture lets the color tint alone decide how the surface looks.
-        StormMap79(m, Texture2D.whiteTexture, "_MainTex", "_BaseMap");
-        StormMap79(m, null, "_BumpMap", "_NormalMap", "_MetallicGlossMap", "_MaskMap", "_EmissiveTex", "_EmissionMap");
+        StormMap(m, Texture2D.whiteTexture, "_MainTex", "_BaseMap");
+        StormMap(m, null, "_BumpMap", "_NormalMap", "_MetallicGlossMap", "_MaskMap", "_EmissiveTex", "_EmissionMap");
         foreach (string k in new[] { "_NORMALMAP", "_METALLICGLOSSMAP", "_EMISSION", "_ALPHATEST_ON", "_ALPHABLEND_ON", "_ALPHAPREMULTIPLY_ON", "_SURFACE_TYPE_TRANSPARENT" })
             m.DisableKeyword(k);
         foreach (string k in new[] { "_Color", "_BaseColor" }) if (m.HasProperty(k)) m.SetColor(k, colors[i]);
-        StormFloat79(m, "_Metallic", 0f); StormFloat79(m, "_Glossiness", i == 3 ? 0.25f : 0.08f); StormFloat79(m, "_Smoothness", i == 3 ? 0.25f : 0.08f);
+        StormFloat(m, "_Metallic", 0f); StormFloat(m, "_Glossiness", i == 3 ? 0.25f : 0.08f); StormFloat(m, "_Smoothness", i == 3 ? 0.25f : 0.08f);
         if (m.HasProperty("_EmissionColor")) m.SetColor("_EmissionColor", Color.black);
         // Emission is added only when the shader supports it. The white map makes the whole
         // surface emit the fixed blue color.
         if (i == 3 && m.HasProperty("_EmissionColor")) {
-            StormMap79(m, Texture2D.whiteTexture, "_EmissionMap", "_EmissiveTex");
+            StormMap(m, Texture2D.whiteTexture, "_EmissionMap", "_EmissiveTex");
             m.EnableKeyword("_EMISSION"); m.SetColor("_EmissionColor", new Color(0.035f, 0.38f, 0.75f));
         }
         Debug.Log("[REFORGE][MATERIAL] group=" + i + " cloned=" + source.name + " shader=" + m.shader.name);
@@ -621,7 +621,7 @@ internal static class StormModel79 {
     internal static Sprite PartIcon(string name) {
         Sprite s;
         if (partIcons.TryGetValue(name, out s) && s != null) return s;
-        using (Stream st = typeof(StormModel79).Assembly.GetManifestResourceStream("Storm79." + name + "Icon.rgba")) {
+        using (Stream st = typeof(StormModel).Assembly.GetManifestResourceStream("Storm79." + name + "Icon.rgba")) {
             if (st == null) throw new InvalidDataException("Missing part icon " + name);
             using (BinaryReader r = new BinaryReader(st)) {
                 byte[] data = r.ReadBytes(128 * 128 * 4);
@@ -641,8 +641,8 @@ internal static class StormModel79 {
     /// because group 3 supplies the wood.
     /// </summary>
     internal static void BuildRootSplinter(GameObject g) {
-        if (stormMats79 == null || stormMats79[3] == null) throw new InvalidOperationException("Wood material unavailable");
-        Material wood = stormMats79[3];
+        if (stormMats == null || stormMats[3] == null) throw new InvalidOperationException("Wood material unavailable");
+        Material wood = stormMats[3];
         if (wood.shader == null || !wood.shader.isSupported) throw new InvalidOperationException("Wood shader unavailable");
         if (rootShotMesh == null) {
             // Six rings from bottom to top. The radius swells in the middle and narrows to almost
@@ -721,7 +721,7 @@ internal static class StormModel79 {
         PartMesh part = LoadPart("Groot");
         Bounds src = donor.sharedMesh.bounds, model = part.Mesh.bounds;
         int axis = src.size.x > src.size.y ? (src.size.x > src.size.z ? 0 : 2) : (src.size.y > src.size.z ? 1 : 2);
-        Vector3 up = Axis78D(axis);
+        Vector3 up = Axis(axis);
         Vector3[] verts = donor.sharedMesh.vertices;
         float center = src.center[axis], positiveWidth = 0, negativeWidth = 0;
         foreach (Vector3 v in verts) {
