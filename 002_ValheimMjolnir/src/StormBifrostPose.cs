@@ -202,8 +202,8 @@ internal static class StormbreakerTierRecipeAmount
     static bool Prefix(Piece.Requirement __instance, int __0, ref int __result)
     {
         int marker = __instance.m_amountPerLevel;
-        if (marker == 810001) { __result = __0 <= 7 ? 1 : 0; return false; }
-        if (marker == 820001) { __result = __0 == 8 ? 1 : 0; return false; }
+        if (marker == StormReforgeTrial.FinalBaseMarker) { __result = __0 <= 7 ? 1 : 0; return false; }
+        if (marker == StormReforgeTrial.FinalUpgradeMarker) { __result = __0 == 8 ? 1 : 0; return false; }
         if (marker != 250025 && marker != 250010 && marker != 250005 && marker != 350025 && marker != 350010 && marker != 350005 &&
             marker != 450025 && marker != 450010 && marker != 450005 && marker != 550020 && marker != 550010 && marker != 550005 &&
             marker != 650025 && marker != 650010 && marker != 650005 && marker != 750025 && marker != 750010 && marker != 750005) return true;

@@ -128,7 +128,7 @@ internal static class StormDungeonMoulds
     /// The first mould is certain, the second needs a draw below 50 and the third a draw below 25.
     /// For example, draws 30 and 80 give 1+1+0 = 2.
     /// </summary>
-    internal static int Count(int second, int third) => 1 + (second < 50 ? 1 : 0) + (third < 25 ? 1 : 0);
+    internal static int Count(int second, int third) => 1 + (second < StormReforgeFoundation.SecondChance ? 1 : 0) + (third < StormReforgeFoundation.ThirdChance ? 1 : 0);
 
     private static int Roll(DungeonGenerator d)
     {

@@ -86,7 +86,7 @@ internal static class StormFoundryFuelHover {
 [HarmonyPatch(typeof(InventoryGui), "CanRepair", new Type[]{typeof(ItemDrop.ItemData)})]
 internal static class StormGaldrRepair { static string last; internal static bool Eligible(Player player, ItemDrop.ItemData item) { if(player == null || item?.m_shared == null || !item.m_shared.m_canBeReparied) return false; if(player.NoCostCheat()) return true; CraftingStation st = player.GetCurrentCraftingStation(); return st != null && st.gameObject.name.Replace("(Clone)", "") == "piece_magetable" && st.GetLevel(true) >= 5; } static bool Prefix(ItemDrop.ItemData __0, ref bool __result) { if(StormReforgeTrial.Prefab(__0) != "FIT_Stormcaller") return true; Player player = Player.m_localPlayer; __result = Eligible(player, __0); CraftingStation station = player == null ? null : player.GetCurrentCraftingStation(); string state = "station="+(station==null?"none":station.gameObject.name)+" level="+(station==null?0:station.GetLevel(true))+" required="+5+" eligible="+__result; if(state!=last){last=state;Debug.Log("[REFORGE][REPAIR] "+state);} return false; } }
 [HarmonyPatch(typeof(Recipe), "GetRequiredStationLevel", new Type[]{typeof(int)})]
-internal static class StormFinalStationLevel { static void Postfix(Recipe __instance, ref int __result) { if(StormReforgeTrial.IsFinalRecipe(__instance)) __result = 5; } }
+internal static class StormFinalStationLevel { static void Postfix(Recipe __instance, ref int __result) { if(StormReforgeTrial.IsFinalRecipe(__instance)) __result = StormReforgeFoundation.FinalGaldrLevel; } }
 [HarmonyPatch(typeof(InventoryGui), "AddRecipeToList", new Type[]{typeof(Player), typeof(Recipe), typeof(ItemDrop.ItemData), typeof(bool)})]
 internal static class StormFinalUpgradeRow {
     // Other recipes, or a null item, take the native path. For the final recipe, the row is added
@@ -95,7 +95,7 @@ internal static class StormFinalUpgradeRow {
     static bool Prefix(Player __0, Recipe __1, ItemDrop.ItemData __2) {
         if(!StormReforgeTrial.IsFinalRecipe(__1) || __2 == null) return true;
         if(__0 != null && __2.m_quality == 7 && ValheimMjolnir.Items.MjolnirItemIdentity.IsBoundTo(__2, __0))
-            return __1.m_resources.Any(r => r.m_amountPerLevel == 820001);
+            return __1.m_resources.Any(r => r.m_amountPerLevel == StormReforgeTrial.FinalUpgradeMarker);
         return false;
     }
 }

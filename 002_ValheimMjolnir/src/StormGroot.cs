@@ -259,7 +259,7 @@ internal static class StormUpgradeDiscovery
     /// The final recipe must also carry a resource whose m_amountPerLevel equals the exact value
     /// checked here.
     /// </summary>
-    static bool FinalRecipe(Recipe r){ return r != null && r.m_enabled && StormReforgeTrial.IsFinalRecipe(r) && r.m_resources != null && r.m_resources.Any(x=>x != null && x.m_amountPerLevel == 820001); }
+    static bool FinalRecipe(Recipe r){ return r != null && r.m_enabled && StormReforgeTrial.IsFinalRecipe(r) && r.m_resources != null && r.m_resources.Any(x=>x != null && x.m_amountPerLevel == StormReforgeTrial.FinalUpgradeMarker); }
     static bool Previous(Player p, Recipe r, int target)
     {
         if (!Local(p)) return false;

@@ -374,8 +374,8 @@ internal static class StormReforgeTrial
     /// </summary>
     internal static bool CanCast(Player p)
     {
-        return Local(p) && !Active(p) && !StormRecallMemory.HasStormbreaker(p) && Idle(p) && Station(p, "blackforge", 4) &&
-            StormForgeConversion.Owned(p) != null && Count(((Humanoid)p).GetInventory(), "FIT_Stormcaller_Mould") >= 1 && Count(((Humanoid)p).GetInventory(), "Gold") >= 15;
+        return Local(p) && !Active(p) && !StormRecallMemory.HasStormbreaker(p) && Idle(p) && Station(p, "blackforge", StormReforgeFoundation.CastForgeLevel) &&
+            StormForgeConversion.Owned(p) != null && Count(((Humanoid)p).GetInventory(), "FIT_Stormcaller_Mould") >= 1 && Count(((Humanoid)p).GetInventory(), "Gold") >= StormReforgeFoundation.CastBloodGold;
     }
     /// <summary>
     /// Consumes the hammer, one mould and 15 Gold for a bound Cast, then records the Cast phase.
@@ -391,7 +391,7 @@ internal static class StormReforgeTrial
         }
         var inv = ((Humanoid)p).GetInventory();
         var axe = StormForgeConversion.Owned(p);
-        var gold = Materials(inv, "Gold", 15);
+        var gold = Materials(inv, "Gold", StormReforgeFoundation.CastBloodGold);
         var mould = Materials(inv, "FIT_Stormcaller_Mould", 1);
         if (gold == null || mould == null) return;
         // A new token ties the Cast to this record; the hammer's custom data is kept in Snapshot
@@ -424,7 +424,7 @@ internal static class StormReforgeTrial
     internal static bool CanUpgradeFinal(Player p, ItemDrop.ItemData item)
     {
         if (!(Local(p) && Idle(p) && !p.IsTeleporting() && !Active(p) &&
-            Station(p, "piece_magetable", 5) && FinalRecipe != null && finalDb == ObjectDB.instance)) return false;
+            Station(p, "piece_magetable", StormReforgeFoundation.FinalGaldrLevel) && FinalRecipe != null && finalDb == ObjectDB.instance)) return false;
         // EnsureFinal adds the upgrade-marker requirement only when the Crown Jewel prefab exists,
         // so its absence disables upgrading.
         if (!FinalRecipe.m_resources.Any(r => r.m_amountPerLevel == FinalUpgradeMarker)) return false;
@@ -491,7 +491,7 @@ internal static class StormReforgeTrial
             FinalRecipe.m_enabled = true;
             FinalRecipe.m_craftingStation = station;
             FinalRecipe.m_repairStation = station;
-            FinalRecipe.m_minStationLevel = 5;
+            FinalRecipe.m_minStationLevel = StormReforgeFoundation.FinalGaldrLevel;
             // The head and staff are listed with the base marker; CraftFinal carries out the
             // assembly itself rather than through this requirement list.
             var resources = new List<Piece.Requirement> {
@@ -530,7 +530,7 @@ internal static class StormReforgeTrial
     /// </summary>
     internal static bool CanFinal(Player p)
     {
-        if (!Local(p) || !Idle(p) || !Station(p, "piece_magetable", 5)) return false;
+        if (!Local(p) || !Idle(p) || !Station(p, "piece_magetable", StormReforgeFoundation.FinalGaldrLevel)) return false;
         var r = Read(p);
         return r != null && r.Phase == Head && Find(p, r) != null && StormForgeConversion.Groot(p) != null;
     }
