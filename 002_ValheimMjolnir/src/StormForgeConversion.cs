@@ -270,7 +270,7 @@ static class StormForgeConversion
         // The axe head recipe becomes known once it is enabled and the player carries, or has
         // discovered as a material, any one of its resources, matched by shared name.
         if (known!=null && headRecipe!=null && headRecipe.m_enabled && headRecipe.m_resources.Any(r =>
-            ((Humanoid)p).GetInventory().GetAllItems().Any(i => i.m_shared.m_name == r.m_resItem.m_itemData.m_shared.m_name) ||
+            p.GetInventory().GetAllItems().Any(i => i.m_shared.m_name == r.m_resItem.m_itemData.m_shared.m_name) ||
             (materials != null && materials.Contains(r.m_resItem.m_itemData.m_shared.m_name)))) known.Add("Stormcaller Axe Head");
         // Known recipes form a HashSet, so re-adding on every refresh has no effect.
         if (known != null && recipe.m_enabled && Owned(p) != null) known.Add("Stormcaller");
@@ -284,7 +284,7 @@ static class StormForgeConversion
     /// Finds the first item at exactly quality 6 whose prefab is FIT_Mjolnir and that is identified
     /// as Mjolnir and bound to this player. A level-7 Mjolnir does not qualify.
     /// </summary>
-    internal static ItemDrop.ItemData Owned(Player p) => ((Humanoid)p).GetInventory().GetAllItems().FirstOrDefault(i =>
+    internal static ItemDrop.ItemData Owned(Player p) => p.GetInventory().GetAllItems().FirstOrDefault(i =>
         i.m_quality == 6 && StormReforgeTrial.Prefab(i) == "FIT_Mjolnir" &&
         MjolnirItemIdentity.IsMjolnir(i) && MjolnirItemIdentity.IsBoundTo(i, p));
     /// <summary>
@@ -293,7 +293,7 @@ static class StormForgeConversion
     internal static bool Free(Player p) => p != null && p.NoCostCheat();
     internal static ItemDrop.ItemData Head(Player p)
     {
-        return ((Humanoid)p).GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "FIT_Stormcaller_AxeHead");
+        return p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "FIT_Stormcaller_AxeHead");
     }
     /// <summary>
     /// Only a staff at exactly quality 5 qualifies.
@@ -301,7 +301,7 @@ static class StormForgeConversion
     internal static ItemDrop.ItemData Groot(Player p)
     {
         if (p == null) return null;
-        return ((Humanoid)p).GetInventory().GetAllItems().FirstOrDefault(i =>
+        return p.GetInventory().GetAllItems().FirstOrDefault(i =>
             StormGroot.Is(i) && i.m_quality == 5);
     }
     /// <summary>
@@ -344,7 +344,7 @@ static class StormForgeConversion
         // Except under the no-cost cheat, the player must be at a blackforge station.
         if (!Free(p))
             if (station == null || station.gameObject.name.Replace("(Clone)", "") != "blackforge") return false;
-        var inventory = ((Humanoid)p).GetInventory();
+        var inventory = p.GetInventory();
         var core = Owned(p);
         var head = Head(p);
         var groot = Groot(p);

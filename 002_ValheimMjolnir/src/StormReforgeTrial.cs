@@ -210,11 +210,11 @@ internal static class StormReforgeTrial
     {
         if (!IsPart(i) || string.IsNullOrEmpty(Data(i, OwnerKey))) return true;
         return p != null && Matches(i, p, Read(p)) &&
-            !((Humanoid)p).GetInventory().GetAllItems().Any(x => !ReferenceEquals(x, i) && Matches(x, p, Read(p)));
+            !p.GetInventory().GetAllItems().Any(x => !ReferenceEquals(x, i) && Matches(x, p, Read(p)));
     }
     static ItemDrop.ItemData Find(Player p, Record r)
     {
-        return ((Humanoid)p).GetInventory().GetAllItems().FirstOrDefault(i => Matches(i, p, r));
+        return p.GetInventory().GetAllItems().FirstOrDefault(i => Matches(i, p, r));
     }
     /// <summary>
     /// Builds a fresh single-quality-1 part from the prefab for the record's phase and stamps it
@@ -316,7 +316,7 @@ internal static class StormReforgeTrial
     /// </summary>
     static bool Exchange(Player p, List<Cost> costs, ItemDrop.ItemData output)
     {
-        var inv = ((Humanoid)p).GetInventory();
+        var inv = p.GetInventory();
         if (busy || costs.Any(c => c.Item == null || !inv.GetAllItems().Contains(c.Item) || c.Amount < 1 || c.Item.m_stack < c.Amount)) return false;
         // A partial-stack cost cannot be taken when neither the reflected RemoveItem(item, amount)
         // nor Changed is bound, so the swap is refused before anything moves.
@@ -375,7 +375,7 @@ internal static class StormReforgeTrial
     internal static bool CanCast(Player p)
     {
         return Local(p) && !Active(p) && !StormRecallMemory.HasStormbreaker(p) && Idle(p) && Station(p, "blackforge", StormReforgeFoundation.CastForgeLevel) &&
-            StormForgeConversion.Owned(p) != null && Count(((Humanoid)p).GetInventory(), "FIT_Stormcaller_Mould") >= 1 && Count(((Humanoid)p).GetInventory(), "Gold") >= StormReforgeFoundation.CastBloodGold;
+            StormForgeConversion.Owned(p) != null && Count(p.GetInventory(), "FIT_Stormcaller_Mould") >= 1 && Count(p.GetInventory(), "Gold") >= StormReforgeFoundation.CastBloodGold;
     }
     /// <summary>
     /// Consumes the hammer, one mould and 15 Gold for a bound Cast, then records the Cast phase.
@@ -389,7 +389,7 @@ internal static class StormReforgeTrial
             if (p != null) Tell(p, "Requires Black Forge level 4, an owned level 6 Mjolnir, mould and 15 Bloodgold.");
             return;
         }
-        var inv = ((Humanoid)p).GetInventory();
+        var inv = p.GetInventory();
         var axe = StormForgeConversion.Owned(p);
         var gold = Materials(inv, "Gold", StormReforgeFoundation.CastBloodGold);
         var mould = Materials(inv, "FIT_Stormcaller_Mould", 1);
@@ -430,8 +430,8 @@ internal static class StormReforgeTrial
         if (!FinalRecipe.m_resources.Any(r => r.m_amountPerLevel == FinalUpgradeMarker)) return false;
         return item != null && Prefab(item) == "FIT_Stormcaller" && item.m_quality == 7 &&
             ValheimMjolnir.Items.MjolnirItemIdentity.IsBoundTo(item, p) && !StormRecallMemory.Obsolete(item, p) &&
-            !item.m_customData.ContainsKey("com.jalledex.valheimmjolnir.quarantine") && ((Humanoid)p).GetInventory().GetAllItems().Contains(item) &&
-            Count(((Humanoid)p).GetInventory(), "CrownJewel") >= 1;
+            !item.m_customData.ContainsKey("com.jalledex.valheimmjolnir.quarantine") && p.GetInventory().GetAllItems().Contains(item) &&
+            Count(p.GetInventory(), "CrownJewel") >= 1;
     }
     /// <summary>
     /// Raises a bound quality 7 Stormcaller to quality 8 in place for one Crown Jewel, doubling
@@ -444,9 +444,9 @@ internal static class StormReforgeTrial
             if (p != null) Tell(p, "Requires Galdr Table level 5, your level 1 Stormcaller and one Crown Jewel.");
             return;
         }
-        var costs = Materials(((Humanoid)p).GetInventory(), "CrownJewel", 1);
+        var costs = Materials(p.GetInventory(), "CrownJewel", 1);
         if (costs == null) return;
-        int before = Count(((Humanoid)p).GetInventory(), "CrownJewel");
+        int before = Count(p.GetInventory(), "CrownJewel");
         var identity = ValheimMjolnir.Items.MjolnirItemIdentity.GetId(item);
         if (!Exchange(p, costs, null))
         {
@@ -459,7 +459,7 @@ internal static class StormReforgeTrial
         item.m_durability = Mathf.Min(1100f, item.m_durability * 2f);
         StormRecallMemory.Save(p, item);
         Tell(p, "Stormcaller 2 forged!");
-        Debug.Log("[REFORGE][UPGRADE] quality=8 jewelConsumed=" + (before - Count(((Humanoid)p).GetInventory(), "CrownJewel")) +
+        Debug.Log("[REFORGE][UPGRADE] quality=8 jewelConsumed=" + (before - Count(p.GetInventory(), "CrownJewel")) +
             " identityPreserved=" + (ValheimMjolnir.Items.MjolnirItemIdentity.GetId(item) == identity) + " durability=" + item.m_durability);
     }
     /// <summary>
@@ -512,7 +512,7 @@ internal static class StormReforgeTrial
         {
             // The recipe is added to known recipes by the item's shared name only once the player
             // holds a head or the finished axe.
-            bool award = ((Humanoid)player).GetInventory().GetAllItems().Any(i =>
+            bool award = player.GetInventory().GetAllItems().Any(i =>
                 Prefab(i) == "FIT_Stormcaller_AxeHead" || Prefab(i) == "FIT_Stormcaller");
             if (award)
                 (AccessTools.Field(typeof(Player), "m_knownRecipes")?.GetValue(player) as HashSet<string>)?.Add(FinalRecipe.m_item.m_itemData.m_shared.m_name);
@@ -561,7 +561,7 @@ internal static class StormReforgeTrial
         var resultId = ValheimMjolnir.Items.MjolnirItemIdentity.GetId(weapon);
         // The output is found again in the inventory by its new identity GUID, so the later calls
         // receive the inventory's instance.
-        weapon = ((Humanoid)p).GetInventory().GetAllItems().FirstOrDefault(i => Prefab(i) == "FIT_Stormcaller" && Data(i, "com.jalledex.valheimmjolnir.id") == resultId);
+        weapon = p.GetInventory().GetAllItems().FirstOrDefault(i => Prefab(i) == "FIT_Stormcaller" && Data(i, "com.jalledex.valheimmjolnir.id") == resultId);
         if (weapon == null)
         {
             Tell(p, "Final assembly output could not be verified; check log.");
@@ -573,7 +573,7 @@ internal static class StormReforgeTrial
         Write(p, null);
         var registry = ValheimMjolnir.Gameplay.MjolnirActiveRegistry.Current;
         AccessTools.Method(registry.GetType(), "ClearCurrentReferences").Invoke(registry, null);
-        registry.RegisterInventoryToken(weapon, ((Humanoid)p).GetInventory(), p, true);
+        registry.RegisterInventoryToken(weapon, p.GetInventory(), p, true);
         Tell(p, "Stormcaller forged!");
         Debug.Log("[REFORGE][STAGE] head -> weapon owner=" + PlayerId(p) + " grootQualityConsumed=" + groot.m_quality);
     }
@@ -908,7 +908,7 @@ internal static class StormReforgeTrial
             var part = Part(p, head); if (part == null) return false;
             // If the inventory is full nothing else changes, so the head stays in the slot and
             // collection can be retried.
-            busy = true; try { if (!((Humanoid)p).GetInventory().AddItem(part)) { Tell(p, "Inventory full."); return false; } }
+            busy = true; try { if (!p.GetInventory().AddItem(part)) { Tell(p, "Inventory full."); return false; } }
             finally { busy = false; }
             Write(p, head); ClearNative(s); ReleaseLease(s); Tell(p, "Stormcaller Axe Head recovered from Frost Foundry.");
             Debug.Log("[REFORGE][STAGE] native processing -> head owner=" + PlayerId(p) + " fuelRemaining=" + GetFuel.Invoke(s, null));
@@ -927,7 +927,7 @@ internal static class StormReforgeTrial
         }
         if (Prefab(item) != "FIT_Stormcaller_Cast") return true;
         result = false;
-        if (r == null || r.Phase != Cast || !Matches(item, p, r) || !((Humanoid)p).GetInventory().GetAllItems().Contains(item))
+        if (r == null || r.Phase != Cast || !Matches(item, p, r) || !p.GetInventory().GetAllItems().Contains(item))
         { Tell(p, "Requires your own reforged Stormcaller Cast."); return false; }
         if (string.IsNullOrEmpty(station)) { Tell(p, "Frost Foundry station identity unavailable."); return false; }
         if (!AcquireAuthority(s, p, InsertAction, Marker(p, r))) return false;
@@ -1003,7 +1003,7 @@ internal static class StormReforgeTrial
         if ((d != null || owned != null) && (z == null || !z.IsValid() || !z.IsOwner())) { Tell(p, "Component not locally authoritative."); return true; }
         // The new part is added first; if it does not fit, the record, station and stale copies
         // are left untouched.
-        busy = true; try { if (!((Humanoid)p).GetInventory().AddItem(part)) { Tell(p, "Inventory full."); return true; } }
+        busy = true; try { if (!p.GetInventory().AddItem(part)) { Tell(p, "Inventory full."); return true; } }
         finally { busy = false; }
         // Writing the rotated token is what makes the old copies stop matching, even if they are
         // never found or destroyed.
