@@ -64,7 +64,7 @@ internal static class StormCooldownPersistence {
     /// <summary>
     /// Negative seconds clamp to zero, so a deadline is never earlier than now.
     /// </summary>
-    private static long Deadline(long now, float seconds) { return now + (long)(Math.Max(0D, (double)seconds) * 10000000D); }
+    private static long Deadline(long now, float seconds) { return now + (long)(Math.Max(0D, seconds) * 10000000D); }
     internal static float Remaining(long character, string ability) { return Left(Read(character, ability), Now); }
     /// <summary>
     /// The duration is reported only while the cooldown is running, so an expired record gives 0.

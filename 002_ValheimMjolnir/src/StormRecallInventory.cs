@@ -113,7 +113,7 @@ static class StormRecallInventory
               return;}
           // Exactly one match exists here, so either the drop or the stored item is set. Its
           // network view comes from the drop or the container.
-          var worldItem=worldItems.FirstOrDefault();var storedItem=storedItems.FirstOrDefault();var data=worldItem!=null?worldItem.m_itemData:storedItem.Item;var view=worldItem!=null?worldItem.GetComponent<ZNetView>():((Component)storedItem.Container).GetComponent<ZNetView>();
+          var worldItem=worldItems.FirstOrDefault();var storedItem=storedItems.FirstOrDefault();var data=worldItem!=null?worldItem.m_itemData:storedItem.Item;var view=worldItem!=null?worldItem.GetComponent<ZNetView>():storedItem.Container.GetComponent<ZNetView>();
           // Without a valid, locally owned view the item is not changed here. Recovery goes to
           // RecoverNonlocal, labelled ground or by container name.
           if(view==null||!view.IsValid()||!view.IsOwner()){StormRecallMemory.RecoverNonlocal(p,data,worldItem!=null?"ground":storedItem.Container.name);return;}
@@ -130,7 +130,7 @@ static class StormRecallInventory
           // The source is removed only after a successful add: ground drops through the network
           // scene, stored items from their container. Its position is captured first for the
           // flight effect.
-          Vector3 source=worldItem!=null?worldItem.transform.position:((Component)storedItem.Container).transform.position;if(worldItem!=null)ZNetScene.instance.Destroy(worldItem.gameObject);else storedItem.Inventory.RemoveItem(data);
+          Vector3 source=worldItem!=null?worldItem.transform.position:storedItem.Container.transform.position;if(worldItem!=null)ZNetScene.instance.Destroy(worldItem.gameObject);else storedItem.Inventory.RemoveItem(data);
           // The clone is registered under the player's inventory, saved as the remembered weapon,
           // and flown from the source position.
           registry.RegisterInventoryToken(transferred,inv,p,true);StormRecallMemory.Save(p,transferred);StormRecallMemory.Fly(p,transferred,source);Debug.Log("[Stormcaller][RECALL] authoritative transfer id="+id+" quality="+transferred.m_quality+" durability="+transferred.m_durability);p.Message(MessageHud.MessageType.Center,"Weapon recalled");
