@@ -22,7 +22,7 @@ internal static class StormCooldownPersistence {
     /// A tick is 100 ns, so there are 10,000,000 per second. For example, Until 25,000,000 ticks
     /// after now gives 2.5 s, and a deadline already passed clamps to 0.
     /// </summary>
-    private static float Left(Record r, long now) { return (float)Math.Max(0D, (r.Until - now) / 10000000D); }
+    private static float Left(Record r, long now) { return (float)Math.Max(0D, (r.Until - now) / (double)TimeSpan.TicksPerSecond); }
     private static readonly Dictionary<string, Record> test = new Dictionary<string, Record>();
     private static readonly Dictionary<string, Record> cache = new Dictionary<string, Record>();
     private static int testEpoch = -1;
@@ -64,7 +64,7 @@ internal static class StormCooldownPersistence {
     /// <summary>
     /// Negative seconds clamp to zero, so a deadline is never earlier than now.
     /// </summary>
-    private static long Deadline(long now, float seconds) { return now + (long)(Math.Max(0D, seconds) * 10000000D); }
+    private static long Deadline(long now, float seconds) { return now + (long)(Math.Max(0D, seconds) * TimeSpan.TicksPerSecond); }
     internal static float Remaining(long character, string ability) { return Left(Read(character, ability), Now); }
     /// <summary>
     /// The duration is reported only while the cooldown is running, so an expired record gives 0.
