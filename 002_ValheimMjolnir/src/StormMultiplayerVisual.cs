@@ -185,7 +185,7 @@ try{
 		else if(kind==61&&Vector3.Distance(a,p.transform.position)<8){Transform anchor=StormSpecialFeedback.Anchor(p);if(anchor)StormSpecialFeedback.StaticArcs(anchor,Mathf.Clamp01(b.x),Mathf.Clamp(b.y,.1f,2));}
 		else if(kind==62&&Vector3.Distance(a,p.transform.position)<8){Transform anchor=StormSpecialFeedback.Anchor(p);if(anchor)StormSpecialFeedback.RemoteSlamCharge(sender,anchor,configuration,Mathf.Clamp01(b.x));}
 		else if(kind==63)StormThunderLegacy.RemoteSlamSound(a,configuration);
-		else if((kind==64||kind==65)&&Vector3.Distance(a,p.transform.position)<12)StormMotionAudio.RemoteLoop(sender,p,kind==64,b.x,configuration);
+		else if((kind==Type.Spin||kind==Type.Wind)&&Vector3.Distance(a,p.transform.position)<12)StormMotionAudio.RemoteLoop(sender,p,kind==Type.Spin,b.x,configuration);
 		else if(kind==66&&Vector3.Distance(a,p.transform.position)<12)StormThunderLegacy.RemoteRumble(sender,p,b.x,configuration);
 		else if(kind>=70&&kind<70+nativeFx.Length){string name=nativeFx[kind-70];if(configuration.EnablePowerAudio.Value||!name.StartsWith("sfx_"))MjolnirEffects.TryCreateVanillaEffect(name,a,Quaternion.Euler(b),Mathf.Clamp(extra.y,.1f,14),Mathf.Clamp(extra.z,.1f,14));}
 		else if(kind>=100&&kind<100+nativeFx.Length)MjolnirEffects.TryCreateBossVisual(nativeFx[kind-100],a,Quaternion.Euler(b),configuration,Mathf.Clamp(extra.x,.08f,3),Mathf.Clamp(extra.y,.1f,14),Mathf.Clamp(extra.z,.1f,14));

@@ -57,7 +57,7 @@ internal static class StormSentry {
         if (!v && !c.Cooldowns.IsReady("mjolnir.sentry")) { c.Messages.Show(p, "Thunder Guard on cooldown.", 0L, 0f); return; }
         // Durability is tested first, so a failed durability check never charges stamina; the
         // message scales the base cost of 50 by quality.
-        if (itemData.m_durability < 3f || (!v && !c.Stamina.TryPay(p, StaminaCost))) { c.Messages.Show(p, "Thunder Guard requires " + (50f * StormDamage.CostFactor(itemData.m_quality)) + " stamina and 3 durability.", 0L, 0f); return; }
+        if (itemData.m_durability < 3f || (!v && !c.Stamina.TryPay(p, StaminaCost))) { c.Messages.Show(p, "Thunder Guard requires " + (StaminaCost * StormDamage.CostFactor(itemData.m_quality)) + " stamina and 3 durability.", 0L, 0f); return; }
         // A fresh start reserves the quality-scaled 600-second cooldown now, alongside the
         // 60-second window; a resume only makes sure the next strike is at least 1.5 s away.
         if (!v) { owner = p; token = itemData; end = Time.time + 60f; next = Time.time + 1.5f; sentryCharacter=StormCooldownPersistence.CharacterId(p); sentryEpoch=StormPowerTest.Epoch; sentryCooldown=c.Cooldowns.ScaledDuration(600f,itemData.m_quality); StormCooldownPersistence.Reserve(sentryCharacter,"mjolnir.sentry",sentryCooldown,60f); } else next = Mathf.Max(next, Time.time + 1.5f);
