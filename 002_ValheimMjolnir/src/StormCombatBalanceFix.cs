@@ -334,7 +334,7 @@ internal static class StormCraftSelection
 }
 
 [HarmonyPatch(typeof(InventoryGui), "UpdateRecipe")]
-internal static class StormCraftCardRuneZR
+internal static class StormCraftCardRune
 {
     /// <summary>
     /// Replaces the selected recipe's icon. It returns early on any missing recipe, item, shared
