@@ -7,7 +7,7 @@
  */
 using System;
 using System.Reflection;
-using BaseAiMemberAccess = HarmonyLib.AccessTools;
+using HarmonyLib;
 using ManualLogSource = BepInEx.Logging.ManualLogSource;
 
 namespace ValheimMjolnir.Gameplay;
@@ -49,7 +49,7 @@ internal static class MjolnirNativeAiAccess
     /// <summary>
     /// Puts the creature on alert once it has been frightened.
     /// </summary>
-    private static readonly MethodInfo? AlertMethod = BaseAiMemberAccess.Method(typeof(BaseAI), "SetAlerted", new[] { typeof(bool) });
+    private static readonly MethodInfo? AlertMethod = AccessTools.Method(typeof(BaseAI), "SetAlerted", new[] { typeof(bool) });
     /// <summary>
     /// One argument array, holding true, reused for every reflective alert call.
     /// </summary>
@@ -98,10 +98,10 @@ internal static class MjolnirNativeAiAccess
         try {
             // The field's existence is checked first, so FieldRefAccess is only built for a
             // resolvable name; any exception yields null.
-            FieldInfo field = BaseAiMemberAccess.Field(typeof(TInstance), name);
+            FieldInfo field = AccessTools.Field(typeof(TInstance), name);
             return field == null
                 ? null
-                : BaseAiMemberAccess.FieldRefAccess<TInstance, TField>(name);
+                : AccessTools.FieldRefAccess<TInstance, TField>(name);
         }
         catch (Exception) {
             // A missing field must not break the static initialiser.
