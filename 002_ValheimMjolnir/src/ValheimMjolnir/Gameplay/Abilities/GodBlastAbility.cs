@@ -3,16 +3,8 @@ using System.Collections.Generic;
 using ValheimMjolnir.Core.Gameplay;
 using ValheimMjolnir.Items;
 using ValheimMjolnir.Presentation;
+using UnityEngine;
 using Object = UnityEngine.Object;
-using UnityRaycastHit = UnityEngine.RaycastHit;
-using UnityPhysics = UnityEngine.Physics;
-using UnityQueryTriggerInteraction = UnityEngine.QueryTriggerInteraction;
-using UnityRigidbody = UnityEngine.Rigidbody;
-using UnityVector3 = UnityEngine.Vector3;
-using UnityQuaternion = UnityEngine.Quaternion;
-using UnityColor = UnityEngine.Color;
-using UnityTime = UnityEngine.Time;
-using UnityMath = UnityEngine.Mathf;
 
 namespace ValheimMjolnir.Gameplay.Abilities
 {
@@ -32,7 +24,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
         /// Fixed buffer for the non-allocating cast. A full buffer means hits may have been
         /// dropped, so DamageTick then repeats the cast with SphereCastAll.
         /// </summary>
-        private readonly UnityRaycastHit[] sphereHits = new UnityRaycastHit[32];
+        private readonly RaycastHit[] sphereHits = new RaycastHit[32];
         private Player owner;
         private float chargeStarted;
         private float dischargeEnds;
@@ -112,7 +104,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             // Aim starts at the current look direction, so the per-frame turn limit in UpdateAim
             // has a valid starting point.
             owner = player;
-            chargeStarted = UnityTime.time;
+            chargeStarted = Time.time;
             aim = player.GetLookDir();
             castExternalEmpowerment = 0f;
             charging = true;
@@ -139,7 +131,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             }
             // Stamina is needed only while charging or actively discharging. The lockout costs
             // nothing.
-            if ((charging || (discharging && UnityTime.time < dischargeEnds))
+            if ((charging || (discharging && Time.time < dischargeEnds))
                 && !context.Config.NoStaminaCost.Value
                 && !context.Stamina.CanPay(player, 0.01f))
             {
@@ -157,23 +149,23 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 float maximum = EffectiveMaximum(context, minimum);
                 // The maximum is at least the minimum, which is at least 0.01 s, so the division
                 // is never by zero. For example, a 2 s maximum held for 1 s gives 0.5.
-                charge01 = UnityMath.Clamp01((UnityTime.time - chargeStarted) / maximum);
+                charge01 = Mathf.Clamp01((Time.time - chargeStarted) / maximum);
                 TickChargePresentation(context, player);
                 // Reaching the maximum charge fires automatically, without waiting for Release.
-                if (UnityTime.time - chargeStarted >= maximum)
+                if (Time.time - chargeStarted >= maximum)
                 {
                     Fire(context);
                 }
                 return;
             }
 
-            if (discharging && UnityTime.time < dischargeEnds)
+            if (discharging && Time.time < dischargeEnds)
             {
-                if (UnityTime.time >= nextTick)
+                if (Time.time >= nextTick)
                 {
                     // Ticks follow frames, so there is at most one damage tick per Tick call. The
                     // 0.01 s floor stops a zero or negative interval from being used.
-                    nextTick = UnityTime.time + UnityMath.Max(0.01f, context.Config.GodBlastTickInterval.Value);
+                    nextTick = Time.time + Mathf.Max(0.01f, context.Config.GodBlastTickInterval.Value);
                     DamageTick(context, player);
                 }
                 return;
@@ -185,7 +177,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             {
                 context.Stamina.StopDrain(DrainId);
                 ReleaseChargePresentation();
-                if (UnityTime.time >= lockoutEnds)
+                if (Time.time >= lockoutEnds)
                 {
                     Stop(context);
                 }
@@ -205,7 +197,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             }
 
             // Letting go before the minimum charge cancels with no eitr cost and no cooldown.
-            if (UnityTime.time - chargeStarted < EffectiveMinimum(context))
+            if (Time.time - chargeStarted < EffectiveMinimum(context))
             {
                 Stop(context);
                 return;
@@ -225,7 +217,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 return;
             }
 
-            float cost = UnityMath.Max(0f, context.Config.GodBlastEitrCost.Value);
+            float cost = Mathf.Max(0f, context.Config.GodBlastEitrCost.Value);
             if (cost > 0f && owner.GetEitr() < cost)
             {
                 context.Messages.Show(owner, "$msg_mjolnir_eitr");
@@ -245,17 +237,17 @@ namespace ValheimMjolnir.Gameplay.Abilities
             float minimum = EffectiveMinimum(context);
             float maximum = EffectiveMaximum(context, minimum);
             // charge01 is fixed here at release time and used unchanged by every damage tick.
-            charge01 = UnityMath.Clamp01((UnityTime.time - chargeStarted) / maximum);
+            charge01 = Mathf.Clamp01((Time.time - chargeStarted) / maximum);
             // Discharge lasts from 45% to 100% of the configured duration. For example, 2 s at
             // charge 0.5 gives Lerp(0.9, 2, 0.5) = 1.45 s.
-            dischargeEnds = UnityTime.time + UnityMath.Lerp(
-                UnityMath.Max(0.01f, context.Config.GodBlastDuration.Value) * 0.45f,
-                UnityMath.Max(0.01f, context.Config.GodBlastDuration.Value),
+            dischargeEnds = Time.time + Mathf.Lerp(
+                Mathf.Max(0.01f, context.Config.GodBlastDuration.Value) * 0.45f,
+                Mathf.Max(0.01f, context.Config.GodBlastDuration.Value),
                 charge01);
-            lockoutEnds = dischargeEnds + UnityMath.Max(0f, context.Config.GodBlastPostDischargeSeconds.Value);
+            lockoutEnds = dischargeEnds + Mathf.Max(0f, context.Config.GodBlastPostDischargeSeconds.Value);
             ReleaseChargePresentation();
             // Makes the first damage tick happen on the next Tick.
-            nextTick = UnityTime.time;
+            nextTick = Time.time;
             // The cooldown starts at release, not when charging began.
             context.Cooldowns.Start(Id, context.Config.GodBlastCooldown.Value);
             context.Logger.LogDebug($"Mjolnir God Blast fired at charge {charge01:0.00}; discharge ends at {dischargeEnds:0.00}.");
@@ -275,37 +267,37 @@ namespace ValheimMjolnir.Gameplay.Abilities
         {
             // Range and width shrink at low charge. For example, range 30 gives 13.5 at charge 0
             // and 30 at charge 1, and width 2 gives 0.8 at charge 0.
-            float range = UnityMath.Lerp(
+            float range = Mathf.Lerp(
                 context.Config.GodBlastRange.Value * 0.45f,
                 context.Config.GodBlastRange.Value,
                 charge01);
-            float width = UnityMath.Lerp(
+            float width = Mathf.Lerp(
                 context.Config.GodBlastWidth.Value * 0.4f,
                 context.Config.GodBlastWidth.Value,
                 charge01);
 
-            var start = player.GetCenterPoint() + UnityVector3.up * 0.25f;
+            var start = player.GetCenterPoint() + Vector3.up * 0.25f;
             var end = start + aim * range;
             var hits = sphereHits;
-            int hitCount = UnityPhysics.SphereCastNonAlloc(
+            int hitCount = Physics.SphereCastNonAlloc(
                 start,
                 width,
                 aim,
                 hits,
                 range,
                 BlastLayerMask,
-                UnityQueryTriggerInteraction.Ignore);
+                QueryTriggerInteraction.Ignore);
             // A result count equal to the buffer size may mean truncation, so all hits are fetched
             // again.
             if (hitCount == hits.Length)
             {
-                hits = UnityPhysics.SphereCastAll(
+                hits = Physics.SphereCastAll(
                     start,
                     width,
                     aim,
                     range,
                     BlastLayerMask,
-                    UnityQueryTriggerInteraction.Ignore);
+                    QueryTriggerInteraction.Ignore);
                 hitCount = hits.Length;
                 if (!sphereCastSaturationWarned)
                 {
@@ -327,7 +319,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 {
                     continue;
                 }
-                effectiveRange = UnityMath.Min(effectiveRange, hit.distance);
+                effectiveRange = Mathf.Min(effectiveRange, hit.distance);
             }
             end = start + aim * effectiveRange;
             // Second pass: character hits past the cut are still found here and then rejected by
@@ -366,11 +358,11 @@ namespace ValheimMjolnir.Gameplay.Abilities
                     character,
                     targetCenter,
                     aim,
-                    context.Config.GodBlastDamage.Value * UnityMath.Lerp(0.35f, 1f, charge01) * ExternalDamageMultiplier,
+                    context.Config.GodBlastDamage.Value * Mathf.Lerp(0.35f, 1f, charge01) * ExternalDamageMultiplier,
                     0f,
                     0f,
                     true,
-                    context.Config.GodBlastStagger.Value * UnityMath.Lerp(0.35f, 1f, charge01),
+                    context.Config.GodBlastStagger.Value * Mathf.Lerp(0.35f, 1f, charge01),
                     true);
             }
 
@@ -395,7 +387,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
             // Recoil pushes opposite the aim and grows with charge. Acceleration mode ignores the
             // body's mass.
-            var body = player.GetComponent<UnityRigidbody>();
+            var body = player.GetComponent<Rigidbody>();
             if (body != null)
             {
                 body.AddForce(-aim * context.Config.GodBlastRecoil.Value * charge01, UnityEngine.ForceMode.Acceleration);
@@ -407,7 +399,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                     start,
                     end,
                     context.Config,
-                    UnityMath.Lerp(0.35f, 1f, charge01) * context.Config.GodBlastVfxIntensity.Value * ExternalVfxMultiplier);
+                    Mathf.Lerp(0.35f, 1f, charge01) * context.Config.GodBlastVfxIntensity.Value * ExternalVfxMultiplier);
                 MjolnirEffects.Shake(player.transform.position, 16f, 0.2f * context.Config.GodBlastVfxIntensity.Value * ExternalVfxMultiplier, context.Config);
             }
             catch (Exception exception)
@@ -415,11 +407,11 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 context.Logger.LogWarning($"Mjolnir God Blast presentation failed: {exception}");
             }
         }
-        private UnityVector3 aim;
+        private Vector3 aim;
         private bool charging;
         private bool discharging;
 
-        private static bool IsInitialOverlap(UnityRaycastHit hit)
+        private static bool IsInitialOverlap(RaycastHit hit)
         {
             return hit.distance <= 0f;
         }
@@ -429,7 +421,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             aim = UnityEngine.Vector3.RotateTowards(
                 aim,
                 desired,
-                UnityMath.Deg2Rad * turnRate * deltaTime,
+                Mathf.Deg2Rad * turnRate * deltaTime,
                 0f).normalized;
         }
 
@@ -442,10 +434,10 @@ namespace ValheimMjolnir.Gameplay.Abilities
         /// The 0.0001 floor avoids dividing by zero for a zero-length segment. t is then 0, and the
         /// result is the distance to start.
         /// </summary>
-        private static float DistanceToSegmentSquared(UnityVector3 point, UnityVector3 start, UnityVector3 end)
+        private static float DistanceToSegmentSquared(Vector3 point, Vector3 start, Vector3 end)
         {
             var segment = end - start;
-            float t = UnityMath.Clamp01(UnityVector3.Dot(point - start, segment) / UnityMath.Max(0.0001f, segment.sqrMagnitude));
+            float t = Mathf.Clamp01(Vector3.Dot(point - start, segment) / Mathf.Max(0.0001f, segment.sqrMagnitude));
             return (point - (start + segment * t)).sqrMagnitude;
         }
 
@@ -461,7 +453,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
         /// </summary>
         internal void NotifyIncomingDamage(MjolnirAbilityContext context)
         {
-            if (charging || (discharging && UnityTime.time < dischargeEnds))
+            if (charging || (discharging && Time.time < dischargeEnds))
             {
                 Cancel(context, AbilityCancelReason.IncomingDamage);
             }
@@ -469,12 +461,12 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
         private static float EffectiveMinimum(MjolnirAbilityContext context)
         {
-            return UnityMath.Max(0.01f, context.Config.GodBlastMinimumCharge.Value);
+            return Mathf.Max(0.01f, context.Config.GodBlastMinimumCharge.Value);
         }
 
         private static float EffectiveMaximum(MjolnirAbilityContext context, float minimum)
         {
-            return UnityMath.Max(minimum, context.Config.GodBlastMaximumCharge.Value);
+            return Mathf.Max(minimum, context.Config.GodBlastMaximumCharge.Value);
         }
 
         /// <summary>
@@ -496,9 +488,9 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 charge01);
             chargeHum = MjolnirEffects.EnsureChargeHum(chargeHum, anchor);
             MjolnirEffects.UpdateChargeHum(chargeHum, charge01);
-            if (UnityTime.time >= nextChargeEffect)
+            if (Time.time >= nextChargeEffect)
             {
-                nextChargeEffect = UnityTime.time + UnityMath.Lerp(0.18f, 0.06f, charge01);
+                nextChargeEffect = Time.time + Mathf.Lerp(0.18f, 0.06f, charge01);
                 MjolnirEffects.CreateChargeArc(anchor, context.Config, charge01, true);
             }
         }
@@ -515,7 +507,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
         {
             try
             {
-                return UnityMath.Clamp01(externalEmpowermentConsumer?.Invoke() ?? 0f);
+                return Mathf.Clamp01(externalEmpowermentConsumer?.Invoke() ?? 0f);
             }
             catch (Exception exception)
             {
