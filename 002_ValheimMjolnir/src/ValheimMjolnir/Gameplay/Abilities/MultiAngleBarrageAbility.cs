@@ -219,7 +219,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 actor,
                 BarrageFlightMath.SelectStyle(
                     strikesCompleted,
-                    9,
+                    MultiAngleBarrageMath.StrikeCount,
                     afterDetour: false,
                     previousStyle,
                     UnityEngine.Random.value));
@@ -477,7 +477,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             {
                 MeasuredImpact(context, player, actor, locked, -direction);
                 strikesCompleted++;
-                if (strikesCompleted >= 9)
+                if (strikesCompleted >= MultiAngleBarrageMath.StrikeCount)
                 {
                     Stop(context);
                     return;
@@ -552,7 +552,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
             bool shouldDetour = BarrageFlightMath.ShouldDetour(
                 strikesCompleted,
-                9,
+                MultiAngleBarrageMath.StrikeCount,
                 context.Config.MultiAngleBarrageDetourChance.Value,
                 UnityEngine.Random.value);
             if (shouldDetour && TryBeginDetour(context, player, actor))
@@ -566,7 +566,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 actor,
                 BarrageFlightMath.SelectStyle(
                     strikesCompleted,
-                    9,
+                    MultiAngleBarrageMath.StrikeCount,
                     afterDetour: false,
                     previousStyle,
                     UnityEngine.Random.value));
@@ -747,7 +747,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 actor,
                 BarrageFlightMath.SelectStyle(
                     strikesCompleted,
-                    9,
+                    MultiAngleBarrageMath.StrikeCount,
                     afterDetour: true,
                     previousStyle,
                     UnityEngine.Random.value));
@@ -1072,7 +1072,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
             // An execution needs at least three of the nine hits still unused. With 7 hits done
             // only 2 remain, so none is opened.
-            int remaining = 9 - strikesCompleted;
+            int remaining = MultiAngleBarrageMath.StrikeCount - strikesCompleted;
             if (remaining < 3)
             {
                 return false;
@@ -1123,7 +1123,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
         private bool TryCarryExecutionToNextTarget(MjolnirAbilityContext context,
             Player player, MjolnirWorldActor actor)
         {
-            int remaining = 9 - strikesCompleted;
+            int remaining = MultiAngleBarrageMath.StrikeCount - strikesCompleted;
             if (remaining < 3)
             {
                 return false;
@@ -1348,7 +1348,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
             // Reaching nine hits here aborts with resume. EndFinisher then sees the full count and
             // stops the barrage.
-            if (strikesCompleted >= 9)
+            if (strikesCompleted >= MultiAngleBarrageMath.StrikeCount)
             {
                 AbortFinisher(context, actor, "the sequence ran out of hits");
                 return;
@@ -1673,7 +1673,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             // fresh approach.
             bool locksLive = locked != null && locked && !locked.IsDead() &&
                              player != null && player && MjolnirAbilityCommon.IsHostile(player, locked);
-            if (strikesCompleted >= 9)
+            if (strikesCompleted >= MultiAngleBarrageMath.StrikeCount)
             {
                 Stop(context);
             }
@@ -1697,7 +1697,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                     actor,
                     BarrageFlightMath.SelectStyle(
                         strikesCompleted,
-                        9,
+                        MultiAngleBarrageMath.StrikeCount,
                         afterDetour: false,
                         previousStyle,
                         UnityEngine.Random.value));
@@ -1888,7 +1888,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
         {
             // Tries the nine angles in order and keeps the first one the actor accepts as a
             // control target. The barrage then starts its rotation from that index.
-            for (int offset = 0; offset < 9; offset++)
+            for (int offset = 0; offset < MultiAngleBarrageMath.StrikeCount; offset++)
             {
                 Vector3 direction = DirectionAt(offset);
                 Vector3 origin = AttackOrigin(context, lastTargetCenter, direction, actor.Position);
@@ -2003,7 +2003,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
         private bool TryContinueAgainstNextTarget(MjolnirAbilityContext context,
             Player player, MjolnirWorldActor actor)
         {
-            if (strikesCompleted >= 9)
+            if (strikesCompleted >= MultiAngleBarrageMath.StrikeCount)
             {
                 return false;
             }
@@ -2051,13 +2051,13 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 actor,
                 BarrageFlightMath.SelectStyle(
                     strikesCompleted,
-                    9,
+                    MultiAngleBarrageMath.StrikeCount,
                     afterDetour: false,
                     previousStyle,
                     UnityEngine.Random.value));
             int remaining = Mathf.Max(
                 0,
-                9 - strikesCompleted);
+                MultiAngleBarrageMath.StrikeCount - strikesCompleted);
             context.Logger.LogDebug(
                 "Mjolnir barrage retargeted " + next.name + " with " + remaining + " strike(s) remaining.");
             return true;
@@ -2087,7 +2087,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             // Starting at 4, the fifth strike uses 8 and the sixth wraps to 0, so nine strikes use
             // each angle once. strikesCompleted is not reset on a retarget, so the rotation and
             // the nine-hit budget carry across targets.
-            return DirectionAt((firstAngleIndex + strikesCompleted) % 9);
+            return DirectionAt((firstAngleIndex + strikesCompleted) % MultiAngleBarrageMath.StrikeCount);
         }
 
         private Vector3 DirectionAt(int index)
