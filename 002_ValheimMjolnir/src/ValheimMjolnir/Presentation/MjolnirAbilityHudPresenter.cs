@@ -97,11 +97,11 @@ internal sealed class MjolnirAbilityHudPresenter : MonoBehaviour
     private readonly Vector3[] minimapCorners = new Vector3[4];
     // Invariant: rows beyond cooldownRows are stale; EVERY consumer must loop
     // to cooldownRows — the size-5 arrays exist only for allocation-free reuse.
-    private readonly string[] cooldownNames = new string[5];
-    private readonly string[] cooldownTimes = new string[5];
-    private readonly string[] cooldownIdShown = new string[5];
-    private readonly int[] cooldownTenthsShown = new int[5];
-    private readonly float[] cooldownFractions = new float[5];
+    private readonly string[] cooldownNames = new string[MaximumCooldownRows];
+    private readonly string[] cooldownTimes = new string[MaximumCooldownRows];
+    private readonly string[] cooldownIdShown = new string[MaximumCooldownRows];
+    private readonly int[] cooldownTenthsShown = new int[MaximumCooldownRows];
+    private readonly float[] cooldownFractions = new float[MaximumCooldownRows];
     /// <summary>
     /// Cached minimap transform and its canvas, filled lazily by ResolveMinimapRoot.
     /// </summary>
