@@ -21,17 +21,17 @@ namespace ValheimMjolnir.Configuration
             bool removedLegacy = RemoveRetiredEntry(config, "Networking", "ProtocolStrict", true) | RemoveRetiredEntry(config, "Networking", "SnapshotRate", 12) | RemoveRetiredEntry(config, "Terrain", "PermanentCraters", false) | RemoveRetiredEntry(config, "Lightning", "ChainRadius", 12f) | RemoveRetiredEntry(config, "Lightning", "MaximumChainTargets", 5) | RemoveRetiredEntry(config, "Lightning", "ChainDamageMultiplier", 0.72f) | RemoveRetiredEntry(config, "Lightning", "StaggerMultiplier", 1.2f) | RemoveRetiredEntry(config, "Lightning", "WetWeatherDamageMultiplier", 1.25f) | RemoveRetiredEntry(config, "GodOfThunder", "MinimumSeconds", 8f) | RemoveRetiredEntry(config, "GodOfThunder", "MaximumSeconds", 22f) | RemoveRetiredEntry(config, "Throwing", "Speed", 36f) | RemoveRetiredEntry(config, "Throwing", "AutoRecallSeconds", 5f) | RemoveRetiredEntry(config, "Recall", "MaximumSpeed", 52f) | RemoveRetiredEntry(config, "Recall", "Acceleration", 55f) | RemoveRetiredEntry(config, "HUD", "ShowHammerDistance", true) | RemoveRetiredEntry(config, "MultiAngleBarrage", "ReturnOnEnd", true) | RemoveRetiredEntry(config, "MultiAngleBarrage", "AttackRadius", 5.75f) | RemoveRetiredEntry(config, "FlightTrail", "Enabled", true) | RemoveRetiredEntry(config, "FlightTrail", "Intensity", 1f) | RemoveRetiredEntry(config, "FlightTrail", "SpawnsPerSecond", 14f) | RemoveRetiredEntry(config, "FlightTrail", "MaximumArcs", 48) | RemoveRetiredEntry(config, "FlightTrail", "MaximumLights", 3) | RemoveRetiredEntry(config, "FlightTrail", "LightIntensity", 1f) | RemoveRetiredEntry(config, "FlightTrail", "LifetimeSeconds", 0.45f) | RemoveRetiredEntry(config, "FlightTrail", "Quality", LightningTrailQuality.Medium) | RemoveRetiredEntry(config, "LightningTrail", "SpawnsPerSecond", 14f) | RemoveRetiredEntry(config, "LightningTrail", "HaloIntensity", 1f) | RemoveRetiredEntry(config, "AssistedLeap", "ForwardSpeed", 17f) | RemoveRetiredEntry(config, "AssistedLeap", "UpwardSpeed", 13f) | RemoveRetiredEntry(config, "Cyclone", "InnerRadius", 4f) | RemoveRetiredEntry(config, "Cyclone", "VerticalAmplitude", 2.2f) | RemoveRetiredEntry(config, "Cyclone", "Tilt", 0.35f) | RemoveRetiredEntry(config, "Cyclone", "PerTargetCooldownSeconds", 0.55f) | RemoveRetiredEntry(config, "Cyclone", "MaximumSeconds", 10f) | RemoveRetiredEntry(config, "Cyclone", "Retarget", true) | RemoveRetiredEntry(config, "Cyclone", "CentreGlideSpeed", 14f) | RemoveRetiredEntry(config, "Cyclone", "ArcIntervalSeconds", 0.7f) | RemoveRetiredEntry(config, "Cyclone", "ArcTargets", 2) | RemoveRetiredEntry(config, "Cyclone", "ArcDamage", 35f) | RemoveRetiredEntry(config, "Cyclone", "ArcStagger", 20f) | RemoveRetiredEntry(config, "Cyclone", "PullSpeed", 7f) | RemoveRetiredEntry(config, "Cyclone", "CollapseSeconds", 0.35f) | RemoveRetiredEntry(config, "Cyclone", "FinisherRadius", 8f) | RemoveRetiredEntry(config, "Cyclone", "FinisherDamage", 130f) | RemoveRetiredEntry(config, "Cyclone", "FinisherStagger", 90f) | RemoveRetiredEntry(config, "Cyclone", "FinisherKnockback", 140f) | RemoveRetiredEntry(config, "Cyclone", "ReturnOnEnd", true) | RemoveRetiredEntry(config, "LargeEnemyCombo", "OrbitDistance", 5f) | RemoveRetiredEntry(config, "LargeEnemyCombo", "OrbitSeconds", 0.14f) | RemoveRetiredEntry(config, "LargeEnemyCombo", "ScaleThreshold", 1.75f) | RemoveRetiredEntry(config, "LargeEnemyCombo", "FinisherLiftHeight", 28f) | RemoveRetiredEntry(config, "LargeEnemyCombo", "FinisherProbability", 1f) | RemoveRetiredEntry(config, "HUD", "ShowTargetMarkers", true) | RemoveRetiredEntry(config, "HUD", "ShowLandingMarker", true) | RemoveRetiredEntry(config, "Presentation", "CustomModel", true);
             int schema = settings.ConfigSchema.Value;
             // A newer file is neither changed nor saved. Returning false keeps gameplay off.
-            if (schema > 91)
+            if (schema > MjolnirConfig.CurrentSchema)
             {
-                logger.LogError($"Configuration schema {schema} is newer than supported schema {91}. Gameplay is disabled.");
+                logger.LogError($"Configuration schema {schema} is newer than supported schema {MjolnirConfig.CurrentSchema}. Gameplay is disabled.");
                 return false;
             }
             // Each step applies to every schema below its threshold, so an old file passes through
             // all later steps in order. Steps on the same entry chain: hit count 7 at schema 80
             // goes 7→10 (<81), 10→6 (<87), 6→8 (<88), ending at 8.
-            if (schema < 91)
+            if (schema < MjolnirConfig.CurrentSchema)
             {
-                logger.LogInfo($"Migrating configuration schema {schema} to {91}.");
+                logger.LogInfo($"Migrating configuration schema {schema} to {MjolnirConfig.CurrentSchema}.");
                 if (schema < 4)
                 {
                     UpgradeLongRangeAndAreaLightningDefaults(settings);
@@ -142,7 +142,7 @@ namespace ValheimMjolnir.Configuration
                 if (settings.CraftingStation.Value == "Forge") settings.CraftingStation.Value = "forge";
                 // Stamps the schema and saves once. This also writes out the retired-key removals
                 // made above.
-                settings.ConfigSchema.Value = 91; config.Save();
+                settings.ConfigSchema.Value = MjolnirConfig.CurrentSchema; config.Save();
             }
             else if (removedLegacy)
             {
