@@ -54,31 +54,25 @@ namespace ValheimMjolnir.Presentation
         /// </summary>
         internal static void SetBaseIntensity(LightFlicker flicker, float value)
         {
-            AccessTools.FieldRef<LightFlicker, float> reference = BaseIntensity;
-
-            if (reference != null && flicker != null)
+            if (BaseIntensity != null && flicker != null)
             {
-                reference(flicker) = value;
+                BaseIntensity(flicker) = value;
             }
         }
 
         internal static void SetBasePosition(LightFlicker flicker, Vector3 value)
         {
-            AccessTools.FieldRef<LightFlicker, Vector3> reference = BasePosition;
-
-            if (reference != null && flicker != null)
+            if (BasePosition != null && flicker != null)
             {
-                reference(flicker) = value;
+                BasePosition(flicker) = value;
             }
         }
 
         internal static void SetFlickerTime(LightFlicker flicker, float value)
         {
-            AccessTools.FieldRef<LightFlicker, float> reference = FlickerTime;
-
-            if (reference != null && flicker != null)
+            if (FlickerTime != null && flicker != null)
             {
-                reference(flicker) = value;
+                FlickerTime(flicker) = value;
             }
         }
 
@@ -94,26 +88,20 @@ namespace ValheimMjolnir.Presentation
                 return;
             }
 
-            AccessTools.FieldRef<LightLod, float> range_reference = BaseRange;
-
-            if (range_reference != null)
+            if (BaseRange != null)
             {
-                range_reference(lod) = range;
+                BaseRange(lod) = range;
             }
 
-            AccessTools.FieldRef<LightLod, float> shadow_reference = BaseShadowStrength;
-
-            if (shadow_reference != null)
+            if (BaseShadowStrength != null)
             {
-                shadow_reference(lod) = shadowStrength;
+                BaseShadowStrength(lod) = shadowStrength;
             }
         }
 
         internal static void ApplySettings(LightFlicker flicker)
         {
-            Action<LightFlicker> apply = ApplyFlickerSettings;
-
-            if (apply == null || flicker == null)
+            if (ApplyFlickerSettings == null || flicker == null)
             {
                 return;
             }
@@ -121,7 +109,7 @@ namespace ValheimMjolnir.Presentation
             // Any exception from the game's method is swallowed here.
             try
             {
-                apply(flicker);
+                ApplyFlickerSettings(flicker);
             }
             catch (Exception)
             {
