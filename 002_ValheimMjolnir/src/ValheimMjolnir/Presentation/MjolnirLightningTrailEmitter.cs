@@ -383,7 +383,7 @@ internal sealed class MjolnirLightningTrailEmitter : MonoBehaviour
 
         // An atmospheric lifetime draw. It goes into the sixth slot of the new spec, the slot
         // RunAtmosphericDischarge fills with its lifetime, and it also sets the flash duration.
-        float brightness = ValheimMjolnir.Core.Gameplay.LightningTrailPolicy.AtmosphericLifetimeSeconds(UnityEngine.Random.value);
+        float lifetime = ValheimMjolnir.Core.Gameplay.LightningTrailPolicy.AtmosphericLifetimeSeconds(UnityEngine.Random.value);
         MjolnirBoltSpec spec = SpecFor(
             ValheimMjolnir.Core.Gameplay.LightningTrailLayer.Atmospheric,
             Vector3.Distance(from, to),
@@ -396,7 +396,7 @@ internal sealed class MjolnirLightningTrailEmitter : MonoBehaviour
             spec.CoreWidth,
             spec.GlowScale,
             spec.Brightness,
-            brightness,
+            lifetime,
             spec.FlickerRate);
         Vector3 source = from;
         Vector3 target = to;
@@ -404,7 +404,7 @@ internal sealed class MjolnirLightningTrailEmitter : MonoBehaviour
         // A null return means no arc was drawn, and then no flash is made either.
         if (MjolnirLightningTrail.SpawnBetween(source, target, strike) != null)
         {
-            Light(to, spec.Brightness, brightness);
+            Light(to, spec.Brightness, lifetime);
         }
     }
 
@@ -1169,18 +1169,18 @@ internal sealed class MjolnirLightningTrailEmitter : MonoBehaviour
         // The layer spec is reused for its shape. The point count is raised to the maximum and
         // this lifetime draw replaces the layer lifetime and also times the flash.
         float lifetime = ValheimMjolnir.Core.Gameplay.LightningTrailPolicy.AtmosphericLifetimeSeconds(UnityEngine.Random.value);
-        MjolnirBoltSpec specx = SpecFor(
+        MjolnirBoltSpec spec = SpecFor(
             ValheimMjolnir.Core.Gameplay.LightningTrailLayer.Atmospheric,
             Vector3.Distance(from, to),
             1f);
         MjolnirBoltSpec atmospheric = new MjolnirBoltSpec(
             ValheimMjolnir.Core.Gameplay.LightningTrailPolicy.MaximumPointCount,
-            specx.Wander,
-            specx.CoreWidth,
-            specx.GlowScale,
-            specx.Brightness,
+            spec.Wander,
+            spec.CoreWidth,
+            spec.GlowScale,
+            spec.Brightness,
             lifetime,
-            specx.FlickerRate);
+            spec.FlickerRate);
         Vector3 sourcePoint = from;
         Vector3 groundPoint = to;
 
@@ -1190,7 +1190,7 @@ internal sealed class MjolnirLightningTrailEmitter : MonoBehaviour
             atmospheric) != null)
         {
             // The flash sits at the end point, whether that is a ground hit or a mid-air end.
-            Light(to, specx.Brightness, lifetime);
+            Light(to, spec.Brightness, lifetime);
         }
     }
 
