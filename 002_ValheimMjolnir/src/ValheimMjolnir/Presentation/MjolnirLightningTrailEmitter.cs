@@ -398,11 +398,8 @@ internal sealed class MjolnirLightningTrailEmitter : MonoBehaviour
             spec.Brightness,
             lifetime,
             spec.FlickerRate);
-        Vector3 source = from;
-        Vector3 target = to;
-
         // A null return means no arc was drawn, and then no flash is made either.
-        if (MjolnirLightningTrail.SpawnBetween(source, target, strike) != null)
+        if (MjolnirLightningTrail.SpawnBetween(from, to, strike) != null)
         {
             Light(to, spec.Brightness, lifetime);
         }
@@ -1181,12 +1178,9 @@ internal sealed class MjolnirLightningTrailEmitter : MonoBehaviour
             spec.Brightness,
             lifetime,
             spec.FlickerRate);
-        Vector3 sourcePoint = from;
-        Vector3 groundPoint = to;
-
         if (MjolnirLightningTrail.SpawnBetween(
-            sourcePoint,
-            groundPoint,
+            from,
+            to,
             atmospheric) != null)
         {
             // The flash sits at the end point, whether that is a ground hit or a mid-air end.
