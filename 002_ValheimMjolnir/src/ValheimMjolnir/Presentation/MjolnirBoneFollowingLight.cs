@@ -84,7 +84,7 @@ namespace ValheimMjolnir.Presentation
             MjolnirPlugin.DebugLog?.Invoke(
                 created.characterAuraOnly
                     ? "[Lighting] Hammer source -> CharacterAura"
-                    : localPlayer != null && (bool)localPlayer
+                    : localPlayer != null && localPlayer
                     && hammerAnchor.IsChildOf(localPlayer.transform)
                         ? "[Lighting] Hammer source -> PlayerHand"
                         : "[Lighting] Hammer source -> Projectile");
@@ -185,7 +185,7 @@ namespace ValheimMjolnir.Presentation
             }
 
             Player parentPlayer = Player.m_localPlayer;
-            bool parentedToPlayerHand = parentPlayer != null && (bool)parentPlayer
+            bool parentedToPlayerHand = parentPlayer != null && parentPlayer
                 && transform.IsChildOf(parentPlayer.transform);
             if (parentedToPlayerHand)
             {

@@ -52,7 +52,7 @@ internal static class MjolnirBorrowedAnimation
             // The animator is looked up on every call, so a player whose children change still
             // gets the current component.
             ZSyncAnimation? reference = player.GetComponentInChildren<ZSyncAnimation>();
-            if (reference == null || !(bool)reference)
+            if (reference == null || !reference)
             {
                 return false;
             }

@@ -39,7 +39,7 @@ internal sealed class MjolnirTrackingPresenter
         // An undiscovered hammer gets a world beacon on its drop, but no map pin.
         if (MjolnirItemIdentity.IsUndiscovered(snapshot.Token))
         {
-            if (snapshot.Drop != null && (bool)snapshot.Drop)
+            if (snapshot.Drop != null && snapshot.Drop)
             {
                 MjolnirRestingBeacon.Ensure(snapshot.Drop, config);
             }
@@ -138,7 +138,7 @@ internal sealed class MjolnirTrackingPresenter
 
     private void RemovePin()
     {
-        if (pin != null && pinMap != null && (bool)pinMap)
+        if (pin != null && pinMap != null && pinMap)
         {
             pinMap.RemovePin(pin);
         }

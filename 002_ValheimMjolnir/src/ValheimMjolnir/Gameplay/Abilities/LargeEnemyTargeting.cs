@@ -104,7 +104,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
         private static float MeasureBody(Character candidate, out LargeEnemyClassificationSource source)
         {
             CapsuleCollider capsule = candidate.GetCollider();
-            if (capsule != null && (bool)capsule)
+            if (capsule != null && capsule)
             {
                 source = LargeEnemyClassificationSource.BodyCapsule;
                 return CapsuleSize(capsule);
@@ -116,7 +116,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             for (int i = 0; i < colliders.Length; i++)
             {
                 Collider current = colliders[i];
-                if (current == null || !(bool)current || current.isTrigger || !current.enabled)
+                if (current == null || !current || current.isTrigger || !current.enabled)
                 {
                     continue;
                 }
@@ -132,7 +132,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             for (int i = 0; i < renderers.Length; i++)
             {
                 Renderer current = renderers[i];
-                if (current == null || !(bool)current || !current.enabled)
+                if (current == null || !current || !current.enabled)
                 {
                     continue;
                 }
