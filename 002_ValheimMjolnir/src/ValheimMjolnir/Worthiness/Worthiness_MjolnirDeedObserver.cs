@@ -98,7 +98,7 @@ internal sealed class MjolnirDeedObserver : IDisposable
         {
             Player local = Player.m_localPlayer;
             // Only strikes by the local player count, and never strikes on itself.
-            if (local == null || !local || hit.GetAttacker() != local || victim == (Character)local)
+            if (local == null || !local || hit.GetAttacker() != local || victim == local)
             {
                 return;
             }
@@ -356,7 +356,7 @@ internal sealed class MjolnirDeedObserver : IDisposable
 
         Character target = ((BaseAI)brain).GetTargetCreature();
         // The middle test rules out a destroyed target.
-        return target != null && target && target == (Character)local;
+        return target != null && target && target == local;
     }
 
     /// <summary>
@@ -461,7 +461,7 @@ internal sealed class MjolnirDeedObserver : IDisposable
         Character target = ((BaseAI)brain).GetTargetCreature();
         // Only a player or a tame other than the local player counts. A target of any other kind
         // does not.
-        return target != null && target && target != (Character)local && (target.IsTamed() || target.IsPlayer());
+        return target != null && target && target != local && (target.IsTamed() || target.IsPlayer());
     }
 
     /// <summary>

@@ -1392,7 +1392,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                     context.Config,
                     VolleyReserveSeconds);
                 MjolnirEffects.CreateImpactShockwave(
-                    ((Component)locked).transform.position,
+                    locked.transform.position,
                     4f,
                     context.Config,
                     0.9f);
@@ -1522,7 +1522,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
         {
             // The crash point is the target's feet, not its centre, because it is later dropped to
             // the probed ground.
-            crashPoint = ((Component)locked).transform.position;
+            crashPoint = locked.transform.position;
             crashDeadline = Time.time + CrashTimeoutSeconds;
             crashFallScheduled = false;
             phase = MultiAngleBarragePhase.FinisherCrash;
@@ -1545,7 +1545,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             bool alive = locked != null && locked && !locked.IsDead();
             if (alive)
             {
-                crashPoint = ((Component)locked).transform.position;
+                crashPoint = locked.transform.position;
                 lastTargetCenter = locked.GetCenterPoint();
                 actor.UpdateAbilityControlTarget(
                     ClearGround(context, lastTargetCenter + Vector3.up * OvershootDistance));
@@ -2065,12 +2065,12 @@ namespace ValheimMjolnir.Gameplay.Abilities
 
         private void BuildBasis(Player player, Character locked)
         {
-            basisForward = Vector3.ProjectOnPlane(((Component)locked).transform.forward, Vector3.up).normalized;
+            basisForward = Vector3.ProjectOnPlane(locked.transform.forward, Vector3.up).normalized;
             // A target facing straight up or down has no horizontal facing. The direction from the
             // player is used next, then world forward.
             if (basisForward.sqrMagnitude <= 0.0001f)
             {
-                basisForward = Vector3.ProjectOnPlane(locked.GetCenterPoint() - ((Character)player).GetCenterPoint(), Vector3.up).normalized;
+                basisForward = Vector3.ProjectOnPlane(locked.GetCenterPoint() - player.GetCenterPoint(), Vector3.up).normalized;
             }
             if (basisForward.sqrMagnitude <= 0.0001f)
             {
@@ -2180,7 +2180,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 RaycastHit hit = hits[i];
                 if (hit.collider == null || hit.collider.isTrigger ||
                     hit.distance >= nearest || hit.normal.y < surfaceNormalY ||
-                    ((Component)hit.collider).GetComponentInParent<Character>() != null)
+                    hit.collider.GetComponentInParent<Character>() != null)
                 {
                     continue;
                 }
@@ -2211,7 +2211,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 RaycastHit hit = hits[i];
                 if (hit.collider == null || hit.collider.isTrigger ||
                     hit.distance >= nearest || hit.normal.y < surfaceNormalY ||
-                    ((Component)hit.collider).GetComponentInParent<Character>() != null)
+                    hit.collider.GetComponentInParent<Character>() != null)
                 {
                     continue;
                 }
