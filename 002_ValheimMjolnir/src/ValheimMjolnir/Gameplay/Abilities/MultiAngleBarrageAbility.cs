@@ -83,7 +83,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
         private bool finisherGrounded;
         private bool finisherVolleyUsed;
         private MjolnirAerialSuspension suspension;
-        private readonly AerialFinisherBeat[] finisherBeats = new AerialFinisherBeat[10];
+        private readonly AerialFinisherBeat[] finisherBeats = new AerialFinisherBeat[AerialFinisherMath.MaximumBeats];
         private Vector3 finisherLead;
         private Vector3 finisherDirection;
         private Vector3 crashPoint;
