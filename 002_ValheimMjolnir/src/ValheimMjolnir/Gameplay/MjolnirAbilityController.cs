@@ -125,8 +125,8 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
     /// At most five rows reach the panel. HudCooldownPolicy.Select fills this array, and
     /// cooldownDurations holds the matching total durations at the same indexes.
     /// </summary>
-    private readonly CooldownReading[] cooldownRows = new CooldownReading[5];
-    private readonly float[] cooldownDurations = new float[5];
+    private readonly CooldownReading[] cooldownRows = new CooldownReading[HudCooldownPolicy.MaximumRows];
+    private readonly float[] cooldownDurations = new float[HudCooldownPolicy.MaximumRows];
     private MjolnirWorldActor actor;
     private MjolnirAnimationDriver animationDriver;
     private Player currentPlayer;
