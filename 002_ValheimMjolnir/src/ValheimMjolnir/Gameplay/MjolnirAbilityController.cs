@@ -420,7 +420,7 @@ internal sealed class MjolnirAbilityController : IDisposable, IMjolnirAbilityHos
         // Does nothing unless some ability occupies the hammer, so the trail and the ground arcs
         // appear only during powers.
         if (ObserveAbilityState() == MjolnirAbilityState.Idle) return;
-        MjolnirLightningTrailEmitter.DriveAbility(player, config, 2.8f);
+        MjolnirLightningTrailEmitter.DriveAbility(player, config, MjolnirLightningTrailEmitter.AbilityTailSeconds);
         TickFieldGroundArc(player);
     }
 

@@ -133,7 +133,7 @@ internal sealed class MjolnirLeapPull : UnityEngine.MonoBehaviour
         // The floors keep the pull moving and give the ease a nonzero duration. For example, speed
         // 0 becomes 0.1 and seconds 0.05 becomes 0.2, so the deadline falls 0.7 s after now.
         pull.pullSpeed = UnityEngine.Mathf.Max(0.1f, speed);
-        pull.pullSeconds = UnityEngine.Mathf.Max(0.2f, seconds);
+        pull.pullSeconds = UnityEngine.Mathf.Max(LeapMath.MinimumPullSeconds, seconds);
         pull.elapsed = 0f;
         pull.deadline = UnityEngine.Time.time + pull.pullSeconds + DeadlineGraceSeconds;
         pull.blockedSteps = 0;

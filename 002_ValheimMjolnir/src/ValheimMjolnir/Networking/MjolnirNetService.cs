@@ -495,7 +495,7 @@ internal sealed class MjolnirNetService : IDisposable
 
         // The deadline moves forward before the identity check, so a failed identity read still
         // waits the full 0.1 s before trying again.
-        nextBroadcastTime = Time.time + 0.1f;
+        nextBroadcastTime = Time.time + MjolnirNetProtocol.StateBroadcastInterval;
 
         if (!TryBeginAnnouncement(actor.Token, out HammerIdentity hammer))
         {
@@ -531,7 +531,7 @@ internal sealed class MjolnirNetService : IDisposable
         }
 
         // The timer advances even when nothing is carried, so presence goes out at most every 2 s.
-        nextPresenceTime = Time.time + 2f;
+        nextPresenceTime = Time.time + MjolnirNetProtocol.PresenceBroadcastInterval;
 
         if (!localHammerPossessed || !hasLocalHammer)
         {

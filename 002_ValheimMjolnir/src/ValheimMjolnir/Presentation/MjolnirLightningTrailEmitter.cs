@@ -1128,7 +1128,7 @@ internal sealed class MjolnirLightningTrailEmitter : MonoBehaviour
 
         atmosphericTimer += delta;
 
-        if (atmosphericTimer < 0.8f)
+        if (atmosphericTimer < ValheimMjolnir.Core.Gameplay.LightningTrailPolicy.AtmosphericIntervalSeconds)
         {
             return;
         }

@@ -2167,7 +2167,7 @@ namespace ValheimMjolnir.Gameplay.Abilities
             // The leg length is approximated from 14 samples and floored at 1 m, which keeps the
             // speed division and lookahead finite.
             legLength = Mathf.Max(1f, leg.ApproximateLength(14));
-            legTravelSeconds = Mathf.Max(0.15f, beat.TravelSeconds);
+            legTravelSeconds = Mathf.Max(LargeComboChoreography.MinimumTravelSeconds, beat.TravelSeconds);
             // Worked example: a 40 m leg gives 40 × 0.16 = 6.4 m of lookahead. Short legs get at
             // least 4 m and long ones at most 10 m.
             legLookahead = Mathf.Clamp(legLength * RepositionLookaheadFraction, MinimumLookahead, MaximumLookahead);

@@ -130,7 +130,7 @@ internal sealed class ThrowGuidance(
         chainsUsed++;
         target=candidate;
         // If the chained target is dropped, re-acquisition waits 0.1 s.
-        nextAcquisitionAt=Time.time+0.1f;
+        nextAcquisitionAt=Time.time+ThrowGuidancePolicy.AcquisitionIntervalSeconds;
         Phase=ThrowGuidancePhase.Tracking;
         chained=direction.normalized*ThrowGuidancePolicy.ChainSpeed(speed,settings.ChainSpeedRetention);
         return true;
@@ -152,7 +152,7 @@ internal sealed class ThrowGuidance(
         
         target=null;
         if(Time.time<nextAcquisitionAt) return null;
-        nextAcquisitionAt=Time.time+0.1f;
+        nextAcquisitionAt=Time.time+ThrowGuidancePolicy.AcquisitionIntervalSeconds;
         target=Acquire(position,heading,settings.MagnetismRadius,settings.MagnetismConeDegrees);
         return target;
     }
