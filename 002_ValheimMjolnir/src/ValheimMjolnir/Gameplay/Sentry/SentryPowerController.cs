@@ -106,10 +106,10 @@ internal sealed class SentryPowerController : System.IDisposable
         // Lookup order: the prefab registered under a fixed name first, then the sentry's token
         // drop prefab, then the context token's, then a token found on the player. Returns null
         // when none of these is available.
-        object? aprilPrefab = PrefabManager.Instance?.GetPrefab("FIT_Mjolnir");
-        if (aprilPrefab != null)
+        object? registeredPrefab = PrefabManager.Instance?.GetPrefab("FIT_Mjolnir");
+        if (registeredPrefab != null)
         {
-            return (GameObject)aprilPrefab;
+            return (GameObject)registeredPrefab;
         }
 
         object? prefab = sentry?.Token?.m_dropPrefab;
