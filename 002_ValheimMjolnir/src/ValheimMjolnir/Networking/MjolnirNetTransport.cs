@@ -99,7 +99,7 @@ namespace ValheimMjolnir.Networking
             {
                 // A fresh buffer for each send, sized to the fixed payload length the codec
                 // writes.
-                byte[] bytes = new byte[139];
+                byte[] bytes = new byte[MjolnirNetCodec.MessageBytes];
                 MjolnirNetCodec.Encode(in message, bytes);
                 rpc.InvokeRoutedRPC(targetPeerId, "ValheimMjolnir.Net.v1", new ZPackage(bytes));
             }
