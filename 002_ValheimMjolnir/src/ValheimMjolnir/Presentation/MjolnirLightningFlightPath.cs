@@ -139,9 +139,10 @@ namespace ValheimMjolnir.Presentation
                 return;
             }
 
-            // When the new position is closer than one spacing, the newest point is moved instead
-            // of adding one, keeping points about 0.24 apart.
-            if (distance < SampleSpacing)
+            // While the new position is within one spacing of the point before the newest, the
+            // newest point is moved instead of adding one, keeping points about 0.24 apart. A lone
+            // point always gets a second one, so a fresh trail shows even when moving slowly.
+            if (count > 1 && Vector3.Distance(positions[Index(count - 2)], position) < SampleSpacing)
             {
                 positions[newest] = position;
                 times[newest] = Time.time;
