@@ -43,8 +43,7 @@ namespace ValheimMjolnir.Presentation
 
         /// <summary>
         /// Whether the game itself will ever show a tutorial box. When it is off,
-        /// every raven cue in this mod is suppressed by Valheim's own showTutorial
-        /// check rather than ours.
+        /// Speak and SpeakCustom show nothing and return false, so no cue is spent.
         /// </summary>
         internal static bool AreTutorialsEnabled => Raven.m_tutorialsEnabled;
 
@@ -224,7 +223,8 @@ namespace ValheimMjolnir.Presentation
                 }
 
                 object custom = ResolveInstance();
-                if (custom == null)
+                // The game's ShowText shows nothing with tutorials off or no local player.
+                if (custom == null || !AreTutorialsEnabled || Player.m_localPlayer == null)
                 {
                     return false;
                 }
@@ -256,7 +256,8 @@ namespace ValheimMjolnir.Presentation
                 }
 
                 object tutorial = ResolveInstance();
-                if (tutorial == null)
+                // The game's ShowText shows nothing with tutorials off or no local player.
+                if (tutorial == null || !AreTutorialsEnabled || Player.m_localPlayer == null)
                 {
                     return false;
                 }
