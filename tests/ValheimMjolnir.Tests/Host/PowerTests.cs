@@ -61,6 +61,14 @@ public class PowerTests
         output = Play("spawn Troll", "key H 0.3", "wait 0.3", "key LeftAlt+J", "wait 1");
         Assert.Contains("large-target combo activated: target=Troll", output);
         Assert.Contains("[damage] $enemy_troll", After(output, "> key LeftAlt+J"));
+
+        // With the combo off, a barrage whose foe dies carries its last hits on to the troll.
+        string folder = HostProcess.NewDataFolder();
+        Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "odin.obdator.raja.mods.mjolnir.cfg"),
+            "[LargeEnemyCombo]\nEnabled = false\n[MultiAngleBarrage]\nAerialFinisherChance = 0\n");
+        output = HostProcess.Run(folder, [.. Lift, "spawn Greyling 1 30", "key H 0.3", "wait 0.3", "key LeftAlt+J", "spawn Troll", "key S 10"]);
+        Assert.Contains("[damage] $enemy_troll", After(output, "barrage retargeted Troll"));
     }
 
     [Fact]

@@ -2014,11 +2014,12 @@ namespace ValheimMjolnir.Gameplay.Abilities
                 return false;
             }
 
-            // A large enemy takes over only when nothing is profiled yet or it is significantly
-            // larger than the current target. When the combo starts, true is returned and this
-            // state is left as it is.
+            // A large enemy takes over only when the combo is enabled and nothing is profiled yet
+            // or it is significantly larger than the current target. When the combo starts, true
+            // is returned and this state is left as it is.
             LargeEnemyProfile largeProfile;
-            if (LargeEnemyTargeting.TryClassify(next, context.Config, out largeProfile) &&
+            if (context.Config.EnableLargeEnemyCombo.Value &&
+                LargeEnemyTargeting.TryClassify(next, context.Config, out largeProfile) &&
                 largeProfile.IsLarge &&
                 (!hasCurrentTargetProfile ||
                  LargeEnemyTargeting.IsSignificantlyLarger(
