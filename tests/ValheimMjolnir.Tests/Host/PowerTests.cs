@@ -13,6 +13,15 @@ public class PowerTests
 
     internal static string Play(params string[] lines) => HostProcess.Run(null, [.. Lift, .. lines]);
 
+    /// <summary>Play, with the hammer's settings file written first.</summary>
+    private static string PlayWithSettings(string settings, params string[] lines)
+    {
+        string folder = HostProcess.NewDataFolder();
+        Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "odin.obdator.raja.mods.mjolnir.cfg"), settings);
+        return HostProcess.Run(folder, [.. Lift, .. lines]);
+    }
+
     /// <summary>The lifted hammer upgraded to quality 6 at a blackforge with its ten extensions, then a step back.</summary>
     internal static string[] AtQualitySix(params string[] lines) =>
     [
@@ -43,10 +52,7 @@ public class PowerTests
     [Fact]
     public void AStormNamedInAnotherCaseArrivesAndEmpowers()
     {
-        string folder = HostProcess.NewDataFolder();
-        Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "odin.obdator.raja.mods.mjolnir.cfg"), "[SummonStorm]\nEnvironmentName = thunderstorm\n");
-        string output = HostProcess.Run(folder, [.. Lift, "wait 200", "key LeftAlt+B 4", "wait 6", "vll_mjolnir status"]);
+        string output = PlayWithSettings("[SummonStorm]\nEnvironmentName = thunderstorm\n", "wait 200", "key LeftAlt+B 4", "wait 6", "vll_mjolnir status");
 
         Assert.Contains("forcing ThunderStorm), empowered=yes via storm", output);
     }
@@ -63,11 +69,8 @@ public class PowerTests
         Assert.Contains("[damage] $enemy_troll", After(output, "> key LeftAlt+J"));
 
         // With the combo off, a barrage whose foe dies carries its last hits on to the troll.
-        string folder = HostProcess.NewDataFolder();
-        Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "odin.obdator.raja.mods.mjolnir.cfg"),
-            "[LargeEnemyCombo]\nEnabled = false\n[MultiAngleBarrage]\nAerialFinisherChance = 0\n");
-        output = HostProcess.Run(folder, [.. Lift, "spawn Greyling 1 30", "key H 0.3", "wait 0.3", "key LeftAlt+J", "spawn Troll", "key S 10"]);
+        output = PlayWithSettings("[LargeEnemyCombo]\nEnabled = false\n[MultiAngleBarrage]\nAerialFinisherChance = 0\n",
+            "spawn Greyling 1 30", "key H 0.3", "wait 0.3", "key LeftAlt+J", "spawn Troll", "key S 10");
         Assert.Contains("[damage] $enemy_troll", After(output, "barrage retargeted Troll"));
     }
 
