@@ -112,7 +112,7 @@ namespace ValheimMjolnir.Presentation
         private const float FlightPullLagDegrees = 90f;
         /// <summary>
         /// Created on the first BeginCharge and reused afterwards. It is ticked only during
-        /// release, follow-through and throw cancelling.
+        /// charge, release, follow-through and throw cancelling.
         /// </summary>
         private MjolnirThrowSpin throwSpin;
 
@@ -571,7 +571,7 @@ namespace ValheimMjolnir.Presentation
                 CancelPose();
             }
 
-            if (state == PoseState.Releasing || state == PoseState.FollowThrough
+            if (state == PoseState.Charging || state == PoseState.Releasing || state == PoseState.FollowThrough
                 || state == PoseState.ThrowCancelling)
             {
                 throwSpin?.Tick(Time.deltaTime);
